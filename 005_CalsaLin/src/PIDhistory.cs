@@ -1,0 +1,9 @@
+namespace CalsaLin
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    class PIDhistory
+    {
+    }
+}

@@ -1,0 +1,49 @@
+namespace RandomColourize.Properties {
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "17.0.0.0")]
+    [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+    internal class Resources {
+        private static global::System.Resources.ResourceManager resourceMan;
+        private static global::System.Globalization.CultureInfo resourceCulture;
+        [global::System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
+        internal Resources() {
+        }
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
+        internal static global::System.Resources.ResourceManager ResourceManager {
+            get {
+                if (object.ReferenceEquals(resourceMan, null)) {
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("RandomColourize.Properties.Resources", typeof(Resources).Assembly);
+                    resourceMan = temp;
+                }
+                return resourceMan;
+            }
+        }
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
+        internal static global::System.Globalization.CultureInfo Culture {
+            get {
+                return resourceCulture;
+            }
+            set {
+                resourceCulture = value;
+            }
+        }
+        internal static byte[] AutoStretch {
+            get {
+                object obj = ResourceManager.GetObject("AutoStretch", resourceCulture);
+                return ((byte[])(obj));
+            }
+        }
+        internal static byte[] DeNoise {
+            get {
+                object obj = ResourceManager.GetObject("DeNoise", resourceCulture);
+                return ((byte[])(obj));
+            }
+        }
+        internal static byte[] RandomColourize {
+            get {
+                object obj = ResourceManager.GetObject("RandomColourize", resourceCulture);
+                return ((byte[])(obj));
+            }
+        }
+    }
+}

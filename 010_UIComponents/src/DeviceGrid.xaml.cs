@@ -1,0 +1,165 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
+using System.Collections.Specialized;
+using CalsaLin;
+
+namespace UIComponents
+{
+    /// <summary>
+    /// Interaction logic for DeviceGrid.xaml
+    /// </summary>
+    public partial class DeviceGrid : UserControl
+    {
+        public static readonly DependencyProperty DeviceListProperty =
+            DependencyProperty.Register(nameof(DeviceList),
+            typeof(ManagedEventCollection),
+            typeof(DeviceGrid),
+            new PropertyMetadata(null, DeviceListChanged));
+
+        public static readonly DependencyProperty MinimumCountProperty =
+            DependencyProperty.Register(nameof(MinimumCount),
+            typeof(int),
+            typeof(DeviceGrid),
+            new PropertyMetadata(1, DeviceListChanged));            
+        public DeviceGrid()
+        {
+            InitializeComponent();
+        }
+
+        public ManagedEventCollection DeviceList
+        {
+            get => (ManagedEventCollection)GetValue(DeviceListProperty);
+            set => SetValue(DeviceListProperty, value); 
+        }
+
+        public int MinimumCount
+        {
+            get => (int)GetValue(MinimumCountProperty);
+            set => SetValue(MinimumCountProperty, value);
+        }
+
+        /// <summary>
+        /// Grows the grid until its cells cover the largest of device count, highest position and
+        /// MinimumCount. Rows and columns are never removed here. DeviceList must be set.
+        /// </summary>
+        public void RecalculateGrid(int highestCount = 0)
+        {
+
+            int cRow = DeviceDisplayGrid.RowDefinitions.Count;
+            int cCol = DeviceDisplayGrid.ColumnDefinitions.Count;
+            while (cRow*cCol < Math.Max(DeviceList.Count, Math.Max(highestCount,MinimumCount)))
+            {
+                // Adds a row while rows/9 is below columns/16, keeping a roughly 16:9 shape.
+                // Example: needing 3 cells from 1x1, 1/9 is not below 1/16 so a column is added
+                // (1x2); then 1/9 is below 2/16 so a row is added, giving 2x2.
+                if ((double)cRow/9d < (double)cCol/16d)
+                    DeviceDisplayGrid.RowDefinitions.Add(new RowDefinition());
+                else
+                    DeviceDisplayGrid.ColumnDefinitions.Add(new ColumnDefinition());
+                cRow = DeviceDisplayGrid.RowDefinitions.Count;
+                cCol = DeviceDisplayGrid.ColumnDefinitions.Count;
+            }
+            DeviceList.RecalculateDeviceGrid();
+
+        }
+
+
+
+        /// <summary>
+        /// Runs on every list change: grows the grid for the highest position first, then adds or
+        /// removes boxes, then refreshes all placements.
+        /// </summary>
+        private static void DeviceList_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e, DependencyObject parent)
+        {
+            var raw = parent as DeviceGrid;
+            if (raw is null) return;
+            var dL = sender as ManagedEventCollection;
+            if (dL is null) return;
+
+            raw.RecalculateGrid(dL.GetMaxGridPosition());
+
+            if (e.Action == NotifyCollectionChangedAction.Add)
+            {
+                // The new box takes the list count at the time of the event as its position.
+                var newBox = new DeviceBox()
+                {
+                    DeviceGridPosition = dL.Count,
+                    DataContext = e.NewItems[0],
+                };
+
+                // A source-less binding reads the DataContext, so Device follows the item set just
+                // above.
+                Binding devBinding = new()
+                {
+                    Mode = BindingMode.OneWay,
+                    NotifyOnSourceUpdated = true,
+                };
+
+                newBox.SetBinding(DeviceBox.DeviceProperty, devBinding);
+
+                newBox.AttachedDeviceGridPositionChanged += RefreshGrid;
+
+                raw.DeviceDisplayGrid.Children.Add(newBox);
+            }
+            else if (e.Action == NotifyCollectionChangedAction.Remove)
+            {
+                // Indexes are collected first because Children cannot change while it is being
+                // enumerated.
+                List<int> toRemove = new List<int>();
+                foreach(var ele in raw.DeviceDisplayGrid.Children)
+                {
+                    var box = ele as DeviceBox;
+                    if (box is null) continue;
+                    if (box?.Device?.DeviceId is null) continue;
+                    foreach(IDeviceBase dev in e.OldItems)
+                    {
+                        if (box.Device.DeviceId == dev.DeviceId)
+                            toRemove.Add(raw.DeviceDisplayGrid.Children.IndexOf(box));
+                    }
+                }
+
+                // Each box is unsubscribed before removal so a detached box no longer triggers
+                // refreshes.
+                foreach(int ind in toRemove)
+                {
+                    ((DeviceBox)raw.DeviceDisplayGrid.Children[ind]).AttachedDeviceGridPositionChanged -= RefreshGrid;
+                    raw.DeviceDisplayGrid.Children.RemoveAt(ind);
+                }
+            }
+
+            RefreshGrid(raw, null);
+        }
+
+        /// <summary>
+        /// Forces every box to re-read its row and column, so placements reflect a grid that has
+        /// just grown.
+        /// </summary>
+        public static void RefreshGrid(object? obj, EventArgs args)
+        {
+            DeviceGrid raw = obj as DeviceGrid;
+            if (raw is null) return;
+
+            foreach (UserControl? cc in raw.DeviceDisplayGrid.Children)
+            {
+                BindingOperations.GetMultiBindingExpression(cc, Grid.ColumnProperty)?.UpdateTarget();
+                BindingOperations.GetMultiBindingExpression(cc, Grid.RowProperty)?.UpdateTarget();
+            }
+        }
+
+        /// <summary>
+        /// Shared by DeviceList and MinimumCount changes; it subscribes to the current list's
+        /// collection changes.
+        /// </summary>
+        private static void DeviceListChanged(DependencyObject obj, DependencyPropertyChangedEventArgs e)
+        {
+            var devGrid = obj as DeviceGrid;
+
+            if (devGrid is not null  && devGrid.DeviceList is not null)
+                devGrid.DeviceList.CollectionChanged += (sender, a) => DeviceList_CollectionChanged(sender, a, devGrid);
+        }
+    }
+}

@@ -1,0 +1,29 @@
+using CalsaLin;
+using System.Windows;
+
+namespace UIComponents
+{
+	/// <summary>
+	/// Interaction logic for PressureSensorSetupTemplate.xaml
+	/// </summary>
+	public partial class PressureSensorSetupTemplate
+	{
+		public PressureSensorSetupTemplate()
+		{
+			InitializeComponent();
+		}
+
+		private void AddAlertButton_Click(object sender, RoutedEventArgs e)
+		{
+			if (sender is not FrameworkElement frameworkElement) return;
+			if (frameworkElement.DataContext is not IDeviceBase device) return;
+
+			// Only a confirmed dialog subscribes, and repeated confirmations stack AlertRaised
+			// handlers. The cast throws for a device that is not a DeviceBase.
+			var editResult = StandardDialog.GenerateEditAlertDialog(device);
+			if (!editResult) return;
+
+			((DeviceBase)device).AlertRaised += DisplayAlert.DeviceSensor_AlertRaised;
+		}
+	}
+}

@@ -1,0 +1,7 @@
+namespace CalsaLin;
+
+public interface IHostedDevice
+{
+    string SubDeviceIdentifier { get; set; }
+    IHostDevice Host { get; }
+}

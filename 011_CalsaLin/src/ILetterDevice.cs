@@ -1,0 +1,6 @@
+namespace CalsaLin;
+
+public interface ILetterDevice
+{
+    string Letter { get; }
+}

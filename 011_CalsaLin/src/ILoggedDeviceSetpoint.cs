@@ -1,0 +1,9 @@
+namespace CalsaLin
+{
+    public interface ILoggedDeviceSetpoint : IDeviceBase
+    {
+        DataLog HistoricSetpointValues { get; }
+
+    }
+
+}

@@ -1,0 +1,8 @@
+namespace CalsaLin
+{
+    public interface ILoggedDeviceValue : IDeviceBase
+    {
+        DataLog HistoricValues { get; }
+    }
+
+}

@@ -1,0 +1,6 @@
+namespace CalsaLin;
+
+public interface ITemperatureSensor : IDeviceBase
+{
+    double Temperature { get; set; }
+}

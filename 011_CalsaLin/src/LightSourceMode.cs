@@ -1,0 +1,16 @@
+using System.ComponentModel;
+
+namespace CalsaLin
+{
+    public enum LightSourceMode
+    {
+        [Description("Light Source can only be operated manually.")]
+        Manual = 0,
+        [Description("Light Source will remain on, unless manual off.")]
+        Always_On = 1,
+        [Description("Light Source will shutter on/off only when saving an image to file.")]
+        Shutter_On_Acq = 3,
+        [Description("Light Source will be disabled and cannot be manually operated from Autobench.")]
+        Always_Off = 4,
+    }
+}

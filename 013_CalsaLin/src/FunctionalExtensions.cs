@@ -1,0 +1,156 @@
+using System;
+using System.Collections;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace CalsaLin
+{
+    public static class FunctionalExtensions
+    {
+        public static IEnumerable<R> Map<T, R>( this IEnumerable<T> items, Func<T, R> proj )
+        {
+            // Aggregate builds a chain of delegates, each wrapping the previous one and prepending
+            // its element. For [1,2,3] with x*2 the chain becomes x => [2,4,6]++x, so applying it
+            // to an empty sequence keeps source order. proj runs for every element before this
+            // method returns, last element first, and the nesting depth grows with the element
+            // count.
+            return items.Aggregate(( Func<IEnumerable<R>, IEnumerable<R>>)( x => x ), ( f, c ) => x => f(new[] { proj( c ) }.Concat( x )) )(Enumerable.Empty<R>());
+        }
+        public static IEnumerable<T> Filter<T>( this IEnumerable<T> items, Func<T, bool> pred )
+        {
+            // This is the same delegate chain as Map. pred runs once per element, last to first,
+            // before the method returns, and kept elements stay in source order.
+            return items.Aggregate(( Func<IEnumerable<T>, IEnumerable<T>> )( x => x ),
+                ( f, c ) => // f = running function of this expression, c = current element
+                { // the following happens for each incoming element of the enumerable
+                    Func<IEnumerable<T>, IEnumerable<T>> g = x => //  a new function g is constructed; let the accumulated elements be x
+                    { // the action of constructed function g
+                        // all the remaining elements are calculated using running function f
+                        // if the predicate is true for this element, include it in result
+                        return f(pred( c ) ? new[] { c }.Concat( x ) : x);
+                    }; // end action of constructed function g
+                    return g; // g becomes the running function; return it as a new incoming function to be processed next
+                })(Enumerable.Empty<T>());
+            //end result function = the aggregate function_of_function
+            //seed function = x=> x // actually, x => return x;
+            //I.E., The seed function is simply an identity.. it just reflects the answer without doing much of anything
+            //list => x => x // This is the function that returns its input list of 'x' unchanged.  
+            //              // This seed function is used on the last item in the list to start the inside-out-execution.
+            //              //Don't be fooled by the fact that no list is operated on inside the seed function.
+            //              // the byzantine code then handles the list incrementally and recursively building up new functions
+            //              // for each element in the list and passing the 'function so far as the running function' forward
+            //              // In the end, the innermost 'run it' function will be the seed function, thus being the complete delegate
+            //              // chain of functions upon return
+            // 
+            // FINALLY, because enumerable lists are LAZY EVALUATION (only evaluated when requested), the 'list' returned
+            // from aggregate is just a function object, it has not been evaluated.  So, at the end we have to GIVE THE
+            // RESULTING FUNCTION AN ARGUMENT, an empty constructor for the type.
+        }
+        /// <summary>
+        /// The chain is applied to other instead of an empty sequence, so [1,2].Append([3]) gives
+        /// [1,2,3].
+        /// </summary>
+        public static IEnumerable<T> Append<T>( this IEnumerable<T> source, IEnumerable<T> other )
+        {
+            return source.Aggregate(( Func<IEnumerable<T>, IEnumerable<T>> )( x => x ),
+                ( f, c ) => x => f(new[] { c }.Concat( x )) )(other);
+        }
+        /// <summary>
+        /// Each inner sequence is prepended whole, so [[1,2],[3]] gives [1,2,3]. The inner
+        /// sequences are only enumerated when the result is.
+        /// </summary>
+        public static IEnumerable<T> Flatten<T>( this IEnumerable<IEnumerable<T>> items )
+        {
+            return items.Aggregate(( Func<IEnumerable<T>, IEnumerable<T>> )( x => x ),
+                ( f, c ) => x => f(c.Concat( x )) )(Enumerable.Empty<T>());
+        }
+        /// <summary>
+        /// Without a seed, Aggregate throws InvalidOperationException on an empty source.
+        /// </summary>
+        public static TSource Reduce<TSource>( this IEnumerable<TSource> source, Func<TSource, TSource, TSource> func )
+        {
+            return source.Aggregate( func );
+        }
+        public static TAccumulate Reduce<TSource, TAccumulate>( this IEnumerable<TSource> source, TAccumulate seed, Func<TAccumulate, TSource, TAccumulate> func )
+        {
+            return source.Aggregate( seed, func );
+        }
+        public static TResult Reduce<TSource, TAccumulate, TResult>( this IEnumerable<TSource> source, TAccumulate seed, Func<TAccumulate, TSource, TAccumulate> func, Func<TAccumulate, TResult> resultSelector )
+        {
+            return source.Aggregate( seed, func, resultSelector );
+        }
+        /// <summary>
+        /// Uses &amp; rather than &amp;&amp;, so every fact is combined. An empty list gives true
+        /// here and false from Or.
+        /// </summary>
+        public static bool And( params bool[] facts )
+        {
+            return facts.Aggregate(true, ( m, x ) => m & x );
+        }
+        public static bool Or( params bool[] facts )
+        {
+            return facts.Aggregate(false, ( m, x ) => m | x );
+        }
+        /// <summary>
+        /// Pairing stops at the shorter collection, so the new List holds min(xs.Count, ys.Count)
+        /// items.
+        /// </summary>
+        public static ICollection<TZ> Zip<TX, TY, TZ>( this ICollection<TX> xs, ICollection<TY> ys, Func<TX, TY, TZ> func )
+        {
+            return Enumerable.Zip( xs, ys, ( x, y ) => new { x, y } ).Aggregate(new List<TZ>(), ( m, p ) => { m.Add( func( p.x, p.y ) ); return m; });
+        }
+        public static T Into<T>( this T obj, Func<T, T> fun )
+        {
+            return fun( obj );
+        }
+        /// <summary>
+        /// Sorts a copy with the default comparer, so the input is untouched. List.Sort does not
+        /// keep the order of equal items.
+        /// </summary>
+        public static IEnumerable<T> FSort<T>( this IEnumerable<T> items )
+        {
+            var list = new List<T>( items );
+            list.Sort();
+            return list;
+        }
+        /// <summary>
+        /// Reverses a copy, so the input is untouched.
+        /// </summary>
+        public static IEnumerable<T> FReverse<T>( this IEnumerable<T> items )
+        {
+            var list = new List<T>( items );
+            list.Reverse();
+            return list;
+        }
+    }
+
+    public static class ImmutableExtensionMethods
+    {
+        /// <summary>
+        /// Removes all of the items from the BlockingCollection.
+        /// </summary>
+        /// <typeparam name="T">Specifies the type of elements stored in the collection.</typeparam>
+        /// <param name="blockingCollection">BlockingCollection to be cleared.</param>
+        public static void Clear<T>( this BlockingCollection<T> blockingCollection )
+        {
+            // TryTake without a timeout returns false as soon as the collection is empty, which
+            // ends the loop. Items added meanwhile by other threads may or may not be removed.
+            ArgumentNullException.ThrowIfNull(blockingCollection, nameof(blockingCollection));
+
+            while ( blockingCollection.TryTake(out _) ) ;
+        }
+
+        /// <summary>
+        /// Removes all of the items from the ConcurrentQueue.
+        /// </summary>
+        /// <typeparam name="T">Specifies the type of elements stored in the collection.</typeparam>
+        /// <param name="concurrentQueue">ConcurrentQueue to be cleared.</param>
+        public static void Clear<T>( this ConcurrentQueue<T> concurrentQueue )
+        {
+            ArgumentNullException.ThrowIfNull(concurrentQueue, nameof(concurrentQueue));
+
+            while ( concurrentQueue.TryDequeue(out _) ) ;
+        }
+    }
+}

@@ -1,0 +1,220 @@
+using HardwareInterfaces.HAL.Pumps;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Shapes;
+using CalsaLin;
+
+namespace MelvaVio
+{
+    /// <summary>
+    /// Interaction logic for MainWindow.xaml
+    /// </summary>
+    public partial class MainWindow : Window
+    {
+        /// <summary>
+        /// One pump object is shared by every MainWindow and is created when the class is first
+        /// used, before any window exists. Every bound control reads from this same instance.
+        /// </summary>
+        private static readonly neMESYS obneno = new neMESYS(null);
+
+        /// <summary>
+        /// This gives the same static instance that the window binds to.
+        /// </summary>
+        internal neMESYS Obneno
+        {
+            get { return obneno; }
+        }
+
+        public MainWindow()
+        {
+            // Any exception from building the window or binding it is shown and not rethrown. The
+            // window still opens, with only the steps done before the failure.
+            try
+            {
+                InitializeComponent();
+
+                SetDataContexts();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.ToString());
+            }
+        }
+
+        // A method for explicitly setting the DataContext of interface elements
+        private void SetDataContexts()
+        {
+            // The window's own DataContext is never set, so controls do not inherit the pump. A
+            // new control bound to it needs its own line here.
+            L_PumpsFound.DataContext = obneno;
+            L_PumpName.DataContext = obneno;
+            L_Pressure.DataContext = obneno;
+            L_Flow.DataContext = obneno;
+            L_FillLevel.DataContext = obneno;
+            L_SyringeDiameter.DataContext = obneno;
+            L_SyringeStroke.DataContext = obneno;
+            L_VolumeMax.DataContext = obneno;
+            L_FlowMax.DataContext = obneno;
+            L_Status.DataContext = obneno;
+            L_SetFlow.DataContext = obneno;
+            L_Operation.DataContext = obneno;
+
+            L_Pressure1.DataContext = obneno;
+            L_Flow1.DataContext = obneno;
+            L_FillLevel1.DataContext = obneno;
+            L_Status1.DataContext = obneno;
+            L_SetFlow1.DataContext = obneno;
+            L_Operation1.DataContext = obneno;
+            TB_UserMaxFlow1.DataContext = obneno;
+            TB_UserSetPressure1.DataContext = obneno;
+            TB_UserP1.DataContext = obneno;
+            TB_UserI1.DataContext = obneno;
+            TB_UserD1.DataContext = obneno;
+            CB_AutoTune1.DataContext = obneno;
+
+            L_Pressure2.DataContext = obneno;
+            L_Flow2.DataContext = obneno;
+            L_FillLevel2.DataContext = obneno;
+            L_PumpedVolume2.DataContext = obneno;
+            L_Status2.DataContext = obneno;
+            L_SetFlow2.DataContext = obneno;
+            L_Operation2.DataContext = obneno;
+            TB_UserMaxFlow2.DataContext = obneno;
+            TB_UserSetPressure2.DataContext = obneno;
+            TB_UserMinVolume2.DataContext = obneno;
+            TB_UserMaxFill2.DataContext = obneno;
+
+            L_PumpingTime.DataContext = obneno;
+            L_PumpingTime1.DataContext = obneno;
+
+            L_Pressure3.DataContext = obneno;
+            L_Flow3.DataContext = obneno;
+            L_FlowMax3.DataContext = obneno;
+            L_SetFlow3.DataContext = obneno;
+            L_Operation3.DataContext = obneno;
+            TB_UserMaxFill3.DataContext = obneno;
+            TB_UserFlowLimit3.DataContext = obneno;
+            TB_UserPressureLimit3.DataContext = obneno;
+
+            L_PressureSensorSN.DataContext = obneno;
+
+            L_FlowUnits1.DataContext = obneno;
+            L_FlowUnits2.DataContext = obneno;
+            L_FlowUnits3.DataContext = obneno;
+            L_FlowUnits4.DataContext = obneno;
+            L_FlowUnits5.DataContext = obneno;
+            L_FlowUnits6.DataContext = obneno;
+            L_VolumeUnits1.DataContext = obneno;
+            L_VolumeUnits2.DataContext = obneno;
+            L_VolumeUnits3.DataContext = obneno;
+            L_VolumeUnits4.DataContext = obneno;
+
+            PressureChart.DataContext = obneno;
+        }
+
+
+        private void BtnConnect_Click(object sender, RoutedEventArgs e)
+        {
+            // This only reads Connected and reports when it is false. When it is true, nothing
+            // further happens.
+            bool connected = obneno.Connected;
+            if (!connected)
+            {
+                MessageBox.Show($"Did not connect to pump?");
+                return;
+            }      
+        }
+
+        private void BtnFill_Click(object sender, RoutedEventArgs e)
+        {
+            obneno.Fill();
+
+
+        }
+
+        private void BtnPump_Click(object sender, RoutedEventArgs e)
+        {
+            obneno.Pump();
+        }
+
+        private void BtnStop_Click(object sender, RoutedEventArgs e)
+        {
+            obneno.Stop();
+        }
+
+        private void WindowClose(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+            // Stop is sent before Disconnect so that it goes out while the connection is still
+            // open.
+            obneno.Stop();
+            obneno.Disconnect();
+        }
+
+        private void BtnRefMove_Click(object sender, RoutedEventArgs e)
+        {
+            obneno.ExecuteReferenceMove();
+        }
+
+        private void BtnResetPID_Click(object sender, RoutedEventArgs e)
+        {
+        }
+
+        private void CmbUnits_Change(object sender, EventArgs e)
+        {
+
+        }
+
+        private void CmbPressureSensor_Choose(object sender, SelectionChangedEventArgs e)
+        {
+
+        }
+
+        private void BrowseBtnClick(object sender, RoutedEventArgs e)
+        {
+            BrowseFilePath();
+        }
+
+        internal void BrowseFilePath()
+        {
+            // Configure save file dialog box
+            string driveLetter = System.IO.Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System));
+            string folder = "EvleLio";
+            // GetPathRoot keeps the trailing separator, so "C:\" plus the folder gives
+            // "C:\EvleLio".
+            string directory = driveLetter + folder;
+            // This does nothing if the folder already exists, so the dialog always has a real
+            // starting folder.
+            System.IO.Directory.CreateDirectory(directory);
+            var dialog = new Microsoft.Win32.SaveFileDialog();
+            dialog.InitialDirectory = directory;
+            dialog.Title = "Select a Directory";
+            dialog.Filter = "Directory|*.log";
+            // The time is in UTC and uses hyphens because file names cannot contain colons. The
+            // result has the form PumpLog-yyyy-MM-ddTHH-mm-ss.log.
+            dialog.FileName = "PumpLog-" + DateTime.UtcNow.ToString("yyyy-MM-ddTHH-mm-ss") + ".log";
+
+
+            // Show save file dialog box
+            bool? result = dialog.ShowDialog();
+
+            // Process save file dialog box results
+            if (result == true)
+            {
+                // Get the selected file name
+                string filePath = dialog.FileName;
+
+                // Check if the directory exists
+                if (!Directory.Exists(filePath))
+                {
+                    Directory.CreateDirectory(filePath);
+                }
+
+                // Put the selected file name in the textbox
+                txtboxfile.Text = filePath;
+            }
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Api.HotChocolate.Portal.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(PortalWebServer.Api.Data.interfaceContext))]
+    [Migration("20260128133217_AlignIndexNames")]
+    public partial class AlignIndexNames : Migration
+    {
+        /// <summary>
+        /// Migration tooling creates this class through reflection, so a public parameterless
+        /// constructor must remain.
+        /// </summary>
+        public AlignIndexNames()
+        {
+        }
+    }
+}
