@@ -101,7 +101,7 @@ namespace CalsaLin
             {
                 if (!Serial.VerifyOpen())
                 {
-                    AuditLogger.Warning("Julabo Serial Port not open", LogCategory.TEMPERATURE);
+                    AuditLogger.Warning("Julabo Serial Port not open", LogCategories.TEMP_CTRL);
                     // The short delay stops a caller looping on a closed port from spinning.
                     System.Threading.Tasks.Task.Delay(readComDelay).Wait();
                     return string.Empty;
@@ -174,7 +174,7 @@ namespace CalsaLin
             {
                 // The timer is disposed, so polling never resumes until StartStreaming is called
                 // again.
-                ErrorLogger.Error("Error in JulaboSerialWaterBath PollingTimerCallback. Polling disabled, need to disconnect and reconnect device", ex, LogCategory.NETWORK, true);
+                ErrorLogger.Error("Error in JulaboSerialWaterBath PollingTimerCallback. Polling disabled, need to disconnect and reconnect device", ex, LogCategories.NETWORK, true);
                 pollingTimer?.Dispose();
             }
 
@@ -312,7 +312,7 @@ namespace CalsaLin
             }
             catch (Exception ex)
             {
-                ErrorLogger.Error($"Error configuring properties for {this.Nickname}", ex, GeneralServices.LogCategory.TEMPERATURE, true);
+                ErrorLogger.Error($"Error configuring properties for {this.Nickname}", ex, GeneralServices.LogCategories.TEMP_CTRL, true);
             }
 
         }
@@ -335,12 +335,12 @@ namespace CalsaLin
                 // An out-of-range value is logged and dropped, keeping the previous setpoint.
                 if (value < -273.15)
                 {
-                    AuditLogger.Info("You cannot set temperatures below absolute zero!", LogCategory.GENERAL);
+                    AuditLogger.Info("You cannot set temperatures below absolute zero!", LogCategories.GENERAL);
                     return;
                 }
                 else if (value > this.SystemMaxTemperature)
                 {
-                    AuditLogger.Info($"Trying to set temperature above System Max Temperature of {this.SystemMaxTemperature}", LogCategory.GENERAL);
+                    AuditLogger.Info($"Trying to set temperature above System Max Temperature of {this.SystemMaxTemperature}", LogCategories.GENERAL);
                     return;
                 }
 
@@ -398,7 +398,7 @@ namespace CalsaLin
                 // ignored.
                 if (value < 0 || value > long_poll_wait_count)
                 {
-                    AuditLogger.Warning("Group Weight must be between 0 and 10", LogCategory.GENERAL);
+                    AuditLogger.Warning("Group Weight must be between 0 and 10", LogCategories.GENERAL);
                     return;
                 }
 

@@ -224,14 +224,14 @@ public class HanbayValve : ValveBase, IHostedDevice
             }
             catch (Exception)
             {
-                ErrorLogger.Error($"Failed to read status of Hanbay Valve '{Name}'", null, Logs.VALVE);
+                ErrorLogger.Error($"Failed to read status of Hanbay Valve '{Name}'", null, LogCategories.VALVE);
 
                 pollFailCount += 1;
             }
 
             if (pollFailCount > 2)
             {
-                ErrorLogger.Error($"Failed to read status of Hanbay Valve '{Name}' too many times, stopping polling", null, Logs.VALVE);
+                ErrorLogger.Error($"Failed to read status of Hanbay Valve '{Name}' too many times, stopping polling", null, LogCategories.VALVE);
                 ValveControllerHost.Dispose();
                 break;
             }

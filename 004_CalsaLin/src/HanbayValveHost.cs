@@ -196,7 +196,7 @@ public class HanbayValveHost : SerialModbusHostBase, IValveControllerHost, ISeri
         }
         catch (TimeoutException tex)
         {
-            ErrorLogger.Error($"Timeout talking to slaveid {valve.SlaveId}", tex, Logs.VALVE);
+            ErrorLogger.Error($"Timeout talking to slaveid {valve.SlaveId}", tex, LogCategories.VALVE);
             if (valve.Host is HanbayValveHost)
             {
                 ((HanbayValveHost)valve.Host).comTimeout = true;
@@ -204,7 +204,7 @@ public class HanbayValveHost : SerialModbusHostBase, IValveControllerHost, ISeri
         }
         catch (Exception ex)
         {
-            ErrorLogger.Error($"Failed to Read Input Registers (Slave: {valve.SlaveId}, Start: {inputRegisterStartAddress}, Number{numberOfInputRegisters}", ex, Logs.VALVE);
+            ErrorLogger.Error($"Failed to Read Input Registers (Slave: {valve.SlaveId}, Start: {inputRegisterStartAddress}, Number{numberOfInputRegisters}", ex, LogCategories.VALVE);
             if (valve.Host is HanbayValveHost)
             {
                 ((HanbayValveHost)valve.Host).comTimeout = true;
@@ -237,7 +237,7 @@ public class HanbayValveHost : SerialModbusHostBase, IValveControllerHost, ISeri
             }
             else
             {
-                ErrorLogger.Error($"Failed to read Holding registers 0x0000 - 0x000A", null, Logs.VALVE);
+                ErrorLogger.Error($"Failed to read Holding registers 0x0000 - 0x000A", null, LogCategories.VALVE);
                 if (controller.Host is HanbayValveHost)
                 {
                     ((HanbayValveHost)controller.Host).comTimeout = true;
@@ -246,7 +246,7 @@ public class HanbayValveHost : SerialModbusHostBase, IValveControllerHost, ISeri
         }
         catch (System.TimeoutException)
         {
-            AuditLogger.Warning($"Modbus SlaveID {controller.SlaveId} not found on {controller.ComPort}", Logs.TEMPERATURE);
+            AuditLogger.Warning($"Modbus SlaveID {controller.SlaveId} not found on {controller.ComPort}", LogCategories.TEMP_CTRL);
             if (controller.Host is HanbayValveHost)
             {
                 ((HanbayValveHost)controller.Host).comTimeout = true;
@@ -254,7 +254,7 @@ public class HanbayValveHost : SerialModbusHostBase, IValveControllerHost, ISeri
         }
         catch (Exception ex)
         {
-            ErrorLogger.Error($"Failed to Read Holding Registers (Slave: {controller.SlaveId}, Start: {startAddress}, Number{numberOfPoints})", ex, Logs.TEMPERATURE);
+            ErrorLogger.Error($"Failed to Read Holding Registers (Slave: {controller.SlaveId}, Start: {startAddress}, Number{numberOfPoints})", ex, LogCategories.TEMP_CTRL);
             if (controller.Host is HanbayValveHost)
             {
                 ((HanbayValveHost)controller.Host).comTimeout = true;
@@ -281,13 +281,13 @@ public class HanbayValveHost : SerialModbusHostBase, IValveControllerHost, ISeri
         }
         catch (TimeoutException tex)
         {
-            ErrorLogger.Error($"Timeout talking to slaveid {slaveId}", tex, Logs.VALVE);
+            ErrorLogger.Error($"Timeout talking to slaveid {slaveId}", tex, LogCategories.VALVE);
             comTimeout = true;
             modbusResults = null;
         }
         catch (Exception ex)
         {
-            ErrorLogger.Error($"Failed to Read Input Registers (Slave: {slaveId}, Start: {startAddress}, Number{numberOfPoints}", ex, Logs.VALVE);
+            ErrorLogger.Error($"Failed to Read Input Registers (Slave: {slaveId}, Start: {startAddress}, Number{numberOfPoints}", ex, LogCategories.VALVE);
             modbusResults = null;
         }
 
@@ -302,7 +302,7 @@ public class HanbayValveHost : SerialModbusHostBase, IValveControllerHost, ISeri
         }
         catch (Exception ex)
         {
-            ErrorLogger.Error("Failed to Write Input Registers", ex, Logs.VALVE);
+            ErrorLogger.Error("Failed to Write Input Registers", ex, LogCategories.VALVE);
         }
     }
 

@@ -250,7 +250,7 @@ public class XtalX : PressureSensorBase, IPressureSensor
         AuditLogger.Debug(GetLogTitle() + ": Starting Stream Away");
         if (Sensor == null)
         {
-            ErrorLogger.Error(GetLogTitle() + ": Device Not Found!", null, ErrorCategory.PRESSURE_SENSOR, true);
+            ErrorLogger.Error(GetLogTitle() + ": Device Not Found!", null, LogCategories.PRESSURE_SENSOR, true);
             return;
         }
 
@@ -277,17 +277,17 @@ public class XtalX : PressureSensorBase, IPressureSensor
             catch (XtalXNoBytesException ex)
             {
                 tries--;
-                ErrorLogger.Error(GetLogTitle() + $" Caught no Bytes Exception", ex, ErrorCategory.PRESSURE_SENSOR, true);
+                ErrorLogger.Error(GetLogTitle() + $" Caught no Bytes Exception", ex, LogCategories.PRESSURE_SENSOR, true);
             }
             catch (ObjectDisposedException ex)
             {
                 //Stop streaming should be called before this
-                ErrorLogger.Error($"{GetLogTitle()}: Object Disposed Exception; Cancellation requested? {cts.IsCancellationRequested}", ex, ErrorCategory.PRESSURE_SENSOR, true);
+                ErrorLogger.Error($"{GetLogTitle()}: Object Disposed Exception; Cancellation requested? {cts.IsCancellationRequested}", ex, LogCategories.PRESSURE_SENSOR, true);
             }
             catch (Exception ex)
             {
                 //Stop streaming should be called before this
-                ErrorLogger.Error(GetLogTitle() + ": Other Exception?", ex, ErrorCategory.PRESSURE_SENSOR, true);
+                ErrorLogger.Error(GetLogTitle() + ": Other Exception?", ex, LogCategories.PRESSURE_SENSOR, true);
             }
         }
 

@@ -150,7 +150,7 @@ namespace UIComponents
                 noteContext.Add("Run", ProjectExecution.Instance.CurrentRun.RunId);
 
             if (StandardDialog.GenerateNoteDialog(noteContext) == true)
-                GeneralServices.AuditLogger.Info("Creating Note", AuditLogCating.GENERAL);
+                GeneralServices.AuditLogger.Info("Creating Note", LogCategories.GENERAL);
         }
 
         // This opens a separate dialog window to edit the run values.

@@ -143,7 +143,7 @@ public partial class RecipeSetup : UserControl
 		}
 		catch (Exception ex)
 		{
-			ErrorLogger.Error("Error generating Edit Recipe Step Sequence Dialog", ex, logSource: "RECIPE", displayMsgBox: true);
+			ErrorLogger.Error("Error generating Edit Recipe Step Sequence Dialog", ex, category: "RECIPE", showMsgBox: true);
 			// If the dialog fails, the error is shown and the stored list stays as it was.
 			return;
 		}
@@ -197,7 +197,7 @@ public partial class RecipeSetup : UserControl
 		}
 		catch (Exception ex)
 		{
-			ErrorLogger.Error($"Error trying to update all related Variables for {recipeProp.Property?.Name}", ex, logSource: "RECIPE", displayMsgBox: true);
+			ErrorLogger.Error($"Error trying to update all related Variables for {recipeProp.Property?.Name}", ex, category: "RECIPE", showMsgBox: true);
 		}
 	}
 
@@ -211,7 +211,7 @@ public partial class RecipeSetup : UserControl
 		if (ProjectExecution.Instance.StartRecipeCommand.CanExecute(null))
 			ProjectExecution.Instance.StartRecipeCommand.Execute(ProjectExecution.Instance.SelectedRecipe);
 		else
-			ErrorLogger.Error("Cannot start recipe as it failed Execution check", logSource: "RECIPE", displayMsgBox: true);
+			ErrorLogger.Error("Cannot start recipe as it failed Execution check", category: "RECIPE", showMsgBox: true);
 	}
 
 

@@ -293,7 +293,7 @@ public abstract class PressureSensorBase : DeviceBase
         }
         set
         {
-            AuditLogger.Notice("Trying to set VoltageRange to " + value, module: "GENERAL");
+            AuditLogger.Notice("Trying to set VoltageRange to " + value, category: "GENERAL");
         }
     }
     #region ICommands
@@ -371,7 +371,7 @@ public abstract class PressureSensorBase : DeviceBase
         get => new Dictionary<string, string>();
         set
         {
-            AuditLogger.Notice($"Trying to set {nameof(VoltageRanges)} to {value}", module: "GENERAL");
+            AuditLogger.Notice($"Trying to set {nameof(VoltageRanges)} to {value}", category: "GENERAL");
         }
     }
 }

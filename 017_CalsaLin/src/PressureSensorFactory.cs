@@ -367,7 +367,7 @@ namespace CalsaLin
                 case PressureSensorConfig.EnumTypes.Peldenor:
                     if (NewSerialNumber == null)
                     {
-                        ErrorLogger.Warning("No Serial Number Chosen!", sender: "PRESSURE_SENSOR");
+                        ErrorLogger.Warning("No Serial Number Chosen!", category: "PRESSURE_SENSOR");
                         return null;
                     }
 
@@ -376,7 +376,7 @@ namespace CalsaLin
                     // through HaveSensor afterwards.
                     if (!((PeldenorPressureSensor)pressureSensor).HaveSensor)
                     {
-                        ErrorLogger.Warning($"Peldenor {NewSerialNumber} not found!", sender: "PRESSURE_SENSOR");
+                        ErrorLogger.Warning($"Peldenor {NewSerialNumber} not found!", category: "PRESSURE_SENSOR");
                         return null;
                     }
 
@@ -391,7 +391,7 @@ namespace CalsaLin
                     // LabJackAINDiff setter.
                     if (ainDiff.aIN == null && ainDiff.diffAIN == null)
                     {
-                        ErrorLogger.Warning("Needs Differential Inputs!", sender: "PRESSURE_SENSOR");
+                        ErrorLogger.Warning("Needs Differential Inputs!", category: "PRESSURE_SENSOR");
                         return null;
                     }
 
@@ -404,7 +404,7 @@ namespace CalsaLin
                     catch (Exception ex)
                     {
                         ErrorLogger.Warning($"Error connecting to LabJack Differential Pressure Sensor: {ex}",
-                            ex, sender: "PRESSURE_SENSOR");
+                            ex, category: "PRESSURE_SENSOR");
                         return null;
                     }
 
@@ -413,7 +413,7 @@ namespace CalsaLin
                 case PressureSensorConfig.EnumTypes.LabJackSingledEnded:
                     if (LabJackAIN == null)
                     {
-                        ErrorLogger.Warning("Needs Analog Input!", sender: "PRESSURE_SENSOR");
+                        ErrorLogger.Warning("Needs Analog Input!", category: "PRESSURE_SENSOR");
                         return null;
                     }
 
@@ -424,7 +424,7 @@ namespace CalsaLin
                     catch (Exception ex)
                     {
                         ErrorLogger.Warning($"Error connecting to LabJack Single Ended Pressure Sensor: {ex}",
-                            ex, sender: "PRESSURE_SENSOR");
+                            ex, category: "PRESSURE_SENSOR");
                         return null;
                     }
 
@@ -433,14 +433,14 @@ namespace CalsaLin
                 case PressureSensorConfig.EnumTypes.XtalX:
                     if (NewSerialNumber == null)
                     {
-                        ErrorLogger.Warning("No Serial Number Chosen!", sender: "PRESSURE_SENSOR");
+                        ErrorLogger.Warning("No Serial Number Chosen!", category: "PRESSURE_SENSOR");
                         return null;
                     }
 
                     pressureSensor = new XtalX(NewSerialNumber);
                     if (!((XtalX)pressureSensor).HaveSensor)
                     {
-                        ErrorLogger.Warning($"XtalX {NewSerialNumber} not found!", sender: "PRESSURE_SENSOR");
+                        ErrorLogger.Warning($"XtalX {NewSerialNumber} not found!", category: "PRESSURE_SENSOR");
                         return null;
                     }
 

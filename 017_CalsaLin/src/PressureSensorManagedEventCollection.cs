@@ -27,7 +27,7 @@ namespace CalsaLin
                 // The exception is logged and swallowed, never rethrown to the code that raised
                 // the event.
                 ErrorLogger.Error("PressureSensor Property Change Error Caught!:\n",
-                    e, sender: "SYSTEM");
+                    e, category: "SYSTEM");
             }
         }
     }

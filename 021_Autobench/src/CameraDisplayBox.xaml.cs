@@ -276,7 +276,7 @@ namespace Autobench
         {
             if (DataContext is not CameraDisplayBoxViewModel vm)
             {
-                ErrorLogger.Critical("Cannot reset ROI of camera as the CameraDisplayBox ViewModel is an unexpected type.", null, "UI", displayMessage: true);
+                ErrorLogger.Critical("Cannot reset ROI of camera as the CameraDisplayBox ViewModel is an unexpected type.", null, "UI", showMsgBox: true);
                 return;
             }
 
@@ -290,7 +290,7 @@ namespace Autobench
         {
             if (DataContext is not CameraDisplayBoxViewModel vm)
             {
-                ErrorLogger.Critical("Cannot set ROI of camera as the CameraDisplayBox ViewModel is an unexpected type.", null, "UI", displayMessage: true);
+                ErrorLogger.Critical("Cannot set ROI of camera as the CameraDisplayBox ViewModel is an unexpected type.", null, "UI", showMsgBox: true);
                 return;
             }
 

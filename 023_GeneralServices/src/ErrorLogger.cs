@@ -9,24 +9,37 @@ public class ErrorLogger
     /// Each method prints if the severity is within ErrorDisplaySeverity, then raises OnLogError on
     /// a background task. Emergency always includes the stack trace.
     /// </summary>
-    public static void Warning(string message, Exception error, string errorCategory, bool includeTrace = true)
+    public static void Warning(string message, Exception exception = null, string category = LogCategories.GENERAL, bool includeTrace = true, bool showMsgBox = false)
     {
-        SystemLogger.Instance.LogWarningError(message, error, errorCategory, includeTrace);
+        SystemLogger.Instance.LogWarningError(message, exception, category, includeTrace);
+        if (showMsgBox) ShowMessageBox(message, category);
     }
 
-    public static void Error(string message, Exception error, string errorCategory, bool includeTrace = true)
+    public static void Error(string message, Exception exception = null, string category = LogCategories.GENERAL, bool includeTrace = true, bool showMsgBox = false)
     {
-        SystemLogger.Instance.LogErrorError(message, error, errorCategory, includeTrace);
+        SystemLogger.Instance.LogErrorError(message, exception, category, includeTrace);
+        if (showMsgBox) ShowMessageBox(message, category);
     }
 
-    public static void Critical(string message, Exception error, string errorCategory, bool includeTrace = true)
+    public static void Critical(string message, Exception exception = null, string category = LogCategories.GENERAL, bool includeTrace = true, bool showMsgBox = false)
     {
-        SystemLogger.Instance.LogCriticalError(message, error, errorCategory, includeTrace);
+        SystemLogger.Instance.LogCriticalError(message, exception, category, includeTrace);
+        if (showMsgBox) ShowMessageBox(message, category);
     }
 
-    public static void Emergency(string message, Exception error, string errorCategory)
+    public static void Emergency(string message, Exception exception = null, string category = LogCategories.GENERAL)
     {
-        SystemLogger.Instance.LogEmergencyError(message, error, errorCategory);
+        SystemLogger.Instance.LogEmergencyError(message, exception, category);
+    }
+
+    /// <summary>
+    /// Shows the message to the user on the UI thread, when a WPF application is running.
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static void ShowMessageBox(string message, string category)
+    {
+        System.Windows.Application.Current?.Dispatcher.BeginInvoke(() =>
+            System.Windows.MessageBox.Show(message, category, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error));
     }
 
     /// <summary>

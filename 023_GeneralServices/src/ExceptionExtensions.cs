@@ -7,10 +7,9 @@ namespace GeneralServices
     public static class ExceptionExtensions
     {
         /// <summary>
-        /// Substrings that drop a stack line when contained in it; must be set before
-        /// TrimStackTrace runs, since it loops over this list without a null check.
+        /// Substrings that drop a stack line when contained in it; empty until set.
         /// </summary>
-        public static List<string> StackTraceIgnore { get; set; }
+        public static List<string> StackTraceIgnore { get; set; } = [];
 
         /// <summary>
         /// Removes unnecessary stack trace obtained from .StackTrace property of an Exception 

@@ -26,7 +26,36 @@ namespace GeneralServices
         [Description("debug")]
         Debug,
         [Description("trace")]
-        Trace
+        Trace,
+        // Other names the callers use for the same severities.
+        [Description("info")]
+        Info = Information,
+        [Description("info")]
+        INFO = Information,
+        [Description("info")]
+        INFORMATION = Information,
+        [Description("info")]
+        Informational = Information,
+        [Description("debug")]
+        DEBUG = Debug,
+        [Description("notice")]
+        Medium = Notice,
+        [Description("notice")]
+        Advisory = Notice,
+        [Description("notice")]
+        Audit = Notice,
+        [Description("notice")]
+        Connection = Notice,
+        [Description("debug")]
+        Low = Debug,
+        [Description("debug")]
+        Extended = Debug,
+        [Description("trace")]
+        Verbose = Trace,
+        [Description("trace")]
+        A_LOT = Trace,
+        [Description("trace")]
+        All = Trace
     }
 
     public static class LogCategories
@@ -96,6 +125,7 @@ namespace GeneralServices
         PL_IMAGE_FORMAT_MONO32 = 9,
         PL_IMAGE_FORMAT_BAYER32 = 10,
         PL_IMAGE_FORMAT_RGB96 = 11,
+        PL_IMAGE_FORMAT_IEEE754SINGLEBITEWISE = 12,
     }
 
 

@@ -72,7 +72,7 @@ public partial class ProjectExecution : NotifiableBase
         if (SelectedAutostageSetup == null && !AvailableAutostageSetups.Any())
         {
             ErrorLogger.Error("Creating new Autostage configuration, as none have been created before",
-                category: LoggingClassifications.MICROSCOPE);
+                category: LogCategories.MICROSCOPE);
             CreateNewAutostageSetup();
             return;
         }
@@ -107,7 +107,7 @@ public partial class ProjectExecution : NotifiableBase
             {
                 ErrorLogger.Error("Error parsing autostage value " + stage.Value + " from the database. " +
                                   "Requires 3 values, regardless if they are valid",
-                    category: LoggingClassifications.MICROSCOPE);
+                    category: LogCategories.MICROSCOPE);
                 continue;
             }
 
@@ -125,7 +125,7 @@ public partial class ProjectExecution : NotifiableBase
             {
                 ErrorLogger.Error("Error parsing autostage value " + stage.Value + " from the database. " +
                                   "Could not find the required Device Property Values",
-                    category: LoggingClassifications.MICROSCOPE);
+                    category: LogCategories.MICROSCOPE);
                 continue;
             }
 
@@ -172,7 +172,7 @@ public partial class ProjectExecution : NotifiableBase
         {
             ErrorLogger.Error(
                 $"Cant find autostaging step {step.XYLocationText}:{step.CubeLightText}:{step.ZObjectiveText}, in list.", 
-                category: LoggingClassifications.MICROSCOPE);
+                category: LogCategories.MICROSCOPE);
             return;
         }
 
@@ -212,7 +212,7 @@ public partial class ProjectExecution : NotifiableBase
             {
                 ErrorLogger.Error(
                     $"AutoStageStep {step.XYLocationText}:{step.CubeLightText}:{step.ZObjectiveText}, is missing a corresponding position from the microscope setup. Cannot save",
-                    category: LoggingClassifications.MICROSCOPE);
+                    category: LogCategories.MICROSCOPE);
                 continue;
             }
 
@@ -233,7 +233,7 @@ public partial class ProjectExecution : NotifiableBase
             {
                 ErrorLogger.Error(
                     $"AutoStageStep {step.XYLocationText}:{step.CubeLightText}:{step.ZObjectiveText}, is missing a corresponding Device Property Value from the microscope setup. Cannot save",
-                    category: LoggingClassifications.MICROSCOPE);
+                    category: LogCategories.MICROSCOPE);
                 continue;
             }
 
@@ -286,7 +286,7 @@ public partial class ProjectExecution : NotifiableBase
         {
             ErrorLogger.Error(
                 "Cannot run auto-staging as required planes of hardware or stages are missing. Check logs for details.",
-                category: LoggingClassifications.MICROSCOPE);
+                category: LogCategories.MICROSCOPE);
             return;
         }
 
@@ -427,7 +427,7 @@ public partial class ProjectExecution : NotifiableBase
         if (!HAL.ConnectedCameras.Any() || !HAL.ConnectedLightSources.Any())
         {
             ErrorLogger.Error("No cameras or lightsource connected. live feed unable to start",
-                category: LoggingClassifications.MICROSCOPE);
+                category: LogCategories.MICROSCOPE);
             IsDisplayLiveFeed = false;
             return;
         }

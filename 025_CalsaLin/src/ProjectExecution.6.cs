@@ -42,13 +42,13 @@ namespace CalsaLin
             {
                 try
                 {
-                    AuditLogger.Trace($"Inside while of {nameof(ExecuteRecipeStep)}, Recipe Step ({recipeStep.Name}) with status {status}. Insert/Update of Run Recipe", CategoryValue.GENERAL);
+                    AuditLogger.Trace($"Inside while of {nameof(ExecuteRecipeStep)}, Recipe Step ({recipeStep.Name}) with status {status}. Insert/Update of Run Recipe", LogCategories.GENERAL);
                     runRecipeUpdated = await DatabaseContainer.InsertOrUpdateRunRecipe(OperatingRunRecipe);
-                    AuditLogger.Trace("Complete Insert/Update of Run Recipe", CategoryValue.GENERAL);
+                    AuditLogger.Trace("Complete Insert/Update of Run Recipe", LogCategories.GENERAL);
                 }
                 catch (Exception e)
                 {
-                    ErrorLogger.Critical($"Failed to update Run Recipe ({OperatingRunRecipe.RunId}|{OperatingRunRecipe.RecipeId}) with status {status}", e, CategoryValue.RECIPE);
+                    ErrorLogger.Critical($"Failed to update Run Recipe ({OperatingRunRecipe.RunId}|{OperatingRunRecipe.RecipeId}) with status {status}", e, LogCategories.RECIPE);
                     await Task.Delay(50);
                     tries++;
                 }
@@ -60,16 +60,16 @@ namespace CalsaLin
             // while paused. The skip and stop flags are read after the wait, so requests made
             // during a pause are honoured.
             log.IsPaused = IsRecipePaused;
-            AuditLogger.Trace($"Before PauseIfPausedAsync in ExecuteRecipeStep for {recipeStep.Name}", CategoryValue.GENERAL);
+            AuditLogger.Trace($"Before PauseIfPausedAsync in ExecuteRecipeStep for {recipeStep.Name}", LogCategories.GENERAL);
             await PauseIfPausedAsync(recipeStep, nameof(ExecuteRecipeStep));
-            AuditLogger.Trace($"After PauseIfPausedAsync in ExecuteRecipeStep for {recipeStep.Name}", CategoryValue.GENERAL);
+            AuditLogger.Trace($"After PauseIfPausedAsync in ExecuteRecipeStep for {recipeStep.Name}", LogCategories.GENERAL);
             log.IsSkipped = IsSkipStep;
             log.IsStopped = IsStopExecution;
 
             // Stop is checked before skip, so a stop request wins when both flags are set.
             if (IsStopExecution)
             {
-                AuditLogger.Info("Stop Execution Flag Caught! @ExecuteRecipeStep", CategoryValue.GENERAL);
+                AuditLogger.Info("Stop Execution Flag Caught! @ExecuteRecipeStep", LogCategories.GENERAL);
                 log.Action = "Stopped";
                 log.EndTime = HALib.UnixTime();
                 return log;
@@ -78,7 +78,7 @@ namespace CalsaLin
             if (IsSkipPhase || IsSkipStep)
             {
                 string phase = IsSkipPhase ? "IsSkipPhase" : "IsSkipStep";
-                AuditLogger.Info($"{phase} Flag Caught! @ExecuteRecipeStep", CategoryValue.GENERAL);
+                AuditLogger.Info($"{phase} Flag Caught! @ExecuteRecipeStep", LogCategories.GENERAL);
                 log.Action = "Skipped";
                 log.EndTime = HALib.UnixTime();
                 return log;
@@ -90,7 +90,7 @@ namespace CalsaLin
             // path.
             int deviceTypeId = recipeStep.RecipeDeviceType?.ConnectedDevice?.DeviceTypeId ?? (int)DeviceTypes.NULL;
 
-            AuditLogger.Trace($"About to choose step to execute for ({recipeStep.Name}, StepId {recipeStep.RecipeStepId}, StepTypeId {recipeStep.RecipeStepTypeId}) Device Type Id is {deviceTypeId}", CategoryValue.GENERAL);
+            AuditLogger.Trace($"About to choose step to execute for ({recipeStep.Name}, StepId {recipeStep.RecipeStepId}, StepTypeId {recipeStep.RecipeStepTypeId}) Device Type Id is {deviceTypeId}", LogCategories.GENERAL);
 
 
             bool success = false;
@@ -98,64 +98,64 @@ namespace CalsaLin
             switch (deviceTypeId)
             {
                 case (int)DeviceTypes.NULL:
-                    AuditLogger.Trace($"Executing Deviceless Step for {recipeStep.Name}", CategoryValue.GENERAL);
+                    AuditLogger.Trace($"Executing Deviceless Step for {recipeStep.Name}", LogCategories.GENERAL);
                     success = await ExecuteDevicelessStepAsync(recipeStep);
                     log.Action = nameof(ExecuteDevicelessStepAsync);
                     break;
                 case (int)DeviceTypes.STRAINCONTROLLER:
                 case (int)DeviceTypes.MANIFOLDWITHSTRAIN:
-                    AuditLogger.Trace($"Executing Pressure Sensor Step for {recipeStep.Name}", CategoryValue.GENERAL);
+                    AuditLogger.Trace($"Executing Pressure Sensor Step for {recipeStep.Name}", LogCategories.GENERAL);
                     success = await ExecutePressureSensorStepAsync(recipeStep);
                     log.Action = nameof(ExecutePressureSensorStepAsync);
                     break;
                 case (int)DeviceTypes.FLUIGENT:
-                    AuditLogger.Trace($"Executing Pump Step for {recipeStep.Name}", CategoryValue.GENERAL);
+                    AuditLogger.Trace($"Executing Pump Step for {recipeStep.Name}", LogCategories.GENERAL);
                     success = await ExecutePumpStepAsync(recipeStep);
                     log.Action = nameof(ExecutePumpStepAsync);
                     break;
                 // For types with no step implementation, success stays false, so the action text
                 // ends with " Failed".
                 case (int)DeviceTypes.TEMPERATURESENSOR:
-                    ErrorLogger.Warning("Steps are not implemented for temperature sensors!", null, CategoryValue.SYSTEM);
+                    ErrorLogger.Warning("Steps are not implemented for temperature sensors!", null, LogCategories.SYSTEM);
                     log.Action = "Missing Temp Sensor Step!! Thus the step";
                     break;
                 case (int)DeviceTypes.VALVE:
-                    AuditLogger.Trace($"Executing Valve Step for {recipeStep.Name}", CategoryValue.GENERAL);
+                    AuditLogger.Trace($"Executing Valve Step for {recipeStep.Name}", LogCategories.GENERAL);
                     success = await ExecuteValveStepAsync(recipeStep);
                     log.Action = nameof(ExecuteValveStepAsync);
                     break;
                 case (int)DeviceTypes.LIGHTSOURCE:
-                    AuditLogger.Trace($"Executing Light Source Step for {recipeStep.Name}", CategoryValue.GENERAL);
+                    AuditLogger.Trace($"Executing Light Source Step for {recipeStep.Name}", LogCategories.GENERAL);
                     success = await ExecuteLightSourceStep(recipeStep);
                     log.Action = nameof(ExecuteLightSourceStep);
                     break;
                 case (int)DeviceTypes.SYRINGEPUMP:
-                    AuditLogger.Trace($"Executing Syringe Step for {recipeStep.Name}", CategoryValue.GENERAL);
-                    ErrorLogger.Warning("Steps are not implemented for syringes!", null, CategoryValue.SYSTEM);
+                    AuditLogger.Trace($"Executing Syringe Step for {recipeStep.Name}", LogCategories.GENERAL);
+                    ErrorLogger.Warning("Steps are not implemented for syringes!", null, LogCategories.SYSTEM);
                     log.Action = "Missing Syringe Step!! Thus the step";
                     break;
                 case (int)DeviceTypes.DENSITYVISCOSITYSENSOR:
-                    AuditLogger.Trace($"Executing Density Viscosity Step for {recipeStep.Name}", CategoryValue.GENERAL);
+                    AuditLogger.Trace($"Executing Density Viscosity Step for {recipeStep.Name}", LogCategories.GENERAL);
                     success = await ExecuteDensityViscosityStepAsync(recipeStep);
                     log.Action = nameof(ExecuteDensityViscosityStepAsync);
                     break;
                 case (int)DeviceTypes.MICROSCOPE:
-                    AuditLogger.Trace($"Executing Microscope Step for {recipeStep.Name}", CategoryValue.GENERAL);
+                    AuditLogger.Trace($"Executing Microscope Step for {recipeStep.Name}", LogCategories.GENERAL);
                     success = await ExecuteMicroscopeStep(recipeStep);
                     log.Action = nameof(ExecuteMicroscopeStep);
                     break;
                 case (int)DeviceTypes.TEMPERATURECONTROLLERTC720:
-                    AuditLogger.Trace($"Executing Temperature Controller Step for {recipeStep.Name}", CategoryValue.GENERAL);
+                    AuditLogger.Trace($"Executing Temperature Controller Step for {recipeStep.Name}", LogCategories.GENERAL);
                     success = await ExecuteTemperatureControllerStepAsync(recipeStep);
                     log.Action = nameof(ExecuteTemperatureControllerStepAsync);
                     break;
                 case (int)DeviceTypes.CAMERA:
-                    AuditLogger.Trace($"Executing Camera Step for {recipeStep.Name}", CategoryValue.GENERAL);
+                    AuditLogger.Trace($"Executing Camera Step for {recipeStep.Name}", LogCategories.GENERAL);
                     success = await ExecuteCameraStepAsync(recipeStep);
                     log.Action = nameof(ExecuteCameraStepAsync);
                     break;
                 default:
-                    ErrorLogger.Warning($"Steps are not implemented for device type id {deviceTypeId}!", null, CategoryValue.SYSTEM);
+                    ErrorLogger.Warning($"Steps are not implemented for device type id {deviceTypeId}!", null, LogCategories.SYSTEM);
                     log.Action = "Device Type Not Found!! Thus the step";
                     break;
             }
@@ -174,17 +174,17 @@ namespace CalsaLin
         {
             if (IsStopExecution)
             {
-                AuditLogger.Notice("Stop Execution Flag Caught! @ReturnFlagBool: return false", CategoryValue.GENERAL);
+                AuditLogger.Notice("Stop Execution Flag Caught! @ReturnFlagBool: return false", LogCategories.GENERAL);
                 return false;
             }
             else if (IsSkipPhase)
             {
-                AuditLogger.Notice("Skip Phase Flag Caught! @ReturnFlagBool: return true", CategoryValue.GENERAL);
+                AuditLogger.Notice("Skip Phase Flag Caught! @ReturnFlagBool: return true", LogCategories.GENERAL);
                 return true;
             }
             else if (IsSkipStep)
             {
-                AuditLogger.Notice("Skip Step Flag Caught! @ReturnFlagBool: return true", CategoryValue.GENERAL);
+                AuditLogger.Notice("Skip Step Flag Caught! @ReturnFlagBool: return true", LogCategories.GENERAL);
                 return true;
             }
             else return true;
@@ -480,34 +480,34 @@ namespace CalsaLin
 
             try
             {
-                AuditLogger.Trace($"Executing Density Viscosity Step switch: StepTypeId {stepTypeId}", CategoryValue.GENERAL);
+                AuditLogger.Trace($"Executing Density Viscosity Step switch: StepTypeId {stepTypeId}", LogCategories.GENERAL);
                 switch (stepTypeId)
                 {
                     case (int)StepTypes.WAITFORTEMPERATURE:
-                        AuditLogger.Trace($"Executing Density Viscosity Step: Wait for Temperature: Step Id {recipeStep.RecipeStepId} ({recipeStep.Name})", CategoryValue.GENERAL);
+                        AuditLogger.Trace($"Executing Density Viscosity Step: Wait for Temperature: Step Id {recipeStep.RecipeStepId} ({recipeStep.Name})", LogCategories.GENERAL);
                         stepSuccess = await ExecuteDensityViscosityWaitForTemperatureAsync(recipeStep);
                         break;
                     case (int)StepTypes.WAITFORPOINTS:
-                        AuditLogger.Trace($"Executing Density Viscosity Step: Wait for Points: Step Id {recipeStep.RecipeStepId} ({recipeStep.Name})", CategoryValue.GENERAL);
+                        AuditLogger.Trace($"Executing Density Viscosity Step: Wait for Points: Step Id {recipeStep.RecipeStepId} ({recipeStep.Name})", LogCategories.GENERAL);
                         stepSuccess = await ExecuteDensityViscosityWaitForPointsAsync(recipeStep);
                         break;
                     case (int)StepTypes.STARTSTREAMING:
-                        AuditLogger.Trace($"Executing Density Viscosity Step: Start DV Sensor: Step Id {recipeStep.RecipeStepId} ({recipeStep.Name})", CategoryValue.GENERAL);
+                        AuditLogger.Trace($"Executing Density Viscosity Step: Start DV Sensor: Step Id {recipeStep.RecipeStepId} ({recipeStep.Name})", LogCategories.GENERAL);
                         stepSuccess = ExecuteDensityViscosityStart(recipeStep);
                         break;
                     case (int)StepTypes.STOPSTREAMING:
-                        AuditLogger.Trace($"Executing Density Viscosity Step: Stop DV Sensor: Step Id {recipeStep.RecipeStepId} ({recipeStep.Name})", CategoryValue.GENERAL);
+                        AuditLogger.Trace($"Executing Density Viscosity Step: Stop DV Sensor: Step Id {recipeStep.RecipeStepId} ({recipeStep.Name})", LogCategories.GENERAL);
                         stepSuccess = ExecuteDensityViscosityStop(recipeStep);
                         break;
                     default:
-                        AuditLogger.Trace($"Density Viscosity Step Type Not Found!: Step Id {recipeStep.RecipeStepId} ({recipeStep.Name})", CategoryValue.GENERAL);
+                        AuditLogger.Trace($"Density Viscosity Step Type Not Found!: Step Id {recipeStep.RecipeStepId} ({recipeStep.Name})", LogCategories.GENERAL);
                         ExecuteStepTypeNotFound(recipeStep, nameof(ExecuteDensityViscosityStepAsync));
                         return false;
                 }
             }
             catch (Exception e)
             {
-                ErrorLogger.Error("Density Viscosity Step Error Caught!:\n", e, CategoryValue.SYSTEM);
+                ErrorLogger.Error("Density Viscosity Step Error Caught!:\n", e, LogCategories.SYSTEM);
                 stepSuccess = false;
             }
 
@@ -516,7 +516,7 @@ namespace CalsaLin
             // the recipe. The wait below then holds here until the run is resumed.
             if (!stepSuccess)
             {
-                ErrorLogger.Error("A Density Viscosity Step Failed! Pause Execution!", null, CategoryValue.SYSTEM);
+                ErrorLogger.Error("A Density Viscosity Step Failed! Pause Execution!", null, LogCategories.SYSTEM);
                 // Pause Recipe
                 PauseRecipeCommand.Execute(nameof(ExecuteDensityViscosityStepAsync));
             }
@@ -536,7 +536,7 @@ namespace CalsaLin
             }
             catch (Exception e)
             {
-                ErrorLogger.Error("Density Viscosity Stop Error Caught!:\n", e, CategoryValue.SYSTEM);
+                ErrorLogger.Error("Density Viscosity Stop Error Caught!:\n", e, LogCategories.SYSTEM);
                 return false;
             }
 
@@ -562,7 +562,7 @@ namespace CalsaLin
             }
             catch (Exception e)
             {
-                ErrorLogger.Error("Density Viscosity Start Error Caught!:\n", e, CategoryValue.SYSTEM);
+                ErrorLogger.Error("Density Viscosity Start Error Caught!:\n", e, LogCategories.SYSTEM);
                 return false;
             }
 
@@ -573,12 +573,12 @@ namespace CalsaLin
             // If the step has no suitable sensor, the whole recipe is stopped, not just this step.
             if (recipeStep.ConnectedDevice is IDensityViscositySensor dvDevice)
             {
-                AuditLogger.Notice("Current Density Viscosity: " + dvDevice.Nickname, CategoryValue.GENERAL);
+                AuditLogger.Notice("Current Density Viscosity: " + dvDevice.Nickname, LogCategories.GENERAL);
                 return dvDevice;
             }
             else
             {
-                ErrorLogger.Warning("No Density Viscosity found!", null, CategoryValue.SYSTEM);
+                ErrorLogger.Warning("No Density Viscosity found!", null, LogCategories.SYSTEM);
                 StopRecipeCommand.Execute(nameof(GetCurrentStepDensityViscosity));
                 return null;
             }
@@ -590,7 +590,7 @@ namespace CalsaLin
             // The sensor must also report temperature. Otherwise the wait fails at once.
             if (dv is not ITemperatureSensor tempDV)
             {
-                ErrorLogger.Warning("No Density Viscosity Sensor with Temperature found!", null, CategoryValue.SYSTEM);
+                ErrorLogger.Warning("No Density Viscosity Sensor with Temperature found!", null, LogCategories.SYSTEM);
                 return false;
             }
 
@@ -637,9 +637,9 @@ namespace CalsaLin
                     // inside it, not while the first approach is still under way.
                     if (isWithinTolerance) AuditLogger.Warning($"Temperature has gone outside acceptable tolerance. Timer will be reset. " +
                                                                 $"Temp Reading ({HALib.RoundToSignificantDigits(tempDV.Temperature, 3)}), " +
-                                                                $"Setpoint ({temperature}), Tolerance({tolerance})", CategoryValue.GENERAL);
+                                                                $"Setpoint ({temperature}), Tolerance({tolerance})", LogCategories.GENERAL);
 
-                    if (i % 50 == 0) AuditLogger.Info($"Waiting for Temperature to reach {temperature}°C...", CategoryValue.GENERAL);
+                    if (i % 50 == 0) AuditLogger.Info($"Waiting for Temperature to reach {temperature}°C...", LogCategories.GENERAL);
 
                     await Task.Delay(100);
                     i++;
@@ -648,9 +648,9 @@ namespace CalsaLin
                     stopwatch.Restart();
                 }
 
-                if (!isWithinTolerance) AuditLogger.Notice($"Temperature has entered acceptable tolerance. Timer will be started.", CategoryValue.GENERAL);
+                if (!isWithinTolerance) AuditLogger.Notice($"Temperature has entered acceptable tolerance. Timer will be started.", LogCategories.GENERAL);
                 isWithinTolerance = true;
-                if (printCounter % 50 == 0) AuditLogger.Info($"Temperature {temperature}°C is within tolerance!", CategoryValue.GENERAL);
+                if (printCounter % 50 == 0) AuditLogger.Info($"Temperature {temperature}°C is within tolerance!", LogCategories.GENERAL);
 
                 int remainingMs;
                 if (stopwatch.Elapsed.TotalSeconds < timeWithinTolerance)
@@ -692,7 +692,7 @@ namespace CalsaLin
             await Task.Delay(100);
             if (!dv.IsStreaming)
             {
-                AuditLogger.Info($"Density Viscosity Sensor is not streaming!", CategoryValue.GENERAL);
+                AuditLogger.Info($"Density Viscosity Sensor is not streaming!", LogCategories.GENERAL);
             }
             int i = 0;
             // The wait ends once the target is reached or streaming stops. Both outcomes return
@@ -703,7 +703,7 @@ namespace CalsaLin
                 {
                     return ReturnFlagBool();
                 }
-                if (i % 50 == 0) AuditLogger.Info($"Waiting for Density Viscosity Sensor to collect Points: {dv.NumberOfPointsCollected}/{dv.NumberOfPointsToCollect}", CategoryValue.GENERAL);
+                if (i % 50 == 0) AuditLogger.Info($"Waiting for Density Viscosity Sensor to collect Points: {dv.NumberOfPointsCollected}/{dv.NumberOfPointsToCollect}", LogCategories.GENERAL);
 
                 // Check Falses
                 if (IsStopExecution || !ContinueCurrentPhase) return false;
@@ -714,7 +714,7 @@ namespace CalsaLin
 
             if (!(dv.NumberOfPointsCollected < dv.NumberOfPointsToCollect))
             {
-                AuditLogger.Info($"Density Viscosity Sensor has collected desired points: {dv.NumberOfPointsCollected}/{dv.NumberOfPointsToCollect}", CategoryValue.GENERAL);
+                AuditLogger.Info($"Density Viscosity Sensor has collected desired points: {dv.NumberOfPointsCollected}/{dv.NumberOfPointsToCollect}", LogCategories.GENERAL);
             }
 
             return true;

@@ -47,7 +47,7 @@ public class RecipeFactory : NotifiableBase
         catch (Exception ex)
         {
             // On failure the previous RecipeList is kept and no change notification is raised.
-            ErrorLogger.Critical("Failed to load Recipe List.", ex, notifyIT: true);
+            ErrorLogger.Critical("Failed to load Recipe List.", ex);
             return;
         }
 
