@@ -23,9 +23,6 @@ namespace PixelShaders
         /// </summary>
         internal static uint max_bitdepth = (uint)(Math.Pow((double)2, (double)16));
 
-        /// <summary>
-        /// BitDepth is not pushed here, so c4 gets a value only once BitDepth changes.
-        /// </summary>
         public ScaledAutoStretch()
         {
             PixelShader = _pixelShader;
@@ -36,6 +33,7 @@ namespace PixelShaders
             UpdateShaderValue(MaxPixelFactorProperty);
             UpdateShaderValue(MinPixelFactorProperty);
             UpdateShaderValue(BitDepthScaleProperty);
+            UpdateShaderValue(BitDepthProperty);
         }
 
         public Brush Input
