@@ -1,0 +1,42 @@
+// Stands in for PackIconKind of MaterialDesignThemes.Wpf (not served here): only the icon kinds that
+// Autobench's code and XAML name. PackIcon draws each from its name, so a kind added here draws too.
+namespace MaterialDesignThemes.Wpf;
+
+public enum PackIconKind
+{
+    ArrowBottomRightThin,
+    ArrowLeftRightBold,
+    ArrowRightThin,
+    ArrowsVertical,
+    ArrowTopRightThin,
+    ArrowULeftTop,
+    ArrowUpBold,
+    BeakerQuestionOutline,
+    CameraControl,
+    CheckCircle,
+    CloseCircle,
+    Compare,
+    ConnectedOff,
+    ConnectedTv,
+    Flask,
+    FlaskMinusOutline,
+    FlaskOutline,
+    FlaskPlusOutline,
+    GaugeEmpty,
+    HumidityPercent,
+    LaserPointer,
+    LedOff,
+    LightningBoltOutline,
+    RotateLeft,
+    Scale,
+    ScaleBalance,
+    SolidStateDrive,
+    TemperatureCelsius,
+    ThermostatBox,
+    TimerOutline,
+    VacuumCleaner,
+    WaterAlert,
+    WaterPump,
+    WaterPumpOff,
+    WaterPumpOn,
+}
