@@ -651,6 +651,8 @@ namespace Peldenor.Products.RS485
                 int originalReadTimeout = this.Port.ReadTimeout;
                 try
                 {
+                    this.Port.ReadTimeout = 7000;
+
                     string sentCommand = string.Format(this.formatInfo, "{0}{1:000}RATE {2}", SOFString, unitAddress, newValue);
                     this.Port.Write(sentCommand + WriteNewline);
                     string response = this.Port.ReadTo(EndOfResponse);
@@ -1346,11 +1348,11 @@ namespace Peldenor.Products.RS485
                                 if (tokens.Length == 3 && tokens[0].EndsWith("SNR") && tokens[1] == "=")
                                 {
                                     int address;
-                                    // The three characters after the leading '#' carry the
-                                    // responder's address, so "#005SNR" gives 5. A reply whose
+                                    // The first three characters carry the responder's
+                                    // address, so "005SNR" gives 5. A reply whose
                                     // prefix does not parse as an integer is skipped rather than
                                     // failing the scan.
-                                    if (int.TryParse(tokens[0].Substring(1, 3), NumberStyles.Integer, this.formatInfo, out address))
+                                    if (int.TryParse(tokens[0].Substring(0, 3), NumberStyles.Integer, this.formatInfo, out address))
                                     {
                                         ts.TraceInformation("Detected multidrop RS485 device. PortName={0}; Serial={1}; Address={2}", this.Port.PortName, tokens[2], address);
                                         foundDeviceInformation.Add(Tuple.Create(address, tokens[2]));
