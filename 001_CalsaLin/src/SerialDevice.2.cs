@@ -7,8 +7,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using GeneralServices;
-using HardwareInterfaces;
-using HardwareInterfaces.DeviceBase;
 using System.Windows;
 using System.Windows.Threading;
 

@@ -256,7 +256,7 @@ namespace CalsaLin
             };
         }
 
-        public override Dictionary<string, (bool Used, Units.Type Units, string Instrument, bool IsReadOnly)> GetDetailedPropertiesList()
+        public override Dictionary<string, (bool DefaultActive, Units.Type Units, string? DisplayName, bool ParticularInstrumentSource)> GetDetailedPropertiesList()
         {
 
             var extended = new Dictionary<string, (bool Used, Units.Type Units, string Instrument, bool IsReadOnly)>

@@ -1,5 +1,4 @@
 using GeneralServices;
-using HardwareInterfaces;
 using System.Runtime.CompilerServices;
 
 namespace CalsaLin;

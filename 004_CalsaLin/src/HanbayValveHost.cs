@@ -1,5 +1,4 @@
 using GeneralServices;
-using HardwareInterfaces;
 using NModbus;
 using Newtonsoft.Json.Linq;
 using System.IO.Ports;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using FormattedDatLogMaker.DataModel;
 using GeneralServices;
 using System.ComponentModel;
 
@@ -22,7 +21,7 @@ namespace CalsaLin
         private double _setPoint;
         public override HardwareDeviceType HardwareDeviceType => HardwareDeviceType.Other;
         public override string DisplayUnits => "";
-        public override string GetLogTitle() => HAL_FunctionLibrary.HALib.MakeValidFileName(Type);
+        public override string GetLogTitle() => HALib.MakeValidFileName(Type);
         public override string Type { get; protected set; } = "InterfacePIDv1";
         public bool Auto { get; set; } = true;
 

@@ -521,7 +521,7 @@ namespace CalsaLin
         /// Names here must match the keys in GetLogMeasurement, otherwise logging falls through to
         /// the base class.
         /// </summary>
-        public override Dictionary<string, (bool fetch, Units.Type unitsType, string displayUnits, bool showOnLogWindow)> GetDetailedPropertiesList()
+        public override Dictionary<string, (bool DefaultActive, Units.Type Units, string? DisplayName, bool ParticularInstrumentSource)> GetDetailedPropertiesList()
         {
             return new Dictionary<string, (bool fetch, Units.Type unitsType, string displayUnits, bool showOnLogWindow)>
             {

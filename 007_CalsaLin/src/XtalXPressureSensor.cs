@@ -1,5 +1,4 @@
 using GeneralServices;
-using HardwareInterfaces;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -396,7 +395,7 @@ public class XtalX : PressureSensorBase, IPressureSensor
     #region Logger Stuff
 
     /// <inheritdoc/>
-    public override Dictionary<string, (bool SupportsLogging, Units.Type Type, string VisibleWhen, bool PropertyChanges)>
+    public override Dictionary<string, (bool DefaultActive, Units.Type Units, string? DisplayName, bool ParticularInstrumentSource)>
         GetDetailedPropertiesList() =>
         new Dictionary<string, (bool, Units.Type, string, bool)> {
             { "Pressure", (true, Units.Type.PRESSURE, null, true) },

@@ -1,4 +1,3 @@
-using HardwareInterfaces;
 
 namespace CalsaLin
 {

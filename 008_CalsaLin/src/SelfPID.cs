@@ -1,4 +1,3 @@
-using HardwareInterfaces;
 using CalsaLin;
 
 namespace CalsaLin
@@ -39,7 +38,7 @@ namespace CalsaLin
         /// Serves the three gains and three terms by property name, all NaN here; any other key
         /// falls through to the base class.
         /// </summary>
-        public virtual double GetLogMeasurement(string key) {
+        public override double GetLogMeasurement(string key) {
 
             switch (key) {
                 case nameof(GainProportional):      return GainProportional;

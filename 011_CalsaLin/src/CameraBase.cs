@@ -330,7 +330,7 @@ namespace CalsaLin
         /// </summary>
         public const uint DEFAULT_EXPOSURE = 10;
 
-        public override Dictionary<string, (bool, Units.Type, string, bool)> GetDetailedPropertiesList()
+        public override Dictionary<string, (bool DefaultActive, Units.Type Units, string? DisplayName, bool ParticularInstrumentSource)> GetDetailedPropertiesList()
         {
             // Every key listed here must also be handled in GetLogMeasurement, or the lookup falls
             // through to the base.

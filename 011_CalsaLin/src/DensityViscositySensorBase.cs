@@ -253,7 +253,7 @@ namespace CalsaLin
         /// Pressure is logged through the linked PressureSensor and not this device; Density is the
         /// only entry marked as having an alert.
         /// </summary>
-        public override Dictionary<string, (bool loggable, Units.Type type, string linkedAlertableProperty, bool hasAlert)> GetDetailedPropertiesList()
+        public override Dictionary<string, (bool DefaultActive, Units.Type Units, string? DisplayName, bool ParticularInstrumentSource)> GetDetailedPropertiesList()
         {
             return new Dictionary<string, (bool loggable, Units.Type type, string linkedAlertableProperty, bool hasAlert)>
             {

@@ -5,11 +5,9 @@ namespace CalsaLin
         /// <summary>
         /// Null when the current opening is not known.
         /// </summary>
-        decimal? CurrentPercentage { get; }
+        decimal? CurrentPercentage { get; set; }
 
         decimal StepSizePercentage { get; set; }
-
-        bool IsOperating { get; }
 
         /// <summary>
         /// Steps the valve by StepSizePercentage in the given direction.

@@ -2,7 +2,6 @@ namespace CalsaLin
 {
     public interface IClosableValve : IValve
     {
-        void Open();
         void Close();
 
         RelayCommand CloseCommand { get; }

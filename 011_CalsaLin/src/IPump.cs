@@ -19,6 +19,24 @@ namespace CalsaLin
         OverPressure,
         [Description("Device Failure")]
         DeviceFailure,
+        Busy,
+        [Description("Not Active")]
+        NotActive,
+        Invalid,
+        [Description("Initializing Error")]
+        InitializingError,
+        [Description("Emergency Stop")]
+        EmergencyStop,
+
+        // Other names callers use for the members above.
+        READY = Idle,
+        Connected = Idle,
+        STOPPED = Stopped,
+        Dispensing = Pumping,
+        [Description("Device Failure")]
+        PUMP_FAILURE = DeviceFailure,
+        [Description("Device Failure")]
+        Error = DeviceFailure,
     }
 
     public interface IPump : IDeviceBase

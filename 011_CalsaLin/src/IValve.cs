@@ -6,5 +6,12 @@ namespace CalsaLin
     {
         Task InitializeValve();
         string Status { get; set; }
+        bool IsEnabled { get; set; }
+
+        bool IsOperating { get; set; }
+
+        string IsAbort { get; set; }
+
+        void Open();
     }
 }

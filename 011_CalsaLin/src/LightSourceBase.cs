@@ -125,7 +125,7 @@ namespace CalsaLin
         {
         }
 
-        public override Dictionary<string, (bool loggable, Units.Type type, string linkedAlertableProperty, bool hasAlert)> GetDetailedPropertiesList()
+        public override Dictionary<string, (bool DefaultActive, Units.Type Units, string? DisplayName, bool ParticularInstrumentSource)> GetDetailedPropertiesList()
         {
             return new Dictionary<string, (bool loggable, Units.Type type, string linkedAlertableProperty, bool hasAlert)>
             {

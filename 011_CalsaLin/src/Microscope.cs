@@ -14,6 +14,7 @@ namespace CalsaLin
         Auramine,
         [Description("Cross Polar")]
         Cross_Polar,
+        None = Empty,
     }
 
     public enum ObjectiveType
@@ -34,5 +35,6 @@ namespace CalsaLin
         Twenty_X = 20,
         [Description("50X")]
         Fifty_X = 50,
+        None = Empty,
     }
 }

@@ -80,7 +80,7 @@ public abstract class MicroscopeBase : DeviceBase, IMicroscope
     /// Adds every component's position and limit keys to the base list. Keys are taken from the
     /// property names, so GetLogMeasurement must switch on the same nameof values.
     /// </summary>
-    public override Dictionary<string, (bool, Units.Type, string, bool)> GetDetailedPropertiesList()
+    public override Dictionary<string, (bool DefaultActive, Units.Type Units, string? DisplayName, bool ParticularInstrumentSource)> GetDetailedPropertiesList()
     {
         var baseDict = base.GetDetailedPropertiesList();
         var dict =

@@ -6,7 +6,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
-using static HALLibrary.Json_Utilities;
 using GeneralServices;
 
 
@@ -327,7 +326,7 @@ public abstract class PressureSensorBase : DeviceBase
 
   
 
-    public override Dictionary<string, (bool, Units.Type, string,bool)> GetDetailedPropertiesList()
+    public override Dictionary<string, (bool DefaultActive, Units.Type Units, string? DisplayName, bool ParticularInstrumentSource)> GetDetailedPropertiesList()
     {
         return new Dictionary<string, (bool, Units.Type, string, bool)>()
         {

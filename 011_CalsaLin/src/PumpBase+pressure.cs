@@ -1,6 +1,5 @@
 using System;
 using GeneralServices;
-using PID_Controller;
 using System.Windows;
 using System.Linq;
 using System.Windows.Threading;
@@ -401,7 +400,7 @@ namespace CalsaLin
 					break;
 			}
 		}
-		public override System.Collections.Generic.Dictionary<string, (bool enabled, Units.Type units, string subobject, bool setpoint)> GetDetailedPropertiesList()
+		public override System.Collections.Generic.Dictionary<string, (bool DefaultActive, Units.Type Units, string? DisplayName, bool ParticularInstrumentSource)> GetDetailedPropertiesList()
 		{
 			return new System.Collections.Generic.Dictionary<string, (bool enabled, Units.Type units, string subobject, bool setpoint)>()
 			{

@@ -1,4 +1,3 @@
-using CalsaLin.ChillerFamily;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows;
@@ -7,11 +6,9 @@ using System.Runtime.CompilerServices;
 using GeneralServices;
 using System.Linq;
 using System.IO.Ports;
-using static CalsaLin.DigitalIODevices.LabjackU6;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
-using CalsaLin.PID;
 using System.Windows.Threading;
 using Newtonsoft.Json.Converters;
 using System.Runtime.InteropServices;
@@ -719,7 +716,7 @@ namespace CalsaLin
                 HistoricTemperatureSetPoints.Add(value);
         }
 
-        public override Dictionary<string, (bool changeFlag, Units.Type unitType, string safeName, bool saveData)> GetDetailedPropertiesList()
+        public override Dictionary<string, (bool DefaultActive, Units.Type Units, string? DisplayName, bool ParticularInstrumentSource)> GetDetailedPropertiesList()
         {
             var dict = new Dictionary<string, (bool changeFlag, Units.Type unitType, string safeName, bool saveData)>
             {

@@ -621,7 +621,7 @@ public abstract class TemperatureControllerBase : DeviceBase, ILoggedDeviceValue
         }
     }
 
-    public override Dictionary<string, (bool Log, Units.Type Type, string Name, bool Graph)>
+    public override Dictionary<string, (bool DefaultActive, Units.Type Units, string? DisplayName, bool ParticularInstrumentSource)>
         GetDetailedPropertiesList()
     {
         Dictionary<string, (bool, Units.Type, string, bool)> dict = new()

@@ -2,46 +2,6 @@ using GeneralServices;
 
 namespace CalsaLin;
 
-/// <summary>
-/// A valve that can also be driven to a partial opening. CurrentPercentage is null when the
-/// position is unknown.
-/// </summary>
-public interface IAnalogValve : IClosableValve
-{
-    /// <summary>
-    /// Current percentage of the valve. Settable
-    /// </summary>
-    decimal? CurrentPercentage { get; set; }
-
-    /// <summary>
-    /// Step size percentage for the valve. Settable
-    /// </summary>
-    decimal StepSizePercentage { get; set; }
-
-    void StepClose();
-
-    void StepOpen();
-}
-
-public interface IClosableValve : IValve
-{
-    void Close();
-}
-
-public interface IValve : IDeviceBase
-{
-    string Status { get; set; }
-    bool IsEnabled { get; set; }
-
-    bool IsOperating { get; set; }
-
-    string IsAbort { get; set; }
-
-    void Open();
-
-    Task InitializeValve();
-}
-
 public abstract class ValveBase : DeviceBase, IAnalogValve
 {
     #region notifiers

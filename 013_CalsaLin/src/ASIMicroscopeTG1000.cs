@@ -1,5 +1,4 @@
 using GeneralServices;
-using HardwareInterfaces;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -7,7 +6,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Units;
 
 
 namespace CalsaLin
@@ -990,7 +988,7 @@ namespace CalsaLin
             }
         }
 
-        public override Dictionary<string, (bool ReadOnly, Units.Type units, string Category, bool IsLongDescription)> GetDetailedPropertiesList()
+        public override Dictionary<string, (bool DefaultActive, Units.Type Units, string? DisplayName, bool ParticularInstrumentSource)> GetDetailedPropertiesList()
         {
             return base.GetDetailedPropertiesList().Concat(new Dictionary<string, (bool ReadOnly, Units.Type units, string Category, bool IsLongDescription)>()).ToDictionary(x => x.Key, x => x.Value);
         }

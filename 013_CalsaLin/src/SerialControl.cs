@@ -3,10 +3,7 @@ using System.IO;
 using System.IO.Ports;
 using System.Reflection;
 using System.Text;
-using HardwareInterfaces;
-using SerialDeviceTester;
 using GeneralServices;
-using static SerialDeviceTester.HAL_SerialControl;
 
 namespace CalsaLin
 {

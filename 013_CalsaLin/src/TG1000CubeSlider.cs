@@ -1,6 +1,5 @@
 using System;
 using GeneralServices;
-using HardwareInterfaces;
 using System.Linq;
 
 namespace CalsaLin

@@ -235,5 +235,17 @@ namespace CalsaLin
             IsConnected = ASIMicroscopeTG1000.IsSuccessfulResponse(returnString);
             return IsConnected;
         }
+
+        public override void SetToMaxSpeed()
+        {
+            // The controller caps the requested speed at the axis maximum; the value read back is
+            // logged to show what it accepted.
+            if (ASIMicroscopeTG1000.IsSuccessfulResponse(ParentMicroscope.SendCommand("S O=100000000")))
+            {
+                AuditLogger.Debug("Objective Turret speed set to max : " + ParentMicroscope.SendCommand("S O?"));
+                return;
+            }
+            ErrorLogger.Error("Failed to set Objective Turret speed to max", category: "MICROSCOPE", showMsgBox: true);
+        }
     }
 }

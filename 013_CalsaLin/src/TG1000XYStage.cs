@@ -325,5 +325,17 @@ namespace CalsaLin
 
             return true;
         }
+
+        public override void SetToMaxSpeed()
+        {
+            // The controller caps the requested speed at the axis maximum; the value read back is
+            // logged to show what it accepted.
+            if (ASIMicroscopeTG1000.IsSuccessfulResponse(ParentMicroscope.SendCommand("S X=100000000 Y=100000000")))
+            {
+                AuditLogger.Debug("XY Stage speed set to max : " + ParentMicroscope.SendCommand("S X? Y?"));
+                return;
+            }
+            ErrorLogger.Error("Failed to set XY Stage speed to max", category: "MICROSCOPE", showMsgBox: true);
+        }
     }
 }

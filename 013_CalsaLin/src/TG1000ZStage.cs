@@ -166,5 +166,17 @@ namespace CalsaLin
             }
             AuditLogger.Debug($"Reset ZStage Controller successful", category: "GENERAL");
         }
+
+        public override void SetToMaxSpeed()
+        {
+            // The controller caps the requested speed at the axis maximum; the value read back is
+            // logged to show what it accepted.
+            if (ASIMicroscopeTG1000.IsSuccessfulResponse(ParentMicroscope.SendCommand("S Z=100000000")))
+            {
+                AuditLogger.Debug("Z Stage speed set to max : " + ParentMicroscope.SendCommand("S Z?"));
+                return;
+            }
+            ErrorLogger.Error("Failed to set Z Stage speed to max", category: "MICROSCOPE", showMsgBox: true);
+        }
     }
 }

@@ -1,4 +1,3 @@
-using SerialDeviceTester;
 using System;
 
 namespace CalsaLin

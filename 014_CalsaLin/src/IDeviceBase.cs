@@ -41,7 +41,36 @@ public enum DeviceConnectType
     Database,
 
     /// <summary> Manual connection </summary>
-    Manual
+    Manual,
+
+    /// <summary> Serial port over USB </summary>
+    USB,
+
+    /// <summary> Direct connection through the vendor driver </summary>
+    Direct,
+
+    /// <summary> Connection of the device's own kind </summary>
+    Custom,
+
+    /// <summary> Through an adapter chosen by hand </summary>
+    MANUAL_ADAPTER,
+
+    /// <summary> Through named pipes </summary>
+    NamedPipes,
+
+    /// <summary> The user picks the connection </summary>
+    USER_PICKS,
+
+    // Other names callers use for the members above.
+    SERIAL = Serial,
+    COM = Serial,
+    MODBUS = Modbus,
+    ModbusRTU = Modbus,
+    MODBUS_SERIAL = Modbus,
+    ModbusRTUSlave = HostDevice,
+    Host = HostDevice,
+    OVERRIDE_TO_HOST = HostDevice,
+    PseudoDevice = Virtual
 }
 
 /// <summary>
@@ -137,7 +166,56 @@ public enum HardwareDeviceType
     /// Device type for a temperature control group.
     /// </summary>
     [Description("Temperature Control Group")]
-    TemperatureControlGroup
+    TemperatureControlGroup,
+
+    /// <summary>
+    /// Auto-stage setup of a microscope
+    /// </summary>
+    Autostage,
+
+    /// <summary>
+    /// Temperature controller of a syringe
+    /// </summary>
+    SyringeTemperatureController,
+
+    /// <summary>
+    /// Temperature controller of one channel
+    /// </summary>
+    ChannelTemperatureController,
+
+    /// <summary>
+    /// Temperature controller of a syringe jacket
+    /// </summary>
+    SyringeTemperatureJacketController,
+
+    /// <summary>
+    /// ConDi valve
+    /// </summary>
+    ConDiValve,
+
+    /// <summary>
+    /// Sharp valve
+    /// </summary>
+    SharpValve,
+
+    // Other names callers use for the members above; each carries its member's description.
+    None = Invalid,
+    NONE = Invalid,
+    Unknown = Invalid,
+    UnknownDevice = Invalid,
+    Unspecified = Invalid,
+    [Description("Pressure Sensor")] Pressure = PressureSensor,
+    [Description("Pressure Sensor")] Sensor = PressureSensor,
+    [Description("Virtual Pressure Sensor")] VirtualSensor = VirtualPressureSensor,
+    Other = PID,
+    PidControllerAlgorithm = PID,
+    [Description("Modbus Host")] MODBUS_HOST = ModbusHost,
+    [Description("Valve Host")] HANBAY_2RM_301_03 = ValveHost,
+    Controller = LabJack,
+    [Description("Density Viscosity Sensor")] DensityViscosity = DensityViscositySensor,
+    [Description("Temperature Controller")] TempController = TemperatureController,
+    [Description("Temperature Controller")] TEMPCONTROLLER = TemperatureController,
+    [Description("Temperature Controller")] TEMPERATURECONTROLLER = TemperatureController
 }
 
 /// <summary>
@@ -377,10 +455,10 @@ public interface IDeviceBase : INotifyPropertyChanged
     #region Configuration
 
     /// <summary>
-    /// Per property: whether it has the attribute, its unit type, its name and whether it can be
-    /// configured.
+    /// Per property: whether it is logged by default, its unit type, the name shown after the key
+    /// (the part it is read from) and whether it comes from a particular instrument.
     /// </summary>
-    Dictionary<string, (bool HasAttribute, Units.Type Type, string Name, bool IsConfigurable)>
+    Dictionary<string, (bool DefaultActive, Units.Type Units, string? DisplayName, bool ParticularInstrumentSource)>
         GetDetailedPropertiesList();
 
     /// <summary>
@@ -437,5 +515,5 @@ public interface IDeviceBase : INotifyPropertyChanged
     /// <summary>
     /// All loggable measurements, keyed by property name, with their unit types.
     /// </summary>
-    Dictionary<string, (double Measurement, Units.Type Type)> GetLogMeasurements();
+    Dictionary<string, (double Value, Units.Type Units)> GetLogMeasurements();
 }

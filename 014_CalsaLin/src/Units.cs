@@ -109,7 +109,19 @@ public class Units : NotifiableBase
         /// <summary>
         /// Viscosity based units
         /// </summary>
-        Viscosity
+        Viscosity,
+
+        // Other names callers use for the members above.
+        NONE = None,
+        noUnit = None,
+        Any = None,
+        General = None,
+        Decimal = None,
+        PRESSURE = Pressure,
+        PSI = Pressure,
+        TEMPERATURE = Temperature,
+        Celcius = Temperature,
+        FlowVolumetric = Flow
     }
 
     #region Pressure

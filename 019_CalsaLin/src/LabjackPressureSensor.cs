@@ -218,7 +218,7 @@ namespace CalsaLin
         [ConfigurableProperty]
         public override double CalibrationSlope { get => calibrationSlope; set { SetAndNotify(ref calibrationSlope, value); OnPropertyChanged(nameof(DisplayCalibrationSlope)); } }
 
-        public override Dictionary<string, (bool AllowUserEdit, Units.Type Units, string? EditorType, bool ShowProperty)> GetDetailedPropertiesList()
+        public override Dictionary<string, (bool DefaultActive, Units.Type Units, string? DisplayName, bool ParticularInstrumentSource)> GetDetailedPropertiesList()
         {
             return new Dictionary<string, (bool, Units.Type, string?, bool)>
             {

@@ -93,7 +93,7 @@ namespace CalsaLin
             }
         }
 
-        public override Dictionary<string, (bool isProcessVariable, Units.Type units, string customUnitString, bool isDisplayVariable)> GetDetailedPropertiesList()
+        public override Dictionary<string, (bool DefaultActive, Units.Type Units, string? DisplayName, bool ParticularInstrumentSource)> GetDetailedPropertiesList()
         {
             return new()
             {

@@ -1,5 +1,4 @@
 using HAL_FunctionLibrary;
-using HardwareInterfaces;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NModbus;

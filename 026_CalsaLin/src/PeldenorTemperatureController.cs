@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Input;
 using GeneralServices;
-using HardwareInterfaces;
 using HAL_FunctionLibrary;
 using NModbus;
 

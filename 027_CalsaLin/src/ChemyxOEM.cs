@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using GeneralServices;
-using HardwareInterfaces;
 using HAL_FunctionLibrary;
 using System.Text.RegularExpressions;
 using System.Threading;

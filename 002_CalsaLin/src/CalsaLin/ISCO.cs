@@ -5,7 +5,6 @@ using System.IO.Ports;
 using System.Linq;
 using System.Runtime.InteropServices;
 using GeneralServices;
-using HardwareInterfaces;
 using Timer = System.Threading.Timer;
 
 namespace CalsaLin;
@@ -644,7 +643,7 @@ public class ISCO : SerialPumpBase, IPump, ILetterDevice
 
 	double InitFillLevel;
 
-	public override Dictionary<string, (bool visible, Units.Type type, string unitlabel, bool highprecise)> GetDetailedPropertiesList()
+	public override Dictionary<string, (bool DefaultActive, Units.Type Units, string? DisplayName, bool ParticularInstrumentSource)> GetDetailedPropertiesList()
 	{
 		var baseDetprop = base.GetDetailedPropertiesList()
 			.Concat(new Dictionary<string, (bool visible, Units.Type type, string unitlabel, bool highprecise)>

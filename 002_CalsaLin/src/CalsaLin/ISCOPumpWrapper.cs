@@ -6,9 +6,6 @@ using System.IO.Ports;
 using System.Linq;
 using System.Linq.Expressions;
 
-using TheSameArtist.Configuration.XmlProvider.Readers;
-using WelteRia;
-using HardwareInterfaces;
 using System.ComponentModel.DataAnnotations;
 
 
