@@ -71,9 +71,10 @@ public static partial class HALib
     #region Comparison
 
     /// <summary>
-    /// The value of the two that is nearer zero, with its own sign; a tie gives the first.
+    /// The value limited in size to the limit, keeping the value's sign: (-5, 2) and (-5, -2) both
+    /// give -2, (1, 2) gives 1. A flow limit can so be given with either sign.
     /// </summary>
-    public static double ClosestToZero(double first, double second) => Math.Abs(first) <= Math.Abs(second) ? first : second;
+    public static double ClosestToZero(double value, double limit) => Sign(value) * Math.Min(Math.Abs(value), Math.Abs(limit));
 
     /// <summary>
     /// 1 for a positive value, -1 for a negative one, 0 for zero and NaN.

@@ -93,8 +93,8 @@ namespace CalsaLin
         }
 
         /// <summary>
-        /// A NaN argument keeps the value from before. Each call also marks a time step, and on the
-        /// very first call UpdateInterval is still 0, so the derivative term divides by zero.
+        /// A NaN argument keeps the value from before. Each call also marks a time step; on the very
+        /// first call UpdateInterval is still 0, so that call has no derivative term.
         /// </summary>
         public double ControlVariable(double inputVar = double.NaN, double setPointVar = double.NaN, double averagedInputVar = double.NaN)
         {
@@ -178,8 +178,9 @@ namespace CalsaLin
 
             // OutputSum is clamped before the total output is built, which stops integral windup.
             OutputSum = Clamp(OutputSum);
-            double derivative = (GainDerivative * pressureDelta) / UpdateInterval;
-            if (!double.IsNaN(averagedInputVar))
+            // The first call has no interval yet (UpdateInterval 0), so it gets no derivative term.
+            double derivative = UpdateInterval > 0 ? (GainDerivative * pressureDelta) / UpdateInterval : 0;
+            if (!double.IsNaN(averagedInputVar) && UpdateInterval > 0)
             {
                 derivative = (GainDerivative * (AveragedProcessVariable - AveragedProcessVariableLast)) / UpdateInterval;
             }

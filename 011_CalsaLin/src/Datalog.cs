@@ -302,7 +302,7 @@ namespace CalsaLin
             double tstart, tend;
             // Find the point with the maximum distance
 
-            for (int i = 1; i < end - 1; i++)
+            for (int i = 1; i < end; i++)
             {
                 double d = PerpendicularDistance(points[i], points[0], points[end]);
                 if (d > dmax)

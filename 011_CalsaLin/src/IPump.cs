@@ -29,9 +29,13 @@ namespace CalsaLin
         EmergencyStop,
 
         // Other names callers use for the members above.
+        [Description("Idle")]
         READY = Idle,
+        [Description("Idle")]
         Connected = Idle,
+        [Description("Stopped")]
         STOPPED = Stopped,
+        [Description("Pumping")]
         Dispensing = Pumping,
         [Description("Device Failure")]
         PUMP_FAILURE = DeviceFailure,

@@ -16,6 +16,7 @@ namespace CalsaLin
         PULSE = 2,
 
         // Other names callers use for the members above.
+        [Description("Light Source can only be operated manually.")]
         Empty = Manual,
         [Description("Light Source will shutter on/off only when saving an image to file.")]
         ShutterOnAcquisition = Shutter_On_Acq,

@@ -14,6 +14,7 @@ namespace CalsaLin
         Auramine,
         [Description("Cross Polar")]
         Cross_Polar,
+        [Description("Empty")]
         None = Empty,
     }
 
@@ -35,6 +36,7 @@ namespace CalsaLin
         Twenty_X = 20,
         [Description("50X")]
         Fifty_X = 50,
+        [Description("Empty")]
         None = Empty,
     }
 }

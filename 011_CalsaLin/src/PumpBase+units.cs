@@ -195,10 +195,10 @@ namespace CalsaLin
         /// </summary>
         public double DisplayRecipeFlowTolerance
         {
-            get => HALib.RoundToSignificantDigits(Units.VolumeConversionFromBase(RecipeTolerance), 6);
+            get => HALib.RoundToSignificantDigits(Units.FlowConversionFromBase(RecipeTolerance), 6);
             set
             {
-                RecipeTolerance = Units.VolumeConversionToBase(value);
+                RecipeTolerance = Units.FlowConversionToBase(value);
                 UpdateDisplayValues();
             }
         }

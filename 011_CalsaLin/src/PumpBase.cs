@@ -265,10 +265,10 @@ namespace CalsaLin
 			}
 			else if (calcmode == FlowModes.Withdrawing && !double.IsNaN(PumpMaxAspirateFlow))
 			{
-				// PumpMaxAspirateFlow is kept at or below zero, so Math.Min returns it whenever
-				// SystemMaxFlow is positive.
+				// PumpMaxAspirateFlow is kept at or below zero, so the system limit is applied
+				// negated.
 				if (SystemMaxFlow != 0)
-					return Math.Min(SystemMaxFlow, PumpMaxAspirateFlow);
+					return Math.Max(-SystemMaxFlow, PumpMaxAspirateFlow);
 				else
 					return PumpMaxAspirateFlow;
 			}
@@ -812,12 +812,12 @@ namespace CalsaLin
 			{
 				// Stored as a magnitude, where 0 means no system limit. A nonzero value also caps
 				// the setpoint and both pump limits. For example, SystemMaxFlow 2 with
-				// FlowSetPoint -3 gives Min(3, -2) = -2. FlowSetPoint 1 stays 1.
+				// FlowSetPoint -3 gives -2. FlowSetPoint 1 and -1 stay as they are.
 				value = Math.Abs(value);
 				SetAndNotify(ref systemMaxFlow, value);
 				if (value != 0)
 				{
-					FlowSetPoint = Math.Min(Math.Abs(FlowSetPoint), value * HALib.Sign(FlowSetPoint));
+					FlowSetPoint = Math.Min(Math.Abs(FlowSetPoint), value) * HALib.Sign(FlowSetPoint);
 					if (double.IsNaN(PumpMaxDispenseFlow))
 						PumpMaxDispenseFlow = value;
 					else

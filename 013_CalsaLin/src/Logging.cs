@@ -168,7 +168,7 @@ namespace CalsaLin
                 // and the reversal puts the newest first. Every file in the directory counts,
                 // whatever its prefix. Errors are swallowed so pruning never stops a file from
                 // opening.
-                Directory.EnumerateFiles(LogDirectory)
+                Directory.EnumerateFiles(Path.Combine(ApplicationStartupPath, LogDirectory))
                     .FSort().FReverse()
                     .Skip(MostLogsKept - 1)
                     .ToList()
@@ -204,7 +204,7 @@ namespace CalsaLin
         /// </summary>
         private static string GenerateLogFilename( DateTime dateTime )
         {
-            return Path.Combine(LogDirectory, $"{LogFilenamePrefix}{dateTime:yyyyMMddHHmmss}.log");
+            return Path.Combine(ApplicationStartupPath, LogDirectory, $"{LogFilenamePrefix}{dateTime:yyyyMMddHHmmss}.log");
         }
         private static bool OpenLogFile( string filename )
         {

@@ -11,9 +11,9 @@ namespace CalsaLin
     [Serializable]
     public class PortSettings
     {
-        public int BaudRate { get; private set; } = 9600;
-        public Handshake Handshake { get; private set; }
-        public Parity Parity { get; private set; }
+        public int BaudRate { get; set; } = 9600;
+        public Handshake Handshake { get; set; }
+        public Parity Parity { get; set; }
         public string PortName { get; set; }
         public int DataBits { get; set; }
         public StopBits StopBits { get; set; }

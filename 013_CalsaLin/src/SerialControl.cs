@@ -467,8 +467,9 @@ namespace CalsaLin
                         }
 
                         // Replies of one byte or less are never delivered; they wait for more
-                        // data.
-                        if (transaction.ReceivedLastLoop.Count > 1)
+                        // data. Bytes that arrive while no command awaits a reply wait there
+                        // until the next send discards them.
+                        if (transaction.ReceivedLastLoop.Count > 1 && transaction.Sent != null)
                         {
                             // if we are terminating with crlf, then take that into account when
                             // building the final data array that we send
@@ -530,6 +531,7 @@ namespace CalsaLin
                         // Bytes left over from before this command would otherwise be read as the
                         // start of its reply.
                         transaction.ReceivedThisLoop.Clear(); //any previously read data needs to be discarded at this point
+                        transaction.ReceivedLastLoop.Clear();
                         
                         if(txQueue.TryDequeue(out var data))
                         {
