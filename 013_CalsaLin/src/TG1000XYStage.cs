@@ -159,8 +159,8 @@ namespace CalsaLin
             try
             {
                 // The name of each new position comes from the last saved name, so names go on in
-                // order as long as positions are only appended and deleted.
-                var lastIndex = !ConfiguredXYList.Any() ? -1 : CalsaLin.HALib.IntFromExcelColumnName(ConfiguredXYList.Last().Item1);
+                // order (A, B, C...) as long as positions are only appended and deleted.
+                var lastIndex = !ConfiguredXYList.Any() ? 0 : CalsaLin.HALib.IntFromExcelColumnName(ConfiguredXYList.Last().Item1);
                 var newPos = new Tuple<string, double, double>(CalsaLin.HALib.ExcelColumnNameFromInt(lastIndex), CurrentXPosition, CurrentYPosition);
                 AuditLogger.Debug($"Save XY Position {newPos}", category: "GENERAL");
 
