@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using FormattedDatLogMaker.DataModel;
 using GeneralServices;
 using System.ComponentModel;
 
@@ -22,7 +21,7 @@ namespace CalsaLin
         private double _setPoint;
         public override HardwareDeviceType HardwareDeviceType => HardwareDeviceType.Other;
         public override string DisplayUnits => "";
-        public override string GetLogTitle() => HAL_FunctionLibrary.HALib.MakeValidFileName(Type);
+        public override string GetLogTitle() => HALib.MakeValidFileName(Type);
         public override string Type { get; protected set; } = "InterfacePIDv1";
         public bool Auto { get; set; } = true;
 
@@ -94,8 +93,8 @@ namespace CalsaLin
         }
 
         /// <summary>
-        /// A NaN argument keeps the value from before. Each call also marks a time step, and on the
-        /// very first call UpdateInterval is still 0, so the derivative term divides by zero.
+        /// A NaN argument keeps the value from before. Each call also marks a time step; on the very
+        /// first call UpdateInterval is still 0, so that call has no derivative term.
         /// </summary>
         public double ControlVariable(double inputVar = double.NaN, double setPointVar = double.NaN, double averagedInputVar = double.NaN)
         {
@@ -179,8 +178,9 @@ namespace CalsaLin
 
             // OutputSum is clamped before the total output is built, which stops integral windup.
             OutputSum = Clamp(OutputSum);
-            double derivative = (GainDerivative * pressureDelta) / UpdateInterval;
-            if (!double.IsNaN(averagedInputVar))
+            // The first call has no interval yet (UpdateInterval 0), so it gets no derivative term.
+            double derivative = UpdateInterval > 0 ? (GainDerivative * pressureDelta) / UpdateInterval : 0;
+            if (!double.IsNaN(averagedInputVar) && UpdateInterval > 0)
             {
                 derivative = (GainDerivative * (AveragedProcessVariable - AveragedProcessVariableLast)) / UpdateInterval;
             }

@@ -19,6 +19,28 @@ namespace CalsaLin
         OverPressure,
         [Description("Device Failure")]
         DeviceFailure,
+        Busy,
+        [Description("Not Active")]
+        NotActive,
+        Invalid,
+        [Description("Initializing Error")]
+        InitializingError,
+        [Description("Emergency Stop")]
+        EmergencyStop,
+
+        // Other names callers use for the members above.
+        [Description("Idle")]
+        READY = Idle,
+        [Description("Idle")]
+        Connected = Idle,
+        [Description("Stopped")]
+        STOPPED = Stopped,
+        [Description("Pumping")]
+        Dispensing = Pumping,
+        [Description("Device Failure")]
+        PUMP_FAILURE = DeviceFailure,
+        [Description("Device Failure")]
+        Error = DeviceFailure,
     }
 
     public interface IPump : IDeviceBase

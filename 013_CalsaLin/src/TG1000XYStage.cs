@@ -159,8 +159,8 @@ namespace CalsaLin
             try
             {
                 // The name of each new position comes from the last saved name, so names go on in
-                // order as long as positions are only appended and deleted.
-                var lastIndex = !ConfiguredXYList.Any() ? -1 : CalsaLin.HALib.IntFromExcelColumnName(ConfiguredXYList.Last().Item1);
+                // order (A, B, C...) as long as positions are only appended and deleted.
+                var lastIndex = !ConfiguredXYList.Any() ? 0 : CalsaLin.HALib.IntFromExcelColumnName(ConfiguredXYList.Last().Item1);
                 var newPos = new Tuple<string, double, double>(CalsaLin.HALib.ExcelColumnNameFromInt(lastIndex), CurrentXPosition, CurrentYPosition);
                 AuditLogger.Debug($"Save XY Position {newPos}", category: "GENERAL");
 
@@ -324,6 +324,18 @@ namespace CalsaLin
             }
 
             return true;
+        }
+
+        public override void SetToMaxSpeed()
+        {
+            // The controller caps the requested speed at the axis maximum; the value read back is
+            // logged to show what it accepted.
+            if (ASIMicroscopeTG1000.IsSuccessfulResponse(ParentMicroscope.SendCommand("S X=100000000 Y=100000000")))
+            {
+                AuditLogger.Debug("XY Stage speed set to max : " + ParentMicroscope.SendCommand("S X? Y?"));
+                return;
+            }
+            ErrorLogger.Error("Failed to set XY Stage speed to max", category: "MICROSCOPE", showMsgBox: true);
         }
     }
 }

@@ -52,6 +52,21 @@ public class LoggingTests
     }
 
     [Fact]
+    public async Task LoggableCommandsAreAuditedAtTheirSeverityAndCategory()
+    {
+        var seen = new BlockingCollection<(string message, string category, string severity)>();
+        SystemLogger.OnLogAudit = (m, c, s) => seen.Add((m, c, s));
+        try
+        {
+            await new LoggableAttribute { Message = "Open valve", Severity = LoggingSeverity.Medium }.LogAudit();
+            Assert.Equal(("Open valve", "USER_ACTION", "notice"), WaitFor(seen));
+            await new LoggableAttribute { Message = "Zoom", Severity = LoggingSeverity.Verbose, Category = "CAMERA" }.LogAudit();
+            Assert.Equal(("Zoom", "CAMERA", "trace"), WaitFor(seen));
+        }
+        finally { SystemLogger.OnLogAudit = null; }
+    }
+
+    [Fact]
     public void SanitizeForLogReplacesIllegalCharactersWithSpaces()
     {
         Assert.Equal("a b c ", SystemLogger.SanitizeForLog("a:b\nc..."));
