@@ -1,5 +1,4 @@
 using GeneralServices;
-using HAL_FunctionLibrary;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using GeneralServices;
-using HAL_FunctionLibrary;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.IO.Ports;
@@ -584,12 +583,12 @@ namespace CalsaLin
                                     changeInDispensedVolume = volume_dispensed - changeInDispensedVolume;
                                     if (volume_dispensed != 0)
                                     {
-                                        if (FlowMode==FlowModes.Dispense)
+                                        if (FlowMode==FlowModes.Dispensing)
                                         {
                                             CurrentSyringe.Volume -= changeInDispensedVolume;
                                             VolumeDispensed += changeInDispensedVolume;
                                         }
-                                        else if (FlowMode==FlowModes.Withdraw)
+                                        else if (FlowMode==FlowModes.Withdrawing)
                                         {
                                             // In Withdraw mode, CurrentSyringe.Volume is the full syringe indicator
                                             CurrentSyringe.Volume += changeInDispensedVolume;

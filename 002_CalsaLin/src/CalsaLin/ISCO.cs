@@ -683,7 +683,7 @@ public class ISCO : SerialPumpBase, IPump, ILetterDevice
 		}
 	}
 }
-public class ISCO_InternalPressureSensor : PressureSensorBase
+public class ISCO_InternalPressureSensor : PressureSensorBase, IPressureSensor
 {
 	public override string Type { get; protected set; } = "ISCO_InternalPressureSensor";
 
