@@ -128,12 +128,11 @@ namespace CalsaLin
         public static List<string> GetLetterList(char highest = 'D')
         {
             List<string> letterList = new();
-            // Because of the break below, only "A" is ever returned whatever highest is. If
-            // highest is below 'A' the list is empty.
+            // "A" up to highest, e.g. 'D' gives A, B, C, D. If highest is below 'A' the list is
+            // empty.
             for (var letter = 'A'; letter <= highest; letter++)
             {
                 letterList.Add(letter.ToString());
-                if (letter == 'A') break;
             }
 
             return letterList;

@@ -75,6 +75,8 @@ public class ISCO : SerialPumpBase, IPump, ILetterDevice
 			GeneralServices.ErrorLogger.Error("Failed to instantiate ISCO!", null, "PUMP", true);
 			return;
 		}
+		// Every command below is addressed to this pump and caches its replies in its state.
+		SelectCurrentPump();
 
 		identified = false;
 
@@ -143,7 +145,7 @@ public class ISCO : SerialPumpBase, IPump, ILetterDevice
 		pumpcontroller.GetPressureSetPoint();
 		pumpcontroller.GetFlowRateSetPoint();
 
-		PumpMaxDispenseFlow = pumpcontroller?.pumpA?.max_flow ?? 0;
+		PumpMaxDispenseFlow = currentPump?.max_flow ?? 0;
 		Connected = true;
 	}
 
@@ -208,6 +210,16 @@ public class ISCO : SerialPumpBase, IPump, ILetterDevice
 
 	public void SetCurrentPump()
 	{
+		SelectCurrentPump();
+
+		currentPump.InternalPresssureSensor.SerialNumber = SerialNumber + "_pressure";
+		currentPump.InternalPresssureSensor.Nickname = "InternalPressureSensor-" + Nickname;
+		HasPressureSensor = true;
+		UpdateStats();
+	}
+
+	void SelectCurrentPump()
+	{
 		switch (_letter)
 		{
 			case "A":
@@ -231,10 +243,8 @@ public class ISCO : SerialPumpBase, IPump, ILetterDevice
 				break;
 		}
 
-		currentPump.InternalPresssureSensor.SerialNumber = SerialNumber + "_pressure";
-		currentPump.InternalPresssureSensor.Nickname = "InternalPressureSensor-" + Nickname;
-		HasPressureSensor = true;
-		UpdateStats();
+		// The wrapper sends its commands to, and caches its readings in, pump 1 to 4 (A to D).
+		pumpcontroller.SetPump(currentPump.Letter - 'A' + 1);
 	}
 
 	public override IPressureSensor GetInternalPressureSensor()

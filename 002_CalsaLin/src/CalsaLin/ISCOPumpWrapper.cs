@@ -85,6 +85,11 @@ namespace CalsaLin
             this.pump = pump;
         }
 
+        /// <summary>
+        /// The selected pump's state, where the getters and setters cache what they read and set.
+        /// </summary>
+        public ISCOIndividualPump SelectedPump => pump switch { 2 => pumpB, 3 => pumpC, 4 => pumpD, _ => pumpA };
+
         public bool CheckConnected()
         {
             if (VerifyOpen())
@@ -276,12 +281,12 @@ namespace CalsaLin
         }
 
         /// <summary>
-        /// Only the exact string "R " counts as an acknowledgement, and a null reply from
-        /// SendSerial gives false.
+        /// A reply frame "R " (received, no message) followed by its checksum, "R 8E\r", is the
+        /// acknowledgement; a reply carrying a message or a null reply from SendSerial gives false.
         /// </summary>
         private static bool ReceiptAcknowledged(string returnMessage)
         {
-            return returnMessage == "R ";
+            return returnMessage?.StartsWith("R ") == true;
         }
 
         /// <summary>
@@ -676,7 +681,7 @@ namespace CalsaLin
         /// After the first four characters, the reply must hold "MAX PRESS", "MIN PRESS", "MAX
         /// FLOW" and "MIN FLOW" in that order. A label out of place or a bad number returns false
         /// and keeps the values already stored. Pressures are × 100 and flows × 60 / 1000, so MAX
-        /// FLOW=50 gives 3.0. Results always go to pumpA.
+        /// FLOW=50 gives 3.0. Results go to the selected pump.
         /// </summary>
         public bool ParseLimits()
         {
@@ -699,7 +704,7 @@ namespace CalsaLin
                 return false;
             }
 
-            pumpA.max_pressure = dval * 100;
+            SelectedPump.max_pressure = dval * 100;
             splitTmp = splitResponse[1].Trim().Split('=');
             if (splitTmp[0].Trim() != "MIN PRESS")
             {
@@ -711,7 +716,7 @@ namespace CalsaLin
                 return false;
             }
 
-            pumpA.min_pressure = dval * 100;
+            SelectedPump.min_pressure = dval * 100;
             splitTmp = splitResponse[2].Trim().Split('=');
             if (splitTmp[0].Trim() != "MAX FLOW")
             {
@@ -723,7 +728,7 @@ namespace CalsaLin
                 return false;
             }
 
-            pumpA.max_flow = (dval * 60.0) / 1000.0;
+            SelectedPump.max_flow = (dval * 60.0) / 1000.0;
 
             splitTmp = splitResponse[3].Trim().Split('=');
             if (splitTmp[0].Trim() != "MIN FLOW")
@@ -736,7 +741,7 @@ namespace CalsaLin
                 return false;
             }
 
-            pumpA.min_flow = (dval * 60.0) / 1000.0;
+            SelectedPump.min_flow = (dval * 60.0) / 1000.0;
             return true;
         }
 
@@ -1012,7 +1017,7 @@ namespace CalsaLin
         }
 
         /// <summary>
-        /// The reply is stored in pumpA whichever pump is selected. A NaN from ParseTextReturn is
+        /// The reply is stored in the selected pump. A NaN from ParseTextReturn is
         /// stored as NaN, and a reply of 25 becomes 2500.
         /// </summary>
         public double GetPressureSetPoint()
@@ -1022,8 +1027,8 @@ namespace CalsaLin
                 SendSerial(BuildPumpDependentCommand("SETPRESS", true));
             }
             float response = ParseTextReturn(BuildPumpDependentCommand("PRESS", true));
-            pumpA.pressure_setpoint = response * 100;
-            return pumpA.pressure_setpoint;
+            SelectedPump.pressure_setpoint = response * 100;
+            return SelectedPump.pressure_setpoint;
         }
 
         public double GetMaxPressure()
@@ -1033,8 +1038,8 @@ namespace CalsaLin
                 SendSerial(BuildPumpDependentCommand("MAXPRESS"));
             }
             float response = ParseTextReturn(BuildPumpDependentCommand("PRESS"));
-            pumpA.max_pressure = response * 100;
-            return pumpA.max_pressure;
+            SelectedPump.max_pressure = response * 100;
+            return SelectedPump.max_pressure;
         }
 
         public float GetMaxFlowRate()
@@ -1046,8 +1051,8 @@ namespace CalsaLin
             float response = ParseTextReturn(BuildPumpDependentCommand("FLOW"));
             // The reply is divided by 60000 and truncated to seven significant digits, so a reply
             // of 3 gives 0.00005.
-            pumpA.max_flow = HALib.TruncateToSignificantDigits(response / 60000, 7);
-            return (float)pumpA.max_flow;
+            SelectedPump.max_flow = HALib.TruncateToSignificantDigits(response / 60000, 7);
+            return (float)SelectedPump.max_flow;
         }
 
         public float GetMaxFlowLimit()
@@ -1057,8 +1062,8 @@ namespace CalsaLin
                 SendSerial(BuildPumpDependentCommand("MFLOW"));
             }
             float response = ParseTextReturn(BuildPumpDependentCommand("FLOW"));
-            pumpA.max_flow_limit = response / 60000;
-            return (float)pumpA.max_flow_limit;
+            SelectedPump.max_flow_limit = response / 60000;
+            return (float)SelectedPump.max_flow_limit;
         }
 
         public double GetMinPressure()
@@ -1068,8 +1073,8 @@ namespace CalsaLin
                 SendSerial(BuildPumpDependentCommand("MINPRESS"));
             }
             float response = ParseTextReturn(BuildPumpDependentCommand("PRESS"));
-            pumpA.min_pressure = response * 100;
-            return pumpA.min_pressure;
+            SelectedPump.min_pressure = response * 100;
+            return SelectedPump.min_pressure;
         }
 
         public float GetMinFlowRate()
@@ -1080,8 +1085,8 @@ namespace CalsaLin
             }
             float response = ParseTextReturn(BuildPumpDependentCommand("FLOW"));
             // A reply of 6 is stored as 0.0001, matching the scale used by SetMinFlowRate.
-            pumpA.min_flow = response / 60000;
-            return (float)pumpA.min_flow;
+            SelectedPump.min_flow = response / 60000;
+            return (float)SelectedPump.min_flow;
         }
 
         public float GetRefillRateLimit()
@@ -1091,8 +1096,8 @@ namespace CalsaLin
                 SendSerial(BuildPumpDependentCommand("RLIMIT"));
             }
             float response = ParseTextReturn(BuildPumpDependentCommand("FLOW"));
-            pumpA.refill_setpoint = response / 60000;
-            return (float)pumpA.refill_setpoint;
+            SelectedPump.refill_setpoint = response / 60000;
+            return (float)SelectedPump.refill_setpoint;
         }
 
         public float GetFlowRateSetPoint()
@@ -1102,8 +1107,8 @@ namespace CalsaLin
                 SendSerial(BuildPumpDependentCommand("SETFLOW", true));
             }
             float response = ParseTextReturn(BuildPumpDependentCommand("FLOW", true));
-            pumpA.flowrate_setpoint = response / 60000;
-            return (float)pumpA.flowrate_setpoint;
+            SelectedPump.flowrate_setpoint = response / 60000;
+            return (float)SelectedPump.flowrate_setpoint;
         }
 
         public bool SetPressureSetPoint(double pressure_kPa)
@@ -1120,7 +1125,7 @@ namespace CalsaLin
                 // problem. Otherwise the cached value keeps its old contents.
                 if (toreturn  &&  !parseError)
                 {
-                    pumpA.pressure_setpoint = pressure_kPa;
+                    SelectedPump.pressure_setpoint = pressure_kPa;
                     commandSentSinceInfo = true;
                     return true;
                 }
@@ -1135,7 +1140,7 @@ namespace CalsaLin
             {
                 // The exchange is skipped when FlowMode is set and the cached setpoint equals the
                 // request exactly. Any difference in the double, however small, still sends.
-                if (FlowMode && pumpA.flowrate_setpoint == flowrate_mlps)
+                if (FlowMode && SelectedPump.flowrate_setpoint == flowrate_mlps)
                 {
                     return true;
                 }
@@ -1149,7 +1154,7 @@ namespace CalsaLin
 
                 if (toreturn  &&  !parseError)
                 {
-                    pumpA.flowrate_setpoint = flowrate_mlps;
+                    SelectedPump.flowrate_setpoint = flowrate_mlps;
                     commandSentSinceInfo = true;
                     return true;
                 }
@@ -1168,7 +1173,7 @@ namespace CalsaLin
 
                 if ( toreturn  &&  !parseError)
                 {
-                    pumpA.max_pressure = max_pressure_kPa;
+                    SelectedPump.max_pressure = max_pressure_kPa;
                     commandSentSinceInfo = true;
                     return true;
                 }
@@ -1187,7 +1192,7 @@ namespace CalsaLin
 
                 if (toreturn  &&  !parseError)
                 {
-                    pumpA.min_pressure = min_pressure_kPa;
+                    SelectedPump.min_pressure = min_pressure_kPa;
                     commandSentSinceInfo = true;
                     return true;
                 }
@@ -1208,7 +1213,7 @@ namespace CalsaLin
                 {
                     // The cache is rounded to five significant digits, while GetMaxFlowRate
                     // truncates to seven, so the two values can differ in their last digits.
-                    pumpA.max_flow = HALib.RoundToSignificantDigits(max_flowrate_mlps, 5);
+                    SelectedPump.max_flow = HALib.RoundToSignificantDigits(max_flowrate_mlps, 5);
                     commandSentSinceInfo = true;
                     return true;
                 }
@@ -1228,7 +1233,7 @@ namespace CalsaLin
 
                 if (toreturn  &&  !parseError)
                 {
-                    pumpA.min_flow = min_flowrate_mlps;
+                    SelectedPump.min_flow = min_flowrate_mlps;
                     commandSentSinceInfo = true;
                     return true;
                 }
@@ -1246,7 +1251,7 @@ namespace CalsaLin
 
                 if (toreturn && !parseError)
                 {
-                    pumpA.refill_setpoint = refill_rate_mlps;
+                    SelectedPump.refill_setpoint = refill_rate_mlps;
                     commandSentSinceInfo = true;
                     return true;
                 }
@@ -1266,7 +1271,7 @@ namespace CalsaLin
 
                 if (toreturn  &&  !parseError)
                 {
-                    pumpA.max_flow_limit = max_flow_limit_mlps;
+                    SelectedPump.max_flow_limit = max_flow_limit_mlps;
                     commandSentSinceInfo = true;
                     return true;
                 }
