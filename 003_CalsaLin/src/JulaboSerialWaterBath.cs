@@ -34,14 +34,14 @@ namespace CalsaLin
 
         /// <summary>
         /// SendSerial stops reading once the response contains any of these strings, and otherwise
-        /// runs until its iteration cap. No read command listed in the constants class contains
-        /// one.
+        /// runs until its iteration cap. A reply ends with "\r\n", so a read ends with its line.
         /// </summary>
         private readonly List<string> PossibleTerminators = new List<string>()
         {
             "out_mode_01", "out_mode_04", "out_mode_05", "out_mode_08",
             "out_sp_00", "out_sp_01", "out_sp_02", "out_sp_03", "out_sp_04",
-            "out_par_06", "out_par_07", "out_par_08", "out_par_09", "out_par_10", "out_par_11", "out_par_12", "out_par_13", "out_par_14", "out_par_15", "out_par_16"
+            "out_par_06", "out_par_07", "out_par_08", "out_par_09", "out_par_10", "out_par_11", "out_par_12", "out_par_13", "out_par_14", "out_par_15", "out_par_16",
+            "\r\n"
         };
 
         protected SerialDevice Serial;
@@ -60,6 +60,23 @@ namespace CalsaLin
         }
 
         private bool disposed = false;
+
+        /// <summary>
+        /// Opens the port (one command a line, ended by a carriage return) and starts polling the
+        /// bath once a second.
+        /// </summary>
+        public JulaboSerialWaterBath(string comPort, int baud)
+        {
+            Nickname = Name = "Julabo Water Bath";
+            BrandName = "Julabo";
+
+            Serial = new SerialDevice();
+            Serial.SetupSerial(comPort, baud, "\r");
+
+            PollingTime = 1000;
+            StartStreaming();
+        }
+
         #region class method implementations
 
         public override void Start()
