@@ -45,6 +45,26 @@ namespace CalsaLin
 
         public override string Type { get; protected set; }
 
+        /// <summary>
+        /// Opens the port (commands end with a carriage return), turns the echo on, which the
+        /// status parsing expects as the first reply line, and reads the status once; a valid
+        /// status line marks the pump connected. The letter picks the status line of a dual pump.
+        /// </summary>
+        public HarvardPump(string comPort, int baud, string letter = null)
+        {
+            Nickname = Name = "Harvard Pump";
+            BrandName = "Harvard";
+            _harvardLetter = letter;
+            // A reply ends with the prompt printed on a new line: ':' idle, '>' infusing, '<'
+            // withdrawing, '*' stalled, "T*" target reached.
+            PossibleTerminators = ["\n:", "\n>", "\n<", "\n*", "\nT*"];
+
+            Serial.SetupSerial(comPort, baud, "\r");
+
+            SetEchoOn();
+            GetStatus();
+        }
+
         public override string GetLogTitle()
         {
             return $"Harvard-{ComPort}-{BaudRate}-{Nickname}";
@@ -137,12 +157,12 @@ namespace CalsaLin
             if (string.IsNullOrEmpty(feedback)) return false;
 
 
-            // The status reply is split into lines: the pump with letter "b" reads line 2 and
+            // The status reply is split into lines: the pump with letter "B" reads line 2 and
             // needs at least 3 lines, and any other letter reads line 1 and needs at least 2.
             List<string> getStatusStringSplit = feedback.Split(separator, StringSplitOptions.None).ToList();
 
             // Check if status query returned error
-            if (getStatusStringSplit.Count < (_harvardLetter == "b" ? 3 : 2))
+            if (getStatusStringSplit.Count < (_harvardLetter == "B" ? 3 : 2))
             {
                 ErrorLogger.Warning($"Status is too short: {feedback}");
                 return false;
@@ -151,7 +171,7 @@ namespace CalsaLin
             // Designate the split of Status Query that pertains to this specific pump
             string getStatusStringModded;
 
-            if (_harvardLetter == "b")
+            if (_harvardLetter == "B")
             {
                 getStatusStringModded = getStatusStringSplit[2];
             }
