@@ -50,10 +50,9 @@ namespace CalsaLin
 
             try
             {
-                // Units are the first exchange with the pump. Connected is set whenever no
-                // exception escapes, whatever SetUnits returns.
-                _ = SetUnits(0);
-                Connected = true;
+                // Units are the first exchange with the pump. It counts as connected once it has
+                // answered.
+                Connected = SetUnits(0) && ReturnMessage != null;
             }
             catch (Exception e)
             {
