@@ -101,6 +101,23 @@ namespace CalsaLin
         protected SerialPort? Sport => Serial.sport;
 
         public bool IsOpeningShutter { get; private set; }
+
+        /// <summary>
+        /// Opens the port (commands end with a carriage return), connects, which also turns the
+        /// lamp on, identifies the unit (X-Cite or Pilot), hands the shutter to the PC and reads
+        /// the unit's state once.
+        /// </summary>
+        public ZeissXcite(string comPort, int baud)
+        {
+            BrandName = "Zeiss";
+            Serial = new SerialDevice();
+            Serial.SetupSerial(comPort, baud, "\r");
+
+            IsSuccessfullyConnected = Connect();
+            Identify();
+            EnablePCShutterControl();
+            UpdateUnit();
+        }
         /// <summary>
         /// Send the serial command
         /// Don't use this outside of the driver class. Use the methods defined that use this.
@@ -473,7 +490,7 @@ namespace CalsaLin
             {
                 return -1;
             }
-            else if (!DateTimeOffset.TryParseExact(response, "MM/dd/yy", null, System.Globalization.DateTimeStyles.None, out DateTimeOffset date))
+            else if (!DateTimeOffset.TryParseExact(response.Trim(), "MM/dd/yy", null, System.Globalization.DateTimeStyles.None, out DateTimeOffset date))
             {
                 return -1; //if it can't parse it is -1 like the defult
             }
