@@ -81,6 +81,23 @@ namespace CalsaLin
 
         private readonly List<string> PossibleTerminators = [ASI_SUCCESS_RESPONSE, ASI_ERROR_RESPONSE];
         protected SerialDevice Serial;
+
+        /// <summary>
+        /// Opens the port and sets up the four components from the controller's replies, which
+        /// also starts the position polling; it counts as connected when all four answered.
+        /// </summary>
+        public ASIMicroscopeTG1000(string comPort, int baud)
+        {
+            BrandName = "ASI";
+            Model = "TG1000";
+            Nickname = Name = "ASI TG1000";
+            Serial = new SerialDevice();
+            Serial.SetupSerial(comPort, baud);
+
+            InitializeComponents();
+            IsSuccessfullyConnected = AreAllComponentsConnected;
+        }
+
         public override void InitializeComponents()
         {
             string who_reply = SendSerial(ASI_WHO_CHECK);
@@ -105,15 +122,13 @@ namespace CalsaLin
             {
                 zSetupSuccess &= ZStage.ParseInfoMessage(SendCommand(ASI_Z_AXIS_INFO), "Z");
             }
-            // objSetupSuccess gates the slider's info query and event hookup. cubeSetupSuccess
-            // gates the turret's. The names are crossed relative to the parse results above.
-            if (objSetupSuccess)
-            {
-                objSetupSuccess &= CubeSlider.ParseInfoMessage(SendCommand(ASI_S_AXIS_INFO), "S");
-            }
             if (cubeSetupSuccess)
             {
-                cubeSetupSuccess &= ObjectiveTurret.ParseInfoMessage(SendCommand(ASI_O_AXIS_INFO), "O");
+                cubeSetupSuccess &= CubeSlider.ParseInfoMessage(SendCommand(ASI_S_AXIS_INFO), "S");
+            }
+            if (objSetupSuccess)
+            {
+                objSetupSuccess &= ObjectiveTurret.ParseInfoMessage(SendCommand(ASI_O_AXIS_INFO), "O");
             }
             // Positions are read once here before polling begins, so the components have values
             // during the first 5000 ms.
@@ -131,11 +146,11 @@ namespace CalsaLin
             {
                 ZStage.PropertyChanged += Component_PropertyChanged;
             }
-            if (CubeSlider is not null && objSetupSuccess)
+            if (CubeSlider is not null && cubeSetupSuccess)
             {
                 CubeSlider.PropertyChanged += Component_PropertyChanged;
             }
-            if (ObjectiveTurret is not null && cubeSetupSuccess)
+            if (ObjectiveTurret is not null && objSetupSuccess)
             {
                 ObjectiveTurret.PropertyChanged += Component_PropertyChanged;
             }
@@ -900,9 +915,8 @@ namespace CalsaLin
 
                     if (Sport.IsOpen)
                     {
-                        // WriteLine adds the port's own newline after the appended
-                        // Environment.NewLine, so each command goes out with two line endings.
-                        Sport.WriteLine(CommandMessage + terminator);
+                        // Each command goes out with one line ending.
+                        Sport.Write(CommandMessage + terminator);
                     }
 
                     var resultMessage = string.Empty;

@@ -45,7 +45,7 @@ namespace CalsaLin
             // Cleared before the connection check, so a failed attempt also needs a new setting
             // before connect is enabled again.
             ConnectEnabled = false;
-            if (!microscope.IsSuccessfullyConnected) return null;
+            if (!microscope.IsSuccessfullyConnected) { microscope.Dispose(); return null; }
 
             // The type label is the enum name, whereas the light source factory uses the
             // description.
