@@ -102,7 +102,7 @@ public static partial class HALib
     /// <summary>
     /// Replaces each character that a file name may not hold with '_'.
     /// </summary>
-    public static string MakeValidFileName(string name)
+    public static string MakeValidFileName(this string name)
     {
         var invalid = Path.GetInvalidFileNameChars();
         return new string((name ?? "").Select(c => invalid.Contains(c) ? '_' : c).ToArray());

@@ -8,7 +8,7 @@ namespace CalsaLin;
 /// or STEPPED a percentage of its input range from its current position.
 /// </summary>
 [ConfigurableDevice(DeviceConnectType.ModbusRTUSlave)]
-public class HanbayValve : ValveBase, IHostedDevice
+public class HanbayValve : ValveBase, IHostedDevice, IModbusSlave
 {
     private HanbayValveHost ValveControllerHost;
 

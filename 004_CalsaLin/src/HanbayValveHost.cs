@@ -30,7 +30,7 @@ public class HanbayValveHost : SerialModbusHostBase, IValveControllerHost, ISeri
     public override string Type { get; protected set; } = "Valve Controller";
 
     public HanbayValveHost(string? comPort = null, int baudrate = 19200, byte startingAdress = 1, byte maxAddressTries = 1)
-        : base(comPort, baudrate, autoConnectSubDevices: true, startingAddress: startingAdress, maxAddressTries: maxAddressTries)
+        : base(comPort, baudrate, startingAddr: startingAdress, maxAddressTries: maxAddressTries)
     {
         Nickname = "Hanbay Valve Controller";
         BrandName = "Hanbay";

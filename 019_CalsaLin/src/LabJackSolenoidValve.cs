@@ -28,6 +28,15 @@ namespace CalsaLin
 
         private string status = "Uninitialized";
 
+        private bool isEnabled = true;
+        public bool IsEnabled { get => isEnabled; set => SetAndNotify(ref isEnabled, value); }
+
+        private bool isOperating;
+        public bool IsOperating { get => isOperating; set => SetAndNotify(ref isOperating, value); }
+
+        private string isAbort = "hidden";
+        public string IsAbort { get => isAbort; set => SetAndNotify(ref isAbort, value); }
+
         #endregion
 
         #region Methods

@@ -1,4 +1,3 @@
-using HAL_FunctionLibrary;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NModbus;

@@ -4,14 +4,13 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Input;
 using GeneralServices;
-using HAL_FunctionLibrary;
 using NModbus;
 
 namespace CalsaLin
 {
     [ConfigurableDevice(DeviceConnectType.OVERRIDE_TO_HOST)]
     //creates sub-device type
-    public class PeldenorTemperatureController : TemperatureControllerBase, ITemperatureController
+    public class PeldenorTemperatureController : TemperatureControllerBase, ITemperatureController, IModbusSlave, IHostedDevice
     {
         private readonly IPeldenorTemperatureControllerHost TemperatureHost;
 
@@ -344,7 +343,7 @@ namespace CalsaLin
     }
 
     [ConfigurableDevice(DeviceConnectType.USER_PICKS)]
-    public class PeldenorTemperatureControllerHost : SerialModbusHostBase, IPeldenorTemperatureControllerHost
+    public class PeldenorTemperatureControllerHost : SerialModbusHostBase, IPeldenorTemperatureControllerHost, ISerialDevice
     {
         public bool IsHybrid = false;
 
@@ -767,7 +766,7 @@ namespace CalsaLin
 
                     // The timestamp is only updated after a successful read, so a failure is
                     // retried on the next poll.
-                    controller.lastPIDfetch = HALib.UnixTime();
+                    controller.lastPIDfetch = (long)HALib.UnixTime();
                     return true;
                 }
                 catch (Exception ex)
