@@ -60,6 +60,8 @@ public class HanbayValve : ValveBase, IHostedDevice, IModbusSlave
     public void StartStreaming()
     {
         ComQueueTimer = new Timer(QueueComReadToStream, null, 0, QueueComStreamInterval);
+        loopTime_ms = 100;
+        BackgroundPolling();
     }
 
     /// <summary>

@@ -20,6 +20,8 @@ set;}=new List<TemperatureControllerConfig>{
 	new(TemperatureControllerConfig.EnumTypes.Peldenor,true),
 	new(TemperatureControllerConfig.EnumTypes.PeldenorPT,true),
 	new(TemperatureControllerConfig.EnumTypes.PeldenorHybrid,true),
+	new(TemperatureControllerConfig.EnumTypes.LinearLabJack,true),
+	new(TemperatureControllerConfig.EnumTypes.DifferentialLabJack,true),
 	new(TemperatureControllerConfig.EnumTypes.TempGroup,true),
 	new(TemperatureControllerConfig.EnumTypes.JulaboME,true),
 };
@@ -109,6 +111,9 @@ case(int)(TemperatureControllerConfig.EnumTypes.JulaboME):return new List<string
 }
 
 public void SetLabJacks(List<LabJackHost> incomingLabjacks){ConnectedLabjacks=incomingLabjacks;}
+public override void SetLabJackSerial(string labJack){SetLabJacks(LabJackConnector.ConnectedLabJacks);NewLabJack=ConnectedLabjacks.FindIndex(lj=>lj.SerialNumber==labJack);}
+public override void SetLabJackAIN(string labJackAIN){NewLabJackAIN=labJackAIN;}
+public override void SetLabJackAINDiffString(string labJackAINDiff){NewLabJackAINDiffString=labJackAINDiff;}
 
 public override async Task<IEnumerable<ITemperatureController>> Connect(Device device=null){List<ITemperatureController>temperatureControllers=new();
 IPeldenorTemperatureControllerHost newTemperatureHost=null;
@@ -132,6 +137,12 @@ newTemperatureHost=new PeldenorHybridTemperatureControllerHost(NewCOM,NewBaud,tr
 IEnumerable<ITemperatureController>hybridControllers=
 newTemperatureHost.ConnectSubDevices(subDeviceConfig).Select(t=>t as ITemperatureController);
 temperatureControllers.AddRange(hybridControllers);
+break;
+case(TemperatureControllerConfig.EnumTypes.LinearLabJack):
+case(TemperatureControllerConfig.EnumTypes.DifferentialLabJack):
+var labJack=ConnectedLabjacks[NewLabJack];
+temperatureControllers.Add(type==TemperatureControllerConfig.EnumTypes.LinearLabJack?new TemperatureSensorLabJack(labJack,NewLabJackAIN):new TemperatureSensorLabJack(labJack,NewLabJackAINDiff.ToTuple()));
+labJack.ContinuousCheckForValues();
 break;
 case(TemperatureControllerConfig.EnumTypes.TempGroup):
 // With no device, the group keeps its defaults. A DeviceId of 0 means a new group: it gets a

@@ -85,7 +85,7 @@ public override async Task<IEnumerable<IValve>>Connect(Device device=null){Valve
 List<IValve>valves=new();
 switch(type){
 case ValveConfig.EnumTypes.HanbayValve:
-IValveControllerHost valveHost=new HanbayValveHost(NewCOM,NewBaud,(byte)1,StartAddress:(byte)1);
+IValveControllerHost valveHost=new HanbayValveHost(NewCOM,NewBaud,maxAddressTries:(byte)1,startingAdress:(byte)1);
 valveHost.SetType(ValveConfig.EnumTypes.HanbayValve.ToString());
 IEnumerable<IModbusSlave>newValves=valveHost.ConnectSubDevices(subDeviceConfig);
 // If any sub-device is not an IValve, none are added to the returned list.
@@ -112,7 +112,7 @@ if(!RelayPinAddress.HasValue){
 ErrorLogger.Warning("No Relay Pin Address Chosen!",null,"VALVE");
 return null;
 }
-IValve newValve=new LabJackSolenoidValve(LabJackSerial,RelayPinAddress.Value);
+IValve newValve=new LabJackSolenoidValve(LabJackSerial,RelayPinAddress.Value){IsReverseActing=IsValveReverseActing};
 newValve.SetType(ValveConfig.EnumTypes.LabJackSolenoid.ToString());
 valves.Add(newValve);
 break;

@@ -308,11 +308,12 @@ namespace CalsaLin
         #region Events
         private bool disposed = false;
         /// <summary>
-        /// Fires on every property change of the host, not just this port's, so each host update
-        /// re-reads this channel's cached value and recomputes RawPressure.
+        /// Takes this channel's value when the host has a new set of readings and recomputes
+        /// RawPressure; other host changes leave the reading alone.
         /// </summary>
         private void LabJackUpdated(object Sender, PropertyChangedEventArgs args)
         {
+            if (args.PropertyName != nameof(LabJackHost.RequestedAnalogResults)) return;
             var number = LabJackHost.GetAnalogPortValue((int)LabJackAnalogPort);
             PressureVoltage = number;
             VoltsToPressure(double.NaN);

@@ -28,8 +28,20 @@ namespace CalsaLin
             return string.Format("TempLabJack-{0}",this.Nickname);
         }
 
+        /// <summary>
+        /// Volts to degrees of a linear sensor on the input: 10 mV per °C.
+        /// </summary>
+        private const double DegreesPerVolt = 100;
+
+        /// <summary>
+        /// Takes this input's voltage when the host has a new set of readings: Temperature = volts ×
+        /// 100 °C/V plus the calibration offset.
+        /// </summary>
         private void LabJackUpdated(object Sender, PropertyChangedEventArgs args)
         {
+            if (args.PropertyName != nameof(LabJackHost.RequestedAnalogResults)) return;
+            var volts = LabJack.GetAnalogPortValue(LabJackAnalogPort);
+            if (!double.IsNaN(volts)) Temperature = volts * DegreesPerVolt + TempOffsetCalibration;
         }
 
         public TemperatureSensorLabJack(LabJackHost labjack, int labJackAnalogPort = 0) 

@@ -434,9 +434,6 @@ public class PeldenorPlatinumTemperatureControllerHost : SerialModbusHostBase, I
 
     public static bool SetPID(PeldenorTemperatureController controller, NModbus.IModbusMaster master, string parameter = null)
     {
-        // Applies the parameter on the controller object before writing; an unknown name still
-        // reaches this call before the switch rejects it.
-        controller.SetPID(parameter);
         double target;
         switch (parameter)
         {
