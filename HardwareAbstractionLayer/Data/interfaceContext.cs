@@ -68,5 +68,6 @@ namespace PortalWebServer.Api.Data
         public DbSet<RecipeStepPropertyValue> RecipeStepPropertyValue { get; set; }
         public DbSet<Note> Note { get; set; }
         public DbSet<FileStorage> FileStorage { get; set; }
+        public DbSet<SystemLog> SystemLog { get; set; }
     }
 }

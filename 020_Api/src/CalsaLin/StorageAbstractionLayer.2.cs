@@ -1,11 +1,8 @@
 using GeneralServices;
-using HardwareInterfaces.OutputDevices;
 using Microsoft.EntityFrameworkCore;
 using PortalWebServer.Api.Data;
 using PortalWebServer.Api.Data.Entities;
 using System.Text.Json;
-using static HAL_Controllers.Devices.GenericPowerBlockDeviceController;
-using static CalsaLin.DownloadHAL;
 
 namespace CalsaLin
 {
@@ -17,7 +14,7 @@ namespace CalsaLin
 		/// called this one, and that link type is skipped so two updaters do not keep calling each
 		/// other.
 		/// </summary>
-		public static void UpdateEntities_Note(interfaceContext cacheDb, ICollection<Note> incoming, string? originType = null)
+		public static void UpdateCache_Note(interfaceContext cacheDb, ICollection<Note> incoming, string? originType = null)
 		{
 			// A collection holding only one null item is treated as empty, so nothing is logged or
 			// saved.

@@ -9,9 +9,7 @@ using Microsoft.EntityFrameworkCore;
 using System.Runtime.CompilerServices;
 using GeneralServices;
 using PortalWebServer.Api.Data;
-using PortalWebServer.Api.Data.Models;
 using System.Reflection.Metadata;
-using DB_FileUploadWorkaroundNetStandard;
 using PortalWebServer.Api.Data.Entities;
 
 
@@ -23,7 +21,7 @@ namespace CalsaLin
         ///////////////////////////////////////////////////////////////////////////////
         //  INSIDE COPY FOR FILESTORAGE ELEMENTS
         //  Copy INTO CacheDb
-        public static void UpdateEntities_FileStorage(interfaceContext cacheDb, ICollection<FileStorage> incoming, string? originType = null)
+        public static void UpdateCache_FileStorage(interfaceContext cacheDb, ICollection<FileStorage> incoming, string? originType = null)
         {
             // Returns before any logging or saving when there is nothing to merge: a null
             // collection, an empty one, or a single null entry. A collection holding a null among

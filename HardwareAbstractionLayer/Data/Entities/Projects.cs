@@ -55,15 +55,21 @@ namespace PortalWebServer.Api.Data.Entities
         /// Whether a chip of a finished run may go on into another run of this test type.
         /// </summary>
         public bool IsChipReusable { get; set; }
+        public ICollection<TestTypeProperty> TestTypeProperty { get; set; } = new List<TestTypeProperty>();
     }
 
+    /// <summary>
+    /// A property the runs or tests of a test type carry; the operator fills in those marked
+    /// IsOperatorValue, and must unless IsOptional.
+    /// </summary>
     public class TestTypeProperty
     {
         public int TestTypePropertyId { get; set; }
         public int TestTypeId { get; set; }
-        public string Name { get; set; }
-        public int? UnitId { get; set; }
-        public Unit Unit { get; set; }
+        public int PropertyId { get; set; }
+        public Property Property { get; set; }
+        public bool IsOptional { get; set; }
+        public bool IsOperatorValue { get; set; }
     }
 
     public class Test
@@ -92,8 +98,8 @@ namespace PortalWebServer.Api.Data.Entities
     {
         public int TestPropertyValueId { get; set; }
         public int TestId { get; set; }
-        public int TestTypePropertyId { get; set; }
-        public TestTypeProperty TestTypeProperty { get; set; }
+        public int PropertyId { get; set; }
+        public Property Property { get; set; }
         public string Value { get; set; }
 
         /// <summary>
@@ -101,17 +107,17 @@ namespace PortalWebServer.Api.Data.Entities
         /// </summary>
         [NotMapped]
         public double? CurrentNumericValue => double.TryParse(Value, out var v)
-            ? CalsaLin.Units.ConvertUnitFromBase(v, TestTypeProperty?.Unit?.UnitType?.Type) : null;
+            ? CalsaLin.Units.ConvertUnitFromBase(v, Property?.Unit?.UnitType?.Type) : null;
 
         [NotMapped]
-        public string CurrentUnitSymbol => CalsaLin.Units.GetCurrentSymbolForDimension(TestTypeProperty?.Unit?.UnitType?.Type);
+        public string CurrentUnitSymbol => CalsaLin.Units.GetCurrentSymbolForDimension(Property?.Unit?.UnitType?.Type);
 
         public event PropertyChangedEventHandler PropertyChanged;
 
         public void OnPropertyChanged(string propertyName) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
 
-    public class Sample
+    public class Sample : IScannable
     {
         public int SampleId { get; set; }
         public string Name { get; set; }
@@ -139,7 +145,7 @@ namespace PortalWebServer.Api.Data.Entities
         public Sample Sample { get; set; }
     }
 
-    public class PreparedSample
+    public class PreparedSample : IScannable
     {
         public int PreparedSampleId { get; set; }
         public string Name { get; set; }

@@ -42,6 +42,8 @@ namespace PortalWebServer.Api.Data.Entities
         public PhaseType PhaseType { get; set; }
         public ICollection<RecipeStep> RecipeStep { get; set; } = new List<RecipeStep>();
         [NotMapped]
+        public bool IsSelected { get; set; }
+        [NotMapped]
         public int ExecutionCount { get; set; }
         [NotMapped]
         public int SkipCount { get; set; }
@@ -98,6 +100,8 @@ namespace PortalWebServer.Api.Data.Entities
         /// </summary>
         [NotMapped]
         public IDeviceBase ConnectedDevice => RecipeDeviceType?.ConnectedDevice;
+        [NotMapped]
+        public bool IsSelected { get; set; }
         [NotMapped]
         public DateTime StepStartTime { get; set; }
         [NotMapped]

@@ -108,7 +108,7 @@ namespace PortalWebServer.Api.Data.Entities
     {
         public int RunPropertyValueId { get; set; }
         public int RunId { get; set; }
-        public int TestTypePropertyId { get; set; }
+        public int PropertyId { get; set; }
         public string Value { get; set; }
     }
 }
