@@ -1,3 +1,4 @@
+#nullable disable
 using Microsoft.EntityFrameworkCore;
 using PortalWebServer.Api.Data.Entities;
 
@@ -20,8 +21,19 @@ namespace PortalWebServer.Api.Data
             this.dbfile = dbfile;
         }
 
+        /// <summary>
+        /// A context on another database, such as the portal's, for which the migrations are
+        /// written.
+        /// </summary>
+        public interfaceContext(DbContextOptions<interfaceContext> options) : base(options)
+        {
+        }
+
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
-            => optionsBuilder.UseSqlite($"Data Source={dbfile}");
+        {
+            if (!optionsBuilder.IsConfigured)
+                optionsBuilder.UseSqlite($"Data Source={dbfile}");
+        }
 
         public DbSet<Bench> Bench { get; set; }
         public DbSet<Brand> Brand { get; set; }

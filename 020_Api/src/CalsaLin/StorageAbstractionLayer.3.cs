@@ -65,14 +65,18 @@ namespace CalsaLin
 			=> cacheDb.Note.Find(noteId) ?? cacheDb.Note.Add(new Note { NoteId = noteId }).Entity;
 
 		/// <summary>
-		/// Adds the link records the cache does not hold yet, one at a time so that a link whose
-		/// object is not cached is logged and skipped. Then the files or notes the links carry are
-		/// merged, unless the call came from that merge.
+		/// Merges the files or notes the links carry first (unless the call came from that merge),
+		/// then adds the link records the cache does not hold yet, one at a time so that a link
+		/// whose object is not cached is logged and skipped.
 		/// </summary>
 		private static void UpdateCache_Links<T>(interfaceContext cacheDb, List<T> incoming, string originType) where T : class, new()
 		{
 			if (incoming == null || incoming.Count == 0)
 				return;
+			if (originType != nameof(FileStorage) && incoming.FirstOrDefault() is FileStorageLink)
+				UpdateCache_FileStorage(cacheDb, incoming.Cast<FileStorageLink>().Select(x => x.FileStorage).Where(x => x != null).Distinct().ToList(), typeof(T).Name);
+			if (originType != nameof(Note) && incoming.FirstOrDefault() is NoteLink)
+				UpdateCache_Note(cacheDb, incoming.Cast<NoteLink>().Select(x => x.Note).Where(x => x != null).Distinct().ToList(), typeof(T).Name);
 			var keys = cacheDb.Model.FindEntityType(typeof(T)).FindPrimaryKey().Properties;
 			foreach (var item in incoming)
 			{
@@ -95,10 +99,6 @@ namespace CalsaLin
 			}
 			if (typeof(T).Name == nameof(ChipDesignFileStorage))
 				ChipDesignFilesChanged?.Invoke(null, EventArgs.Empty);
-			if (originType != nameof(FileStorage) && incoming.FirstOrDefault() is FileStorageLink)
-				UpdateCache_FileStorage(cacheDb, incoming.Cast<FileStorageLink>().Select(x => x.FileStorage).Where(x => x != null).Distinct().ToList(), typeof(T).Name);
-			if (originType != nameof(Note) && incoming.FirstOrDefault() is NoteLink)
-				UpdateCache_Note(cacheDb, incoming.Cast<NoteLink>().Select(x => x.Note).Where(x => x != null).Distinct().ToList(), typeof(T).Name);
 		}
 
 		public static void UpdateCache_BenchFileStorage(interfaceContext cacheDb, List<BenchFileStorage> incoming, string originType) => UpdateCache_Links(cacheDb, incoming, originType);

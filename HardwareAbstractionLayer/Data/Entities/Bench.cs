@@ -1,3 +1,4 @@
+#nullable disable
 using System.ComponentModel.DataAnnotations.Schema;
 using CalsaLin;
 using Newtonsoft.Json;

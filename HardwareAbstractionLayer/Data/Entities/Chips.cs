@@ -1,3 +1,4 @@
+#nullable disable
 namespace PortalWebServer.Api.Data.Entities
 {
     /// <summary>

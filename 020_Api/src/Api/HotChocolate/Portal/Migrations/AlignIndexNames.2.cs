@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Api.HotChocolate.Portal.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(PortalWebServer.Api.Data.interfaceContext))]
-    [Migration("20260128133217_AlignIndexNames")]
     public partial class AlignIndexNames : Migration
     {
         /// <summary>
