@@ -150,6 +150,10 @@ namespace PortalWebServer.Api.Data.Entities
     {
         public int PreparedSampleId { get; set; }
         public string Name { get; set; }
+        /// <summary>
+        /// Unix time the sample was prepared.
+        /// </summary>
+        public long? DatePrepared { get; set; }
         public int TargetSampleId { get; set; }
         public TargetSample TargetSample { get; set; }
         public ICollection<PreparedSampleIngredient> PreparedSampleIngredient { get; set; } = new List<PreparedSampleIngredient>();
