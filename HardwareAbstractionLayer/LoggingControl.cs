@@ -30,6 +30,7 @@ namespace CalsaLin
         private static object uiDispatcher;
         private static object lastSavedImage;
         private static string currentLogFolder;
+        private static long measurementCount;
         private static Run currentRun;
         private static Phase currentPhase;
         private RawImageStack currentStack;
@@ -37,7 +38,7 @@ namespace CalsaLin
         public static string Version { get; set; } = "";
 
         /// <summary>
-        /// First id of the measurements this session logs before the database numbers them.
+        /// Id of the first measurement this session logs; each later one is numbered one lower.
         /// </summary>
         public static long startTestMeasurementId;
 
@@ -98,8 +99,8 @@ namespace CalsaLin
         #region Device logs
 
         /// <summary>
-        /// Appends the device's measurements to its log file, starting the file (with a header of
-        /// the measurements it has now) the first time.
+        /// Appends the device's measurements, under the next measurement id, to its log file,
+        /// starting the file (with a header of the measurements it has now) the first time.
         /// </summary>
         public static void LogDevice(IDeviceBase device)
         {
@@ -116,10 +117,11 @@ namespace CalsaLin
                 if (!File.Exists(log.Path))
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(log.Path));
-                    File.WriteAllText(log.Path, "UnixTime," + string.Join(",", log.Columns.Select(c => $"{c} ({measurements.GetValueOrDefault(c).Units})")) + Environment.NewLine);
+                    File.WriteAllText(log.Path, "MeasurementId,UnixTime," + string.Join(",", log.Columns.Select(c => $"{c} ({measurements.GetValueOrDefault(c).Units})")) + Environment.NewLine);
                 }
                 var values = log.Columns.Select(c => measurements.TryGetValue(c, out var m) ? m.Value.ToString(CultureInfo.InvariantCulture) : "");
-                File.AppendAllText(log.Path, HALib.UnixTime().ToString("F3", CultureInfo.InvariantCulture) + "," + string.Join(",", values) + Environment.NewLine);
+                long measurementId = startTestMeasurementId - Interlocked.Increment(ref measurementCount) + 1;
+                File.AppendAllText(log.Path, $"{measurementId},{HALib.UnixTime().ToString("F3", CultureInfo.InvariantCulture)},{string.Join(",", values)}{Environment.NewLine}");
             }
         }
 
