@@ -29,7 +29,7 @@ namespace CalsaLin
         private static readonly ConcurrentQueue<double> imageSaveTimes = new();
         private static object uiDispatcher;
         private static object lastSavedImage;
-        private static string currentLogFolder;
+        private static string currentLogSubfolder;
         private static long measurementCount;
         private static Run currentRun;
         private static Phase currentPhase;
@@ -48,9 +48,10 @@ namespace CalsaLin
         public static bool IsLoggingPaused { get; set; }
 
         /// <summary>
-        /// The folder of the current run and phase; LogLocation until SetLoggingInfo is called.
+        /// The folder of the current run and phase under LogLocation; LogLocation itself until
+        /// SetLoggingInfo is called.
         /// </summary>
-        public static string CurrentLogFolder => currentLogFolder ?? LogLocation;
+        public static string CurrentLogFolder => Path.Combine(LogLocation, currentLogSubfolder ?? "");
 
         public static void SetUidispatcher(System.Windows.Threading.Dispatcher dispatcher) => uiDispatcher = dispatcher;
 
@@ -84,14 +85,14 @@ namespace CalsaLin
         {
             currentRun = run;
             currentPhase = phase;
-            currentLogFolder = Path.Combine(LogLocation,
+            currentLogSubfolder = Path.Combine(
                 HALib.MakeValidFileName(bench?.Name ?? Environment.MachineName),
                 HALib.MakeValidFileName(client?.Name ?? "No Client"),
                 HALib.MakeValidFileName(project?.Name ?? "No Project"),
                 HALib.MakeValidFileName($"{test?.Name ?? "No Test"} {testType?.Type}".Trim()),
                 HALib.MakeValidFileName($"Run {run?.RunId} {run?.Name} {runType?.Type}".Trim()),
                 HALib.MakeValidFileName($"Phase {phase?.PhaseId} {phaseType?.Type}".Trim()));
-            AuditLogger.Info($"Logging to {currentLogFolder} (operator {employee?.FirstName} {employee?.LastName})");
+            AuditLogger.Info($"Logging to {CurrentLogFolder} (operator {employee?.FirstName} {employee?.LastName})");
         }
 
         #endregion

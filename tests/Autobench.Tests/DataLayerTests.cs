@@ -142,6 +142,8 @@ public class DataLayerTests
         var runRecipe = DatabaseContainer.GetRunRecipeById(4, recipe.RecipeId);
         Seed(new Run { RunId = 4 });
         runRecipe.NumberOfStarts++;
+        runRecipe.Recipe = read;
+        runRecipe.SetRecipeMetadata(read);
         Assert.True(await DatabaseContainer.InsertOrUpdateRunRecipe(runRecipe));
         runRecipe.Status = "Complete";
         Assert.True(await DatabaseContainer.InsertOrUpdateRunRecipe(runRecipe));
