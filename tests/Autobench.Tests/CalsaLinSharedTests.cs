@@ -121,7 +121,7 @@ public class SerialControlTests
         {
             Logging.Initialize(folder, "rig", true);
             Logging.Write("pump", "started");
-            SpinWait.SpinUntil(() => Directory.Exists(logs) && Directory.EnumerateFiles(logs).Any(), 5000);
+            SpinWait.SpinUntil(() => Directory.Exists(logs) && Directory.EnumerateFiles(logs).Any(f => new FileInfo(f).Length > 0), 5000);
             Logging.CloseLog();
 
             Assert.Contains("[pump] started", File.ReadAllText(Directory.EnumerateFiles(logs).Single()));

@@ -182,8 +182,14 @@ public class DataLayerTests
         await DatabaseContainer.Instance.CallInitQueriesAndInitializeSelectLists();
         GeneralServices.AuditLogger.Notice("valve 3 opened");
         await LoggingAbstractionLayer.Instance.LogSessionStats(2, new Employee { FirstName = "Ada" });
+        // Audit messages reach the logger's handler on the thread pool.
+        Assert.True(SpinWait.SpinUntil(() =>
+        {
+            LoggingAbstractionLayer.Instance.FlushPreBufferToDatabase();
+            using var logged = DatabaseContainer.NewContext();
+            return logged.SystemLog.Any(l => l.Message == "valve 3 opened");
+        }, TimeSpan.FromSeconds(5)));
         using var check = DatabaseContainer.NewContext();
-        Assert.Contains(check.SystemLog, l => l.Message == "valve 3 opened");
         Assert.Contains(check.SystemLog, l => l.Category == "SESSION" && l.Message.Contains("2 devices"));
         Assert.Equal(Environment.MachineName, Assert.Single(DatabaseContainer.Instance.SelectBenchList).MachineName);
     }

@@ -6,14 +6,19 @@ namespace Autobench.Tests;
 [Collection("SystemLogger")]
 public class LoggingTests
 {
+    // Other tests log at the same time, so the handlers keep only this test's messages, and the
+    // handler in place before (the database logger's) is put back.
     private static T WaitFor<T>(BlockingCollection<T> seen) =>
         seen.TryTake(out var item, TimeSpan.FromSeconds(5)) ? item : throw new TimeoutException();
+
+    private static readonly string[] Messages = ["pump failed", "no category given", "valve opened", "Open valve", "Zoom"];
 
     [Fact]
     public void ErrorLoggerHandsTheErrorToTheHandlerWithItsCategoryAndTrace()
     {
         var seen = new BlockingCollection<(string message, Exception ex, string category, string severity)>();
-        SystemLogger.OnLogError = (m, e, c, s) => seen.Add((m, e, c, s));
+        var previous = SystemLogger.OnLogError;
+        SystemLogger.OnLogError = (m, e, c, s) => { if (Messages.Contains(m)) seen.Add((m, e, c, s)); };
         try
         {
             Exception thrown;
@@ -31,20 +36,21 @@ public class LoggingTests
             ErrorLogger.Warning("no category given");
             Assert.Equal(("no category given", null, "GENERAL", "warn"), WaitFor(seen));
         }
-        finally { SystemLogger.OnLogError = null; }
+        finally { SystemLogger.OnLogError = previous; }
     }
 
     [Fact]
     public void AuditLoggerReportsTheSeverityLabelOfEveryAliasOfASeverity()
     {
         var seen = new BlockingCollection<(string message, string category, string severity)>();
-        SystemLogger.OnLogAudit = (m, c, s) => seen.Add((m, c, s));
+        var previous = SystemLogger.OnLogAudit;
+        SystemLogger.OnLogAudit = (m, c, s) => { if (Messages.Contains(m)) seen.Add((m, c, s)); };
         try
         {
             AuditLogger.Notice("valve opened", category: LogCategories.VALVE);
             Assert.Equal(("valve opened", "VALVE", "notice"), WaitFor(seen));
         }
-        finally { SystemLogger.OnLogAudit = null; }
+        finally { SystemLogger.OnLogAudit = previous; }
 
         Assert.Equal("info", LoggingSeverity.Info.Description());
         Assert.Equal("notice", LoggingSeverity.Medium.Description());
@@ -55,7 +61,8 @@ public class LoggingTests
     public async Task LoggableCommandsAreAuditedAtTheirSeverityAndCategory()
     {
         var seen = new BlockingCollection<(string message, string category, string severity)>();
-        SystemLogger.OnLogAudit = (m, c, s) => seen.Add((m, c, s));
+        var previous = SystemLogger.OnLogAudit;
+        SystemLogger.OnLogAudit = (m, c, s) => { if (Messages.Contains(m)) seen.Add((m, c, s)); };
         try
         {
             await new LoggableAttribute { Message = "Open valve", Severity = LoggingSeverity.Medium }.LogAudit();
@@ -63,7 +70,7 @@ public class LoggingTests
             await new LoggableAttribute { Message = "Zoom", Severity = LoggingSeverity.Verbose, Category = "CAMERA" }.LogAudit();
             Assert.Equal(("Zoom", "CAMERA", "trace"), WaitFor(seen));
         }
-        finally { SystemLogger.OnLogAudit = null; }
+        finally { SystemLogger.OnLogAudit = previous; }
     }
 
     [Fact]
