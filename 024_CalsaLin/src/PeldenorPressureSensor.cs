@@ -47,7 +47,7 @@ namespace CalsaLin
         Sps1000
     }
 
-    [ConfigurableDevice()]
+    [ConfigurableDevice(DeviceConnectType.SerialNumber)]
     public class PeldenorPressureSensor : PressureSensorBase, IPressureSensor
     {
         public static List<string> InstantiatedOmegas = new();
@@ -454,8 +454,8 @@ namespace CalsaLin
 
         public PeldenorRate SampleRate
         {
-            get => Sensor.SampleRate;
-            set => Sensor.SampleRate = value;
+            get => (PeldenorRate)Sensor.SampleRate;
+            set => Sensor.SampleRate = (UsbhSampleRate)value;
         }
 
         public bool IsStreaming => Sensor.IsStreaming;
@@ -544,8 +544,8 @@ namespace CalsaLin
 
         public PeldenorRate SampleRate
         {
-            get => Sensor.SampleRate;
-            set => Sensor.SampleRate = value;
+            get => (PeldenorRate)Sensor.SampleRate;
+            set => Sensor.SampleRate = (UsbhSampleRate)value;
         }
 
         public bool IsStreaming => Sensor.IsStreaming;
