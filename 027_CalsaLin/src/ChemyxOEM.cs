@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using GeneralServices;
-using HAL_FunctionLibrary;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.IO.Ports;
@@ -51,10 +50,9 @@ namespace CalsaLin
 
             try
             {
-                // Units are the first exchange with the pump. Connected is set whenever no
-                // exception escapes, whatever SetUnits returns.
-                _ = SetUnits(0);
-                Connected = true;
+                // Units are the first exchange with the pump. It counts as connected once it has
+                // answered.
+                Connected = SetUnits(0) && ReturnMessage != null;
             }
             catch (Exception e)
             {
@@ -584,12 +582,12 @@ namespace CalsaLin
                                     changeInDispensedVolume = volume_dispensed - changeInDispensedVolume;
                                     if (volume_dispensed != 0)
                                     {
-                                        if (FlowMode==FlowModes.Dispense)
+                                        if (FlowMode==FlowModes.Dispensing)
                                         {
                                             CurrentSyringe.Volume -= changeInDispensedVolume;
                                             VolumeDispensed += changeInDispensedVolume;
                                         }
-                                        else if (FlowMode==FlowModes.Withdraw)
+                                        else if (FlowMode==FlowModes.Withdrawing)
                                         {
                                             // In Withdraw mode, CurrentSyringe.Volume is the full syringe indicator
                                             CurrentSyringe.Volume += changeInDispensedVolume;
