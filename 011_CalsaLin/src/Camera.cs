@@ -65,6 +65,8 @@ namespace CalsaLin
         /// Raised when the camera is lost without a requested disconnect.
         /// </summary>
         event CameraDisconnectedHandler CameraForcedDisconnected;
+        event EventHandler AcquistionTimerFinished;
+        event EventHandler CameraErrorOccured;
 
         int ImagePollTime { get; set; }
         bool IsImageAcqFailed { get; set; }
@@ -93,6 +95,7 @@ namespace CalsaLin
         /// </summary>
         void SetGainState(GainState bin);
         void AcquireSavableImage();
+        Task<ImageAcquiredEventArgs> CaptureSingleImage();
         double CalculateFrameRate();
     }
 }

@@ -1,9 +1,5 @@
 using GeneralServices;
-using HAL_Controllers;
-using HanbayValveClassLibrary;
-using HarvardPumpClassLibrary;
 using LabJack;
-using PID_Controller;
 using PortalWebServer.Api.Data.Entities;
 using System;
 using System.Collections.Generic;

@@ -4,10 +4,9 @@ using System.Windows.Input;
 using GeneralServices;
 using HardwareAbstractionLayer;
 using HardwareInterfaces;
-using HardwareInterfaces.DeviceBase;
+using HardwareInterfaces.HAL.Pumps;
 using LoggingClass;
 using PortalWebServer.Api.Data.Entities;
-using HAL_FunctionLibrary.ManagedEvents;
 
 namespace CalsaLin;
 

@@ -1,5 +1,4 @@
 using GeneralServices;
-using HardwareInterfaces.DeviceBase;
 using PortalWebServer.Api.Data.Entities;
 using System.ComponentModel;
 using System;
