@@ -312,6 +312,7 @@ namespace CalsaLin
                 return row;
             });
             device.DeviceId = row.DeviceId;
+            device.DeviceTypeId = row.DeviceTypeId ?? device.DeviceTypeId;
         }
 
         /// <summary>

@@ -150,8 +150,8 @@ namespace CalsaLin
 
         /// <summary>
         /// Takes a saved device's AttachedDevices ([{"Name": deviceId}, …]): each connected device
-        /// goes to the factory's [UseConfigProperty] method of that name. False when a device is
-        /// not connected or the factory takes no such device.
+        /// goes to the factory's [UseConfigProperty] method of that name; one the factory has no
+        /// method for is left out. False when an attached device is not connected.
         /// </summary>
         public virtual bool SetSubDevices(JArray attachedDevices)
         {
@@ -159,11 +159,16 @@ namespace CalsaLin
             foreach (var attached in attachedDevices.OfType<JObject>().SelectMany(o => o.Properties()))
             {
                 var method = ConfigMethod(attached.Name);
+                if (method == null)
+                {
+                    AuditLogger.Warning($"{GetType().Name} does not attach a {attached.Name}; left out", "SYSTEM");
+                    continue;
+                }
                 var deviceId = attached.Value.ToObject<int?>();
                 var device = connected.FirstOrDefault(d => d.DeviceId == deviceId);
-                if (method == null || device == null || !method.GetParameters()[0].ParameterType.IsInstanceOfType(device))
+                if (device == null || !method.GetParameters()[0].ParameterType.IsInstanceOfType(device))
                 {
-                    ErrorLogger.Warning($"{GetType().Name}: attached {attached.Name} (device {deviceId}) not found", null, "SYSTEM");
+                    ErrorLogger.Warning($"{GetType().Name}: attached {attached.Name} (device {deviceId}) is not connected", null, "SYSTEM");
                     return false;
                 }
                 method.Invoke(this, [device]);

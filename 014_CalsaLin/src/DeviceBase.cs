@@ -173,7 +173,8 @@ namespace CalsaLin
         /// True if the device stopped communicating during runtime. If true then the device is <seealso cref="IsSuccessfullyConnected"/> FALSE.
         /// Initially set false even for false devices so that any UI update can reflect a device that hasn't had its communication status confirmed yet
         /// </summary>
-        public bool DeviceFailure { get; set; }
+        public bool DeviceFailure { get => deviceFailure; set => SetAndNotify(ref deviceFailure, value); }
+        private bool deviceFailure;
 
         /// <summary>
         /// Used to know if the device successfully communicated during its initialization process. Also confirms successful polling
@@ -416,7 +417,7 @@ namespace CalsaLin
             {
                 if (disposing)
                 {
-                    // Unsubscribes before disposing the Units, and the disposed flag makes
+                    // Unsubscribes from the Units, and the disposed flag makes
                     // repeated calls no-ops. The base dispose runs only when disposing is true.
                     units.PropertyChanged -= this.UnitsChanged;
 
@@ -424,8 +425,8 @@ namespace CalsaLin
                     {
                         DeviceAlerts.CollectionChanged -= this.DeviceAlerts_CollectionChanged;
                     }
-                    //Dispose of managed resources
-                    units?.Dispose();
+                    // The Units are the ones HardwareAbstraction shares with every registered
+                    // device, so they are left to it.
                     base.Dispose(true);
                 }
                 disposed = true;

@@ -740,6 +740,8 @@ namespace CalsaLin
         {
             AuditLogger.Info("Connect Light Source...");
 
+            LightSourceFactory.NewCOM = com;
+            LightSourceFactory.NewBaud = baud;
             var lightSource = await LightSourceFactory.Connect(device);
             if (lightSource == null)
             {
@@ -786,6 +788,8 @@ namespace CalsaLin
         {
             AuditLogger.Info("Connect Microscope...");
 
+            MicroscopeFactory.Instance.NewCOM = com;
+            MicroscopeFactory.Instance.NewBaud = baud;
             var microscope = await MicroscopeFactory.Instance.Connect(device);
             // A null result means no microscope connected, and -1 is returned as for the other
             // device types.
@@ -831,6 +835,8 @@ namespace CalsaLin
             // fps must be positive. For example, 30 fps gives 1000 / 30 = 33 ms by integer
             // division, and 0 throws DivideByZeroException.
             CameraPollTimeMs = 1000 / fps;
+            foreach (var camera in ConnectedCameras)
+                camera.ImagePollTime = CameraPollTimeMs;
         }
 
         public async Task<int> ConnectCamera(string serialNumber, PortalWebServer.Api.Data.Entities.Device device = null)

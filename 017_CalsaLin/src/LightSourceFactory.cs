@@ -25,6 +25,7 @@ namespace CalsaLin
         }
 
         public override IList<LightSourceConfig> DeviceTypeList { get; set; }
+            = new List<LightSourceConfig> { new(LightSourceConfig.EnumTypes.XCite, true) };
 
         public override void ResetFromDeviceType(int devType)
         {

@@ -215,6 +215,15 @@ namespace CalsaLin
 
         /// <inheritdoc />
         public override IList<PressureSensorConfig> DeviceTypeList { get; set; }
+            = new List<PressureSensorConfig>
+            {
+                new(PressureSensorConfig.EnumTypes.Peldenor, true),
+                new(PressureSensorConfig.EnumTypes.LabJackSingledEnded, true),
+                new(PressureSensorConfig.EnumTypes.LabJackDifferential, true),
+                new(PressureSensorConfig.EnumTypes.XtalX, true),
+                // Built by VirtualPressureSensorFactory from two connected sensors.
+                new(PressureSensorConfig.EnumTypes.VirtualRelativeSensor, true)
+            };
 
         /// <inheritdoc />
         public override IDictionary<int, string> DeviceTypes

@@ -108,6 +108,8 @@ public class PumpFactory : FactoryBase<PumpConfig, IPump>, INotifyPropertyChange
         if (HasLetters) NotifiableBase.NotifyStaticPropertyChanged(nameof(AvailableLetters));
 
         ISCOSelectedFlag = config.IsISCO();
+        // ISCO pumps are also addressed by their unit number.
+        NewHasUnit = config.IsISCO();
 
         //set the defaultBaudrate according to the pump type
         NewBaud = config.GetDefaultBaud();
@@ -185,7 +187,7 @@ public class PumpFactory : FactoryBase<PumpConfig, IPump>, INotifyPropertyChange
         }
     }
 
-    public bool IsISCO { get; set; } = false;
+    public bool IsISCO { get => ISCOSelectedFlag; set => ISCOSelectedFlag = value; }
 
     #endregion
 
