@@ -180,6 +180,8 @@ AuditLogger.Info("Start Streaming Temperature Sensor "+temperatureController.Nic
 }
 // The host starts streaming only after its sub-devices are numbered and logged. It is null for
 // Julabo baths.
+// The host carries the type too, so a saved host is connected again by the same type.
+newTemperatureHost?.SetType(TemperatureControllerConfig.GetEnumType(newType).ToString());
 newTemperatureHost?.StartStreaming();
 return await Task.FromResult(temperatureControllers);
 }
