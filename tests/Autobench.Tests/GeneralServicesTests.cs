@@ -3,11 +3,6 @@ using GeneralServices;
 
 namespace Autobench.Tests;
 
-/// <summary>
-/// Tests that watch or route the process-wide logger run alone, so that no other test's log lines
-/// reach them.
-/// </summary>
-[CollectionDefinition("SystemLogger", DisableParallelization = true)]
 [Collection("SystemLogger")]
 public class LoggingTests
 {
