@@ -6,8 +6,8 @@ namespace Autobench.Tests;
 /// <summary>
 /// Python modules through PythonExecutor, and the XtalX TCSC discovery that runs on it, against
 /// the xtalx tools' stand-in (stubs/xtalx, put on PYTHONPATH here). TinCan itself is a DeviceBase
-/// and reaches WPF, so its streaming does not run here. Run alone, as the discovery's audit lines
-/// would reach the tests that watch the audit log.
+/// and reaches WPF, so its streaming does not run here. Run alone: they set the environment the
+/// tools read, and the discovery logs as it goes.
 /// </summary>
 [CollectionDefinition(nameof(PythonDeviceTests), DisableParallelization = true)]
 [Collection(nameof(PythonDeviceTests))]
