@@ -37,6 +37,9 @@ namespace MelvaVio
                 InitializeComponent();
 
                 SetDataContexts();
+                // The pump's notified values go to its own logs (flow, flow and pressure setpoints),
+                // which the chart's series show.
+                obneno.PropertyChanged += (s, e) => obneno.AddLog(e.PropertyName, obneno.GetLogMeasurement(e.PropertyName));
             }
             catch (Exception ex)
             {
@@ -118,9 +121,9 @@ namespace MelvaVio
 
         private void BtnConnect_Click(object sender, RoutedEventArgs e)
         {
-            // This only reads Connected and reports when it is false. When it is true, nothing
-            // further happens.
-            bool connected = obneno.Connected;
+            // Opens the first pump on the bus that no other object holds, as PumpFactory does with
+            // the name chosen there; a pump open already stays connected.
+            bool connected = obneno.Connected || obneno.ConnectPump(neMESYS.ConnectedCetonis.FirstOrDefault());
             if (!connected)
             {
                 MessageBox.Show($"Did not connect to pump?");
@@ -160,6 +163,7 @@ namespace MelvaVio
 
         private void BtnResetPID_Click(object sender, RoutedEventArgs e)
         {
+            obneno.PID?.ResetPID();
         }
 
         private void CmbUnits_Change(object sender, EventArgs e)
@@ -206,10 +210,10 @@ namespace MelvaVio
                 // Get the selected file name
                 string filePath = dialog.FileName;
 
-                // Check if the directory exists
-                if (!Directory.Exists(filePath))
+                // Check if the file's directory exists
+                if (!Directory.Exists(System.IO.Path.GetDirectoryName(filePath)))
                 {
-                    Directory.CreateDirectory(filePath);
+                    Directory.CreateDirectory(System.IO.Path.GetDirectoryName(filePath));
                 }
 
                 // Put the selected file name in the textbox

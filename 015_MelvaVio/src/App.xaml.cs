@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace MelvaVio
+{
+    /// <summary>
+    /// MelvaVio's start: StartupUri opens MainWindow.
+    /// </summary>
+    public partial class App : Application
+    {
+    }
+}
