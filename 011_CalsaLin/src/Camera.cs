@@ -15,6 +15,14 @@ namespace CalsaLin
 
         [Description("minutes")]
         min,
+
+        // Other names callers use for the members above.
+        [Description("milliseconds")]
+        Milliseconds = ms,
+        [Description("seconds")]
+        Seconds = s,
+        [Description("minutes")]
+        Minutes = min,
     }
 
     public enum AcqTimerInterval
@@ -24,6 +32,12 @@ namespace CalsaLin
 
         [Description("minutes")]
         min,
+
+        // Other names callers use for the members above.
+        [Description("seconds")]
+        Seconds = s,
+        [Description("minutes")]
+        Minutes = min,
     }
 
     public enum GainState

@@ -48,25 +48,25 @@ namespace Autobench
         DependencyProperty.Register(
             "CameraRoiXStart",
             typeof(double),
-            typeof(CameraDisplayBox), new PropertyMetadata(null));
+            typeof(CameraDisplayBox), new PropertyMetadata(0.0));
 
         public static readonly DependencyProperty CameraRoiYStartProperty =
         DependencyProperty.Register(
             "CameraRoiYStart",
             typeof(double),
-            typeof(CameraDisplayBox), new PropertyMetadata(null));
+            typeof(CameraDisplayBox), new PropertyMetadata(0.0));
 
         public static readonly DependencyProperty CameraRoiXEndProperty =
         DependencyProperty.Register(
             "CameraRoiXEnd",
             typeof(double),
-            typeof(CameraDisplayBox), new PropertyMetadata(null));
+            typeof(CameraDisplayBox), new PropertyMetadata(0.0));
 
         public static readonly DependencyProperty CameraRoiYEndProperty =
         DependencyProperty.Register(
             "CameraRoiYEnd",
             typeof(double),
-            typeof(CameraDisplayBox), new PropertyMetadata(null));
+            typeof(CameraDisplayBox), new PropertyMetadata(0.0));
 
         public static readonly DependencyProperty RoiCanvasEnabledProperty =
             DependencyProperty.Register(

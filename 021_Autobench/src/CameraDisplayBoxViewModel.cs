@@ -707,6 +707,10 @@ namespace Autobench
                     if (e.PropertyName != "DisplayImageFrame")
                         return;
 
+                    // Each frame puts the disconnect check off; a camera that sends no frame for
+                    // twice its exposure plus 5 s is taken as lost.
+                    disconnectTimer.Change((int)(camera.Exposure * 2) + 5000, Timeout.Infinite);
+
                     // Skips the frame once the view model has counted more frames than the camera
                     // reports acquiring.
                     if (DisplayedFrameCount > camera.TotalAcquiredFrameCount)

@@ -207,7 +207,7 @@ public class CameraMicroscopeControlViewModel : NotifiableBase
 		ChangeFilterCubeCommand          = new RelayCommand(ex => ChangeFilterCube(),                                                                   p => ConnectedMicroscope?.CubeSlider != null,                            "ChangeFilterCubeCommand");
 		ChangeObjectiveCommand           = new RelayCommand(ex => ChangeObjective(),                                                                    p => ConnectedMicroscope?.ObjectiveTurret != null,                       "ChangeObjectiveCommand");
 		ChangeXYPositionCommand          = new RelayCommand(ex => ChangeXYPosition(ex),                                                                 p => ConnectedMicroscope?.XYStage != null,                               "ChangeXYPositionCommand");
-		ChangeZPositionCommand           = new RelayCommand(ex => ChangeZPosition(),                                                                    p => ConnectedMicroscope?.ZStage != null,                                "ChangeZPositionCommand");
+		ChangeZPositionCommand           = new RelayCommand(ex => ChangeZPosition(ex),                                                                    p => ConnectedMicroscope?.ZStage != null,                                "ChangeZPositionCommand");
 		ChangeLightIntensityCommand      = new RelayCommand(async ex => await ChangeLightIntensity(),                                                   p => HardwareAbstraction.Instance.ConnectedLightSources.Any(),           nameof(ChangeLightIntensityCommand));
 		SaveXYPositionCommand            = new RelayCommand(ex => SaveXYPosition(ex),                                                                   p => ConnectedMicroscope?.XYStage != null,                               nameof(SaveXYPositionCommand));
 		UpdateZObjectivePositionCommand  = new RelayCommand(ex => UpdateZObjectivePosition(),                                                           p => ConnectedMicroscope?.ObjectiveTurret != null && ConnectedMicroscope?.ZStage != null, nameof(UpdateZObjectivePositionCommand));
@@ -215,7 +215,7 @@ public class CameraMicroscopeControlViewModel : NotifiableBase
 		AddToAutostagingCommand          = new RelayCommand(async ex => await AddToAutostaging(),                                                       p => CanAddToAutostaging,                         "AddToAutostagingCommand");
 		IncrementAdjustmentCommand       = new RelayCommand(i => IncrementStageGeneration(),                                                            p => ConnectedMicroscope?.XYStage != null,                               "IncrementAdjustmentCommand");
 		DecrementAdjustmentCommand       = new RelayCommand(_ => DecrementStageGeneration(),                                                            p => ConnectedMicroscope?.XYStage != null,                               "DecrementAdjustmentCommand");
-		GenerateXyStagesCommand          = new RelayCommand(_ => GenerateXyStages(),                                                                    p => ConnectedMicroscope?.XYStage != null,                               "GenerateXyStages");
+		GenerateXyStagesCommand          = new RelayCommand(_ => GenerateXyStages(),                                                                    p => ConnectedMicroscope?.XYStage != null,                               nameof(GenerateXyStagesCommand));
 	}
 
 	#region Events
@@ -324,11 +324,12 @@ public class CameraMicroscopeControlViewModel : NotifiableBase
 		UpdateUIBindings();
 	}
 
-	private void ChangeZPosition()
+	private void ChangeZPosition(object z)
 	{
-		if(ConnectedMicroscope?.ZStage == null) return;
+		if(ConnectedMicroscope?.ZStage == null || z == null) return;
 
 		AuditLogger.Debug("Change Z Location.");
+		ConnectedMicroscope.ZStage.SetAbsZPosition(z);
 	}
 
 	private void UpdateZObjectivePosition()

@@ -1,4 +1,6 @@
+using CalsaLin;
 using GeneralServices;
+using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -20,6 +22,17 @@ namespace Autobench
 
             set { SetValue(CameraConnectedProperty, value); }
         }
+
+        /// <summary>
+        /// The choices of the unit boxes, each value once with its description, and the gain states.
+        /// </summary>
+        public static IReadOnlyList<KeyValuePair<AcqInterval, string>> IntervalUnits { get; } =
+            [new(AcqInterval.Milliseconds, "ms"), new(AcqInterval.Seconds, "s"), new(AcqInterval.Minutes, "min")];
+
+        public static IReadOnlyList<KeyValuePair<AcqTimerInterval, string>> TimerUnits { get; } =
+            [new(AcqTimerInterval.Seconds, "s"), new(AcqTimerInterval.Minutes, "min")];
+
+        public static GainState[] GainStates { get; } = Enum.GetValues<GainState>();
 
         #endregion variables
 

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Linq;
 using System.Windows;
 
 namespace Autobench
@@ -14,6 +15,13 @@ namespace Autobench
         public CameraWindow()
         {
             InitializeComponent();
+            DataContext = new CameraWindowViewModel();
+            MainCameraSettings.DataContext = new CameraSettingsViewModel();
+            MainCameraRoiControl.DataContext = new CameraRoiControlViewModel();
+            MainMicroscopeControl.DataContext = new CameraMicroscopeControlViewModel();
+            MainAutoStagingControl.DataContext = new CameraAutoStagingViewModel();
+            MainCameraDisplay.DataContext = new CameraDisplayBoxViewModel();
+            MainCameraDisplay.IsRegularCameraView = true;
             // Deferred to SourceInitialized because the window's HwndSource exists only from then
             // on; earlier, FromVisual yields null and the scale would fall back to 1.0.
             SourceInitialized += (s, e) => OpenOnSecondScreen();
@@ -94,6 +102,18 @@ namespace Autobench
         private void MainCameraRoi_ResetRoi(object sender, EventArgs e)
         {
             MainCameraDisplay.ResetRoi();
+        }
+
+        /// <summary>
+        /// A region is applied unbinned, so the settings go back to the first binning option.
+        /// </summary>
+        private void MainCameraRoi_ResetBinning(object sender, EventArgs e)
+        {
+            if (MainCameraSettings.DataContext is CameraSettingsViewModel settings)
+            {
+                settings.SelectedBinIndex = 0;
+                settings.SelectedBinSetting = CameraSettingsViewModel.BinningOptions.First().Value;
+            }
         }
 
         private void MainCameraRoi_ApplyRoi(object sender, EventArgs e)
