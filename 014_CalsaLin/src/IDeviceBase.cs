@@ -174,29 +174,29 @@ public enum HardwareDeviceType
     Autostage,
 
     /// <summary>
-    /// Temperature controller of a syringe
+    /// Temperature controller of a syringe: the device configuration's name for a saved Temperature Controller
     /// </summary>
-    SyringeTemperatureController,
+    [Description("Temperature Controller")] SyringeTemperatureController = TemperatureController,
 
     /// <summary>
-    /// Temperature controller of one channel
+    /// Temperature controller of one channel: the device configuration's name for a saved Temperature Control Group
     /// </summary>
-    ChannelTemperatureController,
+    [Description("Temperature Control Group")] ChannelTemperatureController = TemperatureControlGroup,
 
     /// <summary>
-    /// Temperature controller of a syringe jacket
+    /// Temperature controller of a syringe jacket: the device configuration's name for a saved Temperature Controller Host
     /// </summary>
-    SyringeTemperatureJacketController,
+    [Description("Temperature Controller Host")] SyringeTemperatureJacketController = TemperatureControllerHost,
 
     /// <summary>
-    /// ConDi valve
+    /// ConDi valve: the device configuration's name for a saved Valve
     /// </summary>
-    ConDiValve,
+    [Description("Valve")] ConDiValve = Valve,
 
     /// <summary>
-    /// Sharp valve
+    /// Sharp valve: the device configuration's name for a saved Valve Host
     /// </summary>
-    SharpValve,
+    [Description("Valve Host")] SharpValve = ValveHost,
 
     // Other names callers use for the members above; each carries its member's description.
     [Description("Invalid")] None = Invalid,

@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using System.Net.Mail;
 using System.ComponentModel.Design;
 using System.Security.Cryptography;
-using static HAL_FunctionLibrary.HAL_Task;
 using System.Dynamic;
 using System.Collections.Concurrent;
 using LabJack;

@@ -1,4 +1,5 @@
 using GeneralServices;
+using HardwareAbstractionLayer;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PortalWebServer.Api.Data.Entities;
@@ -20,13 +21,18 @@ namespace CalsaLin
     {
         private static FactoryBase _factory;
 
+        /// <summary>
+        /// The device configuration file; SaveConfigFile writes the same file.
+        /// </summary>
+        public static string ConfigFile { get; set; } = DeviceConfigSettings.DEVICE_CONFIG_FOLDER_PATH + "AutobenchDeviceConfig.json";
+
 
         public static ObservableCollection<Tuple<JToken, string>> FailedDevices { get; set; } = new ObservableCollection<Tuple<JToken, string>>();
 
         private static async Task<JObject> ParseConfig(IProgress<StandardProgress>? progress = null)
         {
             progress?.Report(new StandardProgress(0, "Loading Config"));
-            using var r = new StreamReader("C:\\Evlelio\\config\\AutobenchDeviceConfig.json");
+            using var r = new StreamReader(ConfigFile);
             var json = await r.ReadToEndAsync();
             progress?.Report(new StandardProgress(50, "Config Loaded"));
             var mainConfig = JObject.Parse(json);
@@ -95,10 +101,11 @@ namespace CalsaLin
         {
             try
             {
-                if (!Directory.Exists("C:\\Evlelio\\config\\"))
-                    Directory.CreateDirectory("C:\\Evlelio\\config\\");
-                if (!File.Exists("C:\\Evlelio\\config\\AutobenchDeviceConfig.json"))
-                    File.Create("C:\\Evlelio\\config\\AutobenchDeviceConfig.json").Dispose();
+                if (!Directory.Exists(Path.GetDirectoryName(ConfigFile)))
+                    Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile));
+                // A missing or empty file becomes a configuration without devices, which loads.
+                if (!File.Exists(ConfigFile) || new FileInfo(ConfigFile).Length == 0)
+                    File.WriteAllText(ConfigFile, new JObject { ["ConnectedDevices"] = new JArray() }.ToString());
                 return true;
             }
             catch (Exception)
@@ -227,7 +234,7 @@ namespace CalsaLin
             };
 
             if (deviceType == HardwareDeviceType.LabJack)
-                _factory.SetConfigDeviceType(PressureSensorConfig.EnumTypes.Glass.ToString()); //set to internal for this step only to avoid getting Port config still
+                _factory.SetConfigDeviceType(PressureSensorConfig.EnumTypes.LabJackDifferential.ToString()); //set to internal for this step only to avoid getting Port config still
 
             // Unmapped types give null here and are reported as UnknownDevice. UnknownDevice is
             // also what VerifyConnection records as an invalid type.
@@ -292,7 +299,7 @@ namespace CalsaLin
                     var attachedDevices = deviceConfig["AttachedDevices"]?.ToObject<JArray>();
                     // Detected by searching the whole entry's text for the enum description, not
                     // by reading a field. For such pumps, SetSubDevices is skipped.
-                    var virtualPressureSensor = devType == HardwareDeviceType.Pump && deviceConfig.ToString().Contains(PumpConfig.EnumTypes.VirtualPressureSensor.Description());
+                    var virtualPressureSensor = devType == HardwareDeviceType.Pump && deviceConfig.ToString().Contains(HardwareDeviceType.VirtualPressureSensor.Description());
 
                     //Write config(s)            
                     if (!virtualPressureSensor && attachedDevices != null && !_factory.SetSubDevices(attachedDevices))

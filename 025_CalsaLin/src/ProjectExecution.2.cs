@@ -160,6 +160,57 @@ namespace CalsaLin
         }
 
         /// <summary>
+        /// Opens a new raw image stack on the first connected camera and starts the timers that track
+        /// acquisition.
+        /// </summary>
+        private async Task StartTriggeredImageAcquistion()
+        {
+            if (HardwareAbstraction.Instance.ConnectedCameras.Any())
+            {
+                this.runningMicroscope = HardwareAbstraction.Instance.ConnectedMicroscopes.Any() ? HardwareAbstraction.Instance.ConnectedMicroscopes[0] : null;
+                this.runningCamera = HardwareAbstraction.Instance.ConnectedCameras[0];
+                runningCamera.EnableSaving();
+                runningCamera.CameraForcedDisconnected += RunningCamera_CameraForcedDisconnected;
+
+                //If in timelapse/run my: we want to save the image stack automatically based on params in main tab
+                //until user moves on or stops capture
+                RawImageStack newImageStackToSaveAs = new()
+                {
+                    DeviceId = runningCamera.DeviceId.Value,
+                    IsSnapshot = false,
+                    Name = this.ImageStackName
+                };
+
+                //Setup metadata for stack in case using auto stages.
+                if (SelectedAutostageSetup?.AutostageSteps is not null and { Count: > 0 })
+                    newImageStackToSaveAs.MetadataJson = Newtonsoft.Json.JsonConvert.SerializeObject(AutoStagesToStackMetadata(SelectedAutostageSetup.AutostageSteps));
+
+                // The stack id is assigned before the acquisition flag is set, so frames added
+                // afterward have a stack to go to.
+                await LoggingControl.Instance.DetermineNewRawImageStackIDAsync(newImageStackToSaveAs);
+
+                _imageAcquisitionRunning = true;
+
+                metaInfoStopwatch.Restart();
+
+                metaInfoUpdateTimer.Tick += DispatcherTimerTick_;
+                // This sets a 100 ms refresh interval for the metadata display.
+                metaInfoUpdateTimer.Interval = new TimeSpan(0, 0, 0, 0, 100);
+                metaInfoUpdateTimer.Start();
+
+                _imageAcquisitionLoopTimer = Stopwatch.StartNew();
+
+                OnPropertyChanged("IsAcquisitionRunning");
+
+                AuditLogger.Notice("Starting triggered time lapse acquisition", "GENERAL");
+            }
+            else
+            {
+                ErrorLogger.Critical("No Camera Connected, cannot start Triggered Time Lapse", null, "CAMERA", true);
+            }
+        }
+
+        /// <summary>
         /// event Handler for when the camera is forcebly Disconnected.
         /// throws class that inherits from cameraDiconnectedEventArgs
         /// when camera is physically unplugged, the Type of the args is a SaperaCameraDisconnectedEventArgs
@@ -562,7 +613,7 @@ namespace CalsaLin
             get => _liveImage;
             set
             {
-                SetAndNotify(ref _liveImage, value, true);
+                SetAndNotify(ref _liveImage, value, ignoreEquals: true);
             }
         }
 
@@ -791,5 +842,11 @@ namespace CalsaLin
         public TimeSpan ImageAcquisitionCadence { get { return _imageAcquistionCadence; } set { SetAndNotify(ref _imageAcquistionCadence, value); } }
         public double SecondTimeElapsed { get { return secondTimeElapsed; } set { SetAndNotify(ref secondTimeElapsed, value); } }
         public double MilliSecondTimeElapsed { get { return milliSecondTimeElapsed; } set { SetAndNotify(ref milliSecondTimeElapsed, value); } }
+    }
+
+    public class AutoStagesGeneratedEventArgs : EventArgs
+    {
+        public ObservableCollection<AutoStagingStep> Stages { get; set; }
+
     }
 }

@@ -4,20 +4,12 @@ using System.Windows;
 using System.Windows.Controls;
 using DB_Connection;
 using GeneralServices;
-using GeneralServices.Commands;
-using HardwareAbstraction;
 using HardwareInterfaces;
-using Microsoft.Extensions.Primitives;
-using ModelingProcessLayer;
 using Newtonsoft.Json;
 using PortalWebServer.Api.Data.Entities;
 using LoggingClass;
-using PortalWebServer.Api.Data.Enums;
-using HAL_FunctionLibrary;
-using stmDriverType = HardwareInterfaces.HardwareInterfaceEnums.stmDriverType;
 using File = System.IO.File;
 using System.Windows.Documents;
-using ImageInfoKey = DB_Connection.DatabaseContainer.ImageInfoKey;
 
 namespace CalsaLin;
 
@@ -295,6 +287,8 @@ public partial class ProjectExecution : NotifiableBase
         OnPropertyChanged(nameof(CanStartAutoStaging));
         OnPropertyChanged(nameof(CanGenerateAutoStages));
         OnPropertyChanged(nameof(CanReloadAutoStages));
+        RemainingLoops = LoopCount == 0 ? ushort.MaxValue : LoopCount;
+        await StartTriggeredImageAcquistion();
 
         do
         {
@@ -343,6 +337,7 @@ public partial class ProjectExecution : NotifiableBase
             }
 
             // If we do not need to exit out, then we trigger the wait timer before continueing the loop steps
+            WaitTimeRemaining = AutoStagingLoopWaitTime;
             if (WaitTimeRemaining > 0)
             {
                 // Remain inside this while loop until the wait is complete
@@ -549,7 +544,7 @@ public partial class ProjectExecution : NotifiableBase
                 if (!IsDisplayLiveFeed)
                 {
                     IsDisplayLiveFeed = true;
-                    DisplayLiveFeedCommand.Execute();
+                    DisplayLiveFeedCommand.Execute(null);
                 }
                 // This has been manually selected. Set this as isSelected, change image display
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using DB_Connection;
 using GeneralServices;
-using HAL_FunctionLibrary;
 using HardwareAbstractionLayer;
 using PortalWebServer.Api.Data.Entities;
 
@@ -458,6 +457,90 @@ namespace CalsaLin
             UpdateProjectState();
 
             SetLogs();
+        }
+
+        /// <summary>
+        /// Finishes the current run and opens a new one on the same bench. With KeepRunAndChip, the
+        /// chips from the finished run are attached to the new run.
+        /// </summary>
+        public async Task StartNewRun(FinishRunChipOption runChipFinishStatus)
+        {
+            // Project changes stay disabled until the new run and all of its related entities are
+            // loaded.
+            EnableProjectChanges = false;
+
+            FinishRun(false, runChipFinishStatus);
+
+            //NEW RUN
+            string runName = null;
+
+            if (SelectedTest != null)
+            {
+                runName = DatabaseContainer.GetRunName(SelectedTest);
+            }
+
+
+            //New Run Variables
+            Bench newRunBench = CurrentBench ?? SelectedBench;
+            List<Chip> chipsToReload = new List<Chip>();
+            // The chips are collected here because CurrentRun is replaced below.
+            if (runChipFinishStatus == FinishRunChipOption.KeepRunAndChip && CurrentRun.RunChip.Any())
+            {
+                foreach (var runChip in CurrentRun.RunChip)
+                {
+                    chipsToReload.Add(runChip.Chip);
+                }
+            }
+
+            Run run = await DB.GetNewRunAndPhase(
+                runName,
+                SelectedTest,
+                newRunBench,
+                SelectedRunType,
+                SelectedPhaseType,
+                SelectedEmployee);
+
+            CurrentRun = run;
+
+            //Reconstruct chip/run connections BEFORE EMF events, otherwise If 2 chips of same type being used, it will rebind chips to run and create only 1 run chip connection.
+            if (runChipFinishStatus == FinishRunChipOption.KeepRunAndChip && chipsToReload.Any())
+            {
+                foreach (Chip reloadingChip in chipsToReload)
+                {
+                    if (CurrentRun == null || reloadingChip == null)
+                        continue;
+                    RunChip runChip = new RunChip { ChipId = reloadingChip.ChipId, RunId = CurrentRun.RunId, Chip = reloadingChip };
+                    // The cache returns its master RunChip instance. Checking Contains against it
+                    // keeps the same link from being added twice.
+                    RunChip masterChip = StorageAbstractionLayer.MakeNewRunChipInCache(runChip);
+                    if (!CurrentRun.RunChip.Contains(masterChip))
+                        CurrentRun.RunChip.Add(masterChip);
+                }
+            }
+
+            CurrentPhase = CurrentRun.Phase.FirstOrDefault();
+
+            CurrentTest = DatabaseContainer.GetFullTestById(CurrentRun.TestId);
+
+            CurrentProject = DatabaseContainer.GetProjectById(CurrentTest?.ProjectId, false);
+            CurrentContract = DatabaseContainer.GetContractById(CurrentProject?.ContractId, false);
+            CurrentClient = DatabaseContainer.GetClientById(CurrentContract?.ClientId, false);
+            CurrentEmployee = DatabaseContainer.GetEmployeeById(CurrentPhase?.PhaseOperator.LastOrDefault()?.EmployeeId);
+            CurrentRunType = DatabaseContainer.GetRunTypeById(CurrentRun.RunTypeId);
+            // CurrentPhase is used without a null check here, so the new run is expected to have at
+            // least one phase.
+            CurrentPhaseType = DatabaseContainer.GetPhaseTypeById(CurrentPhase.PhaseTypeId);
+
+            StorageAbstractionLayer.SaveProjectRole(CurrentProject?.ProjectId, CurrentEmployee?.EmployeeId);
+            CurrentBench.LastAutobenchVersion = DatabaseContainer.AutobenchVersion;
+
+            RunSuccess = null;
+            SelectedRunResultTypeId = null;
+
+            EnableProjectChanges = true;
+
+            SetLogs();
+            UpdateProjectState();
         }
 
         public Phase CurrentPhase

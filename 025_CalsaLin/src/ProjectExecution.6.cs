@@ -11,8 +11,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using GeneralServices;
 using PortalWebServer.Api.Data.Entities;
-using Utilities;
-using VersaLab;
 
 namespace CalsaLin
 {
@@ -29,7 +27,7 @@ namespace CalsaLin
             string status = (IsRecipeOperating && !IsStopExecution) ? "Running" : "Stopping";
             OperatingRunRecipe.Status = status;
             OperatingRunRecipe.SetRecipeMetadata(SelectedRecipe);
-            OnPropertyChanged(nameof(SelectedRecipeStep));
+            OnPropertyChanged(nameof(SelectedRecipe.SelectedRecipeStep));
             OnPropertyChanged(nameof(AttachedRecipeDevices));
 
             bool runRecipeUpdated = false;

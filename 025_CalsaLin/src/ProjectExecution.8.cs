@@ -1,8 +1,6 @@
 using GeneralServices;
-using HALib;
 using HardwareInterfaces;
 using PortalWebServer.Api.Data.Entities;
-using RecipeEditor;
 using HardwareAbstractionLayer;
 using System;
 using System.Diagnostics;
@@ -161,7 +159,7 @@ namespace CalsaLin
             // With no threshold set, double.Epsilon is used. The rounded volume must then be zero
             // or negative to count as empty.
             double volumeThreshold = CurrentStepParameters.SyringeVolumeThreshold ?? double.Epsilon; //pull the threshold for what is considered empty
-            if (HALib.HALib.RoundToSignificantDigits(currentPump.CurrentSyringe.Volume, 5) <= volumeThreshold) //is the syringe empty enough to be considered empty?
+            if (HALib.RoundToSignificantDigits(currentPump.CurrentSyringe.Volume, 5) <= volumeThreshold) //is the syringe empty enough to be considered empty?
             {
                 AuditLogger.Warning($"Syringe is empty! Skipping to next phase!");
                 // Only the skip flag is set here. The step always reports success, whether or not
@@ -213,8 +211,8 @@ namespace CalsaLin
 
                 // The volume is rounded to 5 significant digits before comparing, so small sensor
                 // noise does not affect the band edges. Both band edges count as within tolerance.
-                if(HALib.HALib.RoundToSignificantDigits(currentStepPump.CurrentSyringe.Volume, 5) < (double)(volumeSetPoint - volumeTolerance) ||
-                   HALib.HALib.RoundToSignificantDigits(currentStepPump.CurrentSyringe.Volume, 5) > (double)(volumeSetPoint + volumeTolerance))
+                if(HALib.RoundToSignificantDigits(currentStepPump.CurrentSyringe.Volume, 5) < (double)(volumeSetPoint - volumeTolerance) ||
+                   HALib.RoundToSignificantDigits(currentStepPump.CurrentSyringe.Volume, 5) > (double)(volumeSetPoint + volumeTolerance))
                 {
                     currentStepPump.IsWithinTolerance = withinTolerance = false;
                 }
@@ -280,7 +278,7 @@ namespace CalsaLin
                 // cycles (about 5 s).
                 int i = 0;
 
-                while (!HALib.HALib.IsWithinTolerance(currentStepPump.Pressure, pressureSetPoint, pressureTolerance, 7))
+                while (!HALib.IsWithinTolerance(currentStepPump.Pressure, pressureSetPoint, pressureTolerance, 7))
                 {
                     if (FlagsThrown())
                     {
@@ -291,7 +289,7 @@ namespace CalsaLin
 
                     if (isWithinTolerance)
                         AuditLogger.Warning($"Pressure has gone outside acceptable tolerance. Timer will be reset. " +
-                                            $"Pressure Reading ({HALib.HALib.RoundToSignificantDigits(currentStepPump.Pressure, 7)}), " +
+                                            $"Pressure Reading ({HALib.RoundToSignificantDigits(currentStepPump.Pressure, 7)}), " +
                                             $"Setpoint ({pressureSetPoint}), Tolerance({pressureTolerance})");
 
                     //status output
@@ -394,7 +392,7 @@ namespace CalsaLin
 
                 int i = 0;
 
-                while (!HALib.HALib.IsWithinTolerance(currentStepPump.Flow, flowRateSetPoint, flowRateTolerance, 7))
+                while (!HALib.IsWithinTolerance(currentStepPump.Flow, flowRateSetPoint, flowRateTolerance, 7))
                 {
                     if (FlagsThrown())
                     {
@@ -405,7 +403,7 @@ namespace CalsaLin
 
                     if (isWithinTolerance)
                         AuditLogger.Warning($"Flow Rate has gone outside acceptable tolerance. Timer will be reset. " +
-                                            $"Flow Reading ({HALib.HALib.RoundToSignificantDigits(currentStepPump.Flow, 3)}), " +
+                                            $"Flow Reading ({HALib.RoundToSignificantDigits(currentStepPump.Flow, 3)}), " +
                                             $"Setpoint ({flowRateSetPoint}), Tolerance({flowRateTolerance})");
 
                     //status output

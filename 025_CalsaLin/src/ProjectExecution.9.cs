@@ -6,12 +6,9 @@ using System.Threading.Tasks;
 using System.Windows.Media;
 using GeneralServices;
 using HardwareAbstractionLayer;
-using HardwareAbstractionLayer.Log;
-using HardwareAbstractionLayer.MessageBroker;
 using HardwareInterfaces;
 using Newtonsoft.Json;
 using PortalWebServer.Api.Data.Entities;
-using PortalWebServer.Api.Data.Utilities;
 namespace CalsaLin {
     public partial class ProjectExecution : NotifiableBase {
         private static readonly Lazy<ProjectExecution> instance = new Lazy<ProjectExecution>(() => new ProjectExecution());

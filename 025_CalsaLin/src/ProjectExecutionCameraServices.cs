@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using Puma.HardwareInterface;
-using Puma.HardwareInterface.Camera;
 using System.Collections.Concurrent;
 using System.Linq;
 using PortalWebServer.Api.Data.Entities;

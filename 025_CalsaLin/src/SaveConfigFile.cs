@@ -1,9 +1,6 @@
-using DeviceCollection;
 using GeneralServices;
 using HardwareAbstractionLayer;
 using HardwareInterfaces;
-using Loader;
-using Loader.ConfigurablePropertyAttribute;
 using LoggingClass;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -42,9 +39,11 @@ namespace CalsaLin
                 {
                     fullConfig.Add("AutostageConfigurations", stagingConfig);
                 }
+                if (ProjectExecution.Instance.AdvancedSettings != null)
+                    fullConfig.Add("AdvancedSettings", JObject.FromObject(ProjectExecution.Instance.AdvancedSettings));
 
                 // Each save overwrites this fixed path completely.
-                File.WriteAllText(@"C:\Evlelio\config\AutobenchDeviceConfig.json", fullConfig.ToString());
+                File.WriteAllText(LoadConfigFile.ConfigFile, fullConfig.ToString());
                 AuditLogger.Info("Succesfully saved Device Configuration!", "GENERAL");
                 return true;
             }
