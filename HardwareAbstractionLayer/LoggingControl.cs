@@ -59,9 +59,9 @@ namespace CalsaLin
         /// The last camera frame saved, for display; it is frozen on the UI thread so that any
         /// thread can read it.
         /// </summary>
-        public static System.Windows.Media.ImageSource LastSavedImage
+        public static System.Windows.Media.Imaging.BitmapSource LastSavedImage
         {
-            get => (System.Windows.Media.ImageSource)lastSavedImage;
+            get => (System.Windows.Media.Imaging.BitmapSource)lastSavedImage;
             set
             {
                 if (value is { CanFreeze: true, IsFrozen: false })
