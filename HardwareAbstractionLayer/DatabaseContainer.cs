@@ -168,7 +168,12 @@ namespace CalsaLin
 
         #region Init and benches
 
-        public List<Bench> SelectBenchList { get; private set; } = new();
+        private List<Bench> selectBenchList = new();
+
+        /// <summary>
+        /// The benches in the local database (the Advanced tab lists them).
+        /// </summary>
+        public List<Bench> SelectBenchList { get => selectBenchList; private set { selectBenchList = value; OnPropertyChanged(nameof(SelectBenchList)); } }
 
         public void SetSelectBenchList() => SelectBenchList = Query(ctx => ctx.Bench.AsNoTracking().OrderBy(b => b.BenchId).ToList());
 

@@ -43,6 +43,13 @@ namespace Autobench
         public static HardwareAbstraction HAL { get { return HardwareAbstraction.Instance; } }
         public static DatabaseContainer DB { get { return DatabaseContainer.Instance; } }
 
+        /// <summary>
+        /// The log severities the Global Settings boxes offer, each once, with their labels.
+        /// </summary>
+        public static IReadOnlyList<KeyValuePair<GeneralServices.LoggingSeverity, string>> Severities { get; } =
+            Enum.GetValues<GeneralServices.LoggingSeverity>().Distinct()
+                .Select(s => new KeyValuePair<GeneralServices.LoggingSeverity, string>(s, GeneralServices.EnumHelper.Description(s))).ToList();
+
         public bool NotLicensed
         {
             get
@@ -377,6 +384,7 @@ namespace Autobench
                     Directory.CreateDirectory(selectedPath);
                 }
                 CalsaLin.LoggingControl.LogLocation = selectedPath;
+                tb_LogFolder.Text = selectedPath;
             }
         }
         private void OpenLogFolder_Click(object sender, RoutedEventArgs e)
