@@ -1,4 +1,5 @@
 using GeneralServices;
+using PortalWebServer.Api.Data.Entities;
 
 namespace CalsaLin;
 
@@ -12,6 +13,11 @@ public partial class ProjectExecution
     /// acquired in the running autostage series; cleared when the series stops.
     /// </summary>
     private readonly Dictionary<string, int> AcquiredStructureKeys = new();
+
+    /// <summary>
+    /// The benches of the local database, which the bench picker of the Advanced tab lists.
+    /// </summary>
+    public List<Bench> Benches => DB.SelectBenchList;
 
     /// <summary>
     /// The bench counts as online while the database answers in time, so the one-second sync

@@ -63,7 +63,8 @@ public enum RecipeStepPropertyEnumeration
 /// <summary>
 /// Device type ids a recipe step is dispatched on (the step's device's DeviceTypeId); NULL for a
 /// step without a device. Pumps are 4 and valves 6, as the device lists of the recipe setup read
-/// them.
+/// them; the local database holds its device types under these ids (interfaceContext), so a
+/// connected device takes the id of its kind.
 /// </summary>
 public enum DeviceTypes
 {

@@ -35,6 +35,18 @@ namespace PortalWebServer.Api.Data
                 optionsBuilder.UseSqlite($"Data Source={dbfile}");
         }
 
+        /// <summary>
+        /// The device types a recipe step is dispatched on (DeviceTypes of the project execution
+        /// layer), under the names the devices give their type, so a device registered by its type
+        /// name takes the id its steps are dispatched on.
+        /// </summary>
+        protected override void OnModelCreating(ModelBuilder modelBuilder) => modelBuilder.Entity<DeviceType>().HasData(
+            new DeviceType { DeviceTypeId = 2, Type = "Virtual Pressure Sensor" }, new DeviceType { DeviceTypeId = 3, Type = "Pressure Sensor" },
+            new DeviceType { DeviceTypeId = 4, Type = "Pump" }, new DeviceType { DeviceTypeId = 6, Type = "Valve" },
+            new DeviceType { DeviceTypeId = 7, Type = "Light Source" }, new DeviceType { DeviceTypeId = 9, Type = "Density Viscosity Sensor" },
+            new DeviceType { DeviceTypeId = 10, Type = "Microscope" }, new DeviceType { DeviceTypeId = 11, Type = "Temperature Controller" },
+            new DeviceType { DeviceTypeId = 12, Type = "Camera" });
+
         public DbSet<Bench> Bench { get; set; }
         public DbSet<Brand> Brand { get; set; }
         public DbSet<DeviceType> DeviceType { get; set; }
