@@ -368,7 +368,7 @@ namespace CalsaLin
                                 ValveFactory.Instance.LabJackSerial = labjack.SerialNumber;
                                 ValveFactory.Instance.RelayPinAddress = (RelayOut?)relayPinAddress.FromDescription(typeof(RelayOut));
                                 ValveFactory.Instance.IsValveReverseActing = hostedDeviceConfig["ConfiguredProperties"]?.FirstOrDefault(x => x["IsReverseActing"] != null)?["IsReverseActing"].ToObject<bool>() ?? false;
-                                await HardwareAbstraction.Instance.ConnectValve(hostedDbDevice);
+                                await HardwareAbstraction.Instance.ConnectValve(dbDevice);
                             }
                         }
                         // Sets _factory back to the LabJack host's factory, which the hosted loop

@@ -1,6 +1,7 @@
 using GeneralServices;
 using HardwareAbstractionLayer;
 using HardwareInterfaces;
+using HardwareInterfaces.DeviceBase;
 using Newtonsoft.Json;
 using PortalWebServer.Api.Data.Entities;
 using System;
