@@ -34,7 +34,7 @@ namespace CalsaLin
     /// update methods write only the entity given, not what it references. Where the portal server
     /// was asked, the local database answers.
     /// </summary>
-    public class DatabaseContainer : INotifyPropertyChanged
+    public partial class DatabaseContainer : INotifyPropertyChanged
     {
         private static readonly Lazy<DatabaseContainer> instance = new(() => new DatabaseContainer());
         public static DatabaseContainer Instance => instance.Value;

@@ -4,7 +4,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Collections.ObjectModel;
-using static HardwareAbstractionLayer.HardwareServices;
 using CalsaLin;
 
 

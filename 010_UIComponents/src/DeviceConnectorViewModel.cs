@@ -53,7 +53,7 @@ public class DeviceConnectorViewModel : NotifiableBase
 				VirtualPressureSensorFactory.Instance.SensorA = (IPressureSensor)FirstVirtualSensor;
 				VirtualPressureSensorFactory.Instance.SensorB = (IPressureSensor)SecondVirtualSensor;
 				var sensor =
-					HardwareAbstraction.Instance.CreateVirtualPressureSensor();
+					await HardwareAbstraction.Instance.CreateVirtualPressureSensor();
 				// Clearing both selections also sets ConnectEnabled to false through the setters,
 				// so the same pair cannot be combined twice without being picked again.
 				FirstVirtualSensor = null;
@@ -70,7 +70,7 @@ public class DeviceConnectorViewModel : NotifiableBase
             // SelectedUsb throws here and is caught below.
             var dev = DeviceType switch
 			{
-				HardwareDeviceType.PressureSensor => await HardwareAbstraction.Instance.ConnectPressureSensor(),
+				HardwareDeviceType.PressureSensor => (object)await HardwareAbstraction.Instance.ConnectPressureSensor(),
 				HardwareDeviceType.Pump => await HardwareAbstraction.Instance.ConnectPump(),
 				HardwareDeviceType.TemperatureController => await HardwareAbstraction.Instance.ConnectTemperatureController(SelectedGroup),
 				HardwareDeviceType.Camera => await ConnectCamera(SelectedSerialNumber),
@@ -139,9 +139,10 @@ public class DeviceConnectorViewModel : NotifiableBase
 		var acceptableUsbTypes = DeviceFactory.GetAcceptableUsbTypes(SelectedDeviceType?.Key ?? -1);
 		AvailableUsbs = new ObservableCollection<USBDeviceInfo>(SerialDevice.GetAvailableSerialPortList(acceptableUsbTypes));
 		AvailableBaudRates = new ObservableCollection<int>(SerialDevice.BaudRates);
+		AvailableUnitNumbers = new ObservableCollection<int>(PumpFactory.AvailableUnitNumbers);
 
-		// Only the letter list depends on PumpFactory. The port and baud lists above are rebuilt
-		// for every device type.
+		// Only the letter list depends on PumpFactory's state. The port, baud and unit lists above
+		// are rebuilt for every device type.
 		if (!PumpFactory.Instance.HasLetters) return;
 		AvailableLetters = new ObservableCollection<string>(PumpFactory.Instance.AvailableLetters);
 		// The field is written directly, so the factory's own NewLetter is not sent back to it
@@ -331,9 +332,11 @@ public class DeviceConnectorViewModel : NotifiableBase
 			    if (ProjectExecution.Instance.ImageStackName == null)
 				    ProjectExecution.Instance.ImageStackName = HardwareAbstraction.Instance.ConnectedCameras[0].Nickname;
 
-			    // The handlers are always attached to ConnectedCameras[0], not to the camera that
-			    // was just connected.
-			    HardwareAbstraction.Instance.ConnectedCameras[0].AcquistionTimerFinished +=
+			    // The acquisition timer is ProjectExecution's, which raises its end once; the error
+			    // handler is always attached to ConnectedCameras[0], not to the camera that was
+			    // just connected.
+			    ProjectExecution.Instance.AcquistionTimerFinished -= CameraWindow_AcquistionTimerFinished;
+			    ProjectExecution.Instance.AcquistionTimerFinished +=
 				    CameraWindow_AcquistionTimerFinished;
 			    HardwareAbstraction.Instance.ConnectedCameras[0].CameraErrorOccured +=
 				    CameraWindow_MajorCameraError;

@@ -5,7 +5,7 @@ namespace UIComponents
     public partial class DensityViscosityDisplayTemplate
     {
         /// <summary>
-        /// The resource dictionary holds no resources, so loading it adds nothing.
+        /// Holds the display templates of density/viscosity sensors and of valves.
         /// </summary>
         public DensityViscosityDisplayTemplate()
         {

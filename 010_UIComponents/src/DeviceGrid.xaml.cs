@@ -84,6 +84,11 @@ namespace UIComponents
 
             if (e.Action == NotifyCollectionChangedAction.Add)
             {
+                // A device without a saved grid position takes the next place in the grid, where
+                // the boxes are placed by the device's GridPosition.
+                if (e.NewItems[0] is IDeviceBase { GridPosition: <= 0 } newDevice)
+                    newDevice.GridPosition = dL.Count;
+
                 // The new box takes the list count at the time of the event as its position.
                 var newBox = new DeviceBox()
                 {
@@ -158,7 +163,9 @@ namespace UIComponents
         {
             var devGrid = obj as DeviceGrid;
 
-            if (devGrid is not null  && devGrid.DeviceList is not null)
+            // Only a new list is subscribed; a MinimumCount change would subscribe the same list
+            // again and add every later device twice.
+            if (devGrid is not null  && devGrid.DeviceList is not null && e.Property == DeviceListProperty)
                 devGrid.DeviceList.CollectionChanged += (sender, a) => DeviceList_CollectionChanged(sender, a, devGrid);
         }
     }

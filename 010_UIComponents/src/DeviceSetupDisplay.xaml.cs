@@ -50,6 +50,8 @@ public partial class DeviceSetupDisplay : UserControl
 	{
 		if (DataContext is not DeviceSetupDisplayViewModel vm) return;
 
+		// Each radio button carries its device type as its Tag.
+		vm.SelectedDeviceType = (HardwareDeviceType)((FrameworkElement)sender).Tag;
 		DeviceConnectorBox.DeviceConnectionType = vm.SelectedDeviceType;
 	}
 

@@ -1,6 +1,5 @@
 using GeneralServices;
 using CalsaLin;
-using static HardwareAbstractionLayer.HardwareServices;
 
 namespace UIComponents
 {

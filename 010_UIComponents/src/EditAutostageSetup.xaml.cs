@@ -14,7 +14,7 @@ public partial class EditAutostageSetup : System.Windows.Controls.UserControl, I
     public static readonly DependencyProperty ResultProperty = DependencyProperty.Register(
         nameof(Result),
         typeof(AutostageSetup),
-        typeof(EditRecipeSequenceDialog),
+        typeof(EditAutostageSetup),
         new PropertyMetadata());
 
     public AutostageSetup Result

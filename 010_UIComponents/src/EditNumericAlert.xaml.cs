@@ -16,14 +16,14 @@ namespace UIComponents
         DependencyProperty.Register(
             nameof(AlertableProperties),
             typeof(ObservableCollection<GeneralServices.AlertedProperty>),
-            typeof(EditNumericAlert),
-            new PropertyMetadata(SetAlertableProperties));
+            typeof(EditNumericAlert));
 
         public static readonly DependencyProperty DisplayDeviceProperty =
         DependencyProperty.Register(
             nameof(DisplayDevice),
             typeof(CalsaLin.IDeviceBase),
-            typeof(EditNumericAlert));
+            typeof(EditNumericAlert),
+            new PropertyMetadata(SetAlertableProperties));
 
         public static readonly DependencyProperty AlertProperty =
         DependencyProperty.Register(

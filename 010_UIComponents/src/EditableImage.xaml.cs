@@ -27,7 +27,7 @@ namespace UIComponents
             nameof(AutostretchMaximum), typeof(int), typeof(EditableImage), new PropertyMetadata(65535)
         );
         public static readonly DependencyProperty IsAutostretchBitScalingProperty = DependencyProperty.Register(
-            nameof(IsAutostretchBitScaling), typeof(bool), typeof(EditableImage), new PropertyMetadata(true)
+            nameof(IsAutostretchBitScaling), typeof(bool), typeof(EditableImage), new PropertyMetadata(true, Effects_PropertyChanged)
         );
         public static readonly DependencyProperty ImageBitDepthProperty = DependencyProperty.Register(
             nameof(ImageBitDepth), typeof(short), typeof(EditableImage), new PropertyMetadata((short)14)
@@ -42,16 +42,16 @@ namespace UIComponents
             nameof(HasAppliedRoi), typeof(bool), typeof(EditableImage), new PropertyMetadata(false)
         );
         public static readonly DependencyProperty ActualRoiXStartProperty = DependencyProperty.Register(
-            nameof(ActualRoiXStart), typeof(double), typeof(EditableImage), new PropertyMetadata(null)
+            nameof(ActualRoiXStart), typeof(double), typeof(EditableImage), new PropertyMetadata(0.0)
         );
         public static readonly DependencyProperty ActualRoiYStartProperty = DependencyProperty.Register(
-            nameof(ActualRoiYStart), typeof(double), typeof(EditableImage), new PropertyMetadata(null)
+            nameof(ActualRoiYStart), typeof(double), typeof(EditableImage), new PropertyMetadata(0.0)
         );
         public static readonly DependencyProperty ActualRoiXEndProperty = DependencyProperty.Register(
-            nameof(ActualRoiXEnd), typeof(double), typeof(EditableImage), new PropertyMetadata(null)
+            nameof(ActualRoiXEnd), typeof(double), typeof(EditableImage), new PropertyMetadata(0.0)
         );
         public static readonly DependencyProperty ActualRoiYEndProperty = DependencyProperty.Register(
-            nameof(ActualRoiYEnd), typeof(double), typeof(EditableImage), new PropertyMetadata(null)
+            nameof(ActualRoiYEnd), typeof(double), typeof(EditableImage), new PropertyMetadata(0.0)
         );
         public static readonly DependencyProperty ImageRoiXStartProperty = DependencyProperty.Register(
             nameof(ImageRoiXStart), typeof(double), typeof(EditableImage), new PropertyMetadata()
@@ -60,10 +60,10 @@ namespace UIComponents
             nameof(ImageRoiYStart), typeof(double), typeof(EditableImage), new PropertyMetadata()
         );
         public static readonly DependencyProperty ImageRoiXEndProperty = DependencyProperty.Register(
-           nameof(ImageRoiXEnd), typeof(double), typeof(EditableImage), new PropertyMetadata(null)
+           nameof(ImageRoiXEnd), typeof(double), typeof(EditableImage), new PropertyMetadata(0.0)
         );
         public static readonly DependencyProperty ImageRoiYEndProperty = DependencyProperty.Register(
-           nameof(ImageRoiYEnd), typeof(double), typeof(EditableImage), new PropertyMetadata(null)
+           nameof(ImageRoiYEnd), typeof(double), typeof(EditableImage), new PropertyMetadata(0.0)
         );
         public static readonly DependencyProperty ImageRoiWidthProperty = DependencyProperty.Register(
            nameof(ImageRoiWidth), typeof(double), typeof(EditableImage), new PropertyMetadata()
@@ -82,7 +82,7 @@ namespace UIComponents
           nameof(IsYOutsideBox), typeof(bool), typeof(EditableImage), new PropertyMetadata(false)
         );
         public static readonly DependencyProperty IsDenoiseEnabledProperty = DependencyProperty.Register(
-            nameof(IsDenoiseEnabled), typeof(bool), typeof(EditableImage), new PropertyMetadata(false)
+            nameof(IsDenoiseEnabled), typeof(bool), typeof(EditableImage), new PropertyMetadata(false, Effects_PropertyChanged)
         );
 
         // Event Handlers
@@ -104,6 +104,7 @@ namespace UIComponents
         public EditableImage()
         {
             InitializeComponent();
+            UpdateEffects();
         }
         /// <summary>
         /// Clears the ROI back to zero in both coordinate sets and hides the box, then notifies
@@ -323,6 +324,7 @@ namespace UIComponents
         }
         private static void DisplayImage_PropertyChanged(DependencyObject obj, DependencyPropertyChangedEventArgs e)
         {
+            (obj as EditableImage)?.UpdateDenoiseSize();
             // Only the first image assignment (null to non-null) seeds the ROI to the full frame;
             // later image swaps keep the existing ROI values.
             if (e.OldValue is not null || e.NewValue is null) { return; }
@@ -346,6 +348,79 @@ namespace UIComponents
                 if ((bool) e.NewValue) { editableImage.ImageZoomBorder.Reset(); }
             }
         }
+        private void ResetImageButton_Click(object sender, RoutedEventArgs e)
+        {
+            ImageZoomBorder.Reset();
+        }
+
+        private PixelShaders.AutoStretch autoStretch;
+        private PixelShaders.ScaledAutoStretch scaledAutoStretch;
+        private PixelShaders.DeNoise deNoise;
+
+        private static void Effects_PropertyChanged(DependencyObject obj, DependencyPropertyChangedEventArgs e)
+        {
+            (obj as EditableImage)?.UpdateEffects();
+        }
+
+        /// <summary>
+        /// The stretch sits on the decorator around the zoomed image, the denoise (when enabled) on
+        /// the image itself. The camera frames arrive scaled up to the full 16-bit range
+        /// (bit-scaled), which AutoStretch reads with ImageBitDepthScale; without bit scaling the
+        /// frames hold raw counts of ImageBitDepth bits, which ScaledAutoStretch scales itself.
+        /// Both stretch between AutostretchMinimum and AutostretchMaximum counts.
+        /// </summary>
+        private void UpdateEffects()
+        {
+            if (IsAutostretchBitScaling)
+            {
+                if (autoStretch == null)
+                {
+                    autoStretch = new PixelShaders.AutoStretch();
+                    BindEffect(autoStretch, PixelShaders.AutoStretch.MinPixelFactorProperty, nameof(AutostretchMinimum));
+                    BindEffect(autoStretch, PixelShaders.AutoStretch.MaxPixelFactorProperty, nameof(AutostretchMaximum));
+                    BindEffect(autoStretch, PixelShaders.AutoStretch.BitDepthScaleProperty, nameof(ImageBitDepthScale));
+                }
+                autostretchEffectDecorator.Effect = autoStretch;
+            }
+            else
+            {
+                if (scaledAutoStretch == null)
+                {
+                    scaledAutoStretch = new PixelShaders.ScaledAutoStretch();
+                    BindEffect(scaledAutoStretch, PixelShaders.ScaledAutoStretch.MinPixelFactorProperty, nameof(AutostretchMinimum));
+                    BindEffect(scaledAutoStretch, PixelShaders.ScaledAutoStretch.MaxPixelFactorProperty, nameof(AutostretchMaximum));
+                    BindEffect(scaledAutoStretch, PixelShaders.ScaledAutoStretch.BitDepthProperty, nameof(ImageBitDepth));
+                    BindEffect(scaledAutoStretch, PixelShaders.ScaledAutoStretch.BitDepthScaleProperty, nameof(ImageBitDepthScale));
+                }
+                autostretchEffectDecorator.Effect = scaledAutoStretch;
+            }
+
+            if (IsDenoiseEnabled)
+            {
+                deNoise ??= new PixelShaders.DeNoise();
+                UpdateDenoiseSize();
+                ImageDisplay.Effect = deNoise;
+            }
+            else
+                ImageDisplay.Effect = null;
+        }
+
+        private void BindEffect(Effect effect, DependencyProperty property, string sourceProperty)
+        {
+            System.Windows.Data.BindingOperations.SetBinding(effect, property, new System.Windows.Data.Binding(sourceProperty) { Source = this });
+        }
+
+        /// <summary>
+        /// The denoise samples its neighbours in pixels of the image shown.
+        /// </summary>
+        private void UpdateDenoiseSize()
+        {
+            if (deNoise == null || DisplayedImage is not System.Windows.Media.Imaging.BitmapSource bitmap)
+                return;
+            deNoise.ImageWidth = bitmap.PixelWidth;
+            deNoise.ImageHeight = bitmap.PixelHeight;
+        }
+
         private void ImageZoomBorder_TransformChanged(object sender, TransformEventArgs e)
         {
             TransformGroup transformGroup = new TransformGroup();

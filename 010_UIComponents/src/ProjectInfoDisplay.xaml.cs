@@ -2,7 +2,6 @@ using GeneralServices;
 using CalsaLin;
 using Microsoft.Win32;
 using PortalWebServer.Api.Data.Entities;
-using PortalWebServer.Api.Data.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -75,6 +75,23 @@ namespace UIComponents
             }
         }
 
+        /// <summary>
+        /// The pump takes a syringe of the chosen type with the edited inner diameter and piston
+        /// stroke, and the edit panel closes.
+        /// </summary>
+        private void ApplySyringeButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is not FrameworkElement button)
+                return;
+
+            if (button.DataContext is not PumpBase pump || !pump.SelectedSyringe.HasValue)
+                return;
+
+            pump.CurrentSyringe = (Syringe)SyringeFactory.Instance.GenerateSyringeByType((SyringeConfig.EnumTypes)pump.SelectedSyringe.Value.Key,
+                SyringeFactory.Instance.NewInnerDiameter, SyringeFactory.Instance.NewPistonStroke);
+            pump.ToggleEditSyringeCommand.Execute(null);
+        }
+
         private void TuneLoopButton_Click(object sender, RoutedEventArgs e)
         {
             if (sender is not FrameworkElement button)

@@ -34,6 +34,8 @@ public partial class RecipeSetup : UserControl
 	public RecipeSetup()
 	{
 		InitializeComponent();
+		// The Start Recipe button stays disabled while ProjectExecution runs a recipe.
+		SetBinding(IsRecipeOperatingProperty, new Binding(nameof(ProjectExecution.IsRecipeOperating)) { Source = ProjectExecution.Instance });
 		HardwareAbstraction.Instance.DeviceConnectionChanged += Instance_DeviceConnectionChanged;
 		ProjectExecution.Instance.PropertyChanged += Instance_PropertyChanged;
 

@@ -1,8 +1,6 @@
-using CalsaLin.PLC;
 using PortalWebServer.Api.Data.Entities;
 using System.Windows;
 using System.Windows.Controls;
-using UIComponents.Control.ControlManualControl;
 
 namespace UIComponents;
 

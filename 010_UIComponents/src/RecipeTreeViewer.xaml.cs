@@ -1,5 +1,4 @@
 using CalsaLin;
-using CalsaLin.PLC;
 using PortalWebServer.Api.Data.Entities;
 using System;
 using System.Windows;

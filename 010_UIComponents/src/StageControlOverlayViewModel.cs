@@ -58,6 +58,7 @@ namespace UIComponents
             // command and dereference ZStage without a check; a microscope with XY but no Z stage
             // would throw on ZoomIn or ZoomOut.
             ChangeStageLocationCommand = new RelayCommand(ex => ChangeStageLocation(ex), _ => HardwareAbstraction.Instance.ConnectedMicroscopes.Any() && HardwareAbstraction.Instance.ConnectedMicroscopes[0].XYStage != null, nameof(ChangeStageLocationCommand));
+            ChangeZLocationCommand = new RelayCommand(ex => ChangeZLocation(ex), _ => HardwareAbstraction.Instance.ConnectedMicroscopes.Any() && HardwareAbstraction.Instance.ConnectedMicroscopes[0].ZStage != null, nameof(ChangeZLocationCommand));
             EmergencyStopAllCommand = new RelayCommand(_ => EmergencyStopAll(), _ => HardwareAbstraction.Instance.ConnectedMicroscopes.Any(), nameof(EmergencyStopAllCommand));
         }
 
@@ -153,7 +154,8 @@ namespace UIComponents
         }
 
         /// <summary>
-        /// Parses its arguments exactly as ChangeStageLocation does but issues no move afterwards.
+        /// Parses its arguments exactly as ChangeStageLocation does, then moves only the Z stage:
+        /// ZoomIn lowers it and ZoomOut raises it by the step; other directions do nothing.
         /// </summary>
         private void ChangeZLocation(object ex)
         {
@@ -183,6 +185,9 @@ namespace UIComponents
                 ErrorLogger.Error($"Could not parse {parameters.GetValue(0)} or {parameters.GetValue(1)} to a {nameof(StageStepDistance)}");
                 return;
             }
+
+            if ((StageDirection)direction is StageDirection.ZoomIn or StageDirection.ZoomOut)
+                HardwareAbstraction.Instance.ConnectedMicroscopes[0].ZStage!.MoveZPosition((StageDirection)direction == StageDirection.ZoomIn ? -GetDistance((StageStepDistance)stepDistance) : GetDistance((StageStepDistance)stepDistance));
         }
 
         private void ChangeStageLocation(object ex)

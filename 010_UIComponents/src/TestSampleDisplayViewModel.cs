@@ -47,6 +47,9 @@ namespace UIComponents
                         // DatePrepared; TargetSample and its list must be non-null.
                         testSample.TargetSample.PreparedSample = new ObservableCollection<PreparedSample>(testSample.TargetSample.PreparedSample.OrderByDescending(ps => ps.DatePrepared));
                     }
+                    // The refreshed samples become the current test's, which the display shows.
+                    ProjectExecution.Instance.CurrentTest.TestSample = new ObservableCollection<TestSample>(updatedTestSamples);
+                    OnPropertyChanged(nameof(CurrentTest));
                 }
             }
         }

@@ -24,9 +24,9 @@ namespace UIComponents
             Window? mainAppWindow = null; T? reqControl = null;
             foreach (Window window in Application.Current.Windows)
             {
-                // Only a MainWindow instance is searched; the last one found wins, and with none
-                // the visual tree is walked from null.
-                if (window is MainWindow) { mainAppWindow = window; }
+                // Only the application's main window is searched; with none the visual tree is
+                // walked from null.
+                if (window == Application.Current.MainWindow) { mainAppWindow = window; }
             }
             foreach (T element in FindVisualChildren<T>(mainAppWindow))
             {
@@ -91,7 +91,7 @@ namespace UIComponents
                 // The call is made only when the OS major version is 6; elsewhere the task does
                 // nothing.
                 if (Environment.OSVersion.Version.Major == 6)
-                    App.AllowSetForegroundWindow(hwnd);
+                    AllowSetForegroundWindow((int)hwnd);
             }).ContinueWith(t =>
             {
                 var e = t.Exception;

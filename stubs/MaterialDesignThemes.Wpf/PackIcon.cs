@@ -1,7 +1,7 @@
 // Stands in for PackIcon of MaterialDesignThemes.Wpf (not served here): a plain WPF control that
 // draws its Kind as a simple glyph in its Foreground brush, scaled to its size: an arrow or mark for
-// the kinds that are one, else the initials of the kind's name in a ring (struck through for the
-// "...Off" kinds); a value that names no kind draws a dot.
+// the kinds that are one, else in a ring the number of a Numeric kind or the initials of the kind's
+// name (struck through for the "...Off" kinds); a value that names no kind draws a dot.
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
@@ -74,7 +74,9 @@ public class PackIcon : Control
         else
         {
             dc.DrawEllipse(null, ring, centre, side / 2 - ring.Thickness / 2, side / 2 - ring.Thickness / 2);
-            if (name.EndsWith("Circle"))
+            if (name.StartsWith("Numeric"))
+                glyph = new string(name.Where(char.IsDigit).ToArray()) + (name.Contains("Plus") ? "+" : "");
+            else if (name.EndsWith("Circle"))
                 glyph = name.StartsWith("Check") ? "\u2713" : "\u2715";
             else
                 glyph = new string(name.Where(char.IsUpper).Take(2).ToArray());

@@ -43,7 +43,7 @@ namespace PortalWebServer.Api.Data.Entities
         public bool? IsSuccessful { get; set; }
         public ICollection<Phase> Phase { get; set; } = new List<Phase>();
         public ObservableCollection<RunChip> RunChip { get; set; } = new();
-        public ICollection<RunSample> RunSample { get; set; } = new List<RunSample>();
+        public ObservableCollection<RunSample> RunSample { get; set; } = new();
         public ICollection<RunPropertyValue> RunPropertyValue { get; set; } = new List<RunPropertyValue>();
     }
 
