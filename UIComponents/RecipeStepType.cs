@@ -1,8 +1,11 @@
+using CalsaLin;
+
 namespace UIComponents;
 
 /// <summary>
-/// The recipe step types by their RecipeStepTypeId, as ProjectExecution dispatches them (the
-/// entity class PortalWebServer.Api.Data.Entities.RecipeStepType holds a type's database row).
+/// The recipe step types by their RecipeStepTypeId, as ProjectExecution dispatches them (the camera
+/// steps take ProjectExecution's RecipeStepTypeEnum ids; the entity class
+/// PortalWebServer.Api.Data.Entities.RecipeStepType holds a type's database row).
 /// </summary>
 public enum RecipeStepType
 {
@@ -26,16 +29,16 @@ public enum RecipeStepType
     StabilizeTemperature = 51,
     VerifyMinimumTemperature = 52,
     VerifyMaximumTemperature = 53,
-    StartTimeLapse = 54,
-    StopTimeLapse = 55,
-    TakeSnapshot = 56,
-    StartTriggeredTimeLapse = 57,
-    TriggerImageAcquisition = 58,
-    StopTriggeredTimeLapse = 59,
-    StartStagedTimelapse = 61,
-    StopStagedTimelapse = 62,
+    StartTimeLapse = RecipeStepTypeEnum.StartTimeLapse,
+    StopTimeLapse = RecipeStepTypeEnum.StopTimeLapse,
+    TakeSnapshot = RecipeStepTypeEnum.TakeSnapshot,
+    StartTriggeredTimeLapse = RecipeStepTypeEnum.StartTriggeredTimeLapse,
+    TriggerImageAcquisition = RecipeStepTypeEnum.TriggerTimeLapse,
+    StopTriggeredTimeLapse = RecipeStepTypeEnum.EndTriggeredTimeLapse,
+    StartStagedTimelapse = RecipeStepTypeEnum.StartStagedTimeLapse,
+    StopStagedTimelapse = RecipeStepTypeEnum.StopStagedTimeLapse,
     TemperatureRamp = 63,
-    SetCameraParameters = 64,
+    SetCameraParameters = RecipeStepTypeEnum.SetCameraParameters,
     WaitForPumpPressure = 68,
     WaitForFlowRate = 69,
     WaitForTemperature = 70,
@@ -45,5 +48,5 @@ public enum RecipeStepType
     CloseShutter = 74,
     RequiredVariableInput = 75,
     GoToPhase = 76,
-    WaitForImageTimeLapse = 77,
+    WaitForImageTimeLapse = RecipeStepTypeEnum.WaitForImagesTimeLapse,
 }

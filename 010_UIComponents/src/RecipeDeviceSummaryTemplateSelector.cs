@@ -22,22 +22,22 @@ namespace UIComponents
             switch (DeviceBaseViewElement.DeviceTypeId)
             {
                 // Pressure and PressureController devices share one summary template.
-                case (Int32)HardwareDevice.Pressure:
-                case (Int32)HardwareDevice.PressureController:
+                case (Int32)DeviceTypes.STRAINCONTROLLER:
+                case (Int32)DeviceTypes.MANIFOLDWITHSTRAIN:
                     return element.FindResource("MinimalPressureDataTemplate") as DataTemplate;
-                case (Int32)HardwareDevice.Pump:
+                case (Int32)DeviceTypes.FLUIGENT:
                     return element.FindResource("MinimalPumpDataTemplate") as DataTemplate;
-                case (Int32)HardwareDevice.Valve:
+                case (Int32)DeviceTypes.VALVE:
                     return element.FindResource("MinimalValveDataTemplate") as DataTemplate;
-                case (Int32)HardwareDevice.TemperatureController:
+                case (Int32)DeviceTypes.TEMPERATURECONTROLLERTC720:
                     return element.FindResource("MinimalTempControlDataTemplate") as DataTemplate;
-                case (Int32)HardwareDevice.Camera:
+                case (Int32)DeviceTypes.CAMERA:
                     return element.FindResource("MinimalCameraDataTemplate") as DataTemplate;
-                case (Int32)HardwareDevice.Light:
+                case (Int32)DeviceTypes.LIGHTSOURCE:
                     return element.FindResource("MinimalLightDataTemplate") as DataTemplate;
-                case (Int32)HardwareDevice.DensityViscosity:
+                case (Int32)DeviceTypes.DENSITYVISCOSITYSENSOR:
                     return element.FindResource("MinimalDensityViscosityDataTemplate") as DataTemplate;
-                case (Int32)HardwareDevice.Microscope:
+                case (Int32)DeviceTypes.MICROSCOPE:
                     return element.FindResource("MinimalMicroscopeDataTemplate") as DataTemplate;
                 // Any device type not listed here, including unknown ids, gets the generic
                 // MinimalDeviceDataTemplate, which must also be defined as a resource.

@@ -78,7 +78,7 @@ public partial class RecipeSetup : UserControl
 	private async void RefreshRecipes_Click(object sender, RoutedEventArgs e)
 	{
 		await StorageAbstractionLayer.UpdateRecipeDB();
-		RecipeFactory.Instance.LoadRecipeList(forceRefreshList: false);
+		RecipeFactory.Instance.LoadRecipeList(automaticTrigger: false);
 	}
 
 

@@ -77,9 +77,9 @@ namespace UIComponents
         {
             // Near-zero volume shows empty. The result is clamped to 0–1, so overfill shows full;
             // for example, 2.5 of a 10 maximum gives 0.25.
-            if (AttachedSyringe == null || AttachedSyringe.DisplayVolume < double.Epsilon)
+            if (AttachedSyringe == null || (double)AttachedSyringe.DisplayVolume < double.Epsilon)
                 return 0;
-            return Math.Min(1.0, Math.Max(0.0, AttachedSyringe.DisplayVolume / AttachedSyringe.DisplayMaxVolume));
+            return Math.Min(1.0, Math.Max(0.0, (double)AttachedSyringe.DisplayVolume / AttachedSyringe.DisplayMaxVolume));
         }
 
         private double GetTargetStartPercentage()

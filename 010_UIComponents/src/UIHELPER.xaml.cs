@@ -160,8 +160,12 @@ namespace UIComponents
         public static readonly DependencyProperty ColumnVisibilityProperty = DependencyProperty.Register(
             nameof(ColumnVisibility), typeof(Visibility), typeof(ListViewColumnHeader), new FrameworkPropertyMetadata(Visibility.Visible, FrameworkPropertyMetadataOptions.AffectsRender)
         );
+        public static readonly DependencyProperty IsColumnSortableProperty = DependencyProperty.Register(
+            nameof(IsColumnSortable), typeof(bool), typeof(ListViewColumnHeader), new FrameworkPropertyMetadata(false)
+        );
         public string? ColumnTag { get => (string) GetValue(ColumnTagProperty); set => SetValue(ColumnTagProperty, value); }
         public bool? ColumnSortedBy { get => (bool?) GetValue(ColumnSortedByProperty); set => SetValue(ColumnSortedByProperty, value); }
         public Visibility ColumnVisibility { get => (Visibility) GetValue(ColumnVisibilityProperty); set => SetValue(ColumnVisibilityProperty, value); }
+        public bool IsColumnSortable { get => (bool) GetValue(IsColumnSortableProperty); set => SetValue(IsColumnSortableProperty, value); }
     }
 }
