@@ -34,6 +34,8 @@ public partial class RecipeSetup : UserControl
 	public RecipeSetup()
 	{
 		InitializeComponent();
+		// The Start Recipe button stays disabled while ProjectExecution runs a recipe.
+		SetBinding(IsRecipeOperatingProperty, new Binding(nameof(ProjectExecution.IsRecipeOperating)) { Source = ProjectExecution.Instance });
 		HardwareAbstraction.Instance.DeviceConnectionChanged += Instance_DeviceConnectionChanged;
 		ProjectExecution.Instance.PropertyChanged += Instance_PropertyChanged;
 
@@ -76,7 +78,7 @@ public partial class RecipeSetup : UserControl
 	private async void RefreshRecipes_Click(object sender, RoutedEventArgs e)
 	{
 		await StorageAbstractionLayer.UpdateRecipeDB();
-		RecipeFactory.Instance.LoadRecipeList(forceRefreshList: false);
+		RecipeFactory.Instance.LoadRecipeList(automaticTrigger: false);
 	}
 
 
