@@ -282,6 +282,7 @@ namespace Autobench
             if((DateTime.Now - StartDate).TotalHours > 12)
                 this.Dispatcher.Invoke(new Action(() =>
                 {
+                    longRunIcon.Visibility = Visibility.Visible;
                     if(StandardDialog.GenerateConfirmationDialog("Your current Run is over 12 hours old.\nWould you like to Finish the Run?"))
                         ProjectInfoDisplayControl.FinishRun_Click(null,null);
                 }));
