@@ -127,8 +127,11 @@ public class MainWindowViewModel : NotifiableBase
         {
             // Keeps only runs started within the last 14 days, newest first; DateTimeStart is
             // compared as Unix seconds, so a run started 15 days ago is dropped.
-            ResumableRuns =
-                new ObservableCollection<Run>(DatabaseContainer.Instance.LocalRuns.Where((run) => DateTimeOffset.Now.AddDays(-14).ToUnixTimeSeconds() < run.DateTimeStart).OrderByDescending((r) => r.DateTimeStart));
+            var runs = DatabaseContainer.Instance.LocalRuns.Where((run) => DateTimeOffset.Now.AddDays(-14).ToUnixTimeSeconds() < run.DateTimeStart).OrderByDescending((r) => r.DateTimeStart).ToList();
+            // The list is replaced only when its runs change, so the run picked to resume stays
+            // selected (a new list clears the picker's selection).
+            if (ResumableRuns == null || !runs.Select(r => r.RunId).SequenceEqual(ResumableRuns.Select(r => r.RunId)))
+                ResumableRuns = new ObservableCollection<Run>(runs);
         }
         catch (Exception e)
         {
