@@ -57,8 +57,6 @@ namespace Autobench
             {
                 if (disposing)
                 {
-                    base.Dispose();
-
                     histogramTimer?.Dispose();
                     disconnectTimer?.Dispose();
 
