@@ -142,12 +142,16 @@ namespace CalsaLin
         public static void RemoveDevice(IDeviceBase device) => deviceLogs.TryRemove(device, out _);
 
         /// <summary>
-        /// A device is logged when one of its logged properties changes.
+        /// A device is logged when one of its logged properties changes, and the new value joins
+        /// the device's history (the graphs' data).
         /// </summary>
         private static void LogOnLoggedProperty(IDeviceBase device, string propertyName)
         {
             if (device.GetDetailedPropertiesList().ContainsKey(propertyName))
+            {
+                device.AddLog(propertyName, device.GetLogMeasurement(propertyName));
                 LogDevice(device);
+            }
         }
 
         public static void PumpLog(IPump pump, string propertyName) => LogOnLoggedProperty(pump, propertyName);
