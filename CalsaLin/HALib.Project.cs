@@ -36,7 +36,7 @@ public static partial class HALib
     /// <summary>
     /// True when the value is no further from the setpoint than the tolerance.
     /// </summary>
-    public static bool IsWithinTolerance(double value, double setpoint, double tolerance) => Math.Abs(value - setpoint) <= tolerance;
+    public static bool IsWithinTolerance(double value, double setpoint, double tolerance) => SameWithinTolerance(value, setpoint, tolerance);
 
     /// <summary>
     /// True when the value, rounded to the given significant digits, is no further from the
