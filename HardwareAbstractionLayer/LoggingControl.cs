@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Globalization;
+using BitMiracle.LibTiff.Classic;
 using GeneralServices;
 using Microsoft.EntityFrameworkCore;
 using PortalWebServer.Api.Data.Entities;
@@ -191,12 +192,36 @@ namespace CalsaLin
         #region Images
 
         /// <summary>
-        /// Saves the camera frame as a TIFF file at the path.
+        /// Saves the camera frame, 16-bit grey, as a TIFF file at the path. GDI+ cannot encode
+        /// that format, so its rows are handed to the TIFF writer below.
         /// </summary>
         public static void LogNativeFrame(System.Drawing.Bitmap frame, string path)
         {
+            var data = frame.LockBits(new System.Drawing.Rectangle(0, 0, frame.Width, frame.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, frame.PixelFormat);
+            var bits = new byte[data.Stride * frame.Height];
+            System.Runtime.InteropServices.Marshal.Copy(data.Scan0, bits, 0, bits.Length);
+            frame.UnlockBits(data);
+            LogNativeFrame(bits, frame.Width, frame.Height, data.Stride, path);
+        }
+
+        /// <summary>
+        /// Saves rows of 16-bit grey pixels (little-endian, stride bytes apart) as an uncompressed
+        /// TIFF file at the path.
+        /// </summary>
+        public static void LogNativeFrame(byte[] bits, int width, int height, int stride, string path)
+        {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            frame.Save(path, System.Drawing.Imaging.ImageFormat.Tiff);
+            using (var tiff = Tiff.Open(path, "w"))
+            {
+                tiff.SetField(TiffTag.IMAGEWIDTH, width);
+                tiff.SetField(TiffTag.IMAGELENGTH, height);
+                tiff.SetField(TiffTag.BITSPERSAMPLE, 16);
+                tiff.SetField(TiffTag.SAMPLESPERPIXEL, 1);
+                tiff.SetField(TiffTag.PHOTOMETRIC, Photometric.MINISBLACK);
+                tiff.SetField(TiffTag.ROWSPERSTRIP, height);
+                for (int y = 0; y < height; y++)
+                    tiff.WriteScanline(bits, y * stride, y, 0);
+            }
             imageSaveTimes.Enqueue(HALib.UnixTime());
             while (imageSaveTimes.Count > 10)
                 imageSaveTimes.TryDequeue(out _);
