@@ -123,12 +123,16 @@ public class RetigaCamera : CameraBase, ICamera
         LastCameraMessage = $"Readout port {option}";
     }
 
-    /// <summary>Reads out the ROI box drawn on the frame shown.</summary>
+    /// <summary>
+    /// Reads out the ROI box drawn on the frame shown, scaled by the binning that frame was read
+    /// with: Set ROI puts the camera back to 1x1 before this.
+    /// </summary>
     protected override void SetROI()
     {
         if (!HasCamera || ROI_XSize == 0 || ROI_YSize == 0) return;
         var shown = camera.Region;
-        int bin = camera.Binning;
+        int bin;
+        lock (frameLock) bin = lastFrameSize.Width > 0 ? (int)Math.Round((double)shown.Width / lastFrameSize.Width) : camera.Binning;
         camera.Region = ((ushort)(shown.X0 + ROI_X0 * bin), (ushort)(shown.Y0 + ROI_Y0 * bin), (ushort)(ROI_XSize * bin), (ushort)(ROI_YSize * bin));
         LastCameraMessage = $"ROI {camera.Region}";
     }
