@@ -54,10 +54,12 @@ namespace Autobench
         private void StartAutostageTimeLapseButton_Click(object sender, RoutedEventArgs e)
         {
             // The start is abandoned when the project readiness check fails, so the time-lapse
-            // command never runs on a project that is not ready.
-            if (!UIComponents.UIHelper.CheckProjectIsReadyStartup(true)) return;
+            // command never runs on a project that is not ready, nor when the command cannot
+            // start (a series already running, no steps, camera or microscope).
+            var start = CalsaLin.ProjectExecution.Instance.StartAutoStageTimeLapseCommand;
+            if (!start.CanExecute(null) || !UIComponents.UIHelper.CheckProjectIsReadyStartup(true)) return;
 
-            CalsaLin.ProjectExecution.Instance.StartAutoStageTimeLapseCommand.Execute(null);
+            start.Execute(null);
         }
 
         private void MainAutoStagingControl_Loaded(object sender, RoutedEventArgs e)
