@@ -33,6 +33,11 @@ public class DeviceSetupDisplaySelector : DataTemplateSelector
 		{
 			return sensorFE.FindResource("TempGroupSetupTemplate") as DataTemplate;
 		}
+		// LabJack temperature sensor: its members fit the common temperature controller panel
+		if (device is TemperatureSensorLabJack)
+		{
+			return sensorFE.FindResource("TemperatureControllerSetupCommon") as DataTemplate;
+		}
 		// Julabo Water Bath
 		if (device is ITemperatureController && device is JulaboSerialWaterBath)
 		{

@@ -72,8 +72,15 @@ namespace UIComponents
             Unloaded += MultiTrendGraph_Unloaded;
         }
 
+        /// <summary>
+        /// Unloaded dropped the handler and every series, so coming back subscribes to Devices
+        /// again and draws the devices connected now.
+        /// </summary>
         private void MultiTrendGraph_Loaded(object sender, RoutedEventArgs e)
         {
+            DevicesChanged(this, new DependencyPropertyChangedEventArgs(DevicesProperty, null, Devices));
+            if (Devices is System.Collections.IEnumerable connected)
+                DeviceCollectionUpdated(Devices, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, connected.Cast<object>().ToList()), this);
         }
 
         private void MultiTrendGraph_Unloaded(object sender, RoutedEventArgs e)
@@ -145,7 +152,8 @@ namespace UIComponents
 
             if (e.Action == NotifyCollectionChangedAction.Add)
             {
-                foreach (CalsaLin.ILoggedDeviceValue newDevice in e.NewItems)
+                // A device the graph cannot log, such as a temperature group, is left off it.
+                foreach (CalsaLin.ILoggedDeviceValue newDevice in e.NewItems.OfType<CalsaLin.ILoggedDeviceValue>())
                 {
                     var log = new SynthDataLog(newDevice);
                     graph.dataLogs.Add(log);

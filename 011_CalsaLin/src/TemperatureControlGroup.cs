@@ -422,6 +422,9 @@ namespace CalsaLin
             Name = "Temp Group";
             Nickname = "New Temp Group";
             DeviceType = HardwareDeviceType.TemperatureControlGroup.Description();
+            // The device type and brand under which DeviceConnectorViewModel looks saved groups up.
+            DeviceTypeId = 110;
+            BrandId = 31;
 
             _alertableProperties=new ObservableCollection<AlertedProperty>(this.GetNumericAlertableProperties());
             // The collections and data logs are created through the dispatcher of the constructing
@@ -474,10 +477,9 @@ namespace CalsaLin
             // Each member's share is its GroupWeight divided by the sum of weights, e.g. weights 1
             // and 3 with readings 20 and 40 give (20 + 120) / 4 = 35.
             var weighted = controllers.Sum(tc => tc.GroupWeight);
-            // When the weights add up to zero or less, the weight sum itself is returned instead
-            // of an average, so a group whose members all have weight 0 reports 0 as its
-            // temperature.
-            if (weighted <= Double.Epsilon) return weighted;
+            // When the weights add up to zero or less, every member counts the same, so a group
+            // whose members carry no weight shows the plain average of their readings.
+            if (weighted <= Double.Epsilon) return controllers.Average(tc => tc.Temperature);
             return controllers.Sum(tc => tc.GroupWeight * tc.Temperature) / weighted;
         }
 
