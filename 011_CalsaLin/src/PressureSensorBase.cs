@@ -94,7 +94,7 @@ public abstract class PressureSensorBase : DeviceBase
             }
             else
             {
-                SetAndNotify(ref _pressure, value);
+                SetAndNotify(ref _pressure, value, ignoreEquals: true);
                 OnPropertyChanged(nameof(DisplayPressure));
                 // Min and max are tracked on tared values, but the over-pressure check below uses
                 // the raw value.

@@ -72,12 +72,17 @@ namespace CalsaLin
 				if (currentSyringe == value)
 					return;
 
+				if (currentSyringe != null)
+					currentSyringe.PropertyChanged -= SyringeChanged;
 				SetAndNotify(ref currentSyringe, value);
 
 				// A null syringe leaves CanOperate as it was. A non-null one is pushed to the pump
 				// before operation is allowed.
 				if (value == null)
 					return;
+				value.PropertyChanged += SyringeChanged;
+				foreach (var name in SyringeSaveableNames)
+					OnPropertyChanged(name);
 				UpdateSyringe();
 
 				CanOperate = true;
@@ -388,6 +393,12 @@ namespace CalsaLin
 			}
 			base.ConfigureProperties(propertyValues);
 		}
+		/// <summary>
+		/// The syringe's values that GetSaveableValue saves; the pump raises them when its syringe
+		/// is set or one of them changes.
+		/// </summary>
+		private static readonly string[] SyringeSaveableNames = ["InnerDiameter", "PistonStroke", "SyringeModelType", "MaxVolume"];
+
 		public override string GetSaveableValue(string propertyName)
 		{
 			// "N/A" is written when no syringe is installed. It fails to parse in

@@ -380,7 +380,7 @@ namespace CalsaLin
 			stopWatch.Start();
 			PumpingTime = 0;
 
-			if (hasPressureSensor)
+			if (pressureSensor != null)
 			{
 				// there is a live pressure sensor initially, presumably
 				pressureSensor.DeviceFailure = false;
@@ -1019,6 +1019,8 @@ namespace CalsaLin
 		public void SyringeChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
 		{
 			OnPropertyChanged("CurrentSyringe");
+			if (SyringeSaveableNames.Contains(e.PropertyName))
+				OnPropertyChanged(e.PropertyName);
 
 			// If the stroke has changed, we need the syringe pump to update itself with this new information.
 			// Similarly, if the diameter has changed, the syringe pump needs these updated parameters.

@@ -328,6 +328,14 @@ namespace CalsaLin
             return GetReturnedDiameter;
         }
 
+        /// <summary>
+        /// Sends the syringe's inner diameter in mm with the diameter command.
+        /// </summary>
+        public override void UpdateSyringe()
+        {
+            SendSerial("diameter " + CurrentSyringe.InnerDiameter.ToString(), _harvardLetter);
+        }
+
         public double GetVolume()
         {
             var results = SendAndParse("svolume", _harvardLetter);

@@ -199,6 +199,13 @@ namespace CalsaLin
             return true;
         }
         /// <summary>
+        /// Sends the syringe's inner diameter to the pump.
+        /// </summary>
+        public override void UpdateSyringe()
+        {
+            SetDiameter((Single)CurrentSyringe.InnerDiameter);
+        }
+        /// <summary>
         /// Set measurement units of volume, flow rates, and volume limits.
         /// </summary>
         /// <param name="set_units">0 (uL, uL/min), 1 (mL, mL/min),2 (mL, mL/hr),3 (L, L/hr)</param>
