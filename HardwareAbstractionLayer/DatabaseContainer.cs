@@ -540,7 +540,7 @@ namespace CalsaLin
         public static (Run, Phase) GetCrashedRunByBench(Bench bench) => Query(ctx =>
         {
             var run = ctx.Run.AsNoTrackingWithIdentityResolution().Where(r => r.BenchId == bench.BenchId && r.DateTimeEnd == null)
-                .Include(r => r.RunType).Include(r => r.RunSample).Include(r => r.RunPropertyValue)
+                .Include(r => r.RunType).Include(r => r.RunSample).ThenInclude(s => s.PreparedSample).Include(r => r.RunPropertyValue)
                 .Include(r => r.Phase).ThenInclude(p => p.PhaseOperator).ThenInclude(o => o.Employee)
                 .OrderBy(r => r.RunId).AsSplitQuery().LastOrDefault();
             return (run, run?.Phase.Where(p => p.DateTimeEnd == null).OrderBy(p => p.PhaseId).LastOrDefault());

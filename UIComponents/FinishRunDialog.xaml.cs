@@ -55,7 +55,7 @@ public partial class FinishRunDialog
 
     public override void Submit()
     {
-        ProjectExecution.Instance.FinishRun(true, ChipOption.Value);
+        ProjectExecution.Instance.FinishRun(this is not FinishThenResumeRunDialog, ChipOption.Value);
         RunComplete?.Invoke(this, EventArgs.Empty);
     }
 }

@@ -1,7 +1,8 @@
 namespace UIComponents;
 
 /// <summary>
-/// The finish-run dialog shown before another run is resumed: the current run is finished first.
+/// The finish-run dialog shown before another run is resumed: the current run is finished first,
+/// without opening a new run, as the resumed run takes its place.
 /// </summary>
 public class FinishThenResumeRunDialog : FinishRunDialog
 {

@@ -172,7 +172,7 @@ public class MainWindowViewModel : NotifiableBase
         try
         {
             //  if there is a run in progress finish it first.  if the user selects this run, there is no need to prompt user
-            if (ProjectExecution.Instance.CurrentTest == null) ProjectExecution.Instance.FinishRun();
+            if (ProjectExecution.Instance.CurrentTest == null) ProjectExecution.Instance.FinishRun(false);
             else if (!FinishRunForResume()) return;
 
             // If the user cancels the phase dialog, the previous run has still been finished and

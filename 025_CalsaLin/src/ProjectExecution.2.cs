@@ -23,6 +23,7 @@ namespace CalsaLin
                 // value is dereferenced without a check, so setting null here, or a bench ID that
                 // the lookup does not find, throws.
                 SelectedBenchId = value.BenchId;
+                CurrentBench = value;
                 UpdateProjectState();
             }
         }

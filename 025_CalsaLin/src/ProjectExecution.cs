@@ -571,6 +571,8 @@ namespace CalsaLin
 
 			AddToRunSampleCommand = new RelayCommand(async sample => await AddToRunSample(sample), _ => true,
 									nameof(AddToRunSampleCommand));
+			RemoveFromRunSampleCommand = new RelayCommand(sample => RemoveFromRunSample(sample), _ => true,
+									nameof(RemoveFromRunSampleCommand));
 			#endregion
 
 			/*

@@ -214,6 +214,7 @@ namespace CalsaLin
                 // it is.
                 if (indexOfRunSample == -1)
                     return;
+                StorageAbstractionLayer.RemoveRunSample(runSample);
                 // The in-use flag is cleared through the list's own instance, which may differ
                 // from the argument if the two are only equal by comparison.
                 observableRunSampleList[indexOfRunSample].PreparedSample.IsPreparedSampleInUse = false;

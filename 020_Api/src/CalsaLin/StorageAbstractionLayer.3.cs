@@ -298,6 +298,12 @@ namespace CalsaLin
 		}
 
 		/// <summary>
+		/// Deletes the prepared sample's row from its run.
+		/// </summary>
+		public static void RemoveRunSample(RunSample runSample) =>
+			DatabaseContainer.Write(ctx => ctx.RunSample.Where(s => s.RunSampleId == runSample.RunSampleId).ExecuteDelete());
+
+		/// <summary>
 		/// Records that the employee works on the project, once.
 		/// </summary>
 		public static void SaveProjectRole(int? projectId, int? employeeId)
