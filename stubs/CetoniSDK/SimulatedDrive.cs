@@ -1,7 +1,10 @@
 // Stands in for the neMESYS pump hardware behind the Cetoni SDK: simulated syringe drives held in
 // memory. A test or a bench without pumps attaches a drive by name; the piston then moves at the
 // velocity it was told, stops at either end of the syringe, and a reference move drives it to the
-// empty end.
+// empty end. The drives on the bus when the SDK is first used come from the environment:
+//   CETONI_DRIVES  name:inner diameter mm:stroke mm of each drive's syringe, comma separated
+using System.Globalization;
+
 namespace CetoniSDK;
 
 public sealed class SimulatedDrive
@@ -12,6 +15,12 @@ public sealed class SimulatedDrive
     private double position;   // piston travel from the empty end, mm
     private double velocity;   // mm/s, positive draws fluid in
     private bool referencing;
+
+    static SimulatedDrive()
+    {
+        foreach (var f in (Environment.GetEnvironmentVariable("CETONI_DRIVES") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(d => d.Split(':')))
+            Attach(f[0], innerDiameter: double.Parse(f[1], CultureInfo.InvariantCulture), pistonStroke: double.Parse(f[2], CultureInfo.InvariantCulture));
+    }
 
     private SimulatedDrive(string name, double maxVelocity, double maxForce)
     {

@@ -1,6 +1,10 @@
 // Stands in for the U6 hardware behind the LabJack UD driver: simulated units held in memory.
 // A test attaches a unit by serial number, sets the voltages on its analog inputs and reads back
-// what was written to its digital lines; LJUD and U6 answer from this state.
+// what was written to its digital lines; LJUD and U6 answer from this state. The units plugged in
+// when the driver is first used come from the environment:
+//   LJUD_U6  serial:AIN0 volts:AIN1 volts:… of each unit, comma separated
+using System.Globalization;
+
 namespace LabJack.LabJackUD;
 
 public sealed class SimulatedU6
@@ -23,6 +27,16 @@ public sealed class SimulatedU6
     private readonly List<Request> pending = new();
     private List<Request> results = new();
     private int nextResult;
+
+    static SimulatedU6()
+    {
+        foreach (var f in (Environment.GetEnvironmentVariable("LJUD_U6") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(u => u.Split(':')))
+        {
+            var unit = Attach(int.Parse(f[0]), attached.Count + 1);
+            for (int i = 1; i < f.Length; i++)
+                unit.SetAnalogInput(i - 1, double.Parse(f[i], CultureInfo.InvariantCulture));
+        }
+    }
 
     private SimulatedU6(int serialNumber, int localId)
     {

@@ -1,6 +1,10 @@
 // Stands in for the transducer hardware behind the Peldenor USB SDK: simulated units held in
 // memory. A test attaches a unit of a model with a serial number and sets the pressure applied to
-// it; DetectDevices lists it and readings follow the applied pressure.
+// it; DetectDevices lists it and readings follow the applied pressure. The units plugged in when
+// the SDK is first used come from the environment:
+//   PELDENOR_USBH  model (PX409Usbh or PX51Usbh):serial:pressure in PSIG of each unit, comma separated
+using System.Globalization;
+
 namespace Peldenor.Products.Usb;
 
 public sealed class SimulatedUsbhUnit
@@ -8,6 +12,20 @@ public sealed class SimulatedUsbhUnit
     private static readonly object registryLock = new();
     private static readonly List<SimulatedUsbhUnit> attached = new();
     private double pressure;
+
+    static SimulatedUsbhUnit()
+    {
+        foreach (var f in (Environment.GetEnvironmentVariable("PELDENOR_USBH") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(u => u.Split(':')))
+        {
+            var unit = f[0] switch
+            {
+                nameof(PX409Usbh) => Attach<PX409Usbh>(f[1]),
+                nameof(PX51Usbh) => Attach<PX51Usbh>(f[1]),
+                _ => throw new ArgumentException($"PELDENOR_USBH: no transducer model {f[0]}")
+            };
+            unit.Pressure = double.Parse(f[2], CultureInfo.InvariantCulture);
+        }
+    }
 
     private SimulatedUsbhUnit(Type model, string serialNumber, string range, string units)
     {

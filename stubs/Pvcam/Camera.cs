@@ -20,7 +20,6 @@ public sealed class Camera : IDisposable
     private Camera(SimulatedCamera unit)
     {
         this.unit = unit;
-        PortOptions = [new PortOption(0, "Sensitivity", 10), new PortOption(1, "Speed", 40)];
         port = PortOptions[0];
         region = (0, 0, unit.SensorWidth, unit.SensorHeight);
     }
@@ -43,15 +42,15 @@ public sealed class Camera : IDisposable
 
     public bool IsOpen { get; private set; } = true;
     public string SerialNumber => unit.SerialNumber;
-    public string ProductName => "Simulated PVCAM camera";
+    public string ProductName => unit.ProductName;
     public string ChipName => $"SIM{unit.SensorWidth}x{unit.SensorHeight}";
-    public ushort FirmwareVersion => 0x0102;
+    public ushort FirmwareVersion => unit.FirmwareVersion;
     public ushort SensorWidth => unit.SensorWidth;
     public ushort SensorHeight => unit.SensorHeight;
     /// <summary>Pixel size in nanometres.</summary>
-    public ushort PixelSize => 6450;
+    public ushort PixelSize => unit.PixelSize;
     public short BitDepth => unit.BitDepth;
-    public IReadOnlyList<PortOption> PortOptions { get; }
+    public IReadOnlyList<PortOption> PortOptions => unit.Ports;
     /// <summary>Frames acquired since the camera was opened.</summary>
     public long FrameNumber { get; private set; }
 

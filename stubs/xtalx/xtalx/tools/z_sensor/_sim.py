@@ -8,7 +8,8 @@
 #   XTALX_PERIOD       seconds between measurements (default 1.0)
 #   XTALX_POINTS       measurements before the tool exits; 0 runs until killed (default 0)
 # The sensor measures the resonance peak and width and the temperature crystal's frequency, and
-# computes density, viscosity and temperature back from them, as the tools print them.
+# computes density, viscosity and temperature back from them, as the tools print them, with the
+# R squared of the resonance fitted to its sweep.
 import argparse
 import os
 import random
@@ -51,16 +52,38 @@ def log(level, text):
     print(f"[{time.time_ns()} - {time.time() - START:.3f}] {level}: {text}", flush=True)
 
 
+def resonance():
+    """The peak and width the fork shows in the fluid."""
+    density = _env("XTALX_DENSITY", "0.9982")
+    viscosity = _env("XTALX_VISCOSITY", "1.002")
+    return (F_VACUUM / (1 + MASS_LOADING * density) ** 0.5,
+            WIDTH_VACUUM + WIDTH_LOADING * (density * viscosity) ** 0.5)
+
+
 def measure(rng):
     """One sweep: the peak and width the fork shows in the fluid and the temperature crystal's
     frequency, each with a little measurement noise."""
-    density = _env("XTALX_DENSITY", "0.9982")
-    viscosity = _env("XTALX_VISCOSITY", "1.002")
     temperature = _env("XTALX_TEMPERATURE", "20.0")
-    peak = F_VACUUM / (1 + MASS_LOADING * density) ** 0.5 + rng.gauss(0, 1e-4)
-    width = WIDTH_VACUUM + WIDTH_LOADING * (density * viscosity) ** 0.5 + rng.gauss(0, 1e-5)
+    peak, width = resonance()
+    peak += rng.gauss(0, 1e-4)
+    width += rng.gauss(0, 1e-5)
     temp_hz = TEMP_HZ_25C * (1 + TEMP_COEFF * (temperature - 25)) + rng.gauss(0, 1e-4)
     return peak, width, temp_hz
+
+
+def lorentzian(f, peak, width):
+    return 1 / (1 + (2 * (f - peak) / width) ** 2)
+
+
+def fit_r_squared(rng, peak, width, points=64):
+    """R squared of the fitted resonance (peak, width) against the sweep it was fitted to: the
+    fork's response at points across peak +- 5 widths, with 0.2 % amplitude noise."""
+    true_peak, true_width = resonance()
+    freqs = [peak - 5 * width + 10 * width * k / (points - 1) for k in range(points)]
+    amps = [lorentzian(f, true_peak, true_width) + rng.gauss(0, 2e-3) for f in freqs]
+    mean = sum(amps) / points
+    residual = sum((a - lorentzian(f, peak, width)) ** 2 for f, a in zip(freqs, amps))
+    return 1 - residual / sum((a - mean) ** 2 for a in amps)
 
 
 def temperature_from(temp_hz):

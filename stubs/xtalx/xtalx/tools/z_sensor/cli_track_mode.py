@@ -1,5 +1,6 @@
 # Stands in for xtalx.tools.z_sensor.cli_track_mode: sweeps the fork of one sensor around its
-# resonance and prints each stable point's peak, width, density, viscosity and temperature.
+# resonance and prints each stable point's peak, width, fit R squared, density, viscosity and
+# temperature.
 from . import _sim
 
 
@@ -9,7 +10,7 @@ def point(rng, index):
     density, viscosity = _sim.density_viscosity_from(peak, width)
     temperature = _sim.temperature_from(temp_hz)
     _sim.log("H", f"i {index} f0 {peak - 5 * width:.3f} f1 {peak + 5 * width:.3f} peak_hz {peak:.5f} "
-                  f"peak_fwhm {width:.6f} RR 0.99990 temp_hz {temp_hz:.5f} "
+                  f"peak_fwhm {width:.6f} RR {_sim.fit_r_squared(rng, peak, width):.5f} temp_hz {temp_hz:.5f} "
                   f"D {density:.6f} V {viscosity:.6f} T {temperature:.4f}")
 
 
