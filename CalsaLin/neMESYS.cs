@@ -165,7 +165,7 @@ public class neMESYS : PumpBase, IPump
 
     /// <summary>
     /// Starts the drive's reference move, which runs the piston to the empty end; the pump reads
-    /// it back as it moves.
+    /// it back every loop wait, as the pump loop does while pumping, until the move is finished.
     /// </summary>
     public override bool ExecuteReferenceMove()
     {
@@ -175,8 +175,15 @@ public class neMESYS : PumpBase, IPump
             return false;
         }
         AuditLogger.Notice($"{Nickname} Reference Move!", "PUMP");
-        drive.CalibrationMove();
+        var moving = drive;
+        moving.CalibrationMove();
         ReadDrive();
+        Task.Run(async () =>
+        {
+            while (!moving.IsCalibrationFinished && UpdateStats())
+                await Task.Delay(PumpLoopWait);
+            UpdateStats();
+        });
         return true;
     }
 

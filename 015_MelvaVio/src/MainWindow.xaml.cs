@@ -16,9 +16,11 @@ namespace MelvaVio
     {
         /// <summary>
         /// One pump object is shared by every MainWindow and is created when the class is first
-        /// used, before any window exists. Every bound control reads from this same instance.
+        /// used, before any window exists. Every bound control reads from this same instance. Its
+        /// Units are given as HardwareAbstraction gives them, so that its display values follow a
+        /// change of units.
         /// </summary>
-        private static readonly neMESYS obneno = new neMESYS(null);
+        private static readonly neMESYS obneno = new neMESYS(null) { Units = new Units() };
 
         /// <summary>
         /// This gives the same static instance that the window binds to.
@@ -37,6 +39,11 @@ namespace MelvaVio
                 InitializeComponent();
 
                 SetDataContexts();
+                // The units box offers the volume units (which flows are shown in, too); the
+                // sensor box the Peldenor USB transducers found and not yet held.
+                CmbUnits.ItemsSource = Units.VolumeUnitsList.Keys;
+                CmbUnits.SelectedItem = obneno.Units.VolumeUnitsSelected;
+                CmbPressureSensor.ItemsSource = PeldenorPressureSensor.AvailableOmegas;
                 // The pump's notified values go to its own logs (flow, flow and pressure setpoints),
                 // which the chart's series show.
                 obneno.PropertyChanged += (s, e) => obneno.AddLog(e.PropertyName, obneno.GetLogMeasurement(e.PropertyName));
@@ -168,12 +175,23 @@ namespace MelvaVio
 
         private void CmbUnits_Change(object sender, EventArgs e)
         {
-
+            obneno.Units.VolumeUnitsSelected = (string)CmbUnits.SelectedItem;
         }
 
         private void CmbPressureSensor_Choose(object sender, SelectionChangedEventArgs e)
         {
-
+            // As PressureSensorFactory connects a Peldenor and HardwareAbstraction starts it: the
+            // sensor streams its pressure to the pump, which turns pressure control on and gets a
+            // PID.
+            var sensor = new PeldenorPressureSensor((string)CmbPressureSensor.SelectedItem);
+            if (!sensor.HaveSensor)
+            {
+                MessageBox.Show($"Did not connect to pressure sensor {CmbPressureSensor.SelectedItem}?");
+                return;
+            }
+            sensor.SetUidispatcher(Dispatcher);
+            sensor.StartStreaming();
+            obneno.PressureSensor = sensor;
         }
 
         private void BrowseBtnClick(object sender, RoutedEventArgs e)
