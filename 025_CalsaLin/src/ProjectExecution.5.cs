@@ -143,7 +143,7 @@ namespace CalsaLin
             // In Order to start rendering the step we need to notify the recipe
             //-------------------------------------------------------------------
             OnPropertyChanged(nameof(SelectedRecipe));
-            OnPropertyChanged(nameof(SelectedRecipe.SelectedRecipeStep));
+            SelectedRecipe.OnPropertyChanged(nameof(SelectedRecipe.SelectedRecipeStep));
             OnPropertyChanged(nameof(AttachedRecipeDevices));
 
             // Execute on Thread

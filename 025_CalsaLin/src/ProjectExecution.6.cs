@@ -27,7 +27,8 @@ namespace CalsaLin
             string status = (IsRecipeOperating && !IsStopExecution) ? "Running" : "Stopping";
             OperatingRunRecipe.Status = status;
             OperatingRunRecipe.SetRecipeMetadata(SelectedRecipe);
-            OnPropertyChanged(nameof(SelectedRecipe.SelectedRecipeStep));
+            SelectedRecipe.OnPropertyChanged(nameof(SelectedRecipe.SelectedRecipeStep));
+            SetRecipeRunStatus();
             OnPropertyChanged(nameof(AttachedRecipeDevices));
 
             bool runRecipeUpdated = false;
@@ -345,6 +346,7 @@ namespace CalsaLin
             set
             {
                 SetAndNotify(ref _isStopExecution, value);
+                SetRecipeRunStatus();
             }
         }
 
@@ -354,6 +356,7 @@ namespace CalsaLin
             set
             {
                 SetAndNotify(ref isRecipeComplete, value);
+                SetRecipeRunStatus();
             }
         }
 
@@ -386,6 +389,7 @@ namespace CalsaLin
             set
             {
                 SetAndNotify(ref _isRecipePaused, value);
+                SetRecipeRunStatus();
                 IsImageAcqPaused = value;
                 if (value)
                 {

@@ -162,15 +162,16 @@ namespace CalsaLin
                 await Task.Delay(100);
             }
 
+            if (recipeStep.IsUserConfirm) UpdateRecipeVariable(variableName, recipeStep.UserNumberInput);
             return ReturnFlagBool();
         }
 
         private bool ExecuteTemperatureAdjustVariable(RecipeStep recipeStep, string variableName, double adjustValue)
         {
             double temperature = recipeStep.GetVariableDefaultValueFirst(variableName);
-            // The adjusted value is only written to UserNumberInput here. The step's variable
-            // itself is not updated in this method.
+            // The adjusted value goes to every step of the recipe that uses the variable.
             recipeStep.UserNumberInput = temperature + adjustValue;
+            UpdateRecipeVariable(variableName, recipeStep.UserNumberInput);
             return ReturnFlagBool();
         }
 
@@ -178,12 +179,14 @@ namespace CalsaLin
         {
             double pressure = recipeStep.GetVariableDefaultValueFirst(variableName);
             recipeStep.UserNumberInput = pressure + adjustValue;
+            UpdateRecipeVariable(variableName, recipeStep.UserNumberInput);
             return ReturnFlagBool();
         }
         private bool ExecuteTimeAdjustVariable(RecipeStep recipeStep, string variableName, double adjustValue)
         {
             double time = recipeStep.GetVariableDefaultValueFirst(variableName);
             recipeStep.UserNumberInput = time + adjustValue;
+            UpdateRecipeVariable(variableName, recipeStep.UserNumberInput);
             return ReturnFlagBool();
         }
 
@@ -228,7 +231,7 @@ namespace CalsaLin
                 // got shorter, this throws. The caller catches it and pauses the recipe.
                 var value = sequence[currentIndex];
 
-                recipeStep.UpdateStepVariableValue(variableNames[i], value);
+                UpdateRecipeVariable(variableNames[i], value);
 
                 // Wraps the index back to 0 after the last value, and Go To Phase and Repeat Phase
                 // read that 0 as the sequence having finished. Example: with a length of 3, the
@@ -237,6 +240,17 @@ namespace CalsaLin
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// Sets the variable in every step of the recipe that uses it, as RecipeSetup does when the
+        /// operator edits it; sequences of values stay as they are.
+        /// </summary>
+        private void UpdateRecipeVariable(string variableName, double value)
+        {
+            foreach (var propertyValue in SelectedRecipe.RecipePhase.SelectMany(p => p.RecipeStep).SelectMany(s => s.RecipeStepPropertyValue)
+                .Where(v => !StepParameters.SequencePropertyIds.Contains(v.PropertyId) && string.Equals(v.Variable, variableName, StringComparison.OrdinalIgnoreCase)))
+                propertyValue.NumericValue = value;
         }
 
         private void ExecuteStepTypeNotFound(RecipeStep recipeStep, string location = null)
@@ -385,6 +399,8 @@ namespace CalsaLin
 
         void ManualWaitContinueToNextStep()
         {
+            // The OK of a popup or required input step confirms the step being run.
+            SelectedRecipe?.SelectedRecipeStep?.IsUserConfirm = true;
 
             manualWaitInProgress = false;
         }

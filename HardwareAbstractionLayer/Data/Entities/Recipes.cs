@@ -11,7 +11,7 @@ namespace PortalWebServer.Api.Data.Entities
     /// A recipe: phases of steps, each step with its property values. The configured devices,
     /// variables and logs are filled while the recipe is set up and run, and are not stored.
     /// </summary>
-    public class Recipe
+    public class Recipe : RecipeNotifiable
     {
         public int RecipeId { get; set; }
         public string Name { get; set; }
@@ -24,10 +24,12 @@ namespace PortalWebServer.Api.Data.Entities
 
         [NotMapped]
         public RecipeStep SelectedRecipeStep { get; set; }
+        private ObservableCollection<RecipeDeviceType> configuredDevices = new();
         [NotMapped]
-        public ObservableCollection<RecipeDeviceType> ConfiguredDevices { get; set; } = new();
+        public ObservableCollection<RecipeDeviceType> ConfiguredDevices { get => configuredDevices; set { configuredDevices = value; OnPropertyChanged(nameof(ConfiguredDevices)); } }
+        private ObservableCollection<RecipeStepPropertyValue> configuredVariables = new();
         [NotMapped]
-        public ObservableCollection<RecipeStepPropertyValue> ConfiguredVariables { get; set; } = new();
+        public ObservableCollection<RecipeStepPropertyValue> ConfiguredVariables { get => configuredVariables; set { configuredVariables = value; OnPropertyChanged(nameof(ConfiguredVariables)); } }
         [NotMapped]
         public ObservableCollection<RecipeTimelineLog> RecipeLogs { get; set; } = new();
         [NotMapped]
@@ -64,7 +66,7 @@ namespace PortalWebServer.Api.Data.Entities
     /// A device a recipe needs, of one device type; the operator picks the connected device that
     /// plays it.
     /// </summary>
-    public class RecipeDeviceType
+    public class RecipeDeviceType : RecipeNotifiable
     {
         public int RecipeDeviceTypeId { get; set; }
         public int RecipeId { get; set; }
@@ -79,11 +81,12 @@ namespace PortalWebServer.Api.Data.Entities
         /// </summary>
         [NotMapped]
         public IDeviceBase SelectedDevice { get => ConnectedDevice; set => ConnectedDevice = value; }
+        private ObservableCollection<IDeviceBase> availableDevices;
         [NotMapped]
-        public ObservableCollection<IDeviceBase> AvailableDevices { get; set; }
+        public ObservableCollection<IDeviceBase> AvailableDevices { get => availableDevices; set { availableDevices = value; OnPropertyChanged(nameof(AvailableDevices)); } }
     }
 
-    public class RecipeStep
+    public class RecipeStep : RecipeNotifiable
     {
         public int RecipeStepId { get; set; }
         public int RecipePhaseId { get; set; }
@@ -101,8 +104,9 @@ namespace PortalWebServer.Api.Data.Entities
         /// </summary>
         [NotMapped]
         public IDeviceBase ConnectedDevice => RecipeDeviceType?.ConnectedDevice;
+        private bool isSelected;
         [NotMapped]
-        public bool IsSelected { get; set; }
+        public bool IsSelected { get => isSelected; set { isSelected = value; OnPropertyChanged(nameof(IsSelected)); } }
         [NotMapped]
         public DateTime StepStartTime { get; set; }
         [NotMapped]
@@ -111,8 +115,9 @@ namespace PortalWebServer.Api.Data.Entities
         public int SkipCount { get; set; }
         [NotMapped]
         public bool IsUserConfirm { get; set; }
+        private double userNumberInput;
         [NotMapped]
-        public double UserNumberInput { get; set; }
+        public double UserNumberInput { get => userNumberInput; set { userNumberInput = value; OnPropertyChanged(nameof(UserNumberInput)); } }
         [NotMapped]
         public decimal WaitStepSecondsRemaining { get; set; }
         [NotMapped]
@@ -128,15 +133,17 @@ namespace PortalWebServer.Api.Data.Entities
             var first = value?.Split(Entities.RecipeStepPropertyValue.SequenceSeperators, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
             return double.TryParse(first, NumberStyles.Float, CultureInfo.InvariantCulture, out var number) ? number : double.NaN;
         }
+    }
 
-        /// <summary>
-        /// Sets every property value of the step named by the variable to the value.
-        /// </summary>
-        public void UpdateStepVariableValue(string variableName, double value)
-        {
-            foreach (var propertyValue in RecipeStepPropertyValue.Where(v => string.Equals(v.Variable, variableName, StringComparison.OrdinalIgnoreCase)))
-                propertyValue.NumericValue = value;
-        }
+    /// <summary>
+    /// Tells the recipe screens of the changes they show: the lists set up for a recipe, the step
+    /// being run and the number the operator enters.
+    /// </summary>
+    public abstract class RecipeNotifiable : INotifyPropertyChanged
+    {
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public void OnPropertyChanged(string propertyName) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
 
     /// <summary>
