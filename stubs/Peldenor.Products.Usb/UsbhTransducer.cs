@@ -36,7 +36,6 @@ public abstract class UsbhTransducer : IDisposable
     private readonly SimulatedUsbhUnit unit;
     private readonly object filterLock = new();
     private readonly Queue<double> movingWindow = new();
-    private readonly Random noise = new();
     private double iirState = double.NaN;
     private Timer streamTimer;
     private double samplesDue;
@@ -134,12 +133,12 @@ public abstract class UsbhTransducer : IDisposable
         }
     }
 
-    /// <summary>Takes one sample of the applied pressure, with the sensor's noise of up to 0.0001 either way, through the IIR and moving-average filters.</summary>
+    /// <summary>Takes one sample of the applied pressure through the IIR and moving-average filters.</summary>
     private double NextSample()
     {
         lock (filterLock)
         {
-            double raw = unit.Pressure + (noise.NextDouble() * 2 - 1) * 1e-4;
+            double raw = unit.Pressure;
             iirState = double.IsNaN(iirState) ? raw : iirState + (raw - iirState) / Math.Max(1, IirFilter);
             movingWindow.Enqueue(iirState);
             while (movingWindow.Count > Math.Max(1, MovingAverageFilter))
