@@ -94,7 +94,7 @@ public partial class SerialDevice
 				var p = Registry.GetValue(
 					@"HKEY_LOCAL_MACHINE\System\CurrentControlSet\Enum\"
 						+ $"{(devIdProp?.Value.ToString())}" + @"\Device Parameters",
-					"PortName", "").ToString();
+					"PortName", "")?.ToString();
 
 				// Drops every character except letters, digits and hyphens, e.g.
 				// "USB\VID_0403&PID_6001\A1" becomes "USBVID0403PID6001A1".
