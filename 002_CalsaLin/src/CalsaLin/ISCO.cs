@@ -526,6 +526,7 @@ public class ISCO : SerialPumpBase, IPump, ILetterDevice
 				pumpcontroller.GetFlowRateSetPoint();
 			}
 
+			bool needtosetrun = false;
 			if (currentPump?.mode != "F")
 			{
 				pumpcontroller.GetMode();
@@ -533,7 +534,13 @@ public class ISCO : SerialPumpBase, IPump, ILetterDevice
 
 			if (currentPump?.mode != "F")
 			{
-				if (currentPump?.operation_status != 'R')
+				if (currentPump?.operation_status == 'R')
+				{
+					AuditLogger.Info($"Try stop pump because mode '{currentPump?.mode}' is not flow!", "GENERAL");
+					pumpcontroller.Stop();
+					needtosetrun = true;
+				}
+				if (currentPump?.operation_status != 'R' || needtosetrun)
 				{
 					AuditLogger.Info($"Try set const flow because operation status 'R' != '{currentPump?.operation_status}' && mode 'F' != '{currentPump?.mode}'", "GENERAL");
 					pumpcontroller.SetConstantFlowMode();
@@ -545,7 +552,7 @@ public class ISCO : SerialPumpBase, IPump, ILetterDevice
 				pumpcontroller.SetFlowRateSetPoint(setflow);
 			}
 
-			if (currentPump?.operation_status != 'R')
+			if (currentPump?.operation_status != 'R' || needtosetrun)
 			{
 				AuditLogger.Info($"Try start run, because operation status 'R' != '{currentPump?.operation_status}'", "GENERAL");
 				bool ret = pumpcontroller.Run();
