@@ -105,6 +105,7 @@ public class HanbayValveHost : SerialModbusHostBase, IValveControllerHost, ISeri
                 var slaveId = (byte?)subAddress?.First(t => t["SlaveId"] != null)["SlaveId"];
                 var gridPosition = (int?)subAddress?.First(t => t["GridPosition"] != null)["GridPosition"];
 
+                comTimeout = false;
                 var valve = new HanbayValve(this, (byte)slaveId!)
                 {
                     GridPosition = (int)gridPosition!
