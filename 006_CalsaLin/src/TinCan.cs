@@ -120,6 +120,11 @@ namespace CalsaLin
                 {
                     //If code exists cleanly, no exceptions will be thrown
                     //Errors from the executed process will appear in the event ParseEvent
+                    if (!streamingCancellationToken.IsCancellationRequested)
+                    {
+                        IsStreaming = false;
+                        GeneralServices.ErrorLogger.Warning($"Error starting track_mode for {Nickname}", ex, "DENSITY_VISCOSITY", true);
+                    }
                 }
             }, streamingCancellationToken);
             // Called right after the background task is queued, not after the process has started,
