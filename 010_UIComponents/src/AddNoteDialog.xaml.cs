@@ -328,6 +328,7 @@ public partial class AddNoteDialog : Window
             DeviceNotes.Add(deviceNote);
         }
 
+        if (SelectedNote?.Note == null) return;
         SampleNotes = [];
         
 
