@@ -54,7 +54,7 @@ namespace UIComponents
             var availableChips = CalsaLin.StorageAbstractionLayer.GetAvailableChips(TestId, ProjectId);
             AvailableChips = new ObservableCollection<Chip>(availableChips);
 
-            if (CurrentRun.RunChip.Count != 0)
+            if ((CurrentRun?.RunChip?.Count ?? 0) != 0)
             {
                 int runChipId = CurrentRun.RunChip.Last().ChipId;
 
@@ -81,10 +81,10 @@ namespace UIComponents
         protected override void CreateCommands()
         {
             base.CreateCommands();
-            // Enabled only with a chip selected and no chip on the run, which matches
+            // Enabled only with a chip selected, a current run and no chip on that run, as in
             // CanSelectChip.
             ApplyChipToRunCommand = new RelayCommand(async (chip) => await ApplyChipToRun(),
-            (chip) => SelectedChip != null && CalsaLin.ProjectExecution.Instance.CurrentRun.RunChip.Count == 0, commandName: "ApplyChipToRunCommand");
+            (chip) => SelectedChip != null && CalsaLin.ProjectExecution.Instance.CurrentRun != null && CanSelectChip, commandName: "ApplyChipToRunCommand");
             ScanChipCommand = new RelayCommand(ScanChip, commandName: "ScanChipCommand");
         }
 
@@ -217,7 +217,7 @@ namespace UIComponents
             }
         }
 
-        private ObservableCollection<Chip> _availableChips;
+        private ObservableCollection<Chip> _availableChips = new ObservableCollection<Chip>();
 
         public ObservableCollection<Chip> AvailableChips
         {
