@@ -18,12 +18,13 @@ namespace UIComponents
 			if (sender is not FrameworkElement frameworkElement) return;
 			if (frameworkElement.DataContext is not IDeviceBase device) return;
 
-			// The handler is subscribed only when the dialog returns true, and each confirmed edit
-			// adds another AlertRaised subscription. The cast throws if the device is not a
+			// The handler is subscribed only when the dialog returns true, and a confirmed edit
+			// leaves a single AlertRaised subscription. The cast throws if the device is not a
 			// DeviceBase.
 			var editResult = StandardDialog.GenerateEditAlertDialog(device);
 			if (!editResult) return;
 
+			((DeviceBase)device).AlertRaised -= DisplayAlert.DeviceSensor_AlertRaised;
 			((DeviceBase)device).AlertRaised += DisplayAlert.DeviceSensor_AlertRaised;
 		}
 	}
