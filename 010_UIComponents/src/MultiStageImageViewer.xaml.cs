@@ -20,6 +20,12 @@ public partial class MultiStageImageViewer : UserControl
     {
         InitializeComponent();
         ProjectExecution.Instance.AutoStagingStepsGenerated += StepViewer_AutoStagingStepsGenerated;
+        Loaded += (_, _) =>
+        {
+            ProjectExecution.Instance.AutoStagingStepsGenerated -= StepViewer_AutoStagingStepsGenerated;
+            ProjectExecution.Instance.AutoStagingStepsGenerated += StepViewer_AutoStagingStepsGenerated;
+        };
+        Unloaded += (_, _) => ProjectExecution.Instance.AutoStagingStepsGenerated -= StepViewer_AutoStagingStepsGenerated;
     }
     ~MultiStageImageViewer()
     {
