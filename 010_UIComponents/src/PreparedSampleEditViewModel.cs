@@ -23,6 +23,7 @@ namespace UIComponents
             // Every property change on the singleton refreshes CurrentRun, not only a change of
             // the run itself.
             ProjectExecution.Instance.PropertyChanged += new PropertyChangedEventHandler(Instance_PropertyChanged);
+            CurrentRun = ProjectExecution.Instance.CurrentRun;
         }
 
         protected override void CreateCommands()
