@@ -18,11 +18,12 @@ namespace UIComponents
 			if (sender is not FrameworkElement frameworkElement) return;
 			if (frameworkElement.DataContext is not IDeviceBase device) return;
 
-			// Only a confirmed dialog subscribes, and repeated confirmations stack AlertRaised
-			// handlers. The cast throws for a device that is not a DeviceBase.
+			// Only a confirmed dialog subscribes, and repeated confirmations keep a single AlertRaised
+			// handler. The cast throws for a device that is not a DeviceBase.
 			var editResult = StandardDialog.GenerateEditAlertDialog(device);
 			if (!editResult) return;
 
+			((DeviceBase)device).AlertRaised -= DisplayAlert.DeviceSensor_AlertRaised;
 			((DeviceBase)device).AlertRaised += DisplayAlert.DeviceSensor_AlertRaised;
 		}
 	}
