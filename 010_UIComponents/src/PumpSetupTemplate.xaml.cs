@@ -23,7 +23,10 @@ namespace UIComponents
             // The handler is attached only when the alert dialog returns true. The cast requires
             // the row's device to derive from DeviceBase.
             if (StandardDialog.GenerateEditAlertDialog(device))
+            {
+                ((DeviceBase)device).AlertRaised -= DisplayAlert.DeviceSensor_AlertRaised;
                 ((DeviceBase)device).AlertRaised += DisplayAlert.DeviceSensor_AlertRaised;
+            }
         }
 
         private void PumpEditDisplay_Loaded(object sender, RoutedEventArgs e)
