@@ -68,7 +68,7 @@ public class ResizeThumb : Thumb
                         break;
                     // Dragging up gives a negative change, e.g. -10 moves the top up 10 and grows
                     // the height 10, keeping the bottom edge fixed.
-                    double deltaV = -e.VerticalChange;
+                    double deltaV = Math.Min(e.VerticalChange, designerItem.ActualHeight - designerItem.MinHeight);
 
                     Canvas.SetTop(designerItem, Canvas.GetTop(designerItem) + deltaV);
                     designerItem.Height -= deltaV;
