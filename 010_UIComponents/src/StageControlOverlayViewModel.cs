@@ -25,6 +25,8 @@ namespace UIComponents
             // Subscribes for the lifetime of the process with no matching unsubscribe, so the
             // hardware singleton keeps this instance alive.
             HardwareAbstraction.Instance.ConnectedMicroscopes.CollectionChanged += ConnectedMicroscopes_CollectionChanged;
+            if (HardwareAbstraction.Instance.ConnectedMicroscopes.Any())
+                HardwareAbstraction.Instance.ConnectedMicroscopes[0].ComponentsUpdated += StageControlOverlayViewModel_ComponentsUpdated;
         }
 
         private void ConnectedMicroscopes_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
@@ -54,9 +56,8 @@ namespace UIComponents
         protected override void CreateCommands()
         {
             base.CreateCommands();
-            // Can-execute needs an XY stage because the Z moves below also run through this
-            // command and dereference ZStage without a check; a microscope with XY but no Z stage
-            // would throw on ZoomIn or ZoomOut.
+            // Can-execute needs an XY stage; the Z moves below also run through this command and
+            // do nothing on a microscope with XY but no Z stage.
             ChangeStageLocationCommand = new RelayCommand(ex => ChangeStageLocation(ex), _ => HardwareAbstraction.Instance.ConnectedMicroscopes.Any() && HardwareAbstraction.Instance.ConnectedMicroscopes[0].XYStage != null, nameof(ChangeStageLocationCommand));
             ChangeZLocationCommand = new RelayCommand(ex => ChangeZLocation(ex), _ => HardwareAbstraction.Instance.ConnectedMicroscopes.Any() && HardwareAbstraction.Instance.ConnectedMicroscopes[0].ZStage != null, nameof(ChangeZLocationCommand));
             EmergencyStopAllCommand = new RelayCommand(_ => EmergencyStopAll(), _ => HardwareAbstraction.Instance.ConnectedMicroscopes.Any(), nameof(EmergencyStopAllCommand));
@@ -258,10 +259,10 @@ namespace UIComponents
                 case StageDirection.ZoomIn:
                     // ZoomIn lowers Z by the step and ZoomOut raises it. The inversion flags never
                     // apply to Z.
-                    HardwareAbstraction.Instance.ConnectedMicroscopes[0].ZStage!.MoveZPosition(-GetDistance((StageStepDistance)stepDistance));
+                    HardwareAbstraction.Instance.ConnectedMicroscopes[0].ZStage?.MoveZPosition(-GetDistance((StageStepDistance)stepDistance));
                     break;
                 case StageDirection.ZoomOut:
-                    HardwareAbstraction.Instance.ConnectedMicroscopes[0].ZStage!.MoveZPosition(GetDistance((StageStepDistance)stepDistance));
+                    HardwareAbstraction.Instance.ConnectedMicroscopes[0].ZStage?.MoveZPosition(GetDistance((StageStepDistance)stepDistance));
                     break;
             }
         }
