@@ -22,7 +22,10 @@ namespace UIComponents
                 return;
 
             if (StandardDialog.GenerateEditAlertDialog(mfc))
+            {
+                ((DeviceBase)mfc).AlertRaised -= DisplayAlert.DeviceSensor_AlertRaised;
                 ((DeviceBase)mfc).AlertRaised += DisplayAlert.DeviceSensor_AlertRaised;
+            }
         }
 
         private void TempGroupMainGrid_Loaded(object sender, RoutedEventArgs e)
