@@ -95,8 +95,8 @@ namespace UIComponents
             }).ContinueWith(t =>
             {
                 var e = t.Exception;
-                Debug.WriteLine(e);
-            }, TaskContinuationOptions.OnlyOnFaulted);
+                if (e is not null) Debug.WriteLine(e);
+            });
         }
     }
     /// <summary>
@@ -109,6 +109,10 @@ namespace UIComponents
             nameof(AvailableColumns), typeof(AvailableColumns), typeof(ListViewColumn), new FrameworkPropertyMetadata(new AvailableColumns(), FrameworkPropertyMetadataOptions.AffectsRender)
         );
         public AvailableColumns? AvailableColumns { get => (AvailableColumns) GetValue(AvailableColumnsProperty); set => SetValue(AvailableColumnsProperty, value); }
+        public ListViewColumn()
+        {
+            SetCurrentValue(AvailableColumnsProperty, new AvailableColumns());
+        }
         /// <summary>
         /// Adds a <c>ListViewNewColumn</c> object to the underlying collection for tracking availalbe column names and sorting status
         /// </summary>
