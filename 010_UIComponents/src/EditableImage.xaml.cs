@@ -122,7 +122,7 @@ namespace UIComponents
             ImageRoiYEnd = ActualRoiYEnd = 0;
             ImageRoiXStart = ActualRoiXStart = 0;
             ImageRoiYStart = ActualRoiYStart = 0;
-            // Zero size matters because IsPointInsideControl reads Width/Height, so a stale size
+            // Zero size matters because IsPointInsideControl reads the box's size, so a stale size
             // would still catch clicks.
             selectionBox.Height = selectionBox.Width = 0;
             selectionBox.Visibility = Visibility.Hidden;
