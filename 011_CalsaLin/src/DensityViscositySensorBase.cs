@@ -141,8 +141,8 @@ namespace CalsaLin
 
         public decimal DisplayTemperatureTolerance
         {
-            get { return (decimal)HALib.RoundToSignificantDigits(TemperatureTolerance.TemperatureConversionFromBase(), 5); }
-            set { TemperatureTolerance = ((double)value).TemperatureConversionToBase(); }
+            get { return (decimal)HALib.RoundToSignificantDigits(TemperatureTolerance.TemperatureConversionFromBase() - ((double)0).TemperatureConversionFromBase(), 5); }
+            set { TemperatureTolerance = ((double)value).TemperatureConversionToBase() - ((double)0).TemperatureConversionToBase(); }
         }
 
         public decimal DisplayStabilityTime
