@@ -61,10 +61,10 @@ public static class DeviceExtensions
             // Waits only 1 ms so a busy converter drops the frame instead of stalling the caller.
             if (Monitor.TryEnter(_displayConverterLock, 1))
             {
+                System.Drawing.Imaging.BitmapData? bitmapData = null;
                 try
                 {
                     Rectangle rectangle = new Rectangle(0, 0, width, height);
-                    System.Drawing.Imaging.BitmapData? bitmapData = null;
                     try
                     {
                         bitmapData = bmp.LockBits(rectangle, System.Drawing.Imaging.ImageLockMode.ReadWrite, bmp.PixelFormat);
@@ -103,6 +103,17 @@ public static class DeviceExtensions
                 catch (Exception e)
                 {
                     ErrorLogger.Critical("Error trying to copy Display Image to Bitmap Source - unexpected exception during bitmap conversion", e);
+                    if (bitmapData != null)
+                    {
+                        try
+                        {
+                            bmp.UnlockBits(bitmapData);
+                        }
+                        catch (Exception e2)
+                        {
+                            ErrorLogger.Error("Error unlocking bits of image", e2);
+                        }
+                    }
                     Monitor.Pulse(_displayConverterLock);
                     return null;
                 }
