@@ -147,6 +147,9 @@ namespace CalsaLin
 					SetAndNotify(ref historyPoints, value);
 					HistoryPoints_lastN = new double[value];
 				}
+				historyPoints_head = 0;
+				historyPoints_total = 0;
+				historyPoints_avg = 0;
 			}
 		}
 
