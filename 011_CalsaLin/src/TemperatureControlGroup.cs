@@ -242,10 +242,10 @@ namespace CalsaLin
         /// </summary>
         public double DisplayRecipeTolerance
         {
-            get => HALib.RoundToSignificantDigits(Units.TemperatureConversionFromBase(RecipeTolerance), 5);
+            get => HALib.RoundToSignificantDigits(Units.TemperatureConversionFromBase(RecipeTolerance) - Units.TemperatureConversionFromBase(0), 5);
             set
             {
-                RecipeTolerance = Units.TemperatureConversionToBase(value);
+                RecipeTolerance = Units.TemperatureConversionToBase(value) - Units.TemperatureConversionToBase(0);
                 UpdateDisplayValues();
             }
 
@@ -624,9 +624,9 @@ namespace CalsaLin
                 return;
             }
             // The first tick of a ramp only records the starting set point and time; the set point
-            // first moves on the next tick. A set point of exactly 0 also counts as no state, so a
-            // ramp from 0 never moves.
-            if (lastTemperatureSP == 0f || lastTemperatureSPTime == 0f)
+            // first moves on the next tick. Only an unset time counts as no state, so a ramp can
+            // start from a set point of 0.
+            if (lastTemperatureSPTime == 0f)
             {
                 lastTemperatureSP = TemperatureSetPoint;
                 lastTemperatureSPTime = HALib.UnixTime();
