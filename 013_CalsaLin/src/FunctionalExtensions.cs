@@ -10,12 +10,13 @@ namespace CalsaLin
     {
         public static IEnumerable<R> Map<T, R>( this IEnumerable<T> items, Func<T, R> proj )
         {
-            // Aggregate builds a chain of delegates, each wrapping the previous one and prepending
-            // its element. For [1,2,3] with x*2 the chain becomes x => [2,4,6]++x, so applying it
-            // to an empty sequence keeps source order. proj runs for every element before this
-            // method returns, last element first, and the nesting depth grows with the element
-            // count.
-            return items.Aggregate(( Func<IEnumerable<R>, IEnumerable<R>>)( x => x ), ( f, c ) => x => f(new[] { proj( c ) }.Concat( x )) )(Enumerable.Empty<R>());
+            // Each element is projected into its own slot of an array. For [1,2,3] with x*2 the
+            // result is [2,4,6], so source order is kept. proj runs for every element before this
+            // method returns, last element first.
+            var source = items.ToList();
+            var result = new R[source.Count];
+            for ( int i = source.Count - 1; i >= 0; i-- ) result[i] = proj( source[i] );
+            return result;
         }
         public static IEnumerable<T> Filter<T>( this IEnumerable<T> items, Func<T, bool> pred )
         {
