@@ -93,15 +93,15 @@ namespace CalsaLin
         }
 
         /// <summary>
-        /// Relative moves are clamped against the absolute limits, so a step of 50000 with MaxX at
-        /// 20000 is sent as 20000.
+        /// The relative step is clamped so that the position it would reach stays within the
+        /// absolute limits.
         /// </summary>
         public override bool MoveXPosition(object x)
         {
             if (!double.TryParse(x.ToString(), out var value)) { return false; }
 
-            if (value < MinX) { value = MinX; }
-            if (value > MaxX) { value = MaxX; }
+            if (CurrentXPosition + value < MinX) { value = MinX - CurrentXPosition; }
+            if (CurrentXPosition + value > MaxX) { value = MaxX - CurrentXPosition; }
 
             // send the command
             var response = ParentMicroscope.SendCommand("R X=" + value.ToString());
@@ -119,8 +119,8 @@ namespace CalsaLin
         {
             if (!double.TryParse(y.ToString(), out var value)) { return false; }
 
-            if (value < MinY) { value = MinY; }
-            if (value > MaxY) { value = MaxY; }
+            if (CurrentYPosition + value < MinY) { value = MinY - CurrentYPosition; }
+            if (CurrentYPosition + value > MaxY) { value = MaxY - CurrentYPosition; }
 
             // send the command
             var response = ParentMicroscope.SendCommand("R Y=" + value.ToString());
