@@ -109,15 +109,15 @@ namespace CalsaLin
         }
 
         /// <summary>
-        /// The relative step itself is clamped against the absolute limits, not against the
-        /// position it would reach.
+        /// The relative step is clamped so that the position it would reach stays within the
+        /// absolute limits.
         /// </summary>
         public override bool MoveZPosition(object z)
         {
             if (!double.TryParse(z.ToString(), out var value)) { return false; }
 
-            if (value < MinZ) { value = MinZ; }
-            if (value > MaxZ) { value = MaxZ; }
+            if (CurrentZPosition + value < MinZ) { value = MinZ - CurrentZPosition; }
+            if (CurrentZPosition + value > MaxZ) { value = MaxZ - CurrentZPosition; }
 
             // send the command
             var response = ParentMicroscope.SendCommand("R Z=" + value.ToString());
