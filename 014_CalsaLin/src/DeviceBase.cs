@@ -85,6 +85,7 @@ namespace CalsaLin
             // constructor body runs. Overrides must not depend on fields that the derived
             // constructor sets.
             DeviceType = EnumHelper.Description(HardwareDeviceType);
+            units.PropertyChanged += UnitsChanged;
         }
         #endregion
 
@@ -208,8 +209,8 @@ namespace CalsaLin
         /// </summary>
         public Units Units
         {
-            // Subscribes UnitsChanged only for Units assigned through this setter. The initial
-            // Units from the field initializer never calls UnitsChanged. Assigning null stores
+            // Subscribes UnitsChanged for Units assigned through this setter. The initial
+            // Units from the field initializer is subscribed in the constructor. Assigning null stores
             // null and then throws on the subscription.
             get => units; set
             {
