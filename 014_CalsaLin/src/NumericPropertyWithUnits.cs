@@ -86,9 +86,10 @@ namespace CalsaLin
                     case UnitType.Time:
                         Value = Units.TimeConversionToBase(value);
                         return ;
-                    // For UnitType.None a written Display is discarded and Value stays unchanged,
-                    // although reading Display returns Value.
+                    // For UnitType.None a written Display is stored unconverted as Value,
+                    // matching reading Display, which returns Value.
                     default:
+                        Value = value;
                         return;
                 }
             }
