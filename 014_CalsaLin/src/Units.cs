@@ -682,7 +682,7 @@ public class Units : NotifiableBase
                     return value;
                 // 1/Time Units
                 case "Inverse Time":
-                    return InverseTimeConversionToBase(value, symbol);
+                    return InverseTimeConversionToBase(value, symbol?.Split('/').Last());
                 default:
                     return value;
             }
