@@ -37,6 +37,7 @@ namespace CalsaLin
         private double lastWithdrawAmount;
         public string lastSetFlow;
         private bool disposed;
+        private bool _stallStopSent;
 
         [ConfigurableProperty]
         public string Letter => _harvardLetter;
@@ -234,9 +235,14 @@ namespace CalsaLin
             if (_stallStatus == 'S')
             {
                 AuditLogger.Warning($"PUMP HAS STALLED!");
-                Stop();
+                if (!_stallStopSent)
+                {
+                    _stallStopSent = true;
+                    Stop();
+                }
                 return false;
             }
+            _stallStopSent = false;
 
             // Only uppercase 'I' or 'W' counts as moving; the withdraw test accepts either case,
             // so direction is known even when stopped.
@@ -294,7 +300,7 @@ namespace CalsaLin
         {
             string outputStr = SendSerial(command, PumpLetter);
             // Each reply line becomes a list of space-separated words, so results[line][word].
-            List<string> outputStr_SplitByLine = outputStr.Split(separator, StringSplitOptions.None).ToList();
+            List<string> outputStr_SplitByLine = (outputStr ?? string.Empty).Split(separator, StringSplitOptions.None).ToList();
             List<List<string>> outputStr_SplitByWhiteSpace = [];
 
             foreach (string str in outputStr_SplitByLine)
@@ -465,14 +471,15 @@ namespace CalsaLin
         {
             if (setflow < 0)
             {
+                bool directionChanged = _targetMotorDirection != 'W';
                 _targetMotorDirection = 'W';
                 // Rates are sent as magnitudes with up to 12 decimals and no leading zero, so
                 // 0.005 is sent as ".005"; the sign only sets the target direction.
                 string setFlowString_Withdrawing = ((-1.0 * setflow).ToString(".############"));
 
-                // A rate string equal to the last one sent is not resent, and the method then
-                // returns null.
-                if (setFlowString_Withdrawing != lastSetFlow)
+                // A rate string equal to the last one sent for the same direction is not resent,
+                // and the method then returns null.
+                if (setFlowString_Withdrawing != lastSetFlow || directionChanged)
                 {
                     lastSetFlow = setFlowString_Withdrawing;
                     return SendSerial("wrate " + lastSetFlow + " m/s");
@@ -481,10 +488,11 @@ namespace CalsaLin
             }
             else
             {
+                bool directionChanged = _targetMotorDirection != 'I';
                 _targetMotorDirection = 'I';
                 string setFlowString_Inmfusing = (setflow.ToString(".############"));
 
-                if (setFlowString_Inmfusing != lastSetFlow)
+                if (setFlowString_Inmfusing != lastSetFlow || directionChanged)
                 {
                     lastSetFlow = setFlowString_Inmfusing;
                     return SendSerial("irate " + lastSetFlow + " m/s");
@@ -519,7 +527,7 @@ namespace CalsaLin
                 SetFlow(setflow);
                 // A change of sign also reverses the running motor, since setting a rate alone
                 // does not change direction.
-                if ((flowBefore < 0) != (setflow < 0))
+                if (flowBefore != 0 && (flowBefore < 0) != (setflow < 0))
                 {
                     SwitchDirection();
                 }
