@@ -316,7 +316,7 @@ namespace CalsaLin
                 device = await DatabaseContainer.GetDeviceFromIDevice(pressureSensor);
             }
 
-            RegisterCommonDeviceProperties(pressureSensor, device);
+            await RegisterCommonDeviceProperties(pressureSensor, device);
             pressureSensor.SystemMaxPressure = MaxSystemPressure;
 
             // A virtual relative sensor stores the ids of its two source sensors as properties, so
@@ -663,7 +663,7 @@ namespace CalsaLin
                 device = await DatabaseContainer.GetDeviceFromIDevice(temperatureController);
             }
 
-            RegisterCommonDeviceProperties(temperatureController, device);
+            await RegisterCommonDeviceProperties(temperatureController, device);
             temperatureController.SystemMaxTemperature = MaxSystemTemperature;
             // The Modbus slave id is stored so the controller can be addressed again after it is
             // reloaded.
