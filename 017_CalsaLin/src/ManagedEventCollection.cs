@@ -158,7 +158,7 @@ namespace CalsaLin
 
         private void MemberCollectionChanged(object sender, NotifyCollectionChangedEventArgs ea)
         {
-            // Only Add and Remove are relayed and other actions are ignored here. Clear raises its
+            // Add, Remove and Replace are relayed and other actions are ignored here. Clear raises its
             // own Reset.
             if (ea.Action == NotifyCollectionChangedAction.Remove)
             {
@@ -175,6 +175,18 @@ namespace CalsaLin
                     OnItemAdded(item);
                 }
                 NotifyCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, ea.NewItems));
+            }
+            else if (ea.Action == NotifyCollectionChangedAction.Replace)
+            {
+                foreach (T item in ea.OldItems)
+                {
+                    OnItemRemoved(item);
+                }
+                foreach (T item in ea.NewItems)
+                {
+                    OnItemAdded(item);
+                }
+                NotifyCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Replace, ea.NewItems, ea.OldItems, ea.OldStartingIndex));
             }
         }
 
@@ -196,7 +208,12 @@ namespace CalsaLin
         }
         public void Clear()
         {
+            List<T> cleared = m_list.ToList();
             m_list.Clear();
+            foreach (T item in cleared)
+            {
+                OnItemRemoved(item);
+            }
             NotifyCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
         }
         public bool Contains(T item)
