@@ -294,6 +294,7 @@ namespace CalsaLin
                     AvailableXtalX.Contains(NewSerialNumber),
                 (int)CalsaLin.PressureSensorConfig.EnumTypes.LabJackDifferential or
                     (int)CalsaLin.PressureSensorConfig.EnumTypes.LabJackSingledEnded =>
+                    LabJackSerial != null &&
                     LabJackConnector.ConnectedLabJackSerials.Any(lj => lj == LabJackSerial.ToString()),
                 _ => false
             };
