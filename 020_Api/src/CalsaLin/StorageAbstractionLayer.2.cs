@@ -40,7 +40,7 @@ namespace CalsaLin
 				{
 					// A failure on one note is logged and the loop moves on. Changes already made
 					// to earlier notes remain in the context and are still saved.
-					ErrorLogger.Critical($"Error updating Note {item.NoteId}", ex, "CACHE", true);
+					ErrorLogger.Critical($"Error updating Note {item?.NoteId}", ex, "CACHE", true);
 				}
 			}
 			// SaveChanges runs once for the whole batch, and only when some field really changed,
