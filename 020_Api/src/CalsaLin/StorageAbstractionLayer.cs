@@ -83,6 +83,7 @@ namespace CalsaLin
             // not written at all.
             if (saveRequired)
                 cacheDb.SaveChanges();
+            incoming = incoming.Where(x => x != null).ToList();
 
             // Cascading runs only after the save above, so the linked updates see the merged
             // file-storage rows. The type that called in is skipped, and each call passes
