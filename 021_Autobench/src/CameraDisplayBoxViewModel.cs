@@ -60,6 +60,8 @@ namespace Autobench
                     histogramTimer?.Dispose();
                     disconnectTimer?.Dispose();
 
+                    DetachCamera();
+
                     HardwareAbstraction.Instance.ConnectedCameras.CollectionChanged -= ConnectedCameras_CollectionChanged;
 
                     base.Dispose(true);
@@ -598,6 +600,16 @@ namespace Autobench
             IsAutoStretch = false;
         }
 
+        private void DetachCamera()
+        {
+            if (_subscribedCamera == null)
+                return;
+
+            _subscribedCamera.ImageChanged -= CameraDisplayBoxViewModel_ImageChanged;
+            _subscribedCamera.PropertyChanged -= CameraDisplayBoxViewModel_PropertyChanged;
+            _subscribedCamera = null;
+        }
+
         /// <summary>
         /// Keeps the panel in step with the hardware list. An empty list tears the display down;
         /// otherwise the first camera becomes the source of frames and property changes.
@@ -610,6 +622,7 @@ namespace Autobench
             if (!cameras.Any())
             {
                 HasActiveCamera = false;
+                DetachCamera();
                 histogramTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 disconnectTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 DisplayImage = null;
@@ -631,10 +644,15 @@ namespace Autobench
             }
             else
             {
-                // Handlers are attached each time the list changes while it is not empty, and
-                // nothing here detaches them.
-                cameras[0].ImageChanged += CameraDisplayBoxViewModel_ImageChanged;
-                cameras[0].PropertyChanged += CameraDisplayBoxViewModel_PropertyChanged;
+                // Handlers on the previously tracked camera are detached before attaching to the
+                // current first camera.
+                DetachCamera();
+                if (cameras[0] is RetigaCamera camera)
+                {
+                    camera.ImageChanged += CameraDisplayBoxViewModel_ImageChanged;
+                    camera.PropertyChanged += CameraDisplayBoxViewModel_PropertyChanged;
+                    _subscribedCamera = camera;
+                }
                 HasActiveCamera = true;
                 IsDisconnectDetected = false;
                 // A zero or negative native aspect ratio falls back to 1, so the frame-size maths
@@ -1108,6 +1126,7 @@ namespace Autobench
         private bool _isDisconnectDetected;
         private bool disposed = false;
         private double _photoAspectRatio = 1;
+        private RetigaCamera _subscribedCamera;
 
         #endregion
     }
