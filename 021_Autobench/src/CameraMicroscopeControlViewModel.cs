@@ -260,6 +260,7 @@ public class CameraMicroscopeControlViewModel : NotifiableBase
 		{
 			// Tuples are immutable, so a new intensity means swapping in a whole new cube entry
 			// and reselecting it, keeping SelectedCube equal to the list entry.
+			if(SelectedCube == null) return;
 			Tuple<int, string, double> cubeReplacement = new Tuple<int, string, double>(SelectedCube.Item1, SelectedCube.Item2, LightIntensity);
 
 			if(cubeIndex >= 0)
@@ -302,7 +303,7 @@ public class CameraMicroscopeControlViewModel : NotifiableBase
 		ConnectedMicroscope?.ObjectiveTurret?.MoveObjective(SelectedObjective?.Item1);
 		// The objective's stored Z height is applied right after turning the turret, so every
 		// objective returns to its saved focus.
-		ConnectedMicroscope?.ZStage.SetAbsZPosition(SelectedObjective?.Item3);
+		ConnectedMicroscope?.ZStage?.SetAbsZPosition(SelectedObjective?.Item3);
 		UpdateUIBindings();
 	}
 
@@ -334,7 +335,7 @@ public class CameraMicroscopeControlViewModel : NotifiableBase
 
 	private void UpdateZObjectivePosition()
 	{
-		if(ConnectedMicroscope?.ObjectiveTurret == null || ConnectedMicroscope?.ZStage == null) return;
+		if(ConnectedMicroscope?.ObjectiveTurret == null || ConnectedMicroscope?.ZStage == null || SelectedObjective == null) return;
 
 		// The objective entry keeps the focus height to use with it. Here the current Z position
 		// is stored in place of the old value by swapping the entry.
@@ -371,13 +372,13 @@ public class CameraMicroscopeControlViewModel : NotifiableBase
 
 		if(ConnectedMicroscope != null)
 		{
-			int objPos  = ConnectedMicroscope?.ObjectiveTurret.CurrentObjectivePosition ?? -1;
-			int cubePos = ConnectedMicroscope?.CubeSlider.CurrentCubePosition ?? -1;
+			int objPos  = ConnectedMicroscope?.ObjectiveTurret?.CurrentObjectivePosition ?? -1;
+			int cubePos = ConnectedMicroscope?.CubeSlider?.CurrentCubePosition ?? -1;
 
 			// A negative hardware position means it is unknown, and the first configured entry is
 			// used instead. A known position with no matching entry yields null.
-			SelectedCube      = cubePos < 0 ? CubeList.FirstOrDefault() : CubeList.FirstOrDefault(x => x.Item1 == cubePos);
-			SelectedObjective = objPos < 0 ? ObjectiveList.FirstOrDefault() : ObjectiveList.FirstOrDefault(x => x.Item1 == objPos);
+			SelectedCube      = cubePos < 0 ? CubeList?.FirstOrDefault() : CubeList?.FirstOrDefault(x => x.Item1 == cubePos);
+			SelectedObjective = objPos < 0 ? ObjectiveList?.FirstOrDefault() : ObjectiveList?.FirstOrDefault(x => x.Item1 == objPos);
 
 			// The handler is attached again on each status update, and only the microscope held at
 			// Dispose time is detached.
