@@ -474,7 +474,7 @@ namespace Autobench
             {
                 // The stored number is kept and read in the new unit, so changing the unit changes
                 // the real interval. For example, 2 in Seconds becomes 2 ms in Milliseconds, which
-                // is then raised to 83 ms.
+                // is then raised to 83 ms, or to 2 s with Shutter on Acquisition.
                 SetAndNotify(ref _selectedIntervalUnit, value);
 
                 //Check if less than min
@@ -496,6 +496,12 @@ namespace Autobench
                             break;
                     }
                 }
+
+                //If using Shutter on Acquisition, Unable to go lower than 2s
+                if (HardwareAbstraction.Instance.ConnectedLightSources.Any() &&
+                    ProjectExecution.Instance.LightSourceMode == LightSourceMode.ShutterOnAcquisition &&
+                    IntervalToSeconds(AcquisitionInterval, SelectedIntervalUnit) < 2)
+                    _acquisitionInterval = 2 / IntervalToSeconds(1, value);
 
                 // This pushes the cadence to the run on every unit change, even when the number
                 // did not need clamping.
