@@ -246,7 +246,7 @@ namespace Autobench
 
                                     char[] devPath_DRC;
                                     devPath_DRC = new char[devBroadcastDeviceInterface_DRC.Size + 1];
-                                    Marshal.Copy(lParam, devPath_DRC, 0, devBroadcastDeviceInterface_DRC.Size);
+                                    Marshal.Copy(lParam, devPath_DRC, 0, devBroadcastDeviceInterface_DRC.Size / 2);
                                     string thisString = new string(devPath_DRC);
                                     // Keeps only the text before the first '}' and, from that, the
                                     // part after the last 'U'. Each ?. step lets a string with no
