@@ -29,6 +29,14 @@ internal class PrefixedWriter : TextWriter
     readonly TextWriter originalOut;
     static readonly object _MessageLock = new();
 
+    public override void Write(char value)
+    {
+        lock (_MessageLock)
+        {
+            originalOut.Write(value);
+        }
+    }
+
     public override void Write(string message)
     {
         try
