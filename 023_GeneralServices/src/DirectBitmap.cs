@@ -95,7 +95,7 @@ namespace GeneralServices
             int maxCnt = (y + 1) * srcStride;
 
             // convert from mono 16 bit image to 8 bit image
-            for (int i = y * srcStride, j = y * dstStride; i < maxCnt && j < dstData.Length; i += 2, j += 4)
+            for (int i = y * srcStride, j = y * dstStride; i < maxCnt && j < dstData.Length; i += 2, j += 2)
             {
                 // Source samples are little-endian pairs, so byte i is the low byte and i + 1 the
                 // high byte.
@@ -113,6 +113,8 @@ namespace GeneralServices
                 for (int i = (y * srcStride), j = (y * dstStride); i < (y + 1) * srcStride; i += 2, j += 3)
                 {
                     dstData[j] = srcData[i + 1];
+                    dstData[j + 1] = srcData[i + 1];
+                    dstData[j + 2] = srcData[i + 1];
                 }
 
                 return;
@@ -121,12 +123,13 @@ namespace GeneralServices
             // convert from mono 16 bit image to 8 bit image
             // for non-parallel processing -> y = (scanNum * tN) + tIdx;   /*  scanNum > 0 */
             int maxCnt = (y + 1) * srcStride;
-            // Writes one byte per 3-byte RGB pixel, so only the first channel of each pixel is
-            // filled.
+            // Writes the same byte to all three channels of each 3-byte RGB pixel.
             for (int i = y * srcStride, j = y * dstStride; i < maxCnt && j < dstData.Length; i += 2, j += 3)
             {
                 UInt16 px16 = (UInt16)((srcData[i + 1] << 8) | (srcData[i]));  // Little endian
                 dstData[j] = (byte)(px16 >> shift);
+                dstData[j + 1] = dstData[j];
+                dstData[j + 2] = dstData[j];
             }
         }
 
@@ -139,6 +142,10 @@ namespace GeneralServices
                 {
                     dstData[j] = srcData[i];
                     dstData[j + 1] = srcData[i + 1];
+                    dstData[j + 2] = srcData[i];
+                    dstData[j + 3] = srcData[i + 1];
+                    dstData[j + 4] = srcData[i];
+                    dstData[j + 5] = srcData[i + 1];
                 }
 
                 return;
@@ -158,9 +165,13 @@ namespace GeneralServices
                 // e.g. 0x0FFF << 4 = 0xFFF0.
                 px16 <<= shift;                             // Reescale
 
-                // Only the first 16-bit channel of each 6-byte pixel is written, low byte first.
+                // The sample goes to all three 16-bit channels of each 6-byte pixel, low byte first.
                 dstData[j] = (byte)(px16 & 0xFF);
                 dstData[j + 1] = (byte)(px16 >> 8);
+                dstData[j + 2] = dstData[j];
+                dstData[j + 3] = dstData[j + 1];
+                dstData[j + 4] = dstData[j];
+                dstData[j + 5] = dstData[j + 1];
             }
         }
 
@@ -170,14 +181,14 @@ namespace GeneralServices
             // fully opaque; shift is not applied here.
             for (int i = (y * srcStride), j = (y * dstStride); i < (y + 1) * srcStride && j < dstData.Length; i += 2, j += 8)
             {
-                dstData[j] = 0xFF;            // Alpha MSB
-                dstData[j + 1] = 0xFF;        // Alpha LSB
-                dstData[j + 2] = srcData[i];    // R LSB
-                dstData[j + 3] = srcData[i + 1];// R MSB
-                dstData[j + 4] = srcData[i];    // G LSB
-                dstData[j + 5] = srcData[i + 1];// G MSB
-                dstData[j + 6] = srcData[i];    // B LSB
-                dstData[j + 7] = srcData[i + 1];// B MSB
+                dstData[j] = srcData[i];        // B LSB
+                dstData[j + 1] = srcData[i + 1];// B MSB
+                dstData[j + 2] = srcData[i];    // G LSB
+                dstData[j + 3] = srcData[i + 1];// G MSB
+                dstData[j + 4] = srcData[i];    // R LSB
+                dstData[j + 5] = srcData[i + 1];// R MSB
+                dstData[j + 6] = 0xFF;        // Alpha LSB
+                dstData[j + 7] = 0xFF;        // Alpha MSB
             }
         }
 
@@ -277,11 +288,19 @@ namespace GeneralServices
 
                         else
                         {
-                            // The sequential path always uses the gray routine, whatever the
-                            // Bitmap's pixel format.
+                            // The sequential path picks the routine by the Bitmap's pixel format,
+                            // falling back to the gray routine for other formats.
                             for (int y = 0; y < height; y++)
                             {
-                                ProcessScanLine_GRAY_16(Bits, dstStride, srcData, srcStride, shift, y);
+                                if (Bitmap.PixelFormat == System.Drawing.Imaging.PixelFormat.Format24bppRgb)
+                                    ProcessScanLine_RGB_FROM_16(Bits, dstStride, srcData, srcStride, shift, y);
+                                else if (Bitmap.PixelFormat == System.Drawing.Imaging.PixelFormat.Format48bppRgb)
+                                    ProcessScanLine_RGB48_FROM_16(Bits, dstStride, srcData, srcStride, shift, y);
+                                else if (Bitmap.PixelFormat == System.Drawing.Imaging.PixelFormat.Format64bppArgb
+                                      || Bitmap.PixelFormat == System.Drawing.Imaging.PixelFormat.Format64bppPArgb)
+                                    ProcessScanLine_ARGB64_FROM_16(Bits, dstStride, srcData, srcStride, shift, y);
+                                else
+                                    ProcessScanLine_GRAY_16(Bits, dstStride, srcData, srcStride, shift, y);
                             }
                         }
 
