@@ -30,9 +30,8 @@ public static class EnumHelper
         Dictionary<string, int> enumValues = new Dictionary<string, int>();
         foreach (T enumValue in Enum.GetValues(typeof(T)))
         {
-            // Two members with the same description make Add throw ArgumentException. The unboxing
-            // cast works only for int-backed enums.
-            enumValues.Add(enumValue.Description(), (int)(object)enumValue);
+            // Two members with the same description make Add throw ArgumentException.
+            enumValues.Add(enumValue.Description(), Convert.ToInt32(enumValue));
         }
 
         return enumValues;
@@ -54,9 +53,9 @@ public static class EnumHelper
         object[] attribs = field.GetCustomAttributes(false);
         if (attribs.Length > 0)
         {
-            // Reads Description from the first custom attribute on the field, whatever its type. A
-            // null Description falls back to the member name.
-            dynamic? attrib = attribs.FirstOrDefault();
+            // Reads Description from the first description attribute on the field. A missing
+            // attribute or a null Description falls back to the member name.
+            dynamic? attrib = attribs.OfType<DescriptionAttribute>().FirstOrDefault();
             return attrib?.Description ?? value.ToString();
         }
 
@@ -128,9 +127,8 @@ public static class EnumHelper
     {
         foreach (object enumInst in Enum.GetValues(enumType))
         {
-            // Unboxing to int throws InvalidCastException for enums whose underlying type is not
-            // int.
-            if (value == (int)enumInst)
+            // Converts the value whatever the enum's underlying integral type.
+            if (value == Convert.ToDecimal(enumInst))
             {
                 return true;
             }
