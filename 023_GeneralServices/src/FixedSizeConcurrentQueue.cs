@@ -23,7 +23,7 @@ public class FixedSizeConcurrentQueue<T>
     public void Enqueue(T value)
     {
         _values.Enqueue(value);
-        _currentCount++;
+        Interlocked.Increment(ref _currentCount);
 
         lock (_values)
         {
@@ -32,7 +32,7 @@ public class FixedSizeConcurrentQueue<T>
             while (_currentCount > _maxSize)
             {
                 _values.TryDequeue(out _);
-                _currentCount--;
+                Interlocked.Decrement(ref _currentCount);
             }
         }
     }
@@ -41,7 +41,7 @@ public class FixedSizeConcurrentQueue<T>
     {
         if (_values.TryDequeue(out value))
         {
-            _currentCount--;
+            Interlocked.Decrement(ref _currentCount);
             return true;
         }
 
@@ -51,7 +51,7 @@ public class FixedSizeConcurrentQueue<T>
     public void Clear()
     {
         _values = new ConcurrentQueue<T>();
-        _currentCount = 0;
+        Interlocked.Exchange(ref _currentCount, 0);
     }
 
     /// <summary>
