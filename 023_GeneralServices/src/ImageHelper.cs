@@ -420,7 +420,7 @@ public static class ImageHelper
             }
             else
             {
-                target.Histogram[(int)(128 - (midValue - i) * scaleFactor)] += source.Histogram[i];
+                target.Histogram[Math.Min(target.Histogram.Length - 1, (int)(128 - (midValue - i)))] += source.Histogram[i];
             }
         }
         FillAggregateHistogramStats(target);
