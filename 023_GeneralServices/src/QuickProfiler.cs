@@ -73,7 +73,7 @@ namespace GeneralServices
                 return;
             }
 
-            profiler.Start();
+            profiler.Restart();
         }
 
         /// <summary>
