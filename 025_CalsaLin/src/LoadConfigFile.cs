@@ -183,12 +183,12 @@ namespace CalsaLin
             var deviceType = (HardwareDeviceType)deviceTypeString.FromDescription(typeof(HardwareDeviceType))!;
 
             // Each ConfiguredProperties entry is cast to JObject, so an entry that is not an
-            // object throws. If no entry holds DeviceId, configWithId is null and GetValue is
-            // called on it.
+            // object throws. If no entry holds DeviceId, configWithId is null and devId falls
+            // back to 0.
             var configWithId = deviceConfig["ConfiguredProperties"]?
                 .FirstOrDefault(x => ((JObject)x).ContainsKey("DeviceId")) as JObject;
 
-            var devId = configWithId.GetValue("DeviceId")?.ToObject<int>() ?? 0;
+            var devId = configWithId?.GetValue("DeviceId")?.ToObject<int>() ?? 0;
 
             // 0 means there is no usable id, and such a device is never treated as already
             // connected.
