@@ -84,10 +84,11 @@ public partial class ProjectExecution : NotifiableBase
                         finishedFirstLoop = true;
 
                     int totalStepsCompleted = 0;
-                    // All steps of one pass run concurrently, and a pass ends only when every step
-                    // has returned.
+                    // The steps of one pass run one at a time, because they share the stage and
+                    // camera, and a pass ends only when every step has returned.
                     await Parallel.ForEachAsync(
                         SelectedAutostageSetup.AutostageSteps,
+                        new ParallelOptions { MaxDegreeOfParallelism = 1 },
                         async (step, _) =>
                         {
                             // This unlocked check is a cheap early exit. The check repeated under
@@ -99,8 +100,8 @@ public partial class ProjectExecution : NotifiableBase
                             {
                                 if (IsStopRequested)
                                     return;
-                                // The number shown comes from the shared counter. Because steps
-                                // run in parallel, it is not tied to this step's own position.
+                                // The number shown comes from the shared counter of steps
+                                // completed in this pass.
                                 AddMessage($"Starting Stage {totalStepsCompleted + 1} of {SelectedAutostageSetup.AutostageSteps.Count}");
                             }
 
@@ -132,8 +133,7 @@ public partial class ProjectExecution : NotifiableBase
                                     // source is kept for saving the raw frame, and only the colour
                                     // copy goes to LastImage.
                                     System.Windows.Media.Imaging.BitmapSource grayscaleImageSource = await Task.Run(() => camera.AcquireSingleImage()).ConfigureAwait(true);
-                                    // LastImage is written under the step's own lock, so
-                                    // concurrent steps do not collide on it.
+                                    // LastImage is written under the step's own lock.
                                     lock(step)
                                         step.LastImage = CameraImagePipeline.GrayscaleToColor(grayscaleImageSource, step.RedMinIntensity, step.RedMaxIntensity, step.GreenMinIntensity, step.GreenMaxIntensity, step.BlueMinIntensity, step.BlueMaxIntensity);
                                     // Raw frames are added only while a stack is running.
@@ -166,13 +166,14 @@ public partial class ProjectExecution : NotifiableBase
                                     ErrorLogger.Instance.Log(this.GetType().Name, "Error trying to set up microscope", ex.Message);
                                     IsAutoTimeLapseRunning = false;
                                     IsAutoStageErrorOccurred = true;
+                                    IsStopRequested = true;
                                     MessageBox.Show("Microscope Error. Check microscope then restart process.");
                                     return;
                                 }
                             } while (keepTryingThis);
 
-                            // The counter is shared by all concurrent step bodies, so it is
-                            // incremented under the lock.
+                            // The counter is shared by the step bodies and is incremented
+                            // under the lock.
                             lock(this)
                                 totalStepsCompleted++;
                             OnPropertyChanged("AutoTimeLapseProgressPercentage");
