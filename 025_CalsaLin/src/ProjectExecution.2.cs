@@ -20,9 +20,8 @@ namespace CalsaLin
             set
             {
                 SetAndNotify(ref selectedBench, value);
-                // value is dereferenced without a check, so setting null here, or a bench ID that
-                // the lookup does not find, throws.
-                SelectedBenchId = value.BenchId;
+                // A null value, or a bench ID that the lookup does not find, clears the ID.
+                SelectedBenchId = value?.BenchId;
                 CurrentBench = value;
                 UpdateProjectState();
             }
@@ -140,11 +139,11 @@ namespace CalsaLin
             // This requests the stack ID from the logging layer before any frames are saved.
             RawImageStack dbStack = await LoggingControl.Instance.DetermineNewRawImageStackIDAsync(newStack);
 
-            // The thread runs RunImageAcquisition. The running flag is read from IsAlive right
-            // after Start, so IsAcquisitionRunning is true while the loop runs.
+            // The thread runs RunImageAcquisition. The running flag is set before Start, so
+            // IsAcquisitionRunning is true while the loop runs.
             _imageAcquisitionThread = new Thread(RunImageAcquisition);
+            _imageAcquisitionRunning = true;
             _imageAcquisitionThread.Start();
-            _imageAcquisitionRunning = _imageAcquisitionThread.IsAlive;
             StartAcquisitionTimer();
 
             metaInfoStopwatch.Restart();
@@ -385,7 +384,7 @@ namespace CalsaLin
         /// <summary>
         /// project-specific method for running image acquisition loop
         /// </summary>
-        private async void RunImageAcquisition()
+        private void RunImageAcquisition()
         {
             int consecutiveExceptionCount = 0;
             while (_imageAcquisitionRunning)
@@ -396,14 +395,14 @@ namespace CalsaLin
                     // resumes in the same stack with the frame counter kept.
                     if (IsImageAcqPaused)
                     {
-                        await Task.Delay(100);
+                        Thread.Sleep(100);
                         continue;
                     }
 
                     // Before the first frame, wait at least 300 ms or three times the exposure, so
                     // the camera has a full exposure ready before the first capture.
                     if (runningCamera.CurrentFrame == 0)
-                        await Task.Delay(Math.Max(300, (int)(runningCamera.Exposure * 3)));
+                        Thread.Sleep(Math.Max(300, (int)(runningCamera.Exposure * 3)));
 
                     //if we have a stack start and an exposure, but the acquired images DID NOT FIRE the event for acquisition in the alloted time
                     if (runningCamera.CurrentFrame == 0 && stackStartTime < DateTime.Now.AddMilliseconds(-ImageAcquisitionCadence.TotalMilliseconds * 2))
@@ -427,7 +426,7 @@ namespace CalsaLin
                         if (runningCamera.CurrentFrame == 0)
                         {
                             light.OpenShutter();
-                            await Task.Delay(1000);
+                            Thread.Sleep(1000);
                         }
                         else
                         {
@@ -463,8 +462,9 @@ namespace CalsaLin
                         runningCamera.AcquireSavableImage();
                         if (LightSourceMode == LightSourceMode.Dynamic)
                         {
-                            //dispatcher invoke update LoggingControl.LastSavedImage
-                            Application.Current.Dispatcher.Invoke(() =>
+                            //dispatcher invoke update LoggingControl.LastSavedImage, not waited for:
+                            //StopImageAcquisition may be joining this thread on the UI thread
+                            Application.Current.Dispatcher.InvokeAsync(() =>
                             {
                                 LoggingControl.LastSavedImage = ((RetigaCamera)runningCamera).HighResDisplayImageFrame.Bitmap.ToDisplayBitmapSource(System.Windows.Media.PixelFormats.Rgb48);
                             });
@@ -484,7 +484,7 @@ namespace CalsaLin
                             // communication stats are refreshed so the early open timing above
                             // follows the light source's current response time.
                             light.CloseShutter();
-                            await light.CalculateComStats();
+                            light.CalculateComStats().GetAwaiter().GetResult();
                         }
                     }
 
@@ -520,11 +520,11 @@ namespace CalsaLin
             }
             // Clearing the flag ends the loop, and Join waits for the thread to exit. If this is
             // called from inside the loop thread, for example after too many errors or from the
-            // forced disconnect handler, Join would wait on the current thread.
+            // forced disconnect handler, Join is skipped so the thread does not wait on itself.
             if (_imageAcquisitionThread != null)
             {
                 _imageAcquisitionRunning = false;
-                _imageAcquisitionThread.Join();
+                if (_imageAcquisitionThread != Thread.CurrentThread) _imageAcquisitionThread.Join();
                 _imageAcquisitionThread = null;
             }
             ResetAcquisitionTimer();
@@ -566,8 +566,12 @@ namespace CalsaLin
         {
             AcquisitionDuration = milliSeconds;
             // Starting again while running replaces the timer with the new duration counted from
-            // now. The previous timer is not disposed here.
-            if (IsAcquisitionRunning) StartAcquisitionTimer();
+            // now. The previous timer is disposed first.
+            if (IsAcquisitionRunning)
+            {
+                AcquisitionTimer?.Dispose();
+                StartAcquisitionTimer();
+            }
         }
         /// <summary>
         /// project-specific method for starting acquisition timer
