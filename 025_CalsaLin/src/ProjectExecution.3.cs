@@ -69,6 +69,9 @@ public partial class ProjectExecution : NotifiableBase
             return;
         }
         
+        if (SelectedAutostageSetup == null)
+            return;
+
         if (!HAL.ConnectedMicroscopes.Any())
             return;
 
@@ -87,6 +90,7 @@ public partial class ProjectExecution : NotifiableBase
             return;
         }
 
+        SelectedAutostageSetup.AutostageSteps.Clear();
         foreach (var stage in savedAutostages)
         {
             // Expects the "(x,cube,z)" form written by SaveAutostagesToDB; a non-numeric part
