@@ -53,6 +53,11 @@ namespace CalsaLin {
         }
         private bool ExecuteSetTemperatureControllerParameters(RecipeStep recipeStep) {
             ITemperatureController tempController = GetCurrentStepTemperatureController(recipeStep);
+            if (CurrentStepParameters.Temperature == null) {
+                ErrorLogger.Warning($"Stopping Execution: Temperature Value Not Found!");
+                StopRecipeCommand.Execute("ExecuteSetTemperatureControllerParameters");
+                return false;
+            }
             // Start runs right after the setpoint is written, so the controller drives toward the
             // new value at once.
             tempController.TemperatureSetPoint = (double)CurrentStepParameters.Temperature.Value;
