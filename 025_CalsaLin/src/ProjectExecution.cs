@@ -169,9 +169,7 @@ namespace CalsaLin
 				if (selectedProject == value)
 					return;
 
-				// Only an ID that is already set is kept in step with the object. When no ID is
-				// set, it is written as null again, which the ID setter's equality guard turns
-				// into a no-op.
+				// The ID is kept in step with the object whether or not an ID is already set.
 				if (SelectedProjectId.HasValue)
 				{
 					if (SelectedProjectId != value?.ProjectId)
@@ -181,7 +179,7 @@ namespace CalsaLin
 				}
 				else
 				{
-					SelectedProjectId = null;
+					SelectedProjectId = value?.ProjectId;
 				}
 
 				if (value != null)
