@@ -26,6 +26,7 @@ namespace CalsaLin
                 AuditLogger.Info("Saving Device Configuration...", "GENERAL");
                 var fullConfig = new JObject();
                 var deviceConfig = await GenerateDeviceConfiguration();
+                if (deviceConfig == null) return false;
                 // The version is added before the device and staging sections, so it comes first
                 // in the file.
                 fullConfig.Add(CONFIG_VERSION_LABEL, LoggingControl.Version);
@@ -65,8 +66,7 @@ namespace CalsaLin
             {
                 var erroredDevices = devices.Where(d => d.DeviceId == null || d.DeviceId < 0).Select(d => $"({d.DeviceType}:{d.Nickname}:{d.DeviceId})");
                 GeneralServices.ErrorLogger.Error("Failed to save device configuration, a device Id is not valid:[" + String.Join(',', erroredDevices) + "]", null, "SYSTEM", true);
-                // Returning null makes the caller write the file without a ConnectedDevices
-                // section instead of aborting the save.
+                // Returning null makes the caller abort the save without writing the file.
                 return null;
             }
             // for each device, call its serialization function
