@@ -459,7 +459,7 @@ public class PeldenorPlatinumTemperatureControllerHost : SerialModbusHostBase, I
         }
         // Forced read-back so the written value can be verified; a reset lastPIDfetch is not
         // needed.
-        if (!ReadPID(controller, master))
+        if (!ReadPID(controller, master, true))
         {
             return false;
         }
