@@ -579,6 +579,8 @@ namespace CalsaLin
             // window moves; with 0x1000..0x1001 the process value is result[0] and the set point
             // result[1].
             controller.Temperature = (double)(result[processAdress - startAddress]).ConvertSignedBoundUshortToFloat();
+            // Keep the write cache in step with the register held by the device.
+            controller.lastTemperatureSetPointShort = result[setPointAddress - startAddress];
 
             //only adjust temperature set point if not running. tunning a running device will change set point back to the steady state stage which is not
             //ideal in this case. But, also no need to adjust set point in this case either
@@ -856,12 +858,13 @@ namespace CalsaLin
         {
             try
             {
-                // The set point register holds tenths: 37.25 rounds to 373. The ushort cast does
-                // not keep the sign of negative values.
-                UInt16 valueShort = (UInt16)Math.Round(value * 10);
+                // The set point register holds tenths: 37.25 rounds to 373. Negative values are
+                // stored as 16-bit two's complement.
+                UInt16 valueShort = unchecked((UInt16)(int)Math.Round(value * 10));
 
-                // A write is skipped when the scaled value equals the last one written, so
-                // repeated ramp steps with the same tenths value cost no bus traffic.
+                // A write is skipped when the scaled value equals the last one written or read
+                // from the device, so repeated ramp steps with the same tenths value cost no bus
+                // traffic.
                 if (valueShort == controller.lastTemperatureSetPointShort) return value;
 
                 // Ramp steps are not logged, to keep the audit log from filling up during a ramp.
