@@ -826,9 +826,8 @@ namespace CalsaLin
                     }
             }
 
-            // The read-back needs ReadPID to run now. Unless the interval has passed it returns
-            // false, and so does SetPID even though the write was sent.
-            if (!ReadPID(controller, master)) return false;
+            // Forced read-back so the written value can be verified.
+            if (!ReadPID(controller, master, true)) return false;
 
             // Success means the value read back equals the one requested, after scaling and
             // truncation.
