@@ -445,10 +445,10 @@ public class ISCO : SerialPumpBase, IPump, ILetterDevice
 			pumpcontroller.GetPressureSetPoint();
 		}
 
-		// The mode is changed only when the pump is not running.
+		// The mode is changed only when the pump is not running or was stopped above.
 		if (currentPump?.mode != "P")
 		{
-			if (currentPump?.operation_status != 'R')
+			if (currentPump?.operation_status != 'R' || needtosetrun)
 			{
 				AuditLogger.Info($"Try set const pressure because operation status 'R' != '{currentPump?.operation_status}' && mode 'P' != '{currentPump?.mode}'", "GENERAL");
 				pumpcontroller.SetConstantPressureMode();
