@@ -67,6 +67,7 @@ public class HanbayValveHost : SerialModbusHostBase, IValveControllerHost, ISeri
             try
             {
                 AuditLogger.Info($"Try SlaveID: {trySlaveId}", "GENERAL");
+                comTimeout = false;
                 var device = new HanbayValve(this, trySlaveId);
 
                 if (!comTimeout)
