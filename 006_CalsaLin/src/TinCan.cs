@@ -228,6 +228,11 @@ namespace CalsaLin
                 {
                     //If code exits cleanly, no exceptions will be thrown
                     //Errors from the executed process will appear in the event ParseEvent
+                    if (!temperatureCancellationToken.IsCancellationRequested)
+                    {
+                        IsTemperatureStreaming = false;
+                        GeneralServices.ErrorLogger.Warning($"Error starting temperature monitoring for {Nickname}", ex, "DENSITY_VISCOSITY", true);
+                    }
                 }
             }, temperatureCancellationToken);
         }
