@@ -20,51 +20,28 @@ namespace CalsaLin
         }
         public static IEnumerable<T> Filter<T>( this IEnumerable<T> items, Func<T, bool> pred )
         {
-            // This is the same delegate chain as Map. pred runs once per element, last to first,
-            // before the method returns, and kept elements stay in source order.
-            return items.Aggregate(( Func<IEnumerable<T>, IEnumerable<T>> )( x => x ),
-                ( f, c ) => // f = running function of this expression, c = current element
-                { // the following happens for each incoming element of the enumerable
-                    Func<IEnumerable<T>, IEnumerable<T>> g = x => //  a new function g is constructed; let the accumulated elements be x
-                    { // the action of constructed function g
-                        // all the remaining elements are calculated using running function f
-                        // if the predicate is true for this element, include it in result
-                        return f(pred( c ) ? new[] { c }.Concat( x ) : x);
-                    }; // end action of constructed function g
-                    return g; // g becomes the running function; return it as a new incoming function to be processed next
-                })(Enumerable.Empty<T>());
-            //end result function = the aggregate function_of_function
-            //seed function = x=> x // actually, x => return x;
-            //I.E., The seed function is simply an identity.. it just reflects the answer without doing much of anything
-            //list => x => x // This is the function that returns its input list of 'x' unchanged.  
-            //              // This seed function is used on the last item in the list to start the inside-out-execution.
-            //              //Don't be fooled by the fact that no list is operated on inside the seed function.
-            //              // the byzantine code then handles the list incrementally and recursively building up new functions
-            //              // for each element in the list and passing the 'function so far as the running function' forward
-            //              // In the end, the innermost 'run it' function will be the seed function, thus being the complete delegate
-            //              // chain of functions upon return
-            // 
-            // FINALLY, because enumerable lists are LAZY EVALUATION (only evaluated when requested), the 'list' returned
-            // from aggregate is just a function object, it has not been evaluated.  So, at the end we have to GIVE THE
-            // RESULTING FUNCTION AN ARGUMENT, an empty constructor for the type.
+            // pred runs once per element, last to first, before the method returns, and kept
+            // elements stay in source order.
+            var source = items.ToList();
+            var keep = new bool[source.Count];
+            for ( int i = source.Count - 1; i >= 0; i-- ) keep[i] = pred( source[i] );
+            return source.Where( ( c, i ) => keep[i] ).ToList();
         }
         /// <summary>
-        /// The chain is applied to other instead of an empty sequence, so [1,2].Append([3]) gives
-        /// [1,2,3].
+        /// The source is read at once and other only when the result is, so [1,2].Append([3])
+        /// gives [1,2,3].
         /// </summary>
         public static IEnumerable<T> Append<T>( this IEnumerable<T> source, IEnumerable<T> other )
         {
-            return source.Aggregate(( Func<IEnumerable<T>, IEnumerable<T>> )( x => x ),
-                ( f, c ) => x => f(new[] { c }.Concat( x )) )(other);
+            return source.ToList().Concat( other );
         }
         /// <summary>
-        /// Each inner sequence is prepended whole, so [[1,2],[3]] gives [1,2,3]. The inner
+        /// The inner sequences follow one another, so [[1,2],[3]] gives [1,2,3]. The inner
         /// sequences are only enumerated when the result is.
         /// </summary>
         public static IEnumerable<T> Flatten<T>( this IEnumerable<IEnumerable<T>> items )
         {
-            return items.Aggregate(( Func<IEnumerable<T>, IEnumerable<T>> )( x => x ),
-                ( f, c ) => x => f(c.Concat( x )) )(Enumerable.Empty<T>());
+            return items.ToList().SelectMany( c => c );
         }
         /// <summary>
         /// Without a seed, Aggregate throws InvalidOperationException on an empty source.
