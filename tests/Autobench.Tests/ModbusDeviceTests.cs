@@ -76,6 +76,21 @@ public class ModbusDeviceTests
     }
 
     [Fact]
+    public void APidGainWrittenSoonAfterAPollIsReadBackAndConfirmed()
+    {
+        var bus = new SimulatedBus();
+        bus.Holding(5);
+        bus.Holding(105);
+        // The gains were read a moment ago, so only a forced read-back confirms the write.
+        var now = (long)HALib.UnixTime();
+        var platinum = Bare<PeldenorTemperatureController>(("SlaveId", (byte)5), ("gainProportional", 2.5), ("lastPIDfetch", now));
+        Assert.True(PeldenorPlatinumTemperatureControllerHost.SetPID(platinum, bus.Master, "GainProportional"));
+        var plain = Bare<PeldenorTemperatureController>(("SlaveId", (byte)105), ("gainProportional", 2.5), ("lastPIDfetch", now));
+        Assert.True(PeldenorTemperatureControllerHost.SetPID(plain, bus.Master, "GainProportional"));
+        Assert.Equal(25, bus.Holding(105)[0x1009]);
+    }
+
+    [Fact]
     public void BusFailuresAreReportedWithoutBreakingTheCaller()
     {
         var bus = new SimulatedBus();
