@@ -353,7 +353,7 @@ public abstract class TemperatureControllerBase : DeviceBase, ILoggedDeviceValue
 
     public double DisplayTempOffsetCalibration
     {
-        get => HALib.RoundToSignificantDigits(Units.TemperatureConversionFromBase(TempOffsetCalibration), 5);
+        get => HALib.RoundToSignificantDigits(Units.TemperatureConversionFromBase(TempOffsetCalibration) - Units.TemperatureConversionFromBase(0), 5);
         set
         {
             // From 999.0 to 0.0., negatives are within [-999, 0]
@@ -362,7 +362,7 @@ public abstract class TemperatureControllerBase : DeviceBase, ILoggedDeviceValue
             else if (value > 0.0)
                 value = Math.Min(999.0, value);
 
-            TempOffsetCalibration = Units.TemperatureConversionToBase(value);
+            TempOffsetCalibration = Units.TemperatureConversionToBase(value) - Units.TemperatureConversionToBase(0);
             SetCalibration(TempOffsetCalibration);
         }
     }
@@ -519,10 +519,10 @@ public abstract class TemperatureControllerBase : DeviceBase, ILoggedDeviceValue
 
     public double DisplayRecipeTolerance
     {
-        get => HALib.RoundToSignificantDigits(Units.TemperatureConversionFromBase(RecipeTolerance), 5);
+        get => HALib.RoundToSignificantDigits(Units.TemperatureConversionFromBase(RecipeTolerance) - Units.TemperatureConversionFromBase(0), 5);
         set
         {
-            RecipeTolerance = Units.TemperatureConversionToBase(value);
+            RecipeTolerance = Units.TemperatureConversionToBase(value) - Units.TemperatureConversionToBase(0);
             // The band edges depend on the tolerance, so they are re-raised here.
             UpdateDisplayValues();
         }
