@@ -44,8 +44,7 @@ public abstract class TemperatureControllerBase : DeviceBase, ILoggedDeviceValue
     private double temperatureSetPoint = 0;
 
     /// <summary>
-    /// A value of zero in either ramp field means no ramp is in progress. A real setpoint of
-    /// exactly 0 therefore restarts the ramp on every call instead of advancing it.
+    /// A ramp time of zero means no ramp is in progress, so a ramp can start from a setpoint of 0.
     /// </summary>
     private double lastTemperatureSP = 0;
     private double lastTemperatureSPTime = 0;
@@ -127,7 +126,7 @@ public abstract class TemperatureControllerBase : DeviceBase, ILoggedDeviceValue
             lastTemperatureSP = 0;
             lastTemperatureSPTime = 0;
         }
-        else if (lastTemperatureSP == 0 || lastTemperatureSPTime == 0)
+        else if (lastTemperatureSPTime == 0)
         {
             // Starting ramp, initialize values
             lastTemperatureSP = TemperatureSetPoint;
