@@ -47,6 +47,13 @@ public class CalsaLinSharedTests
     }
 
     [Fact]
+    public void APerTimeValueIsConvertedFromTheSymbolTheRecipeScreenGives()
+    {
+        // GetCurrentSymbolForDimension gives "1/min" when minutes are selected.
+        Assert.Equal(1.0 / 60, Units.ConvertUnitToBase(1, "Inverse Time", "1/min"), 9);
+    }
+
+    [Fact]
     public void HALibNamesPositionsAndRoundsAsTheStagesAndPumpsExpect()
     {
         // Stage slots are named from a zero-based index and read back one-based.

@@ -37,6 +37,25 @@ public class Issue18TemperatureTests
     }
 
     [Fact]
+    public void TolerancesAreShownAndStoredAsTemperatureDifferences()
+    {
+        // The selected unit is static; its setter notifies through WPF, so the field is set.
+        var selected = typeof(Units).GetField("temperatureUnitsSelected", BindingFlags.NonPublic | BindingFlags.Static)!;
+        selected.SetValue(null, "°F");
+        try
+        {
+            Assert.Equal(0.9, Bare<TemperatureControlGroup>(("_recipeTolerance", 0.5)).DisplayRecipeTolerance, 6);
+            Assert.Equal(0.9, Bare<PeldenorTemperatureController>(("_recipeTolerance", 0.5)).DisplayRecipeTolerance, 6);
+            Assert.Equal(-1.8, Bare<PeldenorTemperatureController>(("_tempOffsetCalibration", -1.0)).DisplayTempOffsetCalibration, 6);
+
+            var sensor = Bare<TinCan>();
+            sensor.DisplayTemperatureTolerance = 0.9m;
+            Assert.Equal(0.5, sensor.TemperatureTolerance, 6);
+        }
+        finally { selected.SetValue(null, "°C"); }
+    }
+
+    [Fact]
     public async Task ASavedGroupIsFoundUnderTheTypeAndBrandTheGroupListLooksUp()
     {
         DatabaseContainer.DbFile = Path.Combine(Path.GetTempPath(), $"autobench-{Guid.NewGuid():N}.db");
