@@ -717,7 +717,7 @@ namespace CalsaLin
                 device = await DatabaseContainer.GetDeviceFromIDevice(densityViscositySensor);
             }
 
-            RegisterCommonDeviceProperties(densityViscositySensor, device);
+            await RegisterCommonDeviceProperties(densityViscositySensor, device);
             ConnectedDensityViscositySensors.Add(densityViscositySensor);
 
             AuditLogger.Debug("Start Streaming Temperature from Density Viscosity Sensor...");
@@ -763,7 +763,7 @@ namespace CalsaLin
                 device = await DatabaseContainer.GetDeviceFromIDevice(lightSource);
             }
 
-            RegisterCommonDeviceProperties(lightSource, device);
+            await RegisterCommonDeviceProperties(lightSource, device);
             ConnectedLightSources.Add(lightSource);
 
             AuditLogger.Info("Start Streaming Light Source...");
@@ -813,14 +813,14 @@ namespace CalsaLin
                 device = await DatabaseContainer.GetDeviceFromIDevice(microscope);
             }
 
-            RegisterCommonDeviceProperties(microscope, device);
+            await RegisterCommonDeviceProperties(microscope, device);
 
             // Each verified component is registered as its own device, using the matching record
             // by DeviceId when one is supplied.
             foreach (var component in microscope.GetVerifiedComponents())
             {
                 var compDevice = componentDevices.FirstOrDefault(cd => cd.DeviceId == component.DeviceId);
-                RegisterCommonDeviceProperties(component, compDevice);
+                await RegisterCommonDeviceProperties(component, compDevice);
             }
 
             ConnectedMicroscopes.Add(microscope);
@@ -861,7 +861,7 @@ namespace CalsaLin
                     device = await DatabaseContainer.GetDeviceFromIDevice(camera);
                 }
 
-                RegisterCommonDeviceProperties(camera, device);
+                await RegisterCommonDeviceProperties(camera, device);
                 camera.PopulateUSBInfo();
                 // The add runs on the UI thread because the collection is bound to the view.
                 // Failures anywhere in this method return -1.
