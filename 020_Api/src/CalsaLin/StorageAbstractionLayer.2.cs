@@ -49,6 +49,7 @@ namespace CalsaLin
 			{
 				cacheDb.SaveChanges();
 			}
+			incoming = incoming.Where(x => x != null).ToList();
 
 
 			// Ensure Subconstruct types are updated if a full entity is included.
