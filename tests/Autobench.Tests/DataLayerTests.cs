@@ -60,6 +60,23 @@ public class DataLayerTests
     }
 
     [Fact]
+    public void ANullAmongIncomingFilesAndNotesIsSkippedAndTheOthersMergedAndCascaded()
+    {
+        Seed(new Bench { BenchId = 1, Name = "B1" }, new Run { RunId = 4, Name = "R4" });
+        var file = new FileStorage { FileStorageId = 5, Name = "a.png", BenchFileStorage = [new BenchFileStorage { BenchId = 1, FileStorageId = 5 }] };
+        var note = new Note { NoteId = 9, Text = "leak", RunNote = [new RunNote { RunId = 4, NoteId = 9 }] };
+        using (var cache = DatabaseContainer.NewContext())
+        {
+            StorageAbstractionLayer.UpdateCache_FileStorage(cache, [file, null]);
+            StorageAbstractionLayer.UpdateCache_Note(cache, [null, note]);
+        }
+
+        using var check = DatabaseContainer.NewContext();
+        Assert.Equal(("a.png", 1), (check.FileStorage.Single().Name, check.Set<BenchFileStorage>().Single().BenchId));
+        Assert.Equal(("leak", 4), (check.Note.Single().Text, check.Set<RunNote>().Single().RunId));
+    }
+
+    [Fact]
     public async Task ANoteWrittenOnARunIsSavedWithItsReferences()
     {
         Seed(new Run { RunId = 4, Name = "R4" }, new Test { TestId = 6, Project = new Project { Contract = new Contract { Client = new Client() }, ProjectType = new ProjectType() } });
