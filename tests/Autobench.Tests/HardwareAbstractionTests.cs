@@ -83,6 +83,40 @@ public class HardwareAbstractionTests
     }
 
     [Fact]
+    public void ALabJackSensorWithNoLabJackPickedCannotConnect()
+    {
+        var sensors = PressureSensorFactory.Instance;
+        sensors.ResetFromDeviceType((int)PressureSensorConfig.EnumTypes.LabJackSingledEnded);
+        sensors.LabJackSerial = null;
+        SimulatedU6.Attach(320099003);
+        try { Assert.False(sensors.CanConfigDeviceConnect()); }
+        finally { SimulatedU6.Detach(320099003); }
+    }
+
+    private class SensorList : ManagedEventCollection<IPressureSensor>
+    {
+        public readonly List<(string, IPressureSensor)> Hooks = [];
+        protected override void OnItemAdded(IPressureSensor item) => Hooks.Add(("added", item));
+        protected override void OnItemRemoved(IPressureSensor item) => Hooks.Add(("removed", item));
+    }
+
+    [Fact]
+    public void ReplacingAndClearingDevicesUnhooksTheOldAndHooksTheNew()
+    {
+        IPressureSensor NewSensor() => (IPressureSensor)RuntimeHelpers.GetUninitializedObject(typeof(LabjackPressureSensor));
+        var (a, b, c) = (NewSensor(), NewSensor(), NewSensor());
+        var list = new SensorList { a, b };
+        var relayed = new List<System.Collections.Specialized.NotifyCollectionChangedAction>();
+        list.CollectionChanged += (_, e) => relayed.Add(e.Action);
+        list.Hooks.Clear();
+
+        list[0] = c;
+        list.Clear();
+        Assert.Equal([("removed", a), ("added", c), ("removed", c), ("removed", b)], list.Hooks);
+        Assert.Equal([System.Collections.Specialized.NotifyCollectionChangedAction.Replace, System.Collections.Specialized.NotifyCollectionChangedAction.Reset], relayed);
+    }
+
+    [Fact]
     public void ASavedConfigurationSetsTheFactoryTypeFirstThenItsSettings()
     {
         var sensors = PressureSensorFactory.Instance;
