@@ -360,6 +360,9 @@ public class CameraMicroscopeControlViewModel : NotifiableBase
 	{
 		AuditLogger.Debug("Update Microscope Status.");
 
+		if(ConnectedMicroscope != null)
+			ConnectedMicroscope.PropertyChanged -= ConnectedMicroscope_PropertyChanged;
+
 		// Handle missing disconnect
 		if(!HardwareAbstraction.Instance.ConnectedMicroscopes.Any())
 		{
@@ -380,8 +383,7 @@ public class CameraMicroscopeControlViewModel : NotifiableBase
 			SelectedCube      = cubePos < 0 ? CubeList?.FirstOrDefault() : CubeList?.FirstOrDefault(x => x.Item1 == cubePos);
 			SelectedObjective = objPos < 0 ? ObjectiveList?.FirstOrDefault() : ObjectiveList?.FirstOrDefault(x => x.Item1 == objPos);
 
-			// The handler is attached again on each status update, and only the microscope held at
-			// Dispose time is detached.
+			// The handler was detached from the previous microscope above, so it is attached once.
 			ConnectedMicroscope.PropertyChanged += ConnectedMicroscope_PropertyChanged;
 		}
 	}
