@@ -31,11 +31,11 @@ namespace UIComponents
 
         private void ConnectedMicroscopes_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            // Only Add and Replace attach the handler. Each such event subscribes again to
-            // whichever microscope is at index 0, so repeated adds can stack duplicate handlers on
-            // the same microscope.
+            // Only Add and Replace attach the handler, to whichever microscope is at index 0; it is
+            // detached first so repeated adds do not stack duplicate handlers on that microscope.
             if ((e.Action == NotifyCollectionChangedAction.Add || e.Action == NotifyCollectionChangedAction.Replace) && HardwareAbstraction.Instance.ConnectedMicroscopes.Any())
             {
+                HardwareAbstraction.Instance.ConnectedMicroscopes[0].ComponentsUpdated -= StageControlOverlayViewModel_ComponentsUpdated;
                 HardwareAbstraction.Instance.ConnectedMicroscopes[0].ComponentsUpdated += StageControlOverlayViewModel_ComponentsUpdated;
             }
         }
