@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using System.ComponentModel;
+using System.Reflection;
 using GeneralServices;
 
 namespace Autobench.Tests;
@@ -165,5 +167,81 @@ public class HelperTests
         var progress = new StandardProgress(150, new string('x', 40));
         Assert.Equal(100, progress.CurrentProgress);
         Assert.Equal(StandardProgress.MAX_TASK_LENGTH, progress.CurrentTask.Length);
+    }
+}
+
+public class ImageTests
+{
+    // The scan-line routines are plain byte work; the Bitmap around them needs GDI+, which does not
+    // run here, so they are called directly. Rows of 3 pixels, 12-bit samples (shift 4).
+    private static byte[] Convert(string routine, int dstStride, ushort[] samples)
+    {
+        var src = samples.SelectMany(v => new[] { (byte)v, (byte)(v >> 8) }).ToArray();
+        var dst = new byte[dstStride * 2];
+        var method = typeof(DirectBitmap).GetMethod(routine, BindingFlags.NonPublic | BindingFlags.Static)!;
+        for (int y = 0; y < 2; y++)
+            method.Invoke(null, [dst, dstStride, src, 6, (short)4, y]);
+        return dst;
+    }
+
+    [Fact]
+    public void DirectBitmapWritesEveryPixelInTheDestinationLayout()
+    {
+        ushort[] samples = [0x100, 0x200, 0x300, 0x400, 0x500, 0x600];
+
+        var gray = Convert("ProcessScanLine_GRAY_16", 8, samples);
+        Assert.Equal(new byte[] { 0x10, 0x20, 0x30 }, new[] { gray[0], gray[2], gray[4] });
+        Assert.Equal(new byte[] { 0x40, 0x50, 0x60 }, new[] { gray[8], gray[10], gray[12] });
+
+        var rgb = Convert("ProcessScanLine_RGB_FROM_16", 12, samples);
+        Assert.Equal(new byte[] { 0x20, 0x20, 0x20 }, rgb[3..6]);
+
+        var rgb48 = Convert("ProcessScanLine_RGB48_FROM_16", 20, samples);
+        Assert.Equal(new byte[] { 0x00, 0x20, 0x00, 0x20, 0x00, 0x20 }, rgb48[6..12]);
+
+        // B, G, R, then alpha, 16 bits each.
+        var argb = Convert("ProcessScanLine_ARGB64_FROM_16", 24, samples);
+        Assert.Equal(new byte[] { 0x00, 0x02, 0x00, 0x02, 0x00, 0x02, 0xFF, 0xFF }, argb[8..16]);
+    }
+
+    [Fact]
+    public void NarrowSpanIsCopiedOneBinPerValueAroundTheCentre()
+    {
+        var source = new ImageStats();
+        for (int i = 8000; i < 8010; i++) source.Histogram[i] = i - 7999;
+        source.FillAggregateHistogramStats();
+        var target = new ImageStats(256);
+
+        target.FillCompressedHistogramFromStats(source);
+
+        // The mid value 8004 lands on bin 128.
+        Assert.Equal(Enumerable.Range(1, 10).Select(n => (long)n), target.Histogram[124..134]);
+
+        var widest = new ImageStats();
+        widest.Histogram[8000] = 1;
+        widest.Histogram[8255] = 1;
+        widest.FillAggregateHistogramStats();
+        var widestTarget = new ImageStats(256);
+        widestTarget.FillCompressedHistogramFromStats(widest);
+        Assert.Equal(2, widestTarget.Histogram.Sum());
+    }
+}
+
+public class EnumHelperTests
+{
+    private enum Level : byte
+    {
+        [Description("Low level")] Low = 1,
+        [Browsable(false)] High = 2,
+    }
+
+    [Fact]
+    public void EnumsOfAnyBaseTypeAndAttributeAreDescribedAndMatched()
+    {
+        Assert.Equal("Low level", Level.Low.Description());
+        Assert.Equal("High", Level.High.Description());
+        Assert.True(2.EnumContainsValue(typeof(Level)));
+        Assert.Equal(Level.High, "2".FromDescription<Level>());
+        Assert.Equal(2, EnumHelper.GetDescriptionsAndValues<Level>()["High"]);
     }
 }
