@@ -53,6 +53,7 @@ namespace CalsaLin {
         }
         private bool ExecuteSetTemperatureControllerParameters(RecipeStep recipeStep) {
             ITemperatureController tempController = GetCurrentStepTemperatureController(recipeStep);
+            if (tempController == null) return false;
             if (CurrentStepParameters.Temperature == null) {
                 ErrorLogger.Warning($"Stopping Execution: Temperature Value Not Found!");
                 StopRecipeCommand.Execute("ExecuteSetTemperatureControllerParameters");
@@ -101,6 +102,7 @@ namespace CalsaLin {
         }
         private bool ExecuteTemperatureRamp(RecipeStep recipeStep) {
             ITemperatureController tempController = GetCurrentStepTemperatureController(recipeStep);
+            if (tempController == null) return false;
             // The starting temperature is optional. Without it, the ramp begins from the
             // controller's existing setpoint.
             if (CurrentStepParameters.StartingTemperature != null) tempController.TemperatureSetPoint = (double)CurrentStepParameters.StartingTemperature;
@@ -126,6 +128,7 @@ namespace CalsaLin {
         }
         private async Task<bool> ExecuteWaitForTemperatureAsync(RecipeStep recipeStep) {
             ITemperatureController currentStepTempCtrl = GetCurrentStepTemperatureController(recipeStep);
+            if (currentStepTempCtrl == null) return false;
             double temperatureSetPoint = CurrentStepParameters?.Temperature ?? currentStepTempCtrl.TemperatureSetPoint;
             // The tolerance is never narrower than 0.01% of the setpoint. For example, a setpoint
             // of 200 gives a floor of 0.02, so a configured tolerance of 0.005 becomes 0.02 while
