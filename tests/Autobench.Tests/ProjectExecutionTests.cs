@@ -1,3 +1,5 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using CalsaLin;
 using Newtonsoft.Json.Linq;
 using PortalWebServer.Api.Data.Entities;
@@ -49,6 +51,35 @@ public class ProjectExecutionTests
         Assert.Equal("4", step.RecipeStepPropertyValue.First().Value);
         Assert.Throws<NullReferenceException>(() => parameters.FlowRate = 1);
         Assert.Equal(StepParameters.cubeTypePropertyId, (int)RecipeStepPropertyEnumeration.CubeType);
+    }
+
+    [Fact]
+    public void AStepNameMayHoldBraces() =>
+        Assert.Null(Record.Exception(() => new StepParameters(new RecipeStep { Name = "Sweep {1}", RecipeStepPropertyValue = [] })));
+
+    [Fact]
+    public void AnEntryWithoutDeviceIdIsNotAlreadyConnected() =>
+        Assert.False(LoadConfigFile.IsDeviceAlreadyConnected(JObject.Parse("""{"DeviceType": "Pump", "ConfiguredProperties": [{"Nickname": "P1"}]}""")));
+
+    [Fact]
+    public void ANewAcquisitionDurationReplacesTheRunningTimer()
+    {
+        var execution = (ProjectExecution)RuntimeHelpers.GetUninitializedObject(typeof(ProjectExecution));
+        typeof(ProjectExecution).GetField("_imageAcquisitionRunning", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(execution, true);
+        execution.SetAcquisitionTimerDuration(3_600_000);
+        var first = execution.AcquisitionTimer;
+        execution.SetAcquisitionTimerDuration(7_200_000);
+        try
+        {
+            // The first timer no longer runs, so it cannot stop acquisition at its own due time.
+            Assert.NotSame(first, execution.AcquisitionTimer);
+            Assert.False(first.Change(3_600_000, -1));
+        }
+        finally
+        {
+            first.Dispose();
+            execution.AcquisitionTimer.Dispose();
+        }
     }
 
     [Fact]
