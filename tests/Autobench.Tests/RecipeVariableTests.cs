@@ -11,13 +11,13 @@ namespace Autobench.Tests;
 /// variable.
 /// </summary>
 [Collection("SystemLogger")]
-public class Issue20RecipeTests
+public class RecipeVariableTests
 {
     private readonly ProjectExecution execution = (ProjectExecution)RuntimeHelpers.GetUninitializedObject(typeof(ProjectExecution));
     private readonly RecipeStepPropertyValue ramp = Value(StepParameters.pressurePropertyId, "5", "p");
     private readonly Recipe recipe;
 
-    public Issue20RecipeTests()
+    public RecipeVariableTests()
     {
         recipe = new Recipe { RecipePhase = [new RecipePhase { RecipeStep = [new RecipeStep { RecipeStepPropertyValue = [ramp] }] }] };
         Set("_selectedRecipe", recipe);

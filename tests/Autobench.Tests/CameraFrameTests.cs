@@ -7,7 +7,7 @@ namespace Autobench.Tests;
 /// A camera frame saved by LoggingControl. The System.Drawing bitmap that the camera hands over
 /// does not run here, so the frame goes in as the rows it holds (stride padded as DirectBitmap's).
 /// </summary>
-public class Issue19CameraTests
+public class CameraFrameTests
 {
     [Fact]
     public void AFrameIsSavedAsA16BitGreyTiffWithItsPixels()

@@ -8,11 +8,11 @@ namespace Autobench.Tests;
 /// A run's samples and its reopening, on a fresh SQLite file per test as in DataLayerTests.
 /// </summary>
 [Collection("SystemLogger")]
-public class Issue20RunTests
+public class RunTests
 {
     private readonly Bench bench = new() { BenchId = 1, Name = "B1" };
 
-    public Issue20RunTests()
+    public RunTests()
     {
         DatabaseContainer.DbFile = Path.Combine(Path.GetTempPath(), $"autobench-{Guid.NewGuid():N}.db");
         using var ctx = DatabaseContainer.NewContext();

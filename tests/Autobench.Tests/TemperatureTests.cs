@@ -6,12 +6,12 @@ using PortalWebServer.Api.Data.Entities;
 namespace Autobench.Tests;
 
 /// <summary>
-/// Temperature control groups (issue 18). A device's constructor reaches WPF, so the devices are
+/// Temperature control groups and tolerances. A device's constructor reaches WPF, so the devices are
 /// made without it and given only what the code under test reads; the database is a fresh SQLite
 /// file, in the logging tests' collection as in DataLayerTests.
 /// </summary>
 [Collection("SystemLogger")]
-public class Issue18TemperatureTests
+public class TemperatureTests
 {
     private static T Bare<T>(params (string Field, object Value)[] fields)
     {
