@@ -312,7 +312,7 @@ namespace Autobench
             // column and toolbar take part of the control's space.
             vm.CurrentDisplayWidth = ImageDisplayPanel.ActualWidth;
             vm.CurrentDisplayHeight = ImageDisplayPanel.ActualHeight;
-            vm.UpdateFameSizing();
+            vm.UpdateFrameSizing();
         }
 
         #endregion

@@ -396,7 +396,7 @@ namespace Autobench
 
         /// <summary>
         /// Width and height are set from the view; the derived maximum frame size only refreshes
-        /// through UpdateFameSizing or when a camera connects.
+        /// through UpdateFrameSizing or when a camera connects.
         /// </summary>
         public double CurrentDisplayWidth
         {
@@ -1058,7 +1058,7 @@ namespace Autobench
         /// Call this after the view changes CurrentDisplayWidth or CurrentDisplayHeight so the
         /// derived frame limits are read again.
         /// </summary>
-        public void UpdateFameSizing()
+        public void UpdateFrameSizing()
         {
             OnPropertyChanged(nameof(MaxAllowableFrameHeight));
             OnPropertyChanged(nameof(MaxAllowableFrameWidth));

@@ -383,7 +383,7 @@ namespace CalsaLin
             //     Pump start running...
             //     >
 
-            ReturnMessage = MyRegex().Replace(ReturnMessage, " ");
+            ReturnMessage = WhitespaceRegex().Replace(ReturnMessage, " ");
             string correctReturn = cmd + " Pump start running... >";
             // This reply carries no "key = value" lines, so the fields are filled from the
             // arguments rather than parsed.
@@ -531,7 +531,7 @@ namespace CalsaLin
                 }
                 else
                 {
-                    line = MyRegex().Replace(line, " ");
+                    line = WhitespaceRegex().Replace(line, " ");
                     string[] bits = line.Trim().Split();
                     // After whitespace is collapsed, "key = value" has three tokens and two-word
                     // keys such as "prime rate = x", "dispensed volume = x" or "elapsed time = x"
@@ -874,6 +874,6 @@ namespace CalsaLin
         #endregion
 
         [GeneratedRegex("\\s+")]
-        private static partial Regex MyRegex();
+        private static partial Regex WhitespaceRegex();
     }
 }

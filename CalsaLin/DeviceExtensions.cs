@@ -90,10 +90,10 @@ public static class DeviceExtensions
                     // The stride is computed from format and width, padded to 4 bytes, and not
                     // read from the locked data. Example: 24bpp at width 10 gives ((240+31)&~31)/8
                     // = 32 bytes.
-                    int width2 = bitmapData.GetStride();
+                    int stride = bitmapData.GetStride();
                     // The buffer size passed is stride times height; a WPF format that does not
                     // match bmp's pixel layout would misread the buffer.
-                    source = BitmapSource.Create(bitmapData.Width, bitmapData.Height, bmp.HorizontalResolution, bmp.VerticalResolution, format, null, bitmapData.Scan0, width2 * bitmapData.Height, width2);
+                    source = BitmapSource.Create(bitmapData.Width, bitmapData.Height, bmp.HorizontalResolution, bmp.VerticalResolution, format, null, bitmapData.Scan0, stride * bitmapData.Height, stride);
 
                     // BitmapSource.Create copies the pixels, so the bits can be unlocked right
                     // away.

@@ -490,11 +490,11 @@ namespace CalsaLin
             {
                 bool directionChanged = _targetMotorDirection != 'I';
                 _targetMotorDirection = 'I';
-                string setFlowString_Inmfusing = (setflow.ToString(".############"));
+                string setFlowString_Infusing = (setflow.ToString(".############"));
 
-                if (setFlowString_Inmfusing != lastSetFlow || directionChanged)
+                if (setFlowString_Infusing != lastSetFlow || directionChanged)
                 {
-                    lastSetFlow = setFlowString_Inmfusing;
+                    lastSetFlow = setFlowString_Infusing;
                     return SendSerial("irate " + lastSetFlow + " m/s");
                 }
                 return null;

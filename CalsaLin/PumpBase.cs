@@ -600,15 +600,15 @@ namespace CalsaLin
 			}
 			else
 			{
-				var dint = lastPressureSPTime;
+				var prevTime = lastPressureSPTime;
 				lastPressureSPTime = HALib.UnixTime();
 				if (PressureSPRampRate >= 0)
 				{
-					PressureSetPoint = Math.Min(FinalPressureSetPoint, (lastPressureSP = Math.Min(FinalPressureSetPoint, lastPressureSP + (lastPressureSPTime - dint) * PressureSPRampRate)));
+					PressureSetPoint = Math.Min(FinalPressureSetPoint, (lastPressureSP = Math.Min(FinalPressureSetPoint, lastPressureSP + (lastPressureSPTime - prevTime) * PressureSPRampRate)));
 				}
 				else
 				{
-					PressureSetPoint = Math.Max(FinalPressureSetPoint, (lastPressureSP = Math.Max(FinalPressureSetPoint, lastPressureSP + (lastPressureSPTime - dint) * PressureSPRampRate)));
+					PressureSetPoint = Math.Max(FinalPressureSetPoint, (lastPressureSP = Math.Max(FinalPressureSetPoint, lastPressureSP + (lastPressureSPTime - prevTime) * PressureSPRampRate)));
 				}
 				if (PressureSetPoint == FinalPressureSetPoint)
 				{

@@ -2,9 +2,9 @@ namespace GeneralServices;
 
 public static class SystemHelper
 {
-    private static readonly List<char> stupid = ['-'];
+    private static readonly List<char> extraIllegalNicknameCharacters = ['-'];
     public static readonly List<char> IllegalNicknameCharacters =
-        [..Path.GetInvalidFileNameChars(), ..stupid];
+        [..Path.GetInvalidFileNameChars(), ..extraIllegalNicknameCharacters];
     public const string LOG_ROOT_FOLDER_NAME = "SystemLogs";
     public const string EVENT_VIEWER_LOG_ROOT_FOLDER_NAME = "EventViewerLogs";
     public const string CRASH_LOG_ROOT_FOLDER_NAME = "CrashLogs";

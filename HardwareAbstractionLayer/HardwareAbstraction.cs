@@ -192,15 +192,15 @@ namespace CalsaLin
                                 OnPropertyChanged(nameof(ConnectedPumps));
                                 return removed;
                             }
-                        case ITemperatureController tempportal:
+                        case ITemperatureController temperatureController:
                             {
-                                var removed = ConnectedTemperatureControllers.Remove(tempportal);
+                                var removed = ConnectedTemperatureControllers.Remove(temperatureController);
                                 OnPropertyChanged(nameof(ConnectedTemperatureControllers));
                                 return removed;
                             }
-                        case IValve vportal:
+                        case IValve valve:
                             {
-                                var removed = ConnectedValves.Remove(vportal);
+                                var removed = ConnectedValves.Remove(valve);
                                 OnPropertyChanged(nameof(ConnectedValves));
                                 return removed;
                             }
@@ -211,23 +211,23 @@ namespace CalsaLin
                                 return removed;
                             }
 
-                        case ILightSource lightSourcePortal:
+                        case ILightSource lightSource:
                             {
-                                var removed = ConnectedLightSources.Remove(lightSourcePortal);
+                                var removed = ConnectedLightSources.Remove(lightSource);
                                 OnPropertyChanged(nameof(ConnectedLightSources));
                                 return removed;
                             }
 
-                        case ICamera cameraPortal:
+                        case ICamera cameraToRemove:
                             {
                                 AuditLogger.Notice("Removing Camera");
-                                var removed = ConnectedCameras.Remove(cameraPortal);
+                                var removed = ConnectedCameras.Remove(cameraToRemove);
                                 OnPropertyChanged(nameof(ConnectedCameras));
                                 return removed;
                             }
-                        case IMicroscope microscopePortal:
+                        case IMicroscope microscope:
                             {
-                                var removed = ConnectedMicroscopes.Remove(microscopePortal);
+                                var removed = ConnectedMicroscopes.Remove(microscope);
                                 OnPropertyChanged(nameof(ConnectedMicroscopes));
                                 return removed;
                             }

@@ -20,14 +20,14 @@ namespace MelvaVio
         /// Units are given as HardwareAbstraction gives them, so that its display values follow a
         /// change of units.
         /// </summary>
-        private static readonly neMESYS obneno = new neMESYS(null) { Units = new Units() };
+        private static readonly neMESYS pump = new neMESYS(null) { Units = new Units() };
 
         /// <summary>
         /// This gives the same static instance that the window binds to.
         /// </summary>
-        internal neMESYS Obneno
+        internal neMESYS Pump
         {
-            get { return obneno; }
+            get { return pump; }
         }
 
         public MainWindow()
@@ -42,11 +42,11 @@ namespace MelvaVio
                 // The units box offers the volume units (which flows are shown in, too); the
                 // sensor box the Peldenor USB transducers found and not yet held.
                 CmbUnits.ItemsSource = Units.VolumeUnitsList.Keys;
-                CmbUnits.SelectedItem = obneno.Units.VolumeUnitsSelected;
+                CmbUnits.SelectedItem = pump.Units.VolumeUnitsSelected;
                 CmbPressureSensor.ItemsSource = PeldenorPressureSensor.AvailableOmegas;
                 // The pump's notified values go to its own logs (flow, flow and pressure setpoints),
                 // which the chart's series show.
-                obneno.PropertyChanged += (s, e) => obneno.AddLog(e.PropertyName, obneno.GetLogMeasurement(e.PropertyName));
+                pump.PropertyChanged += (s, e) => pump.AddLog(e.PropertyName, pump.GetLogMeasurement(e.PropertyName));
             }
             catch (Exception ex)
             {
@@ -59,70 +59,70 @@ namespace MelvaVio
         {
             // The window's own DataContext is never set, so controls do not inherit the pump. A
             // new control bound to it needs its own line here.
-            L_PumpsFound.DataContext = obneno;
-            L_PumpName.DataContext = obneno;
-            L_Pressure.DataContext = obneno;
-            L_Flow.DataContext = obneno;
-            L_FillLevel.DataContext = obneno;
-            L_SyringeDiameter.DataContext = obneno;
-            L_SyringeStroke.DataContext = obneno;
-            L_VolumeMax.DataContext = obneno;
-            L_FlowMax.DataContext = obneno;
-            L_Status.DataContext = obneno;
-            L_SetFlow.DataContext = obneno;
-            L_Operation.DataContext = obneno;
+            L_PumpsFound.DataContext = pump;
+            L_PumpName.DataContext = pump;
+            L_Pressure.DataContext = pump;
+            L_Flow.DataContext = pump;
+            L_FillLevel.DataContext = pump;
+            L_SyringeDiameter.DataContext = pump;
+            L_SyringeStroke.DataContext = pump;
+            L_VolumeMax.DataContext = pump;
+            L_FlowMax.DataContext = pump;
+            L_Status.DataContext = pump;
+            L_SetFlow.DataContext = pump;
+            L_Operation.DataContext = pump;
 
-            L_Pressure1.DataContext = obneno;
-            L_Flow1.DataContext = obneno;
-            L_FillLevel1.DataContext = obneno;
-            L_Status1.DataContext = obneno;
-            L_SetFlow1.DataContext = obneno;
-            L_Operation1.DataContext = obneno;
-            TB_UserMaxFlow1.DataContext = obneno;
-            TB_UserSetPressure1.DataContext = obneno;
-            TB_UserP1.DataContext = obneno;
-            TB_UserI1.DataContext = obneno;
-            TB_UserD1.DataContext = obneno;
-            CB_AutoTune1.DataContext = obneno;
+            L_Pressure1.DataContext = pump;
+            L_Flow1.DataContext = pump;
+            L_FillLevel1.DataContext = pump;
+            L_Status1.DataContext = pump;
+            L_SetFlow1.DataContext = pump;
+            L_Operation1.DataContext = pump;
+            TB_UserMaxFlow1.DataContext = pump;
+            TB_UserSetPressure1.DataContext = pump;
+            TB_UserP1.DataContext = pump;
+            TB_UserI1.DataContext = pump;
+            TB_UserD1.DataContext = pump;
+            CB_AutoTune1.DataContext = pump;
 
-            L_Pressure2.DataContext = obneno;
-            L_Flow2.DataContext = obneno;
-            L_FillLevel2.DataContext = obneno;
-            L_PumpedVolume2.DataContext = obneno;
-            L_Status2.DataContext = obneno;
-            L_SetFlow2.DataContext = obneno;
-            L_Operation2.DataContext = obneno;
-            TB_UserMaxFlow2.DataContext = obneno;
-            TB_UserSetPressure2.DataContext = obneno;
-            TB_UserMinVolume2.DataContext = obneno;
-            TB_UserMaxFill2.DataContext = obneno;
+            L_Pressure2.DataContext = pump;
+            L_Flow2.DataContext = pump;
+            L_FillLevel2.DataContext = pump;
+            L_PumpedVolume2.DataContext = pump;
+            L_Status2.DataContext = pump;
+            L_SetFlow2.DataContext = pump;
+            L_Operation2.DataContext = pump;
+            TB_UserMaxFlow2.DataContext = pump;
+            TB_UserSetPressure2.DataContext = pump;
+            TB_UserMinVolume2.DataContext = pump;
+            TB_UserMaxFill2.DataContext = pump;
 
-            L_PumpingTime.DataContext = obneno;
-            L_PumpingTime1.DataContext = obneno;
+            L_PumpingTime.DataContext = pump;
+            L_PumpingTime1.DataContext = pump;
 
-            L_Pressure3.DataContext = obneno;
-            L_Flow3.DataContext = obneno;
-            L_FlowMax3.DataContext = obneno;
-            L_SetFlow3.DataContext = obneno;
-            L_Operation3.DataContext = obneno;
-            TB_UserMaxFill3.DataContext = obneno;
-            TB_UserFlowLimit3.DataContext = obneno;
-            TB_UserPressureLimit3.DataContext = obneno;
+            L_Pressure3.DataContext = pump;
+            L_Flow3.DataContext = pump;
+            L_FlowMax3.DataContext = pump;
+            L_SetFlow3.DataContext = pump;
+            L_Operation3.DataContext = pump;
+            TB_UserMaxFill3.DataContext = pump;
+            TB_UserFlowLimit3.DataContext = pump;
+            TB_UserPressureLimit3.DataContext = pump;
 
-            L_PressureSensorSN.DataContext = obneno;
+            L_PressureSensorSN.DataContext = pump;
 
-            L_FlowUnits1.DataContext = obneno;
-            L_FlowUnits2.DataContext = obneno;
-            L_FlowUnits3.DataContext = obneno;
-            L_FlowUnits4.DataContext = obneno;
-            L_FlowUnits5.DataContext = obneno;
-            L_FlowUnits6.DataContext = obneno;
-            L_VolumeUnits1.DataContext = obneno;
-            L_VolumeUnits2.DataContext = obneno;
-            L_VolumeUnits3.DataContext = obneno;
-            L_VolumeUnits4.DataContext = obneno;
+            L_FlowUnits1.DataContext = pump;
+            L_FlowUnits2.DataContext = pump;
+            L_FlowUnits3.DataContext = pump;
+            L_FlowUnits4.DataContext = pump;
+            L_FlowUnits5.DataContext = pump;
+            L_FlowUnits6.DataContext = pump;
+            L_VolumeUnits1.DataContext = pump;
+            L_VolumeUnits2.DataContext = pump;
+            L_VolumeUnits3.DataContext = pump;
+            L_VolumeUnits4.DataContext = pump;
 
-            PressureChart.DataContext = obneno;
+            PressureChart.DataContext = pump;
         }
 
 
@@ -130,7 +130,7 @@ namespace MelvaVio
         {
             // Opens the first pump on the bus that no other object holds, as PumpFactory does with
             // the name chosen there; a pump open already stays connected.
-            bool connected = obneno.Connected || obneno.ConnectPump(neMESYS.ConnectedCetonis.FirstOrDefault());
+            bool connected = pump.Connected || pump.ConnectPump(neMESYS.ConnectedCetonis.FirstOrDefault());
             if (!connected)
             {
                 MessageBox.Show($"Did not connect to pump?");
@@ -140,42 +140,42 @@ namespace MelvaVio
 
         private void BtnFill_Click(object sender, RoutedEventArgs e)
         {
-            obneno.Fill();
+            pump.Fill();
 
 
         }
 
         private void BtnPump_Click(object sender, RoutedEventArgs e)
         {
-            obneno.Pump();
+            pump.Pump();
         }
 
         private void BtnStop_Click(object sender, RoutedEventArgs e)
         {
-            obneno.Stop();
+            pump.Stop();
         }
 
         private void WindowClose(object sender, System.ComponentModel.CancelEventArgs e)
         {
             // Stop is sent before Disconnect so that it goes out while the connection is still
             // open.
-            obneno.Stop();
-            obneno.Disconnect();
+            pump.Stop();
+            pump.Disconnect();
         }
 
         private void BtnRefMove_Click(object sender, RoutedEventArgs e)
         {
-            obneno.ExecuteReferenceMove();
+            pump.ExecuteReferenceMove();
         }
 
         private void BtnResetPID_Click(object sender, RoutedEventArgs e)
         {
-            obneno.PID?.ResetPID();
+            pump.PID?.ResetPID();
         }
 
         private void CmbUnits_Change(object sender, EventArgs e)
         {
-            obneno.Units.VolumeUnitsSelected = (string)CmbUnits.SelectedItem;
+            pump.Units.VolumeUnitsSelected = (string)CmbUnits.SelectedItem;
         }
 
         private void CmbPressureSensor_Choose(object sender, SelectionChangedEventArgs e)
@@ -191,7 +191,7 @@ namespace MelvaVio
             }
             sensor.SetUidispatcher(Dispatcher);
             sensor.StartStreaming();
-            obneno.PressureSensor = sensor;
+            pump.PressureSensor = sensor;
         }
 
         private void BrowseBtnClick(object sender, RoutedEventArgs e)

@@ -85,8 +85,8 @@ namespace CalsaLin {
             // WithSymbol, and concatenating null adds nothing, so only the settings that are
             // present appear. The step label is padded to 64 characters so that the values start
             // in the same column on every log line.
-            var something = ("Step " + Step.Name + ": ").PadRight(64) + WithSymbol(this.PressureAdjustment, "ΔP") + WithSymbol(this.Message, "wait") + WithSymbol(this.Pressure, "P") + WithSymbol(this.FlowRate, "Q") + WithSymbol(this.HoldDuration, "t") + WithSymbol(this.TimeLimit, "w");
-            GeneralServices.AuditLogger.Debug(something, "GENERAL");
+            var summary = ("Step " + Step.Name + ": ").PadRight(64) + WithSymbol(this.PressureAdjustment, "ΔP") + WithSymbol(this.Message, "wait") + WithSymbol(this.Pressure, "P") + WithSymbol(this.FlowRate, "Q") + WithSymbol(this.HoldDuration, "t") + WithSymbol(this.TimeLimit, "w");
+            GeneralServices.AuditLogger.Debug(summary, "GENERAL");
         }
 
         /// <summary>

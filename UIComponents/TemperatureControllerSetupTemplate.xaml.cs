@@ -18,13 +18,13 @@ namespace UIComponents
             if (sender is not FrameworkElement button)
                 return;
 
-            if (button.DataContext is not IDeviceBase mfc)
+            if (button.DataContext is not IDeviceBase device)
                 return;
 
-            if (StandardDialog.GenerateEditAlertDialog(mfc))
+            if (StandardDialog.GenerateEditAlertDialog(device))
             {
-                ((DeviceBase)mfc).AlertRaised -= DisplayAlert.DeviceSensor_AlertRaised;
-                ((DeviceBase)mfc).AlertRaised += DisplayAlert.DeviceSensor_AlertRaised;
+                ((DeviceBase)device).AlertRaised -= DisplayAlert.DeviceSensor_AlertRaised;
+                ((DeviceBase)device).AlertRaised += DisplayAlert.DeviceSensor_AlertRaised;
             }
         }
 
