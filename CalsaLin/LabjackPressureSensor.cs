@@ -314,7 +314,7 @@ namespace CalsaLin
         private void LabJackUpdated(object Sender, PropertyChangedEventArgs args)
         {
             if (args.PropertyName != nameof(LabJackHost.RequestedAnalogResults)) return;
-            var number = LabJackHost.GetAnalogPortValue((int)LabJackAnalogPort);
+            var number = LabJackHost.GetAnalogPortValue(LabJackAnalogPort);
             PressureVoltage = number;
             VoltsToPressure(double.NaN);
         }

@@ -592,14 +592,14 @@ public class PeldenorPlatinumTemperatureControllerHost : SerialModbusHostBase, I
     }
     internal static int GetIntFromSingleRegister(ushort[] data, int index = 0)
     {
-        return (int)data[index];
+        return data[index];
     }
-    internal static uint GetUIntFromSingleRegister(ushort[] data, int index = 0) => (uint)data[index];
+    internal static uint GetUIntFromSingleRegister(ushort[] data, int index = 0) => data[index];
     internal static int GetIntFromDualRegister(ushort[] data, int index = 0)
     {
         // High word first. For example, 0x0001 and 0x0002 give 65538; a high word of 0x8000 or
         // above produces a negative int.
-        return ((int)data[index] << 16) | (data[index + 1]);
+        return (data[index] << 16) | (data[index + 1]);
     }
     internal static uint GetUIntFromDualRegister(ushort[] data, int index = 0)
     {

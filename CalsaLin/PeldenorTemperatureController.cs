@@ -685,7 +685,7 @@ namespace CalsaLin
         {
             try
             {
-                ushort[] result = (ushort[])master.ReadHoldingRegisters(controller.SlaveId, temperatureOffsetAddress, 1);
+                ushort[] result = master.ReadHoldingRegisters(controller.SlaveId, temperatureOffsetAddress, 1);
                 return result[0].ConvertSignedBoundUshortToFloat();
             }
             catch (Exception ex)

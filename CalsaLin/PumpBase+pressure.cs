@@ -222,13 +222,13 @@ namespace CalsaLin
 				// the current PID raises PIDChanged.
 				if (pID != null)
 				{
-					((System.ComponentModel.INotifyPropertyChanged)PID).PropertyChanged -= PIDChanged;
+					PID.PropertyChanged -= PIDChanged;
 				}
 
 				SetAndNotify(ref pID, value);
 				if (pID != null)
 				{
-					((System.ComponentModel.INotifyPropertyChanged)PID).PropertyChanged += PIDChanged;
+					PID.PropertyChanged += PIDChanged;
 				}
 
 				// PidId follows the controller's DeviceId whenever the controller has one.
@@ -302,10 +302,10 @@ namespace CalsaLin
 			// the UI thread.
 			if (PID is not PidController pid)
 				return;
-			Application.Current.Dispatcher.Invoke((Action)(() =>
+			Application.Current.Dispatcher.Invoke(() =>
 			{
 				pid.OnPropertyChanged("PressureDisplayNoiseBand");
-			}));
+			});
 		}
 
 		/// <summary>

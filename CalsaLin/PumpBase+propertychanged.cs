@@ -165,7 +165,7 @@ namespace CalsaLin
 				//remove property changed if we've got an old one
 				if (pressureSensor != null)
 				{
-					((INotifyPropertyChanged)pressureSensor).PropertyChanged -= PressureSensorUpdated;
+					pressureSensor.PropertyChanged -= PressureSensorUpdated;
 				}
 
 				//if value is null, we're removing a pressure sensor
@@ -193,7 +193,7 @@ namespace CalsaLin
 
 					SetPIDOutputLimits();
 
-					((INotifyPropertyChanged)pressureSensor).PropertyChanged += PressureSensorUpdated;
+					pressureSensor.PropertyChanged += PressureSensorUpdated;
 				}
 			}
 		}

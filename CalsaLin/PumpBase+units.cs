@@ -100,7 +100,7 @@ namespace CalsaLin
 
 		public double? DisplaySetVolume
 		{
-			get => (SetVolume is not null) ? HALib.RoundToSignificantDigits(Units.VolumeConversionFromBase(SetVolume.Value), 6) : (double?)null;
+			get => (SetVolume is not null) ? HALib.RoundToSignificantDigits(Units.VolumeConversionFromBase(SetVolume.Value), 6) : null;
 			set
 			{
 				// Null or 0 clears the target. Otherwise the ending volume is computed in display
@@ -120,7 +120,7 @@ namespace CalsaLin
 
 		public double? DisplaySetVolumeRemaining
 		{
-			get => (SetVolumeRemaining is not null) ? HALib.RoundToSignificantDigits(Units.VolumeConversionFromBase(SetVolumeRemaining.Value), 6) : (double?)null;
+			get => (SetVolumeRemaining is not null) ? HALib.RoundToSignificantDigits(Units.VolumeConversionFromBase(SetVolumeRemaining.Value), 6) : null;
 			set
 			{
 				// Requires a value; null throws.

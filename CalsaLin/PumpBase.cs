@@ -987,11 +987,11 @@ namespace CalsaLin
 				lastProfilerUpdate = HALib.UnixTimeMilliseconds();
 				// Blocks the calling thread until the UI thread runs the notifications, and needs
 				// Application.Current to exist.
-				Application.Current.Dispatcher.Invoke((Action)(() =>
+				Application.Current.Dispatcher.Invoke(() =>
 				{
 					OnPropertyChanged("ProfilerLoopAverage");
 					OnPropertyChanged("ProfilerLoopStdDev");
-				}));
+				});
 			}
 
 			return true;

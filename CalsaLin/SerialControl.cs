@@ -259,7 +259,7 @@ namespace CalsaLin
             if (!serialPort.HasValue) { return; }
             if (!serialPort.Some.IsOpen || data == null) { return; }
 
-            txQueue.Enqueue(new WasReceived_Who_Data(false, context, (byte[])data, useCRLF));
+            txQueue.Enqueue(new WasReceived_Who_Data(false, context, data, useCRLF));
         }
 
 

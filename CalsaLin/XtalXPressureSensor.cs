@@ -315,11 +315,11 @@ public class XtalX : PressureSensorBase, IPressureSensor
             // Each packet carries two little-endian doubles read at fixed offsets: pressure in
             // psia at byte 24 and temperature at byte 32. A read shorter than 40 bytes still
             // parses whatever is left in the buffer from an earlier packet.
-            var preasurePsia = (double)BitConverter.ToDouble(readBytes, 24);
+            var preasurePsia = BitConverter.ToDouble(readBytes, 24);
             // 1 psi is 6.89476 kPa, so 14.7 psia comes out as about 101.35 kPa.
             var pressureKPa = preasurePsia * 6.89476;
 
-            var temp = (double)BitConverter.ToDouble(readBytes, 32);
+            var temp = BitConverter.ToDouble(readBytes, 32);
 
             // Dispatcher.CurrentDispatcher is the dispatcher of this pool thread, not the UI
             // thread's. Invoke from its own thread runs the callback right away on the stream

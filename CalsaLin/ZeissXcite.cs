@@ -498,7 +498,7 @@ namespace CalsaLin
             {
                 // The date is stored as Unix seconds in a double. It is parsed with no offset
                 // given, so the local offset applies.
-                ManufactureDate = (double)date.ToUnixTimeSeconds();
+                ManufactureDate = date.ToUnixTimeSeconds();
                 return date.ToUnixTimeSeconds();
             }
         }

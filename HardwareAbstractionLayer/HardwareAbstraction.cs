@@ -300,7 +300,7 @@ namespace CalsaLin
             // registration or .Value throws.
             if (pressureSensor is ILabJackAnalogSubDevice hostedPressure)
             {
-                var host = ((IHostedDevice)hostedPressure).Host;
+                var host = hostedPressure.Host;
                 await RegisterCommonDeviceProperties(host, null);
                 pressureSensor.ControllerId = host.DeviceId.Value;
             }

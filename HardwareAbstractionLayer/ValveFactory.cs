@@ -85,7 +85,7 @@ public override async Task<IEnumerable<IValve>>Connect(Device device=null){Valve
 List<IValve>valves=new();
 switch(type){
 case ValveConfig.EnumTypes.HanbayValve:
-IValveControllerHost valveHost=new HanbayValveHost(NewCOM,NewBaud,maxAddressTries:(byte)1,startingAdress:(byte)1);
+IValveControllerHost valveHost=new HanbayValveHost(NewCOM,NewBaud,maxAddressTries:1,startingAdress:1);
 valveHost.SetType(ValveConfig.EnumTypes.HanbayValve.ToString());
 IEnumerable<IModbusSlave>newValves=valveHost.ConnectSubDevices(subDeviceConfig);
 // If any sub-device is not an IValve, none are added to the returned list.

@@ -21,7 +21,7 @@ namespace PixelShaders
         /// <summary>
         /// 2^16 = 65536. This is the upper limit shared by all four coerce callbacks.
         /// </summary>
-        internal static uint max_bitdepth = (uint)(Math.Pow((double)2, (double)16));
+        internal static uint max_bitdepth = (uint)(Math.Pow(2, 16));
 
         public ScaledAutoStretch()
         {

@@ -318,7 +318,7 @@ namespace CalsaLin
                 {
                     LoggingControl.LogNativeFrame(runningCamera.SavableImageFrame.Bitmap, stackName);
                 }
-                LoggingControl.LogDevice((IDeviceBase)runningCamera);
+                LoggingControl.LogDevice(runningCamera);
                 runningCamera.DisableSaving();
             }
             else
@@ -358,7 +358,7 @@ namespace CalsaLin
                         {
                             LoggingControl.LogNativeFrame(runningCamera.SavableImageFrame.Bitmap, stackName);
                         }
-                        LoggingControl.LogDevice((IDeviceBase)runningCamera);
+                        LoggingControl.LogDevice(runningCamera);
                         runningCamera.CurrentFrame++;
                     }
                     catch (Exception e)
@@ -473,7 +473,7 @@ namespace CalsaLin
                         {
                             LoggingControl.LogNativeFrame(runningCamera.SavableImageFrame.Bitmap, stackName);
                         }
-                        LoggingControl.LogDevice((IDeviceBase)runningCamera);
+                        LoggingControl.LogDevice(runningCamera);
                         runningCamera.CurrentFrame++;
 
                         ImageSaveRate = LoggingControl.GetImageSaveRate();
@@ -746,7 +746,7 @@ namespace CalsaLin
                     {
                         // Notes dated after the previous cache refresh are flagged as new. Flags
                         // are only set to true here, never cleared.
-                        if (TargetSampleNotes.Any(tn => (long?)tn.Note.DateTime > Interbase.PreviousCacheRefresh))
+                        if (TargetSampleNotes.Any(tn => tn.Note.DateTime > Interbase.PreviousCacheRefresh))
                         {
                             testSample.TargetSample.IsNewSampleNotes = true;
                             AuditLogger.Notice($@"New Target Sample Notes detected");
@@ -759,7 +759,7 @@ namespace CalsaLin
                 ICollection<INoteLookup> notes = StorageAbstractionLayer.GetNotesForObject(CurrentTest);
                 if (notes.Count > 0)
                 {
-                    if (notes.Any(tn => (long?)tn.Note.DateTime > Interbase.PreviousCacheRefresh))
+                    if (notes.Any(tn => tn.Note.DateTime > Interbase.PreviousCacheRefresh))
                     {
                         CurrentTest.IsNewTestNotes = true;
                         AuditLogger.Notice($@"New Test Notes detected");

@@ -813,7 +813,7 @@ namespace CalsaLin
                             continue;
                         }
 
-                        ((BenchNote)ptrNote).Bench = (Bench)CurrentBench;
+                        ((BenchNote)ptrNote).Bench = CurrentBench;
                         ((BenchNote)ptrNote).BenchId = CurrentBench.BenchId;
                         break;
                 }
@@ -992,7 +992,7 @@ namespace CalsaLin
 				// A null here means the type was rejected. Every accepted type is added exactly
 				// once.
 				if (ptrNote != null)
-					retNoteList.Add(ptrNote as INoteLookup);
+					retNoteList.Add(ptrNote);
 			}
 
 			return retNoteList;

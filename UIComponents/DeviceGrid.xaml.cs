@@ -56,7 +56,7 @@ namespace UIComponents
                 // Adds a row while rows/9 is below columns/16, keeping a roughly 16:9 shape.
                 // Example: needing 3 cells from 1x1, 1/9 is not below 1/16 so a column is added
                 // (1x2); then 1/9 is below 2/16 so a row is added, giving 2x2.
-                if ((double)cRow/9d < (double)cCol/16d)
+                if (cRow/9d < cCol/16d)
                     DeviceDisplayGrid.RowDefinitions.Add(new RowDefinition());
                 else
                     DeviceDisplayGrid.ColumnDefinitions.Add(new ColumnDefinition());

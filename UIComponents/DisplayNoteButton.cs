@@ -26,7 +26,7 @@ namespace UIComponents
 
         public object ObjectToNote
         {
-            get { return (object)GetValue(ObjectToNoteProperty); }
+            get { return GetValue(ObjectToNoteProperty); }
             set { SetValue(ObjectToNoteProperty, value); }
         }
         public bool IsNotesReadOnly

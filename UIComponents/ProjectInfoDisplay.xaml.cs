@@ -106,7 +106,7 @@ namespace UIComponents
             var newPhase = StandardDialog.GenerateProjectEditDialog<NewPhaseDropDown>("Start New Phase");
             if (newPhase == true)
             {
-                ProjectExecution.Instance.StartNewPhase((PhaseType)null);
+                ProjectExecution.Instance.StartNewPhase(null);
                 // Acquisition is stopped only after the new phase has been started.
                 if (ProjectExecution.Instance.IsAcquisitionRunning)
                 {

@@ -58,22 +58,22 @@ namespace UIComponents
         /// The default is read from a ControlHolder named after the control plus "_def_Width" in
         /// the main window; NaN means no such holder exists.
         /// </summary>
-        public static double GetDefaultControlWidth(DependencyObject control) { return ((Window)Application.Current.MainWindow).FindName(control.GetValue(FrameworkElement.NameProperty) + "_def_Width") is ControlHolder holder ? (double) holder.Value : double.NaN; }
+        public static double GetDefaultControlWidth(DependencyObject control) { return Application.Current.MainWindow.FindName(control.GetValue(FrameworkElement.NameProperty) + "_def_Width") is ControlHolder holder ? (double) holder.Value : double.NaN; }
         private static double GetBackupWidth(DependencyObject obj) { return (double) obj.GetValue(BackupWidthProperty); }
         private static void SetBackupWidth(DependencyObject obj, double value) { obj.SetValue(BackupWidthProperty, value); }
         private static readonly DependencyProperty BackupWidthProperty = DependencyProperty.RegisterAttached(
             "BackupWidth", typeof(double), typeof(UIHelper), new PropertyMetadata(0.0));
-        public static double GetDefaultControlHeight(DependencyObject control) { return ((Window)Application.Current.MainWindow).FindName(control.GetValue(FrameworkElement.NameProperty) + "_def_Height") is ControlHolder holder ? (double) holder.Value : double.NaN; }
+        public static double GetDefaultControlHeight(DependencyObject control) { return Application.Current.MainWindow.FindName(control.GetValue(FrameworkElement.NameProperty) + "_def_Height") is ControlHolder holder ? (double) holder.Value : double.NaN; }
         private static double GetBackupHeight(DependencyObject obj) { return (double) obj.GetValue(BackupHeightProperty); }
         private static void SetBackupHeight(DependencyObject obj, double value) { obj.SetValue(BackupHeightProperty, value); }
         private static readonly DependencyProperty BackupHeightProperty = DependencyProperty.RegisterAttached(
             "BackupHeight", typeof(double), typeof(UIHelper), new PropertyMetadata(0.0));
-        public static double GetDefaultControlPositionX(DependencyObject control) { return ((Window)Application.Current.MainWindow).FindName(control.GetValue(FrameworkElement.NameProperty) + "_def_LeftCoord") is ControlHolder holder ? (double) holder.Value : double.NaN; }
+        public static double GetDefaultControlPositionX(DependencyObject control) { return Application.Current.MainWindow.FindName(control.GetValue(FrameworkElement.NameProperty) + "_def_LeftCoord") is ControlHolder holder ? (double) holder.Value : double.NaN; }
         private static double GetBackupPositionX(DependencyObject obj) { return (double) obj.GetValue(BackupPositionXProperty); }
         private static void SetBackupPositionX(DependencyObject obj, double value) { obj.SetValue(BackupPositionXProperty, value); }
         private static readonly DependencyProperty BackupPositionXProperty = DependencyProperty.RegisterAttached(
         "BackupPositionX", typeof(double), typeof(UIHelper), new PropertyMetadata(0.0));
-        public static double GetDefaultControlPositionY(DependencyObject control) { return ((Window)Application.Current.MainWindow).FindName(control.GetValue(FrameworkElement.NameProperty) + "_def_TopCoord") is ControlHolder holder ? (double) holder.Value : double.NaN; }
+        public static double GetDefaultControlPositionY(DependencyObject control) { return Application.Current.MainWindow.FindName(control.GetValue(FrameworkElement.NameProperty) + "_def_TopCoord") is ControlHolder holder ? (double) holder.Value : double.NaN; }
         private static double GetBackupPositionY(DependencyObject obj) { return (double) obj.GetValue(BackupPositionYProperty); }
 
         private static void SetBackupPositionY(DependencyObject obj, double value) { obj.SetValue(BackupPositionYProperty, value); }

@@ -88,7 +88,7 @@ public sealed class Camera : IDisposable
         {
             ushort x0 = Math.Min(value.X0, (ushort)(SensorWidth - 1)), y0 = Math.Min(value.Y0, (ushort)(SensorHeight - 1));
             lock (settingsLock)
-                region = (x0, y0, (ushort)Math.Clamp((int)value.Width, 1, SensorWidth - x0), (ushort)Math.Clamp((int)value.Height, 1, SensorHeight - y0));
+                region = (x0, y0, (ushort)Math.Clamp(value.Width, 1, SensorWidth - x0), (ushort)Math.Clamp(value.Height, 1, SensorHeight - y0));
         }
     }
 
