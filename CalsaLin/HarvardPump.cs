@@ -181,9 +181,7 @@ namespace CalsaLin
                 getStatusStringModded = getStatusStringSplit[1];
             }
 
-            bool success = ParseStatusSubString(getStatusStringModded);
-
-            return success;
+            return ParseStatusSubString(getStatusStringModded);
         }
 
 

@@ -662,13 +662,12 @@ public class ISCO : SerialPumpBase, IPump, ILetterDevice
 
 	public override Dictionary<string, (bool DefaultActive, Units.Type Units, string? DisplayName, bool ParticularInstrumentSource)> GetDetailedPropertiesList()
 	{
-		var baseDetprop = base.GetDetailedPropertiesList()
+		return base.GetDetailedPropertiesList()
 			.Concat(new Dictionary<string, (bool visible, Units.Type type, string unitlabel, bool highprecise)>
 			{
 				{"InternalPressure", (true,Units.Type.Pressure, null, false) },
 			})
 			.ToDictionary(x => x.Key, x => x.Value);
-		return baseDetprop;
 	}
 
 	public override double GetLogMeasurement(string key)

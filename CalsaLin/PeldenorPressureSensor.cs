@@ -105,12 +105,11 @@ namespace CalsaLin
 
         public override double GetLogMeasurement(string key)
         {
-            var result = key switch
+            return key switch
             {
                 "RawPressure" => RawPressure,
                 _ => base.GetLogMeasurement(key)
             };
-            return result;
         }
 
         public override string GetLogTitle()

@@ -117,11 +117,9 @@ public partial class SerialDevice : IDisposable
 		if (filters != null && filters.Any())
 			availableDescriptors = availableDescriptors.Where(u => filters.Any(f => u.Product.Contains(f) || u.FriendlyName.Contains(f) || u.Manufacturer.Contains(f)));
 
-		var availableList = availableDescriptors
+		return availableDescriptors
 			.Where(u => !usedSerial.Any(sp => sp == u.ComPort))
 			.ToList();
-
-		return availableList;
 	}
 
 

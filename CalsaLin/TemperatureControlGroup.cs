@@ -720,13 +720,12 @@ namespace CalsaLin
 
         public override Dictionary<string, (bool DefaultActive, Units.Type Units, string? DisplayName, bool ParticularInstrumentSource)> GetDetailedPropertiesList()
         {
-            var dict = new Dictionary<string, (bool changeFlag, Units.Type unitType, string safeName, bool saveData)>
+            return new Dictionary<string, (bool changeFlag, Units.Type unitType, string safeName, bool saveData)>
             {
                 {nameof(Running), (false, default, null, false) },
                 {nameof(Temperature), (true, Units.Type.Temperature, null, true) },
                 {nameof(TemperatureSetPoint), (true, Units.Type.Temperature, null, true)}
             };
-            return dict;
         }
         public override double GetLogMeasurement(string key)
         {

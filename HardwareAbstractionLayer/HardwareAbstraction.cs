@@ -152,7 +152,7 @@ namespace CalsaLin
                 // The device collections are bound to the UI, so removals run on the dispatcher
                 // thread. Invoke blocks until the removal finishes and passes back its bool
                 // result.
-                var invokeresult = _uidispatcher.Invoke(() =>
+                return _uidispatcher.Invoke(() =>
                 {
                     // A LabJack sub-device is detached from its host first, so the host no longer
                     // serves a channel for a device that is leaving the collections.
@@ -237,7 +237,6 @@ namespace CalsaLin
                             return false;
                     }
                 });
-                return invokeresult;
             }
             catch (Exception e)
             {
@@ -288,9 +287,7 @@ namespace CalsaLin
             if (pressureSensor == null) return -1;
             pressureSensor.DeviceType = EnumHelper.Description(HardwareDeviceType.VirtualSensor);
 
-            var index = await SetPressureSensorDetails(pressureSensor, device);
-
-            return index;
+            return await SetPressureSensorDetails(pressureSensor, device);
         }
 
         public async Task<int> SetPressureSensorDetails(IPressureSensor pressureSensor, PortalWebServer.Api.Data.Entities.Device device = null)
@@ -798,8 +795,7 @@ namespace CalsaLin
             microscope.PopulateUSBInfo();
             // A fresh connection has no stored component records, so each component is registered
             // without one.
-            var index = await SetMicroscopeDetails(microscope, new List<PortalWebServer.Api.Data.Entities.Device>(), device);
-            return index;
+            return await SetMicroscopeDetails(microscope, new List<PortalWebServer.Api.Data.Entities.Device>(), device);
         }
 
         public async Task<int> SetMicroscopeDetails(IMicroscope microscope, ICollection<PortalWebServer.Api.Data.Entities.Device> componentDevices, PortalWebServer.Api.Data.Entities.Device device = null)

@@ -294,9 +294,7 @@ namespace CalsaLin
             }
             // Hosts are read when the result is enumerated and are deduplicated by default
             // equality. The result is empty if no device is hosted.
-            var items = returnList.Select(x => ((IHostedDevice)x).Host).Distinct();
-            
-            return items;
+            return returnList.Select(x => ((IHostedDevice)x).Host).Distinct();
         }
 
         protected override void Dispose(bool disposing)

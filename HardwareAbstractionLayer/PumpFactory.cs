@@ -420,13 +420,12 @@ public class PumpFactory : FactoryBase<PumpConfig, IPump>, INotifyPropertyChange
             }
             case PumpConfig.EnumTypes.Cetoni:
             {
-                var vb = new neMESYS(NewName)
+                var pump = new neMESYS(NewName)
                 {
                     IsSmart = true,
                     IsController = false,
                     BenchId = HardwareAbstraction.Instance?.CurrentBench?.BenchId
                 };
-                var pump = vb;
             
                 device ??= (await pump.TryGetDeviceByNameBenchAsync()).resultDevice;
                 pump.CurrentSyringe = GenerateSyringe(device, type);

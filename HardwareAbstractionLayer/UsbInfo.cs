@@ -68,7 +68,6 @@ return addresses;
 
 //Executes an arbitrarry query accorndgly to a string query
 public static ManagementObjectCollection QueryMi(string query){using var searcher=new ManagementObjectSearcher(query);
-ManagementObjectCollection moc=searcher.Get();
-return moc;
+return searcher.Get();
 }
 }

@@ -49,8 +49,7 @@ namespace CalsaLin
             int? devId = deviceConfig.FirstOrDefault(x => x["DeviceId"] != null)?["DeviceId"]?.ToObject<int>();
             if (!devId.HasValue)
                 return null;
-            var dbDevice = await DatabaseContainer.GetDeviceByDeviceId(devId.Value);
-            return dbDevice;
+            return await DatabaseContainer.GetDeviceByDeviceId(devId.Value);
         }
 
         private static async Task VerifyConnection(List<JToken> configedDevices, IProgress<StandardProgress>? progress = null)

@@ -53,14 +53,12 @@ namespace CalsaLin
 		public static ChipCarrier ValidateChipCarrier(long carrierId)
 		{
 			AuditLogger.Info($"You passed in: carrierId {carrierId}");
-			ChipCarrier cCarrier = new ChipCarrier();
-			return cCarrier;
+			return new ChipCarrier();
 		}
 		public static Wafer ValidateWafer(long waferId)
 		{
 			AuditLogger.Info($"You passed in: carrierId {waferId}");
-			Wafer cWafer = new Wafer();
-			return cWafer;
+			return new Wafer();
 		}
 
 		#region DB Container Object Properties

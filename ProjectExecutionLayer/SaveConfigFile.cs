@@ -93,8 +93,7 @@ namespace CalsaLin
                 // Serializing to a string and reparsing turns the setups into a JArray that can be
                 // added to the config object.
                 var setupsStr = JsonConvert.SerializeObject(setups);
-                var setupJArr = JArray.Parse(setupsStr);
-                return setupJArr;
+                return JArray.Parse(setupsStr);
             }
             catch(Exception e)
             {
