@@ -150,7 +150,7 @@ public class LabJackHost : DeviceBase, ILabJackDevice, IHostDevice<ILabJackAnalo
     public void SetupDigitalPort(RelayOut portAddress)
     {
         // Only relay pins 8 to 19 inclusive are accepted.
-        if ((int)portAddress < 8 || (int)portAddress > 19)
+        if (portAddress < RelayOut.RLY0 || portAddress > RelayOut.RLY11)
         {
             throw new Exception("Relay Port out of Range (8-19)");
         }

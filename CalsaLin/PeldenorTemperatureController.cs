@@ -484,7 +484,7 @@ namespace CalsaLin
             {
                 // Reads the seven status bits starting at 0x810. Their order must match the case
                 // indexes below.
-                var results = master.ReadInputs(controller.SlaveId, 0x810, 7);
+                var results = master.ReadInputs(controller.SlaveId, communicationEnabledAddress, 7);
                 int i = 0;
                 foreach (bool result in results)
                 {

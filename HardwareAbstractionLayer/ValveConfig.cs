@@ -10,9 +10,9 @@ bool UsesLabJack=false;
 int DefaultBaud=19200;
 public ValveConfig(EnumTypes type,bool enable=false):
 base(enable){Type=type;
-// (int)Type==0 is HanbayValve. Hanbay, Robotis and Keyto are serial devices. Keyto's default baud
+// Hanbay, Robotis and Keyto are serial devices. Keyto's default baud
 // is 9600, the others keep 19200.
-if(Type==EnumTypes.RobotisValve||(int)Type==0|| Type==EnumTypes.KeytoRotaryValve)
+if(Type==EnumTypes.RobotisValve||Type==EnumTypes.HanbayValve|| Type==EnumTypes.KeytoRotaryValve)
 {
 	if (Type==EnumTypes.KeytoRotaryValve)
 	DefaultBaud=9600;

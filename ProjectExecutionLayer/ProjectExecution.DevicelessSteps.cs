@@ -420,15 +420,15 @@ namespace CalsaLin
 
             switch (stepTypeId)
             {
-                case 73: //OpenShutter
+                case (int)RecipeStepTypesEnumeration.LightShutterOpen:
                     AuditLogger.Trace($"Executing Light Source Step: Open Shutter: Step Id {recipeStep.RecipeStepId} ({recipeStep.Name})");
                     stepSuccess = ExecuteOpenShutter(recipeStep);
                     break;
-                case 74: //CloseShutter
+                case (int)RecipeStepTypesEnumeration.LightShutterClose:
                     AuditLogger.Trace($"Executing Light Source Step: Close Shutter: Step Id {recipeStep.RecipeStepId} ({recipeStep.Name})");
                     stepSuccess = ExecuteCloseShutter(recipeStep);
                     break;
-                case 85: //SetLightParameters
+                case (int)RecipeStepTypeEnum.SetLightSourceIntensity: //SetLightParameters
                     AuditLogger.Trace($"Executing Light Source Step: Set Light Parameters: Step Id {recipeStep.RecipeStepId} ({recipeStep.Name})");
                     stepSuccess = ExecuteSetLightParameters(recipeStep);
                     break;
@@ -511,7 +511,7 @@ namespace CalsaLin
                 AuditLogger.Trace($"Executing Microscope Step switch: StepTypeId {stepTypeId}");
                 switch (stepTypeId)
                 {
-                    case 60: //set microscope parameters
+                    case (int)RecipeStepTypesEnumeration.SetMicroscopeParameter:
 						AuditLogger.Trace($"Executing Microscope Step: Set Microscope Parameters: Step Id {recipeStep.RecipeStepId} ({recipeStep.Name})");
 						stepSuccess = ExecuteSetMicroscopeParameters();
 						break;

@@ -81,7 +81,7 @@ namespace CalsaLin {
             ITemperatureController tempController = GetCurrentStepTemperatureController(recipeStep);
             if (FlagsThrown())
                 return ReturnFlagBool();
-            var temp = GetNumericPropertyValue(recipeStep, 1176);
+            var temp = GetNumericPropertyValue(recipeStep, StepParameters.temperatureAdjustmentPropertyId);
             if (temp == null) {
                 ErrorLogger.Warning($"Stopping Execution: Temperature Adjustment Value Not Found!");
                 StopRecipeCommand.Execute("ExecuteTemperatureAdjustment");

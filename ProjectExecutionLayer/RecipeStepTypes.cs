@@ -3,8 +3,7 @@ namespace CalsaLin;
 // Ids of the recipe step types (RecipeStepType.RecipeStepTypeId), device types
 // (DeviceType.DeviceTypeId) and step properties (Property.PropertyId) of the stored recipe data.
 // The step executors switch on these ids, and on the same numbers written out (8 WaitForPressure,
-// 60 SetMicroscopeParameters, 73/74 Open/CloseShutter, 85 SetLightParameters, ...), so each name
-// below carries the id of the step that its executor runs.
+// ...), so each name below carries the id of the step that its executor runs.
 
 /// <summary>
 /// The camera steps' type ids. A light source step listed under the camera carries the id of the

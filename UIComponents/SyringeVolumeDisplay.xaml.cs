@@ -148,7 +148,7 @@ namespace UIComponents
 
             double yEnd = SyringeCanvas.ActualHeight - capWidth;
             double[] ticks = new double[TICK_COUNT];
-            for(int i = 1; i < 8; i++)
+            for(int i = 1; i < TICK_COUNT; i++)
             {
                 ticks[i] = xStart + xDistance * ((double)i / TICK_COUNT);
             }
