@@ -289,15 +289,17 @@ namespace GeneralServices
                         else
                         {
                             // The sequential path picks the routine by the Bitmap's pixel format,
-                            // falling back to the gray routine for other formats.
+                            // falling back to the gray routine for other formats. The format is
+                            // read from the Bitmap once, not for every row.
+                            var pixelFormat = Bitmap.PixelFormat;
                             for (int y = 0; y < height; y++)
                             {
-                                if (Bitmap.PixelFormat == System.Drawing.Imaging.PixelFormat.Format24bppRgb)
+                                if (pixelFormat == System.Drawing.Imaging.PixelFormat.Format24bppRgb)
                                     ProcessScanLine_RGB_FROM_16(Bits, dstStride, srcData, srcStride, shift, y);
-                                else if (Bitmap.PixelFormat == System.Drawing.Imaging.PixelFormat.Format48bppRgb)
+                                else if (pixelFormat == System.Drawing.Imaging.PixelFormat.Format48bppRgb)
                                     ProcessScanLine_RGB48_FROM_16(Bits, dstStride, srcData, srcStride, shift, y);
-                                else if (Bitmap.PixelFormat == System.Drawing.Imaging.PixelFormat.Format64bppArgb
-                                      || Bitmap.PixelFormat == System.Drawing.Imaging.PixelFormat.Format64bppPArgb)
+                                else if (pixelFormat == System.Drawing.Imaging.PixelFormat.Format64bppArgb
+                                      || pixelFormat == System.Drawing.Imaging.PixelFormat.Format64bppPArgb)
                                     ProcessScanLine_ARGB64_FROM_16(Bits, dstStride, srcData, srcStride, shift, y);
                                 else
                                     ProcessScanLine_GRAY_16(Bits, dstStride, srcData, srcStride, shift, y);
