@@ -377,7 +377,7 @@ namespace CalsaLin
 			if (!COMBUSY) //skip first stats update if waiting to generate flow
 				UpdateStats();
 
-			stopWatch.Start();
+			stopWatch.Restart();
 			PumpingTime = 0;
 
 			if (pressureSensor != null)
@@ -574,6 +574,7 @@ namespace CalsaLin
 				AuditLogger.Info("Stopped, leaving Pump & Monitor Task for " + Nickname, "GENERAL");
 
 			Profiler.StopProfiler();
+			stopWatch.Stop();
 			UpdateStats();
 			// Takes two final stats readings 251 ms apart after the loop ends.
 			await Task.Delay(251);
@@ -593,7 +594,7 @@ namespace CalsaLin
 				lastPressureSP = 0;
 				lastPressureSPTime = 0;
 			}
-			else if (lastPressureSP == 0 || lastPressureSPTime == 0)
+			else if (lastPressureSPTime == 0)
 			{
 				lastPressureSP = PressureSetPoint;
 				lastPressureSPTime = HALib.UnixTime();
