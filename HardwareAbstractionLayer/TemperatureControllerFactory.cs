@@ -65,9 +65,9 @@ return true;
 else return false;
 }
 /// <summary>
-/// NewType is set first, and its setter clears ConnectEnabled when the type changes. The flags are
-/// read before NewBaud is set because the NewBaud setter checks isEnabled and NewNeedsSerial. A
-/// negative type stops after the type is stored.
+/// NewType is set first, and its setter clears ConnectEnabled when the type changes. The default
+/// baud is stored in its backing field, so the previous type's port cannot turn ConnectEnabled back
+/// on. A negative type stops after the type is stored.
 /// </summary>
 public override void ResetFromDeviceType(int devType){NewType=devType;
 if(NewType<0)return;
@@ -78,7 +78,7 @@ NewNeedsLabJack=tempType.GetLabJack();
 NewIsDifferential=tempType.GetDifferential();
 NewHasSerialNumber=tempType.GetSerialNumber();
 NewHasExistingGroup=tempType.GetGroups();
-NewBaud=tempType.GetDefaultBaud();
+newBaud=tempType.GetDefaultBaud();
 // A temperature group needs no port, serial or LabJack, so it can connect as soon as it is chosen.
 if(NewType==(int)TemperatureControllerConfig.EnumTypes.TempGroup){
 ConnectEnabled=true;

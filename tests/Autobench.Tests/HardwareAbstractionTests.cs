@@ -69,6 +69,12 @@ public class HardwareAbstractionTests
         var temperatures = TemperatureControllerFactory.Instance;
         temperatures.ResetFromDeviceType((int)TemperatureControllerConfig.EnumTypes.TempGroup);
         Assert.True(temperatures.NewHasExistingGroup && temperatures.ConnectEnabled && temperatures.CanConfigDeviceConnect());
+        temperatures.ResetFromDeviceType((int)TemperatureControllerConfig.EnumTypes.Peldenor);
+        temperatures.NewCOM = "COM9";
+        Assert.True(temperatures.ConnectEnabled);
+        // Another serial kind starts with no port, so it cannot connect until one is chosen.
+        temperatures.ResetFromDeviceType((int)TemperatureControllerConfig.EnumTypes.JulaboME);
+        Assert.False(temperatures.ConnectEnabled || temperatures.NewCOM != null);
 
         var cameras = CameraFactory.Instance;
         cameras.ResetFromDeviceType(0);
