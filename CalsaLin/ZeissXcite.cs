@@ -141,8 +141,7 @@ namespace CalsaLin
                     {
                         AuditLogger.Warning("ZeissXcite Serial Port not open", "LIGHT");
                         Task.Delay(50).Wait();
-                        // A closed port yields null here, and CheckResponse calls Trim on it, so
-                        // callers must expect an exception from a null reply.
+                        // A closed port yields null here, which CheckResponse reads as a failure.
                         return null;
                     }
                     string response = "";
@@ -185,9 +184,8 @@ namespace CalsaLin
                 }
                 catch (Exception)
                 {
-                    // Any port exception becomes an empty reply. With expectBlank, CheckResponse
-                    // treats "" as success, so a failed write can look like an accepted command.
-                    return "";
+                    // Any port exception becomes no reply, which CheckResponse reads as a failure.
+                    return null;
                 }
             }
         }
@@ -200,6 +198,7 @@ namespace CalsaLin
         /// <returns>false if something goes wrong</returns>
         private bool CheckResponse(string response, bool expectBlank = true)
         {
+            if (response == null) return false;
             response = response.Trim();
             // A lone "e" is the unit's error reply. The pause afterwards gives the unit time
             // before the next command; on the UI thread the delay is only started and not awaited,
