@@ -34,9 +34,8 @@ namespace CalsaLin
             bool runRecipeUpdated = false;
             int tries = 0;
 
-            // Saving the run recipe status is attempted up to 10 times, 50 ms apart. Only attempts
-            // that throw count against the limit. A save that returns false without throwing
-            // repeats with no delay and no count.
+            // Saving the run recipe status is attempted up to 10 times, 50 ms apart, whether an
+            // attempt throws or returns false.
             while (!runRecipeUpdated && tries < 10)
             {
                 try
@@ -44,6 +43,11 @@ namespace CalsaLin
                     AuditLogger.Trace($"Inside while of {nameof(ExecuteRecipeStep)}, Recipe Step ({recipeStep.Name}) with status {status}. Insert/Update of Run Recipe", LogCategories.GENERAL);
                     runRecipeUpdated = await DatabaseContainer.InsertOrUpdateRunRecipe(OperatingRunRecipe);
                     AuditLogger.Trace("Complete Insert/Update of Run Recipe", LogCategories.GENERAL);
+                    if (!runRecipeUpdated)
+                    {
+                        await Task.Delay(50);
+                        tries++;
+                    }
                 }
                 catch (Exception e)
                 {
@@ -380,8 +384,8 @@ namespace CalsaLin
 
         /// <summary>
         /// Pausing also freezes the acquisition timer and stores how long it had left. Resuming
-        /// re-arms the timer once with that remainder. A zero remainder means nothing was saved, so
-        /// the timer is left stopped.
+        /// re-arms the timer once with that remainder. A remainder of zero or less means nothing was
+        /// saved or the due time had passed, so the timer is left stopped.
         /// </summary>
         public bool IsRecipePaused
         {
@@ -399,7 +403,7 @@ namespace CalsaLin
                 }
                 else
                 {
-                    if (PauseRemainingTime != TimeSpan.Zero)
+                    if (PauseRemainingTime > TimeSpan.Zero)
                     {
                         AcqTimerDueTime = DateTime.Now.Add(PauseRemainingTime);
                         // A zero period makes the timer fire once, not repeatedly.
