@@ -244,7 +244,8 @@ namespace CalsaLin
 
         public void ResetPID()
         {
-            AveragedProcessVariable = AveragedProcessVariableLast = UpdateInterval = IntegralTerm = ProportionalTerm = DerivativeTerm = OutputSum = 0;
+            AveragedProcessVariableLast = AveragedProcessVariable = UpdateInterval = IntegralTerm = ProportionalTerm = DerivativeTerm = OutputSum = 0;
+            stopWatch.Reset();
         }
 
         public double UpdateInterval { get; private set; }
