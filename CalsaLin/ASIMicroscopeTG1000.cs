@@ -895,10 +895,10 @@ namespace CalsaLin
 
         private string SendSerial(string CommandMessage = null)
         {
-            // All serial traffic goes through this lock. The wait is 200 ms, so a caller that
-            // can't get the port in that time returns "" without sending anything. A busy poll
-            // tick can make a command fail this way.
-            if(System.Threading.Monitor.TryEnter(serial_lock, 200))
+            // All serial traffic goes through this lock. The wait of 2000 ms outlasts a poll tick's
+            // read (1000 passes of about 1 ms), so a command waits for the tick instead of being
+            // dropped; a caller that still can't get the port returns "" without sending anything.
+            if(System.Threading.Monitor.TryEnter(serial_lock, 2000))
             {
                 try
                 {
