@@ -234,6 +234,8 @@ namespace CalsaLin
                         okay = false;
                     }
                 }
+                else
+                    okay = false;
             }
             return okay;
         }
