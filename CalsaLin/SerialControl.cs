@@ -61,9 +61,9 @@ namespace CalsaLin
 
         /// <summary>
         /// Keyed by each listener's Who, so registering a second queue with the same Who replaces
-        /// the first.
+        /// the first. Concurrent, as callers register while the serial thread enumerates it.
         /// </summary>
-        Dictionary<int, DataQueue<WasReceived_Who_Data>> registry = new Dictionary<int, DataQueue<WasReceived_Who_Data>>();
+        ConcurrentDictionary<int, DataQueue<WasReceived_Who_Data>> registry = new ConcurrentDictionary<int, DataQueue<WasReceived_Who_Data>>();
         ConcurrentQueue<WasReceived_Who_Data> txQueue = new ConcurrentQueue<WasReceived_Who_Data>();
         ConcurrentQueue<WasReceived_Who_Data> rxQueue = new ConcurrentQueue<WasReceived_Who_Data>();
 
@@ -316,7 +316,7 @@ namespace CalsaLin
             {
                 return;
             }
-            registry.Remove(q.Who);
+            registry.TryRemove(q.Who, out _);
         }
 
         public string OwnersName { get; private set; }
@@ -491,10 +491,10 @@ namespace CalsaLin
                                     transaction.Sent = null;
                                 }
                             }
-                            else
+                            else if (transaction.ReceivedLastLoop.Contains(13))
                             {
-                                // In non-CRLF mode any reply of two or more bytes is delivered as
-                                // soon as it is assembled.
+                                // In non-CRLF mode a reply of two or more bytes is delivered as
+                                // soon as its CR has arrived.
                                 rxQueue.Enqueue(new WasReceived_Who_Data(true, transaction.Sent.Who, transaction.ReceivedLastLoop.ToArray(), true));
                                 transaction.ReceivedLastLoop.Clear();
                                 transaction.Sent = null;
