@@ -383,7 +383,7 @@ namespace CalsaLin
             //     Pump start running...
             //     >
 
-            ReturnMessage = WhitespaceRegex().Replace(ReturnMessage, " ");
+            ReturnMessage = WhitespaceRegex().Replace(ReturnMessage ?? "", " ");
             string correctReturn = cmd + " Pump start running... >";
             // This reply carries no "key = value" lines, so the fields are filled from the
             // arguments rather than parsed.
