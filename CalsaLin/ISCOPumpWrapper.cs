@@ -678,10 +678,10 @@ namespace CalsaLin
         private static readonly string[] separatorD = new string[] { "D " };
 
         /// <summary>
-        /// After the first four characters, the reply must hold "MAX PRESS", "MIN PRESS", "MAX
-        /// FLOW" and "MIN FLOW" in that order. A label out of place or a bad number returns false
-        /// and keeps the values already stored. Pressures are × 100 and flows × 60 / 1000, so MAX
-        /// FLOW=50 gives 3.0. Results go to the selected pump.
+        /// Between the first four characters and the two checksum characters, the reply must hold
+        /// "MAX PRESS", "MIN PRESS", "MAX FLOW" and "MIN FLOW" in that order. A label out of place
+        /// or a bad number returns false and keeps the values already stored. Pressures are × 100
+        /// and flows × 60 / 1000, so MAX FLOW=50 gives 3.0. Results go to the selected pump.
         /// </summary>
         public bool ParseLimits()
         {
@@ -690,8 +690,8 @@ namespace CalsaLin
                 return false;
             }
             var response = lastresult;
-            var tempReponse = response.Substring(4, response.Length - 4);
-            string[] splitResponse = tempReponse.Trim().Split(',');
+            var tempReponse = response.Substring(4, response.Length - 4).Trim();
+            string[] splitResponse = tempReponse.Substring(0, tempReponse.Length - 2).Split(',');
 
             string[] splitTmp = splitResponse[0].Trim().Split('=');
             if (splitTmp[0].Trim() != "MAX PRESS")

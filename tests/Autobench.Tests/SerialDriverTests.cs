@@ -31,6 +31,19 @@ public class SerialDriverTests
     }
 
     [Fact]
+    public void IscoLimitsAreReadUpToTheReplysChecksum()
+    {
+        var isco = (ISCOPumpWrapper)RuntimeHelpers.GetUninitializedObject(typeof(ISCOPumpWrapper));
+        isco.pumpA = (ISCOIndividualPump)RuntimeHelpers.GetUninitializedObject(typeof(ISCOIndividualPump));
+        isco.lastresult = "R137MAX PRESS=100, MIN PRESS=0, MAX FLOW=50, MIN FLOW=0.00188\r";
+        Assert.True((bool)Isco("CheckChecksum", isco.lastresult));
+
+        Assert.True(isco.ParseLimits());
+        // MIN FLOW is 0.001 and "88" is the checksum; flows are × 60 / 1000.
+        Assert.Equal((10000, 3.0, 0.00006), (isco.pumpA.max_pressure, isco.pumpA.max_flow, Math.Round(isco.pumpA.min_flow, 10)));
+    }
+
+    [Fact]
     public void JulaboStatusRepliesReadAsStatusOrError()
     {
         var bath = (JulaboSerialWaterBath)RuntimeHelpers.GetUninitializedObject(typeof(JulaboSerialWaterBath));
