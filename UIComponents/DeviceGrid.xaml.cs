@@ -135,6 +135,15 @@ namespace UIComponents
                     raw.DeviceDisplayGrid.Children.RemoveAt(ind);
                 }
             }
+            else if (e.Action == NotifyCollectionChangedAction.Reset)
+            {
+                // A cleared list takes every box with it.
+                foreach (var box in raw.DeviceDisplayGrid.Children.OfType<DeviceBox>().ToList())
+                {
+                    box.AttachedDeviceGridPositionChanged -= RefreshGrid;
+                    raw.DeviceDisplayGrid.Children.Remove(box);
+                }
+            }
 
             RefreshGrid(raw, null);
         }
