@@ -79,8 +79,6 @@ namespace UIComponents
         private void MultiTrendGraph_Loaded(object sender, RoutedEventArgs e)
         {
             DevicesChanged(this, new DependencyPropertyChangedEventArgs(DevicesProperty, null, Devices));
-            if (Devices is System.Collections.IEnumerable connected)
-                DeviceCollectionUpdated(Devices, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, connected.Cast<object>().ToList()), this);
         }
 
         private void MultiTrendGraph_Unloaded(object sender, RoutedEventArgs e)
@@ -138,6 +136,9 @@ namespace UIComponents
                 // delegate is the one removed later.
                 graph.collectionChangedHandler = (sender, args) => DeviceCollectionUpdated(sender, args, graph);
                 newCollection.CollectionChanged += graph.collectionChangedHandler;
+                // The devices already in the collection are drawn too, not only later additions.
+                if (newCollection is System.Collections.IEnumerable connected)
+                    DeviceCollectionUpdated(newCollection, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, connected.Cast<object>().ToList()), graph);
             }
         }
 
