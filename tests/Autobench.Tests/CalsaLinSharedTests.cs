@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.IO.Ports;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using CalsaLin;
@@ -33,6 +34,23 @@ public class CalsaLinSharedTests
         Assert.Equal(1, done);
         Assert.InRange(tuner.GetKp() / 0.4, 0.9 * 4 / (Math.PI * 0.2), 1.1 * 4 / (Math.PI * 0.2));
         Assert.Equal(0, tuner.GetKd());
+    }
+
+    [Fact]
+    public void APidResetForgetsItsLastAverageAndTimesItsNextCallAfresh()
+    {
+        // Made without its constructor, whose device setters notify through WPF.
+        var pid = (PidController)RuntimeHelpers.GetUninitializedObject(typeof(PidController));
+        typeof(PidController).GetField("stopWatch", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(pid, new System.Diagnostics.Stopwatch());
+        pid.ControlVariable(0, 10, 5);
+        pid.ControlVariable(0, 10, 6);
+        pid.ResetPID();
+        Assert.Equal(0, pid.AveragedProcessVariableLast);
+
+        // The idle time after a reset is no interval: the next call only starts timing, as the first does.
+        Thread.Sleep(100);
+        pid.ControlVariable(0, 10, 7);
+        Assert.Equal(0, pid.UpdateInterval);
     }
 
     [Fact]
@@ -171,6 +189,17 @@ public class SerialControlTests
             for (var i = 0; i < 50 && reply == ""; i++, Thread.Sleep(20))
                 reply = DataQueue<WasReceived_Who_Data>.PullDataAsString(listener);
             Assert.Equal(":A 12 34\r\n", reply);
+
+            // Without CRLF, a reply that arrives in two pieces is delivered once its CR is in.
+            serial.Send(7, "W Z\r"u8.ToArray(), false);
+            Assert.Equal("W Z\r", Encoding.ASCII.GetString(buffer, 0, device.Read(buffer)));
+            device.Write(":A 5"u8);
+            Thread.Sleep(100);
+            device.Write("6\r"u8);
+            reply = "";
+            for (var i = 0; i < 50 && reply == ""; i++, Thread.Sleep(20))
+                reply = DataQueue<WasReceived_Who_Data>.PullDataAsString(listener);
+            Assert.Equal(":A 56\r", reply);
         }
         finally { serial.ShutdownResources(); }
     }
