@@ -43,15 +43,13 @@ namespace CalsaLin
                     AuditLogger.Trace($"Inside while of {nameof(ExecuteRecipeStep)}, Recipe Step ({recipeStep.Name}) with status {status}. Insert/Update of Run Recipe", LogCategories.GENERAL);
                     runRecipeUpdated = await DatabaseContainer.InsertOrUpdateRunRecipe(OperatingRunRecipe);
                     AuditLogger.Trace("Complete Insert/Update of Run Recipe", LogCategories.GENERAL);
-                    if (!runRecipeUpdated)
-                    {
-                        await Task.Delay(50);
-                        tries++;
-                    }
                 }
                 catch (Exception e)
                 {
                     ErrorLogger.Critical($"Failed to update Run Recipe ({OperatingRunRecipe.RunId}|{OperatingRunRecipe.RecipeId}) with status {status}", e, LogCategories.RECIPE);
+                }
+                if (!runRecipeUpdated)
+                {
                     await Task.Delay(50);
                     tries++;
                 }
