@@ -555,9 +555,10 @@ namespace CalsaLin
                                 }
                                 catch (Exception ex)
                                 {
-                                    // A failed write discards every pending command, while Sent
-                                    // stays set to the failed command.
+                                    // A failed write discards every pending command, and Sent is
+                                    // cleared, as no reply to the failed command can arrive.
                                     ImmutableExtensionMethods.Clear(txQueue);
+                                    transaction.Sent = null;
                                     Logging.WriteX(methodName, string.Format("[{0}] ERROR {1}", OwnersName, ex.Message));
                                 }
                             }

@@ -200,6 +200,18 @@ public class SerialControlTests
             for (var i = 0; i < 50 && reply == ""; i++, Thread.Sleep(20))
                 reply = DataQueue<WasReceived_Who_Data>.PullDataAsString(listener);
             Assert.Equal(":A 56\r", reply);
+
+            // A write that times out awaits no reply, so the next command still goes out.
+            serial.Send(7, Enumerable.Repeat((byte)'A', 1 << 15).ToArray(), false);
+            Thread.Sleep(1500);
+            serial.Send(7, "W X Y\r\n");
+            var sent = new MemoryStream();
+            var drained = Task.Run(() =>
+            {
+                while (!Encoding.ASCII.GetString(sent.ToArray()).EndsWith("W X Y\r\n"))
+                    sent.Write(buffer, 0, device.Read(buffer));
+            });
+            Assert.True(SpinWait.SpinUntil(() => drained.IsCompleted, 5000));
         }
         finally { serial.ShutdownResources(); }
     }
