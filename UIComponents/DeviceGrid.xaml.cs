@@ -112,9 +112,9 @@ namespace UIComponents
             }
             else if (e.Action == NotifyCollectionChangedAction.Remove)
             {
-                // Indexes are collected first because Children cannot change while it is being
+                // Boxes are collected first because Children cannot change while it is being
                 // enumerated.
-                List<int> toRemove = new List<int>();
+                List<DeviceBox> toRemove = new List<DeviceBox>();
                 foreach(var ele in raw.DeviceDisplayGrid.Children)
                 {
                     var box = ele as DeviceBox;
@@ -122,17 +122,17 @@ namespace UIComponents
                     if (box?.Device?.DeviceId is null) continue;
                     foreach(IDeviceBase dev in e.OldItems)
                     {
-                        if (box.Device.DeviceId == dev.DeviceId)
-                            toRemove.Add(raw.DeviceDisplayGrid.Children.IndexOf(box));
+                        if (box.Device.DeviceId == dev.DeviceId && !toRemove.Contains(box))
+                            toRemove.Add(box);
                     }
                 }
 
                 // Each box is unsubscribed before removal so a detached box no longer triggers
                 // refreshes.
-                foreach(int ind in toRemove)
+                foreach(DeviceBox box in toRemove)
                 {
-                    ((DeviceBox)raw.DeviceDisplayGrid.Children[ind]).AttachedDeviceGridPositionChanged -= RefreshGrid;
-                    raw.DeviceDisplayGrid.Children.RemoveAt(ind);
+                    box.AttachedDeviceGridPositionChanged -= RefreshGrid;
+                    raw.DeviceDisplayGrid.Children.Remove(box);
                 }
             }
             else if (e.Action == NotifyCollectionChangedAction.Reset)
