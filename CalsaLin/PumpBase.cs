@@ -763,7 +763,8 @@ namespace CalsaLin
 
 		/// <summary>
 		/// Unsubscribes the Units event added in the constructor so that event no longer references
-		/// this pump. References are released only when disposing is true.
+		/// this pump. References are released only when disposing is true, after a running pump
+		/// loop has been stopped and has ended, so it no longer drives the pump or reads them.
 		/// </summary>
 		protected override void Dispose(bool disposing)
 		{
@@ -771,6 +772,8 @@ namespace CalsaLin
 			{
 				if (disposing)
 				{
+					Stopped = true;
+					if (_pumpingTask != null) Task.WaitAny(_pumpingTask);
 					EventHelper.RemoveAllEventHandlers(this);
 					pressureSensor = null;
 					PID = null;
